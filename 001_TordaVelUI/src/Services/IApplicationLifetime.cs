@@ -1,0 +1,9 @@
+namespace TordaVel.UI.Services;
+
+public interface IApplicationLifetime
+{
+    /// <summary>
+    /// Exits the application.
+    /// </summary>
+    void Exit();
+}

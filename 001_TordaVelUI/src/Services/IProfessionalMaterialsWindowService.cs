@@ -1,0 +1,9 @@
+namespace TordaVel.UI.Services;
+
+public interface IProfessionalMaterialsWindowService
+{
+    /// <summary>
+    /// Opens the professional materials window.
+    /// </summary>
+    void Show();
+}

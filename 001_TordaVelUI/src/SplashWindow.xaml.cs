@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace TordaVel.UI;
+
+public partial class SplashWindow : Window
+{
+    public SplashWindow()
+    {
+        this.InitializeComponent();
+    }
+}

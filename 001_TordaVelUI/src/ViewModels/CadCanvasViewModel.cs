@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using TordaVel.BuildingModel;
+using TordaVel.Core.Configuration;
+using TordaVel.Drawing;
+using TordaVel.Geometry;
+using TordaVel.UI.Services;
+
+namespace TordaVel.UI.ViewModels;
+
+public sealed partial class CadCanvasViewModel : ObservableObject
+{
+    /// <summary>
+    /// Exact metre length of the international foot, so 10 ft converts to 3.048 m and 1 m is about
+    /// 3.2808 ft.
+    /// </summary>
+    private const double OneFootMeters = 0.3048;
+
+    /// <summary>
+    /// These collaborators are readonly: they can be set only during construction and are never
+    /// reassigned afterwards.
+    /// </summary>
+    private readonly DrawingSnapService snapService;
+    private readonly DrawingSelectionService selectionService;
+    private readonly BuildingModelDocument document;
+    private readonly ICommandHistory commandHistory;
+    private readonly WallEditingService wallEditingService;
+    private readonly WallOpeningPlacementService openingPlacementService;
+    private readonly RoomModel roomModel;
+    private readonly IncrementalDrawingSceneCache sceneCache;
+    private readonly DimensionGenerator dimensionGenerator;
+    private readonly PolygonEditingService polygonEditingService;
+    private readonly WallDerivedFootprintService wallDerivedFootprintService;
+    private readonly PlanarHostRelationshipService planarHostRelationshipService;
+    private readonly ElectricalPlacementService electricalPlacementService;
+    private readonly PlumbingPlacementService plumbingPlacementService;
+    private readonly PlumbingNetworkEditingService plumbingNetworkEditingService;
+    private readonly HvacPlacementService hvacPlacementService;
+    private readonly StructuralSupportRelationshipService structuralSupportRelationshipService;
+    private readonly ISymbolLibraryRepository symbolLibraryRepository;
+    private readonly IToolNotificationService toolNotificationService;
+    private readonly IRoomLabelDialogService roomLabelDialogService;
+    private readonly ILicenseGateService licenseGateService;
+    private readonly IStructuralAnalysisService structuralAnalysisService;
+    private IReadOnlyList<DrawingLayer> defaultLayers;
+    /// <summary>
+    /// Unlike the services above, these fields are mutable and can be replaced at any time.
+    /// </summary>
+    private StructuralOverlayCacheKey structuralOverlayCacheKey;
+    private StructuralAnalysisResult structuralOverlayCacheResult;
+
+    private Point2D contextMenuWorldPoint;
+    private SnapCandidate activeSnap;
+    /// <summary>
+    /// Nullable, so "no start point" is distinct from a start at the origin (0, 0).
+    /// </summary>
+    private Point2D? pendingWallStart;
+    private PolygonCreationSession polygonCreationSession;
+    private Point2D? pendingRectangleCorner;
+    private Point2D pointerWorld;
+    private bool showStudOverlay;
+    private bool showFloorJoistOverlay;
+    private bool showCeilingJoistOverlay;
+    private bool showRoofRafterOverlay;
+    private bool showPierLocationOverlay;
+    private bool showStructuralLoadPathOverlay;
+    private bool showElectricalAnnotations;
+    private bool showPlumbingAnnotations;
+    private int pasteSequence;
+    private bool rectangleFootprintMode;
+    private bool includeRoomDimensions;
+    private bool wallLengthOverrideArmed;
+    private DoorSwingDirection doorPlacementSwingDirection;
+    private ArchwayKind archwayPlacementKind;
+    private CanvasToolMode activeTool;
+    private UnitDisplaySystem unitDisplaySystem;
+    /// <summary>
+    /// These are typed as object so each can hold any property model; WPF binding resolves members
+    /// on the runtime type.
+    /// </summary>
+    private object selectedElementProperties;
+    private object selectedElectricalProperties;
+    private object selectedPlumbingProperties;
+    private object selectedHvacProperties;
+    private bool showDetectedRoomPolygons;
+    private Guid? roofSupportTargetId;
+    /// <summary>
+    /// A pending wire start spans three fields (element id, point and port). Each can be null on
+    /// its own, so no single field proves a start is pending.
+    /// </summary>
+    private Guid? pendingWireStartElementId;
+    private Point2D? pendingWireStartPoint;
+    private string pendingWireStartPort;
+    private string selectedBreakerPanelPort;
+    private Guid? highlightedBreakerPanelCircuitSelectedId;
+    private string highlightedBreakerPanelCircuitPort;
+    /// <summary>
+    /// A pending pipe start is likewise split between a point and a target.
+    /// </summary>
+    private Point2D? pendingPipeStartPoint;
+    private PlumbingConnectionTarget pendingPipeStartTarget;
+    private Point2D? pendingDuctStartPoint;
+    private HvacUiConnectionTarget pendingDuctStartTarget;
+    private PlumbingFixtureKind plumbingFixtureKind;
+    private HvacDuctShape hvacDuctShape;
+    private bool hvacDuctIsInsulated;
+    private HvacSystemKind hvacSystemKind;
+    private CabinetType cabinetType;
+    private BuildingLevel activeLevel;
+    private bool showLevelAboveUnderlay;
+    private bool showLevelBelowUnderlay;
+    private VerticalConnectorKind verticalConnectorKind;
+    private BuildingLevel verticalConnectorTargetLevel;
+    private string lastToolWarning;
+    private SymbolDefinition selectedSymbolDefinition;
+}

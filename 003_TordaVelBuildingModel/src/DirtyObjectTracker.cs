@@ -1,0 +1,104 @@
+/*
+ * Records which elements changed since the last clean point, with each element's plan bounds
+ * before and after the change. The constructor snapshots every element's bounds and subscribes to
+ * the document's Changed event, so each later event updates one entry keyed by element id. A
+ * Restored event instead rebuilds the whole set, flagging vanished ids as deleted and every
+ * present element as modified. Callers read DirtyElements or DirtyBounds, then call MarkClean,
+ * which empties the set and re-snapshots bounds.
+ */
+using System.Linq;
+using TordaVel.Geometry;
+
+namespace TordaVel.BuildingModel;
+
+public sealed class DirtyObjectTracker
+{
+    private readonly BuildingModelDocument document;
+    /// <summary>
+    /// Last plan bounds seen per element id; this is the "previous" side of that id's next change.
+    /// </summary>
+    private readonly Dictionary<Guid, BoundingBox> knownBounds = new();
+    private readonly Dictionary<Guid, DirtyElement> dirty = new();
+
+    public DirtyObjectTracker(BuildingModelDocument document)
+    {
+        this.document = document ?? throw new ArgumentNullException(nameof(document));
+        foreach (var element in document.Elements)
+        {
+            knownBounds[element.Id] = ElementBounds.PlanBounds(element);
+        }
+
+        document.Changed += OnDocumentChanged;
+    }
+
+    public IReadOnlyCollection<DirtyElement> DirtyElements => dirty.Values.ToArray();
+
+    /// <summary>
+    /// Keeps both sides of each change and drops the null sides of added or deleted elements, so
+    /// the areas cover where an element was and where it is now.
+    /// </summary>
+    public IReadOnlyCollection<BoundingBox> DirtyBounds =>
+        dirty.Values
+            .SelectMany(change => new[] { change.PreviousBounds, change.CurrentBounds })
+            .OfType<BoundingBox>()
+            .ToArray();
+
+    public void MarkClean()
+    {
+        dirty.Clear();
+        knownBounds.Clear();
+        foreach (var element in document.Elements)
+        {
+            knownBounds[element.Id] = ElementBounds.PlanBounds(element);
+        }
+    }
+
+    private void OnDocumentChanged(object? sender, BuildingModelChangedEventArgs change)
+    {
+        if (change.Kind == BuildingModelChangeKind.Restored)
+        {
+            MarkAllDirty();
+            return;
+        }
+
+        // previousBounds stays null for an id never recorded, such as a newly added element.
+        knownBounds.TryGetValue(change.ElementId, out var previousBounds);
+        var currentBounds = document.Contains(change.ElementId)
+            ? ElementBounds.PlanBounds(document.Get(change.ElementId))
+            : null;
+        if (currentBounds is null)
+        {
+            knownBounds.Remove(change.ElementId);
+        }
+        else
+        {
+            knownBounds[change.ElementId] = currentBounds;
+        }
+
+        // A later event for the same id replaces this entry, so its previous bounds are those
+        // after the prior event, not those at the last MarkClean.
+        dirty[change.ElementId] = new DirtyElement(change.ElementId, change.Kind, previousBounds, currentBounds);
+    }
+
+    private void MarkAllDirty()
+    {
+        dirty.Clear();
+        var currentIds = document.Elements.Select(element => element.Id).ToHashSet();
+        // Ids known before the restore but absent now become Deleted entries carrying only their
+        // old bounds.
+        foreach (var removed in knownBounds.Where(pair => !currentIds.Contains(pair.Key)).ToArray())
+        {
+            dirty[removed.Key] = new DirtyElement(removed.Key, BuildingModelChangeKind.Deleted, removed.Value, null);
+        }
+
+        knownBounds.Clear();
+        foreach (var element in document.Elements)
+        {
+            var bounds = ElementBounds.PlanBounds(element);
+            knownBounds[element.Id] = bounds;
+            // Present elements get no previous bounds, so DirtyBounds covers only their current
+            // positions.
+            dirty[element.Id] = new DirtyElement(element.Id, BuildingModelChangeKind.Modified, null, bounds);
+        }
+    }
+}

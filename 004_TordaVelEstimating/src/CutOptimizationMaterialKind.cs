@@ -1,0 +1,10 @@
+/*
+ * Names the two kinds of stock that cut planning handles: linear stock and sheet goods.
+ */
+namespace TordaVel.Estimating;
+
+public enum CutOptimizationMaterialKind
+{
+    LinearStock,
+    SheetGood,
+}

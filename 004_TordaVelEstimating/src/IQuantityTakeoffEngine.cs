@@ -1,0 +1,11 @@
+/*
+ * Builds a quantity takeoff report from a request asynchronously, and supports cancellation.
+ */
+namespace TordaVel.Estimating;
+
+public interface IQuantityTakeoffEngine
+{
+    Task<QuantityTakeoffReport> GenerateAsync(
+        QuantityTakeoffRequest request,
+        CancellationToken cancellationToken = default);
+}

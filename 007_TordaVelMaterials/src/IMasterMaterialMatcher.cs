@@ -1,0 +1,11 @@
+/*
+ * Async contract that finds the master material corresponding to a supplier's material definition.
+ */
+namespace TordaVel.Materials;
+
+public interface IMasterMaterialMatcher
+{
+    Task<MasterMaterialDefinition> MatchAsync(
+        MaterialDefinition supplierMaterial,
+        CancellationToken cancellationToken = default);
+}
