@@ -12,7 +12,7 @@ public sealed record MaterialRequirement
         Guid materialId,
         MeasurementUnit unit,
         double baseQuantity,
-        double wasteQuantity)
+        double wasteQuantity = 0)
     {
         if (materialId == Guid.Empty)
         {

@@ -121,9 +121,9 @@ public sealed class DoorAssembly : ConstructionAssembly
 
     public OpeningFramingTakeoff CalculateFramingRequirements(double hostWallHeight, double hostStudSpacing)
     {
-        // The host wall's height and stud spacing go to the shared calculator; doors pass no sill
-        // height and no header-cripple option.
-        return OpeningFramingCalculator.Calculate(this, Specification.Framing, hostWallHeight, hostStudSpacing);
+        // The host wall's height and stud spacing go to the shared calculator; doors pass a zero
+        // sill height.
+        return OpeningFramingCalculator.Calculate(this, Specification.Framing, hostWallHeight, hostStudSpacing, 0, isDoor: true);
     }
 
     public DoorAssembly Resize(double nominalWidthMeters, double nominalHeightMeters)
@@ -190,14 +190,14 @@ public sealed class WindowAssembly : ConstructionAssembly
         double hostStudSpacing,
         double sillHeight)
     {
-        // Unlike doors, windows pass a sill height and turn header cripples off.
+        // Unlike doors, windows pass a sill height, which also gives them cripples below the sill.
         return OpeningFramingCalculator.Calculate(
             this,
             Specification.Framing,
             hostWallHeight,
             hostStudSpacing,
             sillHeight,
-            includeHeaderCripples: false);
+            isDoor: false);
     }
 
     public WindowAssembly Resize(double nominalWidthMeters, double nominalHeightMeters)
@@ -305,7 +305,7 @@ public sealed class FloorAssembly : ConstructionAssembly
                 AssemblyComponentKind.Finish));
         }
 
-        if (Specification.SystemType is FloorSystemType.Joist or FloorSystemType.RaisedFloor)
+        if (Specification.SystemType is FloorSystemType.WoodFraming or FloorSystemType.RaisedFloor)
         {
             // For a rectangle, joists are counted across the width, one per spacing plus one, and
             // each runs the full length: 4 m by 3 m at 0.4 m gives (ceil(7.5) + 1) × 4 = 36 m.

@@ -90,7 +90,7 @@ public sealed record FloorAssemblySpecification
     {
         // Wood and RaisedFloor share the joist and blocking rules. A raised floor must also pass
         // the beam rules below.
-        if (SystemType is FloorSystemType.Wood or FloorSystemType.RaisedFloor)
+        if (SystemType is FloorSystemType.WoodFraming or FloorSystemType.RaisedFloor)
         {
             ValidateOptionalId(JoistMaterialId, nameof(JoistMaterialId), required: true);
             ValidatePositive(JoistSpacingMeters, nameof(JoistSpacingMeters));

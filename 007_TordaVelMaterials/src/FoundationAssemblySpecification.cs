@@ -148,15 +148,15 @@ public sealed record FoundationAssemblySpecification
 
     private void ValidateSystemDimensions()
     {
-        // A frost protected shallow foundation matches both this block and the next, so it needs a
-        // slab thickness as well as footing and wall sizes.
-        if (SystemType is FoundationSystemType.SlabOnGrade or
-            FoundationSystemType.FrostProtectedShallowFoundation)
+        // A basement matches both this block and the next, so it needs a slab thickness as well as
+        // footing and wall sizes.
+        if (SystemType is FoundationSystemType.Slab or
+            FoundationSystemType.Basement)
         {
             ValidatePositive(SlabThicknessMeters, nameof(SlabThicknessMeters));
         }
 
-        if (SystemType is FoundationSystemType.FrostProtectedShallowFoundation or
+        if (SystemType is FoundationSystemType.Basement or
             FoundationSystemType.Crawlspace or
             FoundationSystemType.StemWall)
         {
