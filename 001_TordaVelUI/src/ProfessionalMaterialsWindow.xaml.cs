@@ -17,5 +17,5 @@ public partial class ProfessionalMaterialsWindow : Window
     /// Loading waits for Loaded so the window appears first, and ConfigureAwait(true) resumes on
     /// the UI thread.
     /// </summary>
-    private async void OnLoaded(object sender, RoutedEventArgs e) => await this.viewModel.LoadAsync().ConfigureAwait(true);
+    private async void OnLoaded(object sender, RoutedEventArgs e) => await this.viewModel.RefreshAsync().ConfigureAwait(true);
 }

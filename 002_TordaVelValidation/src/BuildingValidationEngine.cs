@@ -94,7 +94,7 @@ public sealed class BuildingValidationEngine : IBuildingValidationEngine
                     "VAL-VALIDATION-RULE-FAILED",
                     $"Validation rule '{rule.Description}' failed: {exception.Message}",
                     ValidationSeverity.Error,
-                    RecommendedAction:
+                    Recommendation:
                         "Save the project and report this validation diagnostic so the affected rule can be corrected.",
                     RuleId: rule.Id,
                     ProfileId: profile.Id,

@@ -269,7 +269,7 @@ public sealed class RoofPitchRule : IBuildingValidationRule
             {
                 // Flat membrane roofs are skipped entirely, with neither a pitch warning nor a
                 // missing-metadata recommendation.
-                if (roofElement.Specification.SystemType == Materials.RoofSystemType.FlatRoofMembrane)
+                if (roofElement.Specification.SystemType == Materials.RoofSystemType.Flat)
                 {
                     continue;
                 }
@@ -493,12 +493,12 @@ public sealed class StructuralLoadPathValidationRule : IBuildingValidationRule
     private static bool RequiresDownstreamSupport(StructuralMemberRole role)
     {
         return role is
-            StructuralMemberRole.LoadBearingWall or
+            StructuralMemberRole.BearingWall or
             StructuralMemberRole.Beam or
-            StructuralMemberRole.Column or
-            StructuralMemberRole.Joist or
-            StructuralMemberRole.Rafter or
-            StructuralMemberRole.Truss or
-            StructuralMemberRole.MechanicalSupport;
+            StructuralMemberRole.ColumnOrPost or
+            StructuralMemberRole.FloorJoist or
+            StructuralMemberRole.RoofRafter or
+            StructuralMemberRole.RoofTruss or
+            StructuralMemberRole.Header;
     }
 }

@@ -23,7 +23,7 @@ public sealed class FloorFramingRule : IBuildingValidationRule
             FloorAssemblySpecification specification = floor.Specification;
             // Both joist systems get the spacing check, but only wood joists get the span check
             // below.
-            if (specification.SystemType is FloorSystemType.WoodJoist or FloorSystemType.SteelJoist)
+            if (specification.SystemType is FloorSystemType.WoodFraming or FloorSystemType.RaisedFloor)
             {
                 if (specification.JoistSpacingMeters > context.Profile.MaximumFloorJoistSpacingMeters)
                 {
@@ -42,7 +42,7 @@ public sealed class FloorFramingRule : IBuildingValidationRule
                 // Steel joist floors are left out of this span check. A wood floor spanning 5 m
                 // against a 4.5 m limit is flagged, while one at exactly 4.5 m passes because the
                 // test is a strict `>`.
-                if (spanMeters > context.Profile.MaximumUnsupportedFloorSpanMeters && specification.SystemType != FloorSystemType.SteelJoist)
+                if (spanMeters > context.Profile.MaximumUnsupportedFloorSpanMeters && specification.SystemType != FloorSystemType.RaisedFloor)
                 {
                     issues.Add(ValidationRuleHelpers.Issue(
                         "VAL-FLOOR-UNSUPPORTED-SPAN",

@@ -23,9 +23,9 @@ public sealed class FoundationDimensionRule : IBuildingValidationRule
             // height to footing depth; every other type uses excavation depth. Example: a wall
             // height of 0.3 m plus a footing depth of 0.2 m gives 0.5 m, which is flagged if the
             // minimum is 0.6 m.
-            var depth = spec.SystemType == Materials.FoundationSystemType.PierAndBeam
+            var depth = spec.SystemType == Materials.FoundationSystemType.Pier
                 ? spec.PierDepthMeters
-                : spec.SystemType is Materials.FoundationSystemType.ContinuousStripFooting or Materials.FoundationSystemType.StemWall or Materials.FoundationSystemType.SlabOnGrade
+                : spec.SystemType is Materials.FoundationSystemType.Crawlspace or Materials.FoundationSystemType.StemWall or Materials.FoundationSystemType.Slab
                     ? spec.WallHeightMeters + spec.FootingDepthMeters
                     : spec.ExcavationDepthMeters;
             if (depth < context.Profile.MinimumFoundationDepthMeters)
@@ -35,7 +35,7 @@ public sealed class FoundationDimensionRule : IBuildingValidationRule
 
             // The `or` pattern binds before `&&`, so width is compared only for the three
             // footing-based types. Pier-and-beam and all other types never get a width warning.
-            if (spec.SystemType is Materials.FoundationSystemType.ContinuousStripFooting or Materials.FoundationSystemType.StemWall or Materials.FoundationSystemType.SlabOnGrade &&
+            if (spec.SystemType is Materials.FoundationSystemType.Crawlspace or Materials.FoundationSystemType.StemWall or Materials.FoundationSystemType.Slab &&
                 spec.FootingWidthMeters < context.Profile.MinimumFoundationFootingWidthMeters)
             {
                 issues.Add(ValidationRuleHelpers.Issue("VAL-FOUNDATION-FOOTING-WIDTH", $"Foundation '{foundation.Name}' footing width is {spec.FootingWidthMeters:0.###} m; minimum is {context.Profile.MinimumFoundationFootingWidthMeters:0.###} m.", ValidationSeverity.Warning, foundation.Id, "Increase footing width or use an engineered local foundation profile."));

@@ -81,7 +81,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
         // Exhaust and outside air are totalled for the summary only; they take no part in the
         // balance or coverage checks.
         var exhaust = ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Exhaust).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute);
-        var outside = ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.OutsideAir).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute);
+        var outside = ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.FreshAir).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute);
         // Capacity is the sum over every air handler and condenser in the group.
         var capacity = equipment.OfType<AirHandler>().Sum(item => item.Equipment.AirflowCapacityCubicFeetPerMinute)
             + equipment.OfType<Condenser>().Sum(item => item.Equipment.AirflowCapacityCubicFeetPerMinute);
@@ -118,7 +118,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
                 $"{duct.Name} has an open {endpoint.ToString().ToLowerInvariant()} endpoint.",
                 ValidationSeverity.Recommendation,
                 duct.Id,
-                Remediation: "Connect the endpoint to compatible HVAC equipment, a register, a zone boundary, or another duct."));
+                Recommendation: "Connect the endpoint to compatible HVAC equipment, a register, a zone boundary, or another duct."));
         }
 
         // The comparison is strict, so a pressure equal to the profile maximum passes.
@@ -129,7 +129,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
                 $"{duct.Name} design static pressure is {duct.Duct.Airflow.DesignStaticPressurePascals:0.#} Pa; profile maximum is {profile.MaximumDuctStaticPressurePascals:0.#} Pa.",
                 ValidationSeverity.Warning,
                 duct.Id,
-                Remediation: "Increase duct size, reduce route length/fittings, or split the airflow path."));
+                Recommendation: "Increase duct size, reduce route length/fittings, or split the airflow path."));
         }
     }
 
@@ -146,7 +146,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
             $"{device.Name} is not connected to an HVAC route, zone, or equipment item.",
             severity,
             device.Id,
-            Remediation: "Connect the device to the HVAC network or document it as intentionally independent."));
+            Recommendation: "Connect the device to the HVAC network or document it as intentionally independent."));
     }
 
     private static void ValidateZone(BuildingModelDocument document, HvacZone zone, ICollection<ValidationIssue> issues)
@@ -166,7 +166,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
                 $"{zone.Zone.Name} has no documented supply terminal or supply duct connection.",
                 ValidationSeverity.Warning,
                 zone.Id,
-                Remediation: "Connect at least one supply register or supply duct to the zone."));
+                Recommendation: "Connect at least one supply register or supply duct to the zone."));
         }
 
         // Return follows the same rule as supply but is only a Recommendation.
@@ -177,7 +177,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
                 $"{zone.Zone.Name} has no documented return terminal or return duct connection.",
                 ValidationSeverity.Recommendation,
                 zone.Id,
-                Remediation: "Connect a return register/duct or document transfer-air strategy."));
+                Recommendation: "Connect a return register/duct or document transfer-air strategy."));
         }
 
         if (!connected.OfType<Thermostat>().Any())
@@ -187,7 +187,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
                 $"{zone.Zone.Name} has no connected thermostat/control.",
                 ValidationSeverity.Recommendation,
                 zone.Id,
-                Remediation: "Connect a thermostat to the zone or assign the zone to a shared control system."));
+                Recommendation: "Connect a thermostat to the zone or assign the zone to a shared control system."));
         }
     }
 
@@ -207,7 +207,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
                     $"{element.Name} contains an HVAC connection to a missing or non-HVAC element.",
                     ValidationSeverity.Error,
                     element.Id,
-                    Remediation: "Remove the invalid relationship and reconnect the HVAC element."));
+                    Recommendation: "Remove the invalid relationship and reconnect the HVAC element."));
                 // Skipping here keeps the air-path test from running on a target that could not be
                 // resolved.
                 continue;
@@ -225,7 +225,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
                         $"{source.Name} is connected to {targetDuct.Name}, but their air paths differ.",
                         ValidationSeverity.Error,
                         source.Id,
-                        Remediation: "Disconnect the ducts or assign both routes to the same air path."));
+                        Recommendation: "Disconnect the ducts or assign both routes to the same air path."));
                 }
             }
         }
@@ -251,7 +251,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
             "HVAC-SUPPLY-RETURN-IMBALANCE",
             $"{summary.SystemName} supply/return airflow differs by {difference:P1}; profile maximum is {profile.MaximumSupplyReturnImbalanceFraction:P1}.",
             ValidationSeverity.Warning,
-            Remediation: "Adjust supply/return terminal airflow, add returns, or split the system into separate zones."));
+            Recommendation: "Adjust supply/return terminal airflow, add returns, or split the system into separate zones."));
     }
 
     private static void ValidateEquipmentCoverage(
@@ -269,7 +269,7 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
             "HVAC-EQUIPMENT-AIRFLOW-COVERAGE",
             $"{summary.SystemName} equipment airflow capacity is {summary.EquipmentAirflowCapacityCfm:0.#} CFM for {load:0.#} CFM assigned airflow.",
             ValidationSeverity.Warning,
-            Remediation: "Assign equipment capacity, add equipment, or reduce connected design airflow."));
+            Recommendation: "Assign equipment capacity, add equipment, or reduce connected design airflow."));
     }
 
     private static bool IsEndpointConnected(BuildingModelDocument document, DuctRun duct, HvacDuctEndpoint endpoint)

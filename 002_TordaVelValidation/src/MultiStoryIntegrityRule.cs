@@ -64,9 +64,7 @@ public sealed class MultiStoryIntegrityRule : IBuildingValidationRule
                 $"Multiple levels share elevation {group.Key:0.######} m: {names}.",
                 ValidationSeverity.Recommendation,
                 ElementId: null,
-                Remediation: "Confirm the levels are intentional mezzanine/alternate plans; otherwise give each story a distinct elevation.",
-                ElementType: null,
-                ElementName: null,
+                Recommendation: "Confirm the levels are intentional mezzanine/alternate plans; otherwise give each story a distinct elevation.",
                 LevelId: affectedLevels[0].Id,
                 LevelName: affectedLevels[0].Name));
         }
@@ -193,7 +191,7 @@ public sealed class MultiStoryIntegrityRule : IBuildingValidationRule
 
             // Only the electrical and plumbing chase kinds impose a type rule; any other connector
             // kind accepts every routed element.
-            if (connector.ConnectorKind == VerticalConnectorKind.ElectricalChase && routedElement is not ElectricalElement)
+            if (connector.ConnectorKind == VerticalConnectorKind.ElectricalRiser && routedElement is not ElectricalElement)
             {
                 issues.Add(ValidationRuleHelpers.Issue(
                     "VAL-VERTICAL-CONNECTOR-ROUTE-TYPE",
@@ -202,7 +200,7 @@ public sealed class MultiStoryIntegrityRule : IBuildingValidationRule
                     routedElement.Id,
                     "Use an electrical element for electrical risers, or change the connector type."));
             }
-            else if (connector.ConnectorKind == VerticalConnectorKind.PlumbingChase && routedElement is not PlumbingElement)
+            else if (connector.ConnectorKind == VerticalConnectorKind.PlumbingRiser && routedElement is not PlumbingElement)
             {
                 issues.Add(ValidationRuleHelpers.Issue(
                     "VAL-VERTICAL-CONNECTOR-ROUTE-TYPE",
@@ -337,6 +335,6 @@ public sealed class MultiStoryIntegrityRule : IBuildingValidationRule
 
     private static bool IsMepConnection(ElementConnection connection)
     {
-        return connection.Kind is ConnectionKind.ElectricallyConnected or ConnectionKind.PlumbingConnected;
+        return connection.Kind == ConnectionKind.ElectricallyConnected || connection.Kind == ConnectionKind.PlumbingConnected;
     }
 }

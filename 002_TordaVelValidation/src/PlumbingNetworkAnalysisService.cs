@@ -345,7 +345,7 @@ public sealed class PlumbingNetworkAnalysisService : IPlumbingNetworkAnalysisSer
             }
         }
 
-        if (pipe.System.SystemKind == PlumbingSystemKind.Drain)
+        if (pipe.System.SystemKind == PlumbingSystemKind.DrainWaste)
         {
             // The slope is negated before comparison. For example, a Slope of -0.02 becomes 0.02
             // and passes a 0.01 minimum.
@@ -396,7 +396,7 @@ public sealed class PlumbingNetworkAnalysisService : IPlumbingNetworkAnalysisSer
             default:
                 // Every kind that is not a supply or drain kind is checked against the vent
                 // minimum.
-                var minimumDiameter = pipe.System.SystemKind == PlumbingSystemKind.Drain
+                var minimumDiameter = pipe.System.SystemKind == PlumbingSystemKind.DrainWaste
                     ? profile.MinimumDrainDiameterMeters
                     : profile.MinimumVentDiameterMeters;
                 if (pipe.Geometry.NominalDiameterMeters + 1e-9 < minimumDiameter)

@@ -22,7 +22,7 @@ public sealed class RoofDrainageAndSupportRule : IBuildingValidationRule
             // When TryGetNumber fails, the roof is flagged just as it would be for a low slope.
             // Other roof system types skip this check entirely. Example: with a minimum of 0.02
             // and a recorded 0.01, the roof gets a warning.
-            if (roof.Specification.SystemType == RoofSystemType.FlatSinglePly &&
+            if (roof.Specification.SystemType == RoofSystemType.Flat &&
                 (!ValidationRuleHelpers.TryGetNumber(roof, "RoofDrainageSlope", out var slope) ||
                  slope < context.Profile.MinimumFlatRoofDrainageSlope))
             {

@@ -10,6 +10,18 @@ namespace TordaVel.BuildingModel;
 /// </summary>
 public sealed class BreakerPanel : ElectricalDevice
 {
+    public BreakerPanel(
+        BuildingElementDefinition definition,
+        ElectricalCircuitData circuit,
+        ElectricalPlacementData placement,
+        ElectricalDisplayColor? displayColor,
+        int breakerSlotCount)
+        : base(definition, ElectricalElementKind.BreakerPanel, ElementCategory.BreakerPanel, circuit, placement,
+            displayColor ?? ElectricalDisplayColor.PanelGray)
+    {
+        BreakerSlotCount = ValidateBreakerSlotCount(breakerSlotCount);
+    }
+
     /// <summary>
     /// Gets the displayed horizontal slot count. Each slot supports one double-pole breaker.
     /// </summary>

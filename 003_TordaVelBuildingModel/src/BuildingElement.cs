@@ -112,24 +112,24 @@ public abstract class BuildingElement
     /// </summary>
     public BuildingElementSnapshot CreateSnapshot() =>
         new(
-            id: Id,
-            name: Name,
-            category: Category,
-            geometry: Geometry,
-            constructionAssembly: ConstructionAssembly,
-            cost: Cost,
-            structuralProperties: StructuralProperties,
-            thermalProperties: ThermalProperties,
-            fireRating: FireRating,
-            customProperties: [.. CustomProperties.Values],
-            userMetadata: UserMetadata,
-            bimCompatibility: BimCompatibility,
-            dependencies: [.. Dependencies],
-            connections: [.. ConnectedElements],
-            electricalState: (this as ElectricalElement)?.CreateElectricalState(),
-            plumbingState: (this as PlumbingElement)?.CreatePlumbingState(),
-            levelId: LevelId,
-            hvacState: (this as HvacElement)?.CreateHvacState());
+            Id: Id,
+            Name: Name,
+            Category: Category,
+            Geometry: Geometry,
+            ConstructionAssembly: ConstructionAssembly,
+            Cost: Cost,
+            StructuralProperties: StructuralProperties,
+            ThermalProperties: ThermalProperties,
+            FireRating: FireRating,
+            CustomProperties: [.. CustomProperties.Values],
+            UserMetadata: UserMetadata,
+            BimCompatibility: BimCompatibility,
+            Dependencies: [.. Dependencies],
+            Connections: [.. ConnectedElements],
+            ElectricalState: (this as ElectricalElement)?.CreateElectricalState(),
+            PlumbingState: (this as PlumbingElement)?.CreatePlumbingState(),
+            LevelId: LevelId,
+            HvacState: (this as HvacElement)?.CreateHvacState());
 
     public void RestoreSnapshot(BuildingElementSnapshot snapshot)
     {

@@ -37,20 +37,20 @@ public sealed record CabinetElementDefinition
 
     /// <summary>Gets optional structural properties.</summary>
     public StructuralProperties StructuralProperties { get; init; } = new(
-        IsLoadBearing: false,
-        TributaryAreaSquareMeters: null,
-        LoadBearingCapacityPascals: null,
-        MaterialIdentifier: null,
-        AnalysisData: null);
+        isLoadBearing: false,
+        designLoadKilonewtons: null,
+        allowableStressMegapascals: null,
+        structuralSystem: null,
+        analysisData: null);
 
     /// <summary>Gets optional thermal properties.</summary>
     public ThermalProperties ThermalProperties { get; init; } = new(
-        ThermalResistanceSquareMetersKelvinPerWatt: 0d);
+        thermalResistance: 0d);
 
     /// <summary>Gets the fire rating.</summary>
     public FireRating FireRating { get; init; } = new(
-        ResistanceDuration: TimeSpan.Zero,
-        Classification: "Not rated");
+        duration: TimeSpan.Zero,
+        classification: "Not rated");
 
     /// <summary>Gets optional custom properties.</summary>
     public IReadOnlyCollection<CustomProperty> CustomProperties { get; init; } =

@@ -1,7 +1,7 @@
 /*
  * Creates and maintains doors hosted in walls, with the wall cut always sized from the door
  * assembly's framing rough width and height and never taken directly from the caller. Door.Create
- * checks the definition, cuts the opening into the host wall's geometry, works out framing and
+ * checks the definition, checks the opening against the host wall's geometry, works out framing and
  * cost from the wall's height and stud spacing, and then builds the element. The swing direction
  * is kept only as a custom property, which is written by CreateSwingDirectionProperty and read
  * back by the SwingDirection getter. Later changes to size or assembly go through the internal
@@ -101,9 +101,10 @@ public sealed class Door : WallOpening
             definition.DistanceFromWallStartMeters,
             framing.RoughWidthMeters,
             framing.RoughHeightMeters,
-            MinimumClearanceMeters: definition.MinimumClearanceMeters);
-        // This changes the host wall's geometry before the door exists. The cut stays registered
-        // on the wall.
+            0d,
+            definition.MinimumClearanceMeters);
+        // WallGeometry is immutable, so this only checks the cut against the host wall; the
+        // placement service registers it on the wall.
         hostWall.Geometry.AddOpening(cut);
 
         var geometry = new WallOpeningGeometry(hostWall, cut);
@@ -152,7 +153,7 @@ public sealed class Door : WallOpening
             SwingDirectionPropertyName,
             direction.ToString(),
             PropertyDataType.Text,
-            BimPropertySetName: "Pset_DoorCommon");
+            propertySet: "Pset_DoorCommon");
     }
 
     /// <summary>

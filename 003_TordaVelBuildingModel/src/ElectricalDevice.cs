@@ -65,7 +65,7 @@ public abstract class ElectricalDevice : ElectricalElement, IWallConnectionDepen
     public IReadOnlyList<MaterialRequirement> CalculateMaterialRequirements()
     {
         return ConstructionAssembly.CalculateElectricalMaterialRequirements(
-            wireLengthMeters: 0,
+            conductorLengthMeters: 0,
             deviceCount: 1);
     }
 

@@ -76,9 +76,9 @@ public sealed class ElectricalPlacementService
             dimensions.HeightMeters,
             dimensions.MountingHeightMeters,
             rotation,
-            HostWallId: hostWall.Id,
-            DepthMeters: dimensions.DepthMeters,
-            DistanceFromWallStartMeters: distanceFromWallStartMeters);
+            hostWallId: hostWall.Id,
+            depthMeters: dimensions.DepthMeters,
+            distanceFromHostStartMeters: distanceFromWallStartMeters);
         // The device box starts at the mounting height, which the geometry uses as its base
         // elevation.
         var geometry = new ElectricalDeviceGeometry(
@@ -114,7 +114,7 @@ public sealed class ElectricalPlacementService
             new[]
             {
                 new ElementDependency(hostWall.Id, DependencyKind.HostedBy,
-                    RequiresLifecycleLink: true)
+                    propagateChanges: true)
             },
             new[]
             {
@@ -142,7 +142,7 @@ public sealed class ElectricalPlacementService
         ArgumentNullException.ThrowIfNull(circuit);
         ArgumentNullException.ThrowIfNull(dimensions);
         ArgumentException.ThrowIfNullOrWhiteSpace(createdBy);
-        if (kind is not (ElectricalElementKind.LightFixture or ElectricalElementKind.Fan))
+        if (kind is not (ElectricalElementKind.LightFixture or ElectricalElementKind.CeilingFanFixture))
         {
             throw new ArgumentException(
                 "Only lights and ceiling fans are ceiling fixtures.",
@@ -168,8 +168,8 @@ public sealed class ElectricalPlacementService
             dimensions.HeightMeters,
             dimensions.MountingHeightMeters,
             dimensions.RotationDegrees,
-            HostRoomId: room?.Id,
-            DepthMeters: dimensions.DepthMeters);
+            roomId: room?.Id,
+            depthMeters: dimensions.DepthMeters);
         var geometry = new ElectricalDeviceGeometry(
             center,
             placement.WidthMeters,
@@ -354,7 +354,7 @@ public sealed class ElectricalPlacementService
             Dependencies = dependencies,
             Connections = connections,
             BimCompatibility = new BimCompatibilityData(
-                "1.0", PredefinedType: "IfcFlowTerminal")
+                "1.0", ifcEntity: "IfcFlowTerminal")
         };
     }
 }

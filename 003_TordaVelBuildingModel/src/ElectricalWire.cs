@@ -14,6 +14,19 @@ namespace TordaVel.BuildingModel;
 /// </summary>
 public sealed class ElectricalWire : ElectricalElement
 {
+    public ElectricalWire(
+        BuildingElementDefinition definition,
+        ElectricalCircuitData circuit,
+        ElectricalDisplayColor? displayColor = null)
+        : base(definition, ElectricalElementKind.Wire, ElementCategory.ElectricalWire, circuit,
+            displayColor ?? ElectricalDisplayColor.WireBlue)
+    {
+        if (definition.Geometry is not ElectricalWireGeometry)
+        {
+            throw new ArgumentException("Electrical wires require ElectricalWireGeometry.", nameof(definition));
+        }
+    }
+
     /// <summary>
     /// Gets the routed geometry.
     /// </summary>

@@ -71,9 +71,9 @@ public sealed class HvacDuctGeometry : IGeometry, IEquatable<HvacDuctGeometry>
             throw new ArgumentOutOfRangeException(nameof(heightMeters));
         }
 
-        // Round and Oval must have a positive finite diameter. Other shapes keep whatever diameter
+        // Round and Flex must have a positive finite diameter. Other shapes keep whatever diameter
         // was passed, zero by default, and it still takes part in equality and hashing.
-        bool circular = shape is HvacDuctShape.Round or HvacDuctShape.Oval;
+        bool circular = shape is HvacDuctShape.Round or HvacDuctShape.Flex;
         if (circular && (!double.IsFinite(diameterMeters) || diameterMeters <= 0))
         {
             throw new ArgumentOutOfRangeException(nameof(diameterMeters));

@@ -468,7 +468,7 @@ public sealed class HvacPlacementService
             ConstructionAssembly = assembly,
             Cost = new CostData(cost.MaterialCost, cost.LaborCost, 0m, 0m, cost.CurrencyCode, "23-HVAC"),
             StructuralProperties = new StructuralProperties(false),
-            ThermalProperties = new ThermalProperties(ThermalResistance: 0),
+            ThermalProperties = new ThermalProperties(thermalResistance: 0),
             FireRating = new FireRating(TimeSpan.Zero, "Unrated"),
             UserMetadata = new UserMetadata(createdBy, now, createdBy, now, 0, ["HVAC"]),
             BimCompatibility = new BimCompatibilityData("1.6", null, ifcEntity)

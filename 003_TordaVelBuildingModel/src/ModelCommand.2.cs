@@ -49,6 +49,12 @@ public sealed class AddBuildingLevelCommand : ModelCommand
     /// </summary>
     private readonly BuildingLevel level;
 
+    /// <summary>Initializes a level addition.</summary>
+    public AddBuildingLevelCommand(BuildingModelDocument document, BuildingLevel level) : base(document, "Add building level")
+    {
+        this.level = level;
+    }
+
     protected override void ExecuteCore() => Document.AddLevel(level);
 }
 
@@ -62,6 +68,12 @@ public sealed class UpdateBuildingLevelCommand : ModelCommand
     /// which level is replaced.
     /// </summary>
     private readonly BuildingLevel level;
+
+    /// <summary>Initializes a level update.</summary>
+    public UpdateBuildingLevelCommand(BuildingModelDocument document, BuildingLevel level) : base(document, "Edit building level")
+    {
+        this.level = level;
+    }
 
     protected override void ExecuteCore() => Document.ReplaceLevel(level);
 }
@@ -189,6 +201,22 @@ public sealed class DuplicateBuildingLevelCommand : ModelCommand
     private readonly bool replaceDestinationContents;
     private readonly string modifiedBy;
 
+    /// <summary>Initializes a level duplication.</summary>
+    public DuplicateBuildingLevelCommand(
+        BuildingModelDocument document,
+        BuildingLevelDuplicationService duplicationService,
+        System.Guid sourceLevelId,
+        BuildingLevel destinationLevel,
+        bool replaceDestinationContents,
+        string modifiedBy) : base(document, "Duplicate building level")
+    {
+        this.duplicationService = duplicationService;
+        this.sourceLevelId = sourceLevelId;
+        this.destinationLevel = destinationLevel;
+        this.replaceDestinationContents = replaceDestinationContents;
+        this.modifiedBy = modifiedBy;
+    }
+
     /// <inheritdoc />
     protected override void ExecuteCore() => duplicationService.Duplicate(
         Document,
@@ -209,6 +237,14 @@ public sealed class AddElementCommand : ModelCommand
     /// </summary>
     private readonly System.Guid? levelId;
     private readonly string modifiedBy;
+
+    /// <summary>Initializes an add-element command.</summary>
+    public AddElementCommand(BuildingModelDocument document, BuildingElement element, System.Guid? levelId, string modifiedBy) : base(document, "Add element")
+    {
+        this.element = element;
+        this.levelId = levelId;
+        this.modifiedBy = modifiedBy;
+    }
 
     protected override void ExecuteCore()
     {
@@ -715,6 +751,18 @@ public sealed class AddElectricalElementCommand : ModelCommand
     /// </summary>
     private readonly System.Guid? levelId;
 
+    /// <summary>Initializes an electrical element addition.</summary>
+    public AddElectricalElementCommand(
+        BuildingModelDocument document,
+        ElectricalElement element,
+        string modifiedBy,
+        System.Guid? levelId = null) : base(document, "Add electrical element")
+    {
+        this.element = element;
+        this.modifiedBy = modifiedBy;
+        this.levelId = levelId;
+    }
+
     protected override void ExecuteCore()
     {
         // Added first, so the level assignment and the reverse connections below refer to an
@@ -993,7 +1041,7 @@ public sealed class RehostElectricalDeviceCommand : ModelCommand
 
         // A required HostedBy dependency ties the device to the new wall.
         device.AddDependency(
-            new ElementDependency(wall.Id, DependencyKind.HostedBy, isRequired: true),
+            new ElementDependency(wall.Id, DependencyKind.HostedBy, propagateChanges: true),
             modifiedBy);
         // Connections are written on both sides with mirrored ports. The device uses Mount toward
         // the wall's Face, and the wall uses Face toward the device's Mount.
@@ -1186,6 +1234,18 @@ public sealed class AddHvacElementCommand : ModelCommand
     /// Optional level. Null skips level assignment and goes straight to the connection pass.
     /// </summary>
     private readonly System.Guid? levelId;
+
+    /// <summary>Initializes an HVAC element addition.</summary>
+    public AddHvacElementCommand(
+        BuildingModelDocument document,
+        HvacElement element,
+        string modifiedBy,
+        System.Guid? levelId = null) : base(document, "Add HVAC element")
+    {
+        this.element = element;
+        this.modifiedBy = modifiedBy;
+        this.levelId = levelId;
+    }
 
     protected override void ExecuteCore()
     {

@@ -365,7 +365,7 @@ public sealed class PlumbingPlacementService
                 "22-PLUMBING"),
             StructuralProperties = new StructuralProperties(false),
             ThermalProperties = new ThermalProperties(0),
-            FireRating = new FireRating(TimeSpan.Zero),
+            FireRating = new FireRating(TimeSpan.Zero, "Unrated"),
             UserMetadata = new UserMetadata(
                 createdBy,
                 now,
@@ -373,7 +373,7 @@ public sealed class PlumbingPlacementService
                 now,
                 0,
                 ["Plumbing"]),
-            BimCompatibility = new BimCompatibilityData(ifcEntity: ifcEntity)
+            BimCompatibility = new BimCompatibilityData("1.0", ifcEntity: ifcEntity)
         };
     }
 }

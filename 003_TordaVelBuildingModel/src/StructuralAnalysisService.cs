@@ -110,7 +110,7 @@ public sealed class StructuralAnalysisService : IStructuralAnalysisService
 
             // Non-bearing elements are dropped without a finding, so links that point at them
             // later produce no connection.
-            if (elementClassification.AnalysisData.MemberRole == StructuralMemberRole.NonBearing)
+            if (elementClassification.AnalysisData.MemberRole == StructuralMemberRole.NonBearingPartition)
             {
                 continue;
             }
@@ -134,7 +134,7 @@ public sealed class StructuralAnalysisService : IStructuralAnalysisService
                 StructuralAnalysisSeverity.Warning,
                 "STRUCT-LEVEL-EMPTY",
                 "The selected story has no structurally classified elements.",
-                suggestedFix: "Verify the active story filter or add structural elements before analysis."));
+                recommendation: "Verify the active story filter or add structural elements before analysis."));
         }
 
         return nodes;
@@ -247,8 +247,8 @@ public sealed class StructuralAnalysisService : IStructuralAnalysisService
 
     /// <summary>
     /// Derives a repeatable GUID by XOR-folding the UTF-8 scope bytes into 16 bytes, wrapping past
-    /// byte 15, and then XORing in each identifier's bytes. Identical inputs therefore always give
-    /// the same value.
+    /// byte 15, and then XORing in each identifier's bytes, shifted by its position so that A to B
+    /// and B to A differ. Identical inputs therefore always give the same value.
     /// </summary>
     private static Guid StableGuid(string scope, params Guid[] ids)
     {
@@ -259,12 +259,12 @@ public sealed class StructuralAnalysisService : IStructuralAnalysisService
             bytes[offset % bytes.Length] ^= scopeBytes[offset];
         }
 
-        foreach (var id in ids)
+        for (var index = 0; index < ids.Length; index++)
         {
-            var idBytes = id.ToByteArray();
+            var idBytes = ids[index].ToByteArray();
             for (var offset = 0; offset < idBytes.Length; offset++)
             {
-                bytes[offset] ^= idBytes[offset];
+                bytes[(offset + index) % bytes.Length] ^= idBytes[offset];
             }
         }
 

@@ -94,7 +94,7 @@ public sealed class StructuralClassificationService
                 new StructuralAnalysisData(
                     StructuralMemberRole.Unknown,
                     StructuralDataSource.Inferred,
-                    analysisNote: $"No structural classifier is registered for {element.GetType().Name}."),
+                    notes: $"No structural classifier is registered for {element.GetType().Name}."),
                 "Element type has no passive structural classification yet.")
         };
     }
@@ -118,16 +118,16 @@ public sealed class StructuralClassificationService
                 new StructuralLoad(
                     Guid.NewGuid(),
                     StructuralLoadKind.Dead,
-                    StructuralLoadDirection.GravityDownward,
+                    StructuralLoadDirection.GravityDown,
                     wall.StructuralProperties.DesignLoadKilonewtons ?? 0d,
                     "Inferred wall line load",
-                    DistributionLengthMeters: wall.Length)
+                    tributaryLengthMeters: wall.Length)
             ]
             : Array.Empty<StructuralLoad>();
         // The first angle is the wall normal, the center-line angle plus a quarter turn,
         // normalized, so π/2 becomes π; the second is the center-line angle itself.
         var analysis = new StructuralAnalysisData(
-            bearing ? StructuralMemberRole.BearingWall : StructuralMemberRole.NonStructural,
+            bearing ? StructuralMemberRole.BearingWall : StructuralMemberRole.NonBearingPartition,
             StructuralDataSource.Inferred,
             loads,
             supports,
@@ -136,7 +136,7 @@ public sealed class StructuralClassificationService
             null,
             NormalizeRadians(wallAngle + Math.PI / 2),
             wallAngle,
-            analysisNote: wall.IsExteriorWall ? "Exterior walls are inferred as bearing candidates until reviewed." : "Wall structural role inferred from load-bearing flag.");
+            notes: wall.IsExteriorWall ? "Exterior walls are inferred as bearing candidates until reviewed." : "Wall structural role inferred from load-bearing flag.");
         return new StructuralElementClassification(
             wall.Id,
             analysis,
@@ -150,7 +150,7 @@ public sealed class StructuralClassificationService
         List<StructuralAnalysisFinding> findings)
     {
         var isSlab = floor.Specification.SystemType == FloorSystemType.Slab;
-        var role = isSlab ? StructuralMemberRole.SlabOnGrade : StructuralMemberRole.JoistOrBeam;
+        var role = isSlab ? StructuralMemberRole.Slab : StructuralMemberRole.FloorJoist;
         // Slabs get no joist spacing; a framed floor uses its assembly spacing when finite and
         // above Epsilon, otherwise the profile default, so 0 or NaN falls back.
         var spacing = isSlab ? (double?)null : PositiveOrDefault(floor.Specification.JoistSpacingMeters, profile.DefaultJoistSpacingMeters);
@@ -179,12 +179,12 @@ public sealed class StructuralClassificationService
             supports,
             isSlab
                 ? []
-                : [new StructuralSpan(Guid.NewGuid(), "Inferred floor framing span", span, StructuralMemberRole.JoistOrBeam, SpacingMeters: spacing)],
+                : [new StructuralSpan(Guid.NewGuid(), "Inferred floor framing span", span, StructuralMemberRole.FloorJoist, spacingMeters: spacing)],
             null,
             null,
             null,
             floor.Geometry.Bounds.Width >= floor.Geometry.Bounds.Depth ? 0d : Math.PI / 2,
-            analysisNote: isSlab ? "Slab floor classified as a slab support surface." : "Framed floor classified using assembly system type and joist spacing.");
+            notes: isSlab ? "Slab floor classified as a slab support surface." : "Framed floor classified using assembly system type and joist spacing.");
         return new StructuralElementClassification(floor.Id, analysis, "Floor classification inferred from floor assembly system type.");
     }
 
@@ -221,26 +221,26 @@ public sealed class StructuralClassificationService
         // Rafter spacing passes through as given, with no profile fallback, while the span is the
         // shorter plan dimension, as for floors.
         var analysis = new StructuralAnalysisData(
-            StructuralMemberRole.RoofFramingMember,
+            StructuralMemberRole.RoofRafter,
             StructuralDataSource.Inferred,
             loads,
             supports,
-            [new StructuralSpan(Guid.NewGuid(), "Inferred roof framing span", ShortSpan(roof.Geometry.Bounds), StructuralMemberRole.RoofFramingMember, SpacingMeters: roof.Specification.RafterSpacingMeters)],
+            [new StructuralSpan(Guid.NewGuid(), "Inferred roof framing span", ShortSpan(roof.Geometry.Bounds), StructuralMemberRole.RoofRafter, spacingMeters: roof.Specification.RafterSpacingMeters)],
             null,
             null,
             null,
             roof.Geometry.Bounds.Width >= roof.Geometry.Bounds.Depth ? 0d : Math.PI / 2,
-            analysisNote: $"Roof classified as {roof.Specification.SystemType} rafter framing.");
+            notes: $"Roof classified as {roof.Specification.SystemType} rafter framing.");
         return new StructuralElementClassification(roof.Id, analysis, "Roof classification inferred from roof assembly.");
     }
 
     private static StructuralElementClassification ClassifyFoundation(FoundationElement foundation, StructuralAnalysisProfile profile)
     {
-        // A slab foundation maps to SlabOnGrade for both its role and its support kind; every
+        // A slab foundation maps to Slab for its role and SlabOnGrade for its support kind; every
         // other system type is a generic foundation member.
         var role = foundation.Specification.SystemType == FoundationSystemType.Slab
-            ? StructuralMemberRole.SlabOnGrade
-            : StructuralMemberRole.FoundationMember;
+            ? StructuralMemberRole.Slab
+            : StructuralMemberRole.FoundationSupport;
         // A profile soil capacity is written into the description with at most two decimals: 150
         // gives "150", 143.456 gives "143.46".
         var bearing = profile.SoilBearingCapacityKilopascals is { } capacity
@@ -254,7 +254,7 @@ public sealed class StructuralClassificationService
             supports: [
                 new StructuralSupport(Guid.NewGuid(), foundation.Specification.SystemType == FoundationSystemType.Slab ? StructuralSupportKind.SlabOnGrade : StructuralSupportKind.Foundation, bearing)
             ],
-            analysisNote: $"Foundation classified from {foundation.Specification.SystemType} assembly.");
+            notes: $"Foundation classified from {foundation.Specification.SystemType} assembly.");
         return new StructuralElementClassification(foundation.Id, analysis, "Foundation classification inferred from foundation assembly system type.");
     }
 
@@ -266,7 +266,7 @@ public sealed class StructuralClassificationService
             StructuralMemberRole.Header,
             StructuralDataSource.Inferred,
             spans: [new StructuralSpan(Guid.NewGuid(), "Inferred opening header span", opening.Geometry.Cut.WidthMeters, StructuralMemberRole.Header)],
-            analysisNote: "Wall openings are inferred to require a header or engineered opening support.");
+            notes: "Wall openings are inferred to require a header or engineered opening support.");
         return new StructuralElementClassification(opening.Id, analysis, "Opening classified as a header span requirement.");
     }
 
@@ -287,8 +287,7 @@ public sealed class StructuralClassificationService
                 Guid.NewGuid(),
                 candidate.kind,
                 $"Supported by {candidate.target.Name}",
-                candidate.connection.TargetElementId,
-                SupportedLengthMeters: null))
+                candidate.connection.TargetElementId))
             .ToArray();
     }
 
@@ -315,10 +314,10 @@ public sealed class StructuralClassificationService
         return new StructuralLoad(
             Guid.NewGuid(),
             kind,
-            StructuralLoadDirection.GravityDownward,
+            StructuralLoadDirection.GravityDown,
             Math.Max(0d, areaSquareMeters * loadKilopascals),
             name,
-            DistributionAreaSquareMeters: areaSquareMeters);
+            tributaryAreaSquareMeters: areaSquareMeters);
     }
 
     private static double ShortSpan(Bounds3D bounds)

@@ -5,6 +5,8 @@
  * failure, so it must run before the record is relied on. Optional property groups default to
  * empty collections or unrated values.
  */
+using TordaVel.Materials;
+
 namespace TordaVel.BuildingModel;
 
 public sealed record SymbolElementDefinition
@@ -22,12 +24,12 @@ public sealed record SymbolElementDefinition
     public required SymbolDefinition SymbolDefinition { get; init; }
     public required SymbolPlacement Placement { get; init; }
     public required ImportedSymbolAssembly Assembly { get; init; }
-    public StructuralProperties StructuralProperties { get; init; } = new();
-    public ThermalProperties ThermalProperties { get; init; } = new();
+    public StructuralProperties StructuralProperties { get; init; } = new(false);
+    public ThermalProperties ThermalProperties { get; init; } = new(0);
     /// <summary>
-    /// With no rating supplied, this defaults to a zero duration with the NotRated class.
+    /// With no rating supplied, this defaults to a zero duration with the "Not rated" class.
     /// </summary>
-    public FireRating FireRating { get; init; } = new(TimeSpan.Zero, FireResistanceClass.NotRated);
+    public FireRating FireRating { get; init; } = new(TimeSpan.Zero, "Not rated");
     public IReadOnlyCollection<CustomProperty> CustomProperties { get; init; } = Array.Empty<CustomProperty>();
     public required UserMetadata UserMetadata { get; init; }
     public IReadOnlyCollection<ElementDependency> Dependencies { get; init; } = Array.Empty<ElementDependency>();
@@ -60,7 +62,7 @@ public sealed record SvgSymbolImportOptions
     public required string Category { get; init; }
     public double? WidthMeters { get; init; }
     public double? DepthMeters { get; init; }
-    public PointAnchor InsertionAnchor { get; init; } = PointAnchor.Centre;
+    public PointAnchor InsertionAnchor { get; init; } = PointAnchor.Center;
     /// <summary>
     /// Only this default dictionary ignores case in its keys; a dictionary supplied in an
     /// initializer keeps its own comparer.
@@ -74,7 +76,7 @@ public sealed record DxfSymbolImportOptions
     public required string Category { get; init; }
     public double? WidthMeters { get; init; }
     public double? DepthMeters { get; init; }
-    public PointAnchor InsertionAnchor { get; init; } = PointAnchor.Centre;
+    public PointAnchor InsertionAnchor { get; init; } = PointAnchor.Center;
     public IReadOnlyDictionary<string, string> Properties { get; init; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 }
 

@@ -142,7 +142,7 @@ public sealed class WallDerivedFootprintService
                     // A crossing or touching point becomes a node on both walls.
                     breaks[wallArray[first].Id].Add(point); breaks[wallArray[second].Id].Add(point); continue;
                 }
-                if (intersection.Kind == SegmentIntersectionKind.Collinear && intersection.Overlap is { } overlap)
+                if (intersection.Kind == SegmentIntersectionKind.Overlap && intersection.Overlap is { } overlap)
                 {
                     // For overlapping collinear walls, both overlap ends go on both walls, so the
                     // shared stretch produces identical node pairs that deduplicate below.

@@ -1,7 +1,7 @@
 /*
  * Represents a window hosted in a wall, backed by a WindowAssembly. Create checks the definition,
- * builds a cut sized to the assembly's rough framing opening, and adds that cut to the host wall's
- * geometry. It also derives the framing takeoff and cost from the wall height, stud spacing and
+ * builds a cut sized to the assembly's rough framing opening, and checks that cut against the host
+ * wall's geometry. It also derives the framing takeoff and cost from the wall height, stud spacing and
  * sill. Afterwards, geometry may only be replaced with a cut that matches the rough opening.
  * Assembly changes go only through the internal Resize, which recomputes geometry, takeoff and
  * cost together.

@@ -192,7 +192,7 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
     /// </summary>
     private static bool IsLinearOptimizable(QuantityTakeoffLine line) =>
         line.Unit == MeasurementUnit.LinearMeter &&
-        line.Category is QuantityTakeoffCategory.Framing or QuantityTakeoffCategory.Trim or QuantityTakeoffCategory.Millwork or
+        line.Category is QuantityTakeoffCategory.Plates or QuantityTakeoffCategory.Trim or QuantityTakeoffCategory.Headers or
             QuantityTakeoffCategory.Rafters or QuantityTakeoffCategory.Joists or QuantityTakeoffCategory.Studs;
 
     /// <summary>
@@ -200,7 +200,7 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
     /// so a plywood line in any category is included.
     /// </summary>
     private static bool IsSheetOptimizable(QuantityTakeoffLine line) =>
-        line.Unit == MeasurementUnit.Area &&
+        line.Unit == MeasurementUnit.SquareMeter &&
         (line.Category is QuantityTakeoffCategory.Drywall or QuantityTakeoffCategory.Roofing or QuantityTakeoffCategory.Flooring ||
             line.Description.Contains("plywood", StringComparison.OrdinalIgnoreCase) ||
             line.Description.Contains("osb", StringComparison.OrdinalIgnoreCase) ||
@@ -324,7 +324,7 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
         return new MaterialCutOptimization(
             sku,
             description,
-            CutOptimizationMaterialKind.Linear,
+            CutOptimizationMaterialKind.LinearStock,
             linearDemand,
             linearStock,
             linearWaste,
@@ -386,7 +386,7 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
         return new MaterialCutOptimization(
             sku,
             description,
-            CutOptimizationMaterialKind.Panel,
+            CutOptimizationMaterialKind.SheetGood,
             demandArea,
             stockArea,
             wasteArea,

@@ -147,11 +147,11 @@ public static class MaterialCatalogTakeoffResolver
     private static bool Matches(MaterialUnit materialUnit, MeasurementUnit measurementUnit)
         => materialUnit switch
         {
-            MaterialUnit.Piece => measurementUnit == MeasurementUnit.Count,
-            MaterialUnit.Length => measurementUnit == MeasurementUnit.LinearFoot,
-            MaterialUnit.Area => measurementUnit == MeasurementUnit.SquareFoot,
-            MaterialUnit.Volume => measurementUnit == MeasurementUnit.CubicFoot,
-            MaterialUnit.Bundle => measurementUnit == MeasurementUnit.Bundle,
+            MaterialUnit.Each => measurementUnit == MeasurementUnit.Each,
+            MaterialUnit.LinearMeter => measurementUnit == MeasurementUnit.LinearMeter,
+            MaterialUnit.SquareMeter => measurementUnit == MeasurementUnit.SquareMeter,
+            MaterialUnit.CubicMeter => measurementUnit == MeasurementUnit.CubicMeter,
+            MaterialUnit.Kilogram => measurementUnit == MeasurementUnit.Kilogram,
             _ => false
         };
 }

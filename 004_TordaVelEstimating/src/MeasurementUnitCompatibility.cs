@@ -17,11 +17,11 @@ public static class MeasurementUnitCompatibility
     public static bool Matches(MaterialUnit materialUnit, MeasurementUnit measurementUnit) =>
         materialUnit switch
         {
-            MaterialUnit.SqFt => measurementUnit == MeasurementUnit.SquareFeet,
-            MaterialUnit.LinearFt => measurementUnit == MeasurementUnit.LinearFeet,
-            MaterialUnit.Each => measurementUnit == MeasurementUnit.Count,
-            MaterialUnit.Bundle => measurementUnit == MeasurementUnit.Inches,
-            MaterialUnit.Box => measurementUnit == MeasurementUnit.CubicFeet,
+            MaterialUnit.SquareMeter => measurementUnit == MeasurementUnit.SquareMeter,
+            MaterialUnit.LinearMeter => measurementUnit == MeasurementUnit.LinearMeter,
+            MaterialUnit.Each => measurementUnit == MeasurementUnit.Each,
+            MaterialUnit.Kilogram => measurementUnit == MeasurementUnit.Kilogram,
+            MaterialUnit.CubicMeter => measurementUnit == MeasurementUnit.CubicMeter,
             _ => false,
         };
 }

@@ -271,7 +271,7 @@ public sealed class QuantityTakeoffService : IQuantityTakeoffService
                 // Reports the wire's full geometric length in meters.
                 yield return CreateFrameworkLine(
                     QuantityTakeoffCategory.ElectricalWire,
-                    MeasurementUnit.Meter,
+                    MeasurementUnit.LinearMeter,
                     wire.Geometry.LengthMeters,
                     wasteQuantity: 0d,
                     wire,
@@ -281,7 +281,7 @@ public sealed class QuantityTakeoffService : IQuantityTakeoffService
                 // a name merge into one line whose quantity equals the number of such wires.
                 yield return CreateFrameworkLine(
                     QuantityTakeoffCategory.ElectricalCircuits,
-                    MeasurementUnit.Unit,
+                    MeasurementUnit.Each,
                     1d,
                     wasteQuantity: 0d,
                     wire,
@@ -291,7 +291,7 @@ public sealed class QuantityTakeoffService : IQuantityTakeoffService
             case BreakerPanel panel:
                 yield return CreateFrameworkLine(
                     QuantityTakeoffCategory.ElectricalPanels,
-                    MeasurementUnit.Unit,
+                    MeasurementUnit.Each,
                     1d,
                     wasteQuantity: 0d,
                     panel,
@@ -303,14 +303,14 @@ public sealed class QuantityTakeoffService : IQuantityTakeoffService
                 // source text.
                 yield return CreateFrameworkLine(
                     QuantityTakeoffCategory.ElectricalDevices,
-                    MeasurementUnit.Unit,
+                    MeasurementUnit.Each,
                     1d,
                     wasteQuantity: 0d,
                     device,
                     "Electrical device count: " + device.Kind);
                 yield return CreateFrameworkLine(
                     QuantityTakeoffCategory.ElectricalBoxes,
-                    MeasurementUnit.Unit,
+                    MeasurementUnit.Each,
                     1d,
                     wasteQuantity: 0d,
                     device,
@@ -500,11 +500,11 @@ public sealed class QuantityTakeoffService : IQuantityTakeoffService
             return [];
         }
 
-        // Rise is fixed at zero, so roof quantities come from plan dimensions alone.
+        // The overhang is fixed at zero, so roof quantities come from plan dimensions alone.
         return assembly.CalculateRoofMaterialRequirements(
             horizontalRunMeters,
             widthMeters,
-            verticalRiseMeters: 0d);
+            overhangMeters: 0d);
     }
 
     /// <summary>
@@ -853,7 +853,7 @@ public sealed class QuantityTakeoffService : IQuantityTakeoffService
         return CreateLine(
             category,
             material,
-            MeasurementUnit.Unit,
+            MeasurementUnit.Each,
             baseQuantity: 1d,
             wasteQuantity: 0d,
             element,
@@ -975,11 +975,11 @@ public sealed class QuantityTakeoffService : IQuantityTakeoffService
     {
         return materialUnit switch
         {
-            MaterialUnit.Unit => measurementUnit == MeasurementUnit.Unit,
-            MaterialUnit.Linear => measurementUnit == MeasurementUnit.Meter,
-            MaterialUnit.Area => measurementUnit == MeasurementUnit.SquareMeter,
-            MaterialUnit.Volume => measurementUnit == MeasurementUnit.CubicMeter,
-            MaterialUnit.Weight => measurementUnit == MeasurementUnit.Kilogram,
+            MaterialUnit.Each => measurementUnit == MeasurementUnit.Each,
+            MaterialUnit.LinearMeter => measurementUnit == MeasurementUnit.LinearMeter,
+            MaterialUnit.SquareMeter => measurementUnit == MeasurementUnit.SquareMeter,
+            MaterialUnit.CubicMeter => measurementUnit == MeasurementUnit.CubicMeter,
+            MaterialUnit.Kilogram => measurementUnit == MeasurementUnit.Kilogram,
             _ => false
         };
     }

@@ -130,14 +130,14 @@ public sealed class CabinetDrawingProvider
         return cabinet.Parameters.Type switch
         {
             CabinetType.Base => "Base",
-            CabinetType.WallUpper => "Wall Cab",
+            CabinetType.Wall => "Wall Cab",
             CabinetType.Tall => "Tall",
-            CabinetType.Sink => "Sink",
-            CabinetType.Drawer => "Drawer",
+            CabinetType.SinkBase => "Sink",
+            CabinetType.DrawerBase => "Drawer",
             CabinetType.Corner => "Corner",
             CabinetType.Pantry => "Pantry",
             CabinetType.Vanity => "Vanity",
-            CabinetType.IslandSupport => "Island",
+            CabinetType.Island => "Island",
             _ => "Cabinet"
         };
     }
@@ -146,11 +146,11 @@ public sealed class CabinetDrawingProvider
     {
         return type is
             CabinetType.Base or
-            CabinetType.Sink or
-            CabinetType.Drawer or
+            CabinetType.SinkBase or
+            CabinetType.DrawerBase or
             CabinetType.Corner or
             CabinetType.Vanity or
-            CabinetType.IslandSupport;
+            CabinetType.Island;
     }
 
 }

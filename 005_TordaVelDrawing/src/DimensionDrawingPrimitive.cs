@@ -20,7 +20,7 @@ public sealed class DimensionDrawingPrimitive : DrawingPrimitive
         Guid displayId,
         Guid layerId,
         DimensionAnnotation dimension)
-        : base(id, displayId, layerId, strokeWidthMeters: 1.25)
+        : base(id, displayId, layerId, strokeWidth: 1.25)
     {
         Dimension = dimension ?? throw new ArgumentNullException(nameof(dimension));
         // Computing this once works because every property of the annotation is get-only.
@@ -94,7 +94,7 @@ public sealed class DimensionDrawingPrimitive : DrawingPrimitive
         bounds.Contains(line.Start) ||
         bounds.Contains(line.End) ||
         GetEdges(bounds)
-            .Any(edge => line.Intersect(edge).Kind != LineIntersectionKind.None);
+            .Any(edge => line.Intersect(edge).Kind != SegmentIntersectionKind.None);
 
     private static BoundingBox CalculateBounds(DimensionAnnotation dimension)
     {

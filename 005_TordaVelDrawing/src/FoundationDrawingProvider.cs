@@ -51,7 +51,7 @@ public sealed class FoundationDrawingProvider {
     ArgumentNullException.ThrowIfNull(foundation);
     ValidateLayer(layerId);
     // Any other foundation system gets an empty overlay rather than an error.
-    if (foundation.Specification.SystemType != TordaVel.Materials.FoundationSystemType.PierAndBeam) return Array.Empty<DrawingPrimitive>();
+    if (foundation.Specification.SystemType != TordaVel.Materials.FoundationSystemType.Pier) return Array.Empty<DrawingPrimitive>();
     // ToArray runs the lazy generator to completion, so the cap and containment checks all apply
     // here.
     return CreatePierSquares(foundation, layerId).ToArray();
@@ -90,8 +90,8 @@ public sealed class FoundationDrawingProvider {
   private static void AddInnerBoundary(FoundationElement foundation, Guid layerId, ICollection<DrawingPrimitive> primitives) {
     // Slab thickness is floored at 0.025; systems not listed get 0 and so no inner line.
     var offset = foundation.Specification.SystemType switch {
-      FoundationSystemType.SlabOnGrade => Math.Max(0.025, foundation.Specification.SlabThicknessMeters),
-      FoundationSystemType.CrawlSpace or FoundationSystemType.BasementWalls or FoundationSystemType.Skirted
+      FoundationSystemType.Slab => Math.Max(0.025, foundation.Specification.SlabThicknessMeters),
+      FoundationSystemType.Crawlspace or FoundationSystemType.Basement or FoundationSystemType.StemWall
         => foundation.Specification.WallThicknessMeters,
       _ => 0
     };

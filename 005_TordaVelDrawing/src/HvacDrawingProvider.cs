@@ -110,7 +110,7 @@ public sealed class HvacDrawingProvider {
     DuctRun { Duct.AirPath: HvacAirPathKind.Supply } => "HVAC - Supply Ducts",
     DuctRun { Duct.AirPath: HvacAirPathKind.Return } => "HVAC - Return Ducts",
     DuctRun { Duct.AirPath: HvacAirPathKind.Exhaust } => "HVAC - Exhaust Ducts",
-    DuctRun { Duct.AirPath: HvacAirPathKind.OutdoorAir } => "HVAC - Fresh Air Ducts",
+    DuctRun { Duct.AirPath: HvacAirPathKind.FreshAir } => "HVAC - Fresh Air Ducts",
     SupplyRegister or ReturnRegister => "HVAC Registers",
     AirHandler or Condenser => "HVAC Equipment",
     Thermostat => "HVAC Controls",
@@ -123,11 +123,11 @@ public sealed class HvacDrawingProvider {
       HvacAirPathKind.Supply => style.SupplyDuctColor,
       HvacAirPathKind.Return => style.ReturnDuctColor,
       HvacAirPathKind.Exhaust => style.ExhaustDuctColor,
-      HvacAirPathKind.OutdoorAir => style.FreshAirDuctColor,
+      HvacAirPathKind.FreshAir => style.FreshAirDuctColor,
       _ => throw new ArgumentOutOfRangeException()
     };
     // Flexible ducts use the thinner flex stroke; every other shape uses the regular duct stroke.
-    var stroke = duct.Duct.Shape == HvacDuctShape.Flexible ? style.FlexDuctStrokeWidth : style.DuctStrokeWidth;
+    var stroke = duct.Duct.Shape == HvacDuctShape.Flex ? style.FlexDuctStrokeWidth : style.DuctStrokeWidth;
     // A polyline of n points yields n - 1 segments; with zero or one point the loop does not run
     // and no segments are added.
     var result = new List<DrawingPrimitive>(duct.Geometry.Points.Count);
@@ -137,7 +137,7 @@ public sealed class HvacDrawingProvider {
     // Round and flexible ducts also get a filled dot at every point. Radius is the larger of 12%
     // of the duct diameter and 2% of the stroke: diameter 0.3 gives 0.036, beating 1.4 * 0.02 =
     // 0.028.
-    if (duct.Duct.Shape is HvacDuctShape.Round or HvacDuctShape.Flexible) foreach (var point in duct.Geometry.Points)
+    if (duct.Duct.Shape is HvacDuctShape.Round or HvacDuctShape.Flex) foreach (var point in duct.Geometry.Points)
       result.Add(new CircleDrawingPrimitive(Guid.NewGuid(), duct.Id, layerId,
         new Circle(point, Math.Max(duct.Geometry.DiameterMeters * 0.12, stroke * 0.02)), true, color, stroke));
     return result;

@@ -19,9 +19,9 @@ public sealed class PlanarFramingOverlayDrawingProvider
     public IReadOnlyList<LineDrawingPrimitive> CreateFloorJoists(FloorElement floor, Guid layerId)
     {
         ArgumentNullException.ThrowIfNull(floor);
-        // A monolithic slab has no joists, so it returns an empty list before any layer check; an
+        // A slab has no joists, so it returns an empty list before any layer check; an
         // empty layer identifier is only rejected for framed floors.
-        if (floor.Specification.SystemType == Materials.FloorSystemType.MonolithicSlab)
+        if (floor.Specification.SystemType == Materials.FloorSystemType.Slab)
         {
             return [];
         }
@@ -393,7 +393,7 @@ public sealed class PlanarFramingOverlayDrawingProvider
             roof.Id,
             layerId,
             new LineSegment(start, end),
-            StrokeWidthMeters: 0.9));
+            strokeWidth: 0.9));
     }
 
     /// <summary>
@@ -445,7 +445,7 @@ public sealed class PlanarFramingOverlayDrawingProvider
                     elementId,
                     layerId,
                     segment,
-                    StrokeWidthMeters: 0.9));
+                    strokeWidth: 0.9));
             }
         }
 

@@ -114,14 +114,13 @@ public sealed class PlumbingDrawingProvider
         // Fixture kinds with no case here keep only the outline.
         switch (fixture.Fixture.FixtureKind)
         {
-            case PlumbingFixtureKind.WaterCloset:
-            case PlumbingFixtureKind.Urinal:
+            case PlumbingFixtureKind.Toilet:
             case PlumbingFixtureKind.FloorDrain:
-            case PlumbingFixtureKind.GroundCleanout:
+            case PlumbingFixtureKind.Cleanout:
                 primitives.Add(new CircleDrawingPrimitive(
                     Guid.NewGuid(), fixture.Id, layerId, new Circle(center, smallMarkRadius), false, color, 1.25));
                 break;
-            case PlumbingFixtureKind.ShowerStall:
+            case PlumbingFixtureKind.Shower:
                 // The shower circle uses 0.28 of the smaller dimension, so the 0.4 example gives
                 // 0.112.
                 primitives.Add(new CircleDrawingPrimitive(
@@ -129,7 +128,6 @@ public sealed class PlumbingDrawingProvider
                     new Circle(center, Math.Min(fixture.Geometry.WidthMeters, fixture.Geometry.DepthMeters) * 0.28),
                     false, color, 1.25));
                 break;
-            case PlumbingFixtureKind.Lavatory:
             case PlumbingFixtureKind.Sink:
                 AddCross(primitives, fixture, layerId, color);
                 break;

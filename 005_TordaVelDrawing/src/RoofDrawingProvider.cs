@@ -3,7 +3,7 @@
  * displayed footprint, then indicator lines chosen by roof system type. The displayed footprint is
  * the measured footprint pushed outward by any overhang. Its bounding box drives the indicators,
  * so an overhang lengthens them too. Indicators run along or across the box's longer side through
- * its centre. A dual-pitch roof instead gets a ridge shortened at each end by half the short span.
+ * its centre. A gable roof instead gets a ridge shortened at each end by half the short span.
  */
 using TordaVel.BuildingModel;
 using TordaVel.Geometry;
@@ -119,10 +119,10 @@ public sealed class RoofDrawingProvider
 
         switch (roof.Specification.SystemType)
         {
-            case RoofSystemType.SelfSupportingPanel:
+            case RoofSystemType.Hip:
                 yield return ToPrimitive(Within(0.9));
                 break;
-            case RoofSystemType.DualPitch:
+            case RoofSystemType.Gable:
                 // The ridge is drawn only when the footprint is longer than its span.
                 if (TryCreateRidge(bounds, longAxisX, out var ridge))
                 {
@@ -130,11 +130,11 @@ public sealed class RoofDrawingProvider
                 }
 
                 break;
-            case RoofSystemType.ProfiledCut:
+            case RoofSystemType.Shed:
                 yield return ToPrimitive(Across(0.8));
                 break;
-            case RoofSystemType.FlatDeck:
-                // A flat deck gets a small cross in both directions, 1.4 by 3.5 for the 10 by 4
+            case RoofSystemType.Flat:
+                // A flat roof gets a small cross in both directions, 1.4 by 3.5 for the 10 by 4
                 // box.
                 yield return ToPrimitive(Across(0.35));
                 yield return ToPrimitive(Within(0.35));

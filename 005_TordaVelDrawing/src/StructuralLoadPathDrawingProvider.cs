@@ -44,15 +44,15 @@ public sealed class StructuralLoadPathDrawingProvider
                 StablePrimitiveId("struct-connection", connection.Id),
                 NodeElementId(result, connection.FromNodeId), layerId,
                 new LineSegment(from, to),
-                connection.Kind == LoadPathConnectionKind.Bearing ? BearingConnectionColor : ConnectionColor,
-                StrokeWidth: 2.0));
+                connection.Kind == LoadPathConnectionKind.DirectBearing ? BearingConnectionColor : ConnectionColor,
+                strokeWidth: 2.0));
         }
         foreach (var node in result.LoadPathNodes)
         {
             if (!elementCenters.TryGetValue(node.ElementId, out var center)) continue;
             primitives.Add(new CircleDrawingPrimitive(
                 StablePrimitiveId("struct-node", node.Id), node.ElementId, layerId,
-                new Circle(center, NodeRadiusMeters), Filled: true, NodeColor, StrokeWidth: 1.0));
+                new Circle(center, NodeRadiusMeters), isFilled: true, NodeColor, strokeWidth: 1.0));
         }
         return primitives;
     }

@@ -44,8 +44,8 @@ public sealed class StudOverlayDrawingProvider
                 layerId,
                 footprint,
                 isFilled: true,
-                strokeColor: null,
-                strokeWidthMeters: 1.25);
+                colorOverride: null,
+                strokeWidth: 1.25);
         }).ToList();
         // Blocking is appended after the studs, so studs always come first in the returned list.
         result.AddRange(CreateCornerBlocking(wall, layerId, studWidth, studDepth, direction, normal, contextWalls));
@@ -184,8 +184,8 @@ public sealed class StudOverlayDrawingProvider
                 layerId,
                 footprint,
                 isFilled: true,
-                strokeColor: new DrawingColor(165, 110, 55, 255),
-                strokeWidthMeters: 1.25));
+                colorOverride: new DrawingColor(165, 110, 55, 255),
+                strokeWidth: 1.25));
         }
         return result;
     }

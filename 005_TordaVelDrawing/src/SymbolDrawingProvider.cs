@@ -300,7 +300,7 @@ public sealed partial class SymbolDrawingProvider
         if (primitive.Points.Count == 0 || string.IsNullOrWhiteSpace(primitive.Text))
         { return []; }
 
-        // Height and inset are fixed and do not follow the placement's scale.
+        // The size estimates are fixed and do not follow the placement's scale.
         return
         [
             new TextDrawingPrimitive(
@@ -309,9 +309,9 @@ public sealed partial class SymbolDrawingProvider
                 layerId,
                 Transform(symbol, primitive.Points[0]),
                 primitive.Text,
-                heightMeters: 1.5,
-                insetMeters: 0.2,
-                fillColor: color)
+                estimatedWidthMeters: 1.5,
+                estimatedHeightMeters: 0.2,
+                colorOverride: color)
         ];
     }
 

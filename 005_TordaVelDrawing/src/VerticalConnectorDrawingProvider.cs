@@ -18,10 +18,10 @@ public sealed class VerticalConnectorDrawingProvider
         DrawingColor color = connector.ConnectorKind switch
         {
             VerticalConnectorKind.Stair => new DrawingColor(190, 125, 235, 150),
-            VerticalConnectorKind.Ramp => new DrawingColor(145, 105, 205, 140),
-            VerticalConnectorKind.Elevator => new DrawingColor(70, 190, 205, 150),
-            VerticalConnectorKind.Escalator => new DrawingColor(80, 145, 240, 150),
-            VerticalConnectorKind.Ladder => new DrawingColor(165, 175, 185, 150),
+            VerticalConnectorKind.MechanicalChase => new DrawingColor(145, 105, 205, 140),
+            VerticalConnectorKind.Shaft => new DrawingColor(70, 190, 205, 150),
+            VerticalConnectorKind.PlumbingRiser => new DrawingColor(80, 145, 240, 150),
+            VerticalConnectorKind.ElectricalRiser => new DrawingColor(165, 175, 185, 150),
             _ => new DrawingColor(175, 125, 215, 150)
         };
         return

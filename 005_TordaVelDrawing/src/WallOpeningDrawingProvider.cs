@@ -34,10 +34,10 @@ public sealed class WallOpeningDrawingProvider
         // vertices, with the first edge running along the width.
         Vector2D widthDirection = (vertices[1] - vertices[0]).Normalize();
         Vector2D normal = widthDirection.PerpendicularCounterClockwise();
-        // The "1" swings hinge at the negative-width jamb, and the Inward swings open towards the
+        // The Left swings hinge at the negative-width jamb, and the In swings open towards the
         // counter-clockwise normal.
-        bool hinge1 = door.SwingDirection is DoorSwingDirection.Inward1 or DoorSwingDirection.Outward1;
-        bool positive = door.SwingDirection is DoorSwingDirection.Inward1 or DoorSwingDirection.Inward2;
+        bool hinge1 = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.LeftOut;
+        bool positive = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.RightIn;
         double width = door.Width;
         Point2D hinge = opening.Geometry.Center + widthDirection * (hinge1 ? -width / 2d : width / 2d);
         Vector2D closed = hinge1 ? widthDirection : -widthDirection;
@@ -74,7 +74,7 @@ public sealed class WallOpeningDrawingProvider
         Guid layerId,
         PolygonDrawingPrimitive footprint)
     {
-        if (archway.Kind == ArchwayKind.Passage) return [footprint];
+        if (archway.Kind == ArchwayKind.Square) return [footprint];
 
         IReadOnlyList<Point2D> vertices = archway.Geometry.Footprint.Vertices;
         Vector2D widthDirection = (vertices[1] - vertices[0]).Normalize();

@@ -611,13 +611,13 @@ public sealed partial class ConstructionReportGenerator : IConstructionReportGen
     /// <summary>
     /// Under the Metric system every unit keeps its name and a factor of 1. Otherwise the mapped
     /// metric units become their imperial counterparts, and any other unit, such as a count, keeps
-    /// its name with a factor of 1. For example, 2 Meter becomes about 6.56 LinearFoot.
+    /// its name with a factor of 1. For example, 2 LinearMeter becomes about 6.56 LinearFoot.
     /// </summary>
     private static (string Unit, double Factor) Convert(MeasurementUnit unit, ReportUnitSystem system)
         => system == ReportUnitSystem.Metric ? (unit.ToString(), 1.0)
             : unit switch
             {
-                MeasurementUnit.Meter => ("LinearFoot", 3.280839895),
+                MeasurementUnit.LinearMeter => ("LinearFoot", 3.280839895),
                 MeasurementUnit.SquareMeter => ("SquareFoot", 10.763910417),
                 MeasurementUnit.CubicMeter => ("CubicFoot", 35.314666721),
                 MeasurementUnit.Kilogram => ("Pound", 2.204622622),
@@ -636,7 +636,7 @@ public sealed partial class ConstructionReportGenerator : IConstructionReportGen
                 MaterialUnit.SquareMeter => ("SquareFoot", 10.763910417),
                 MaterialUnit.CubicMeter => ("CubicFoot", 35.314666721),
                 MaterialUnit.Kilogram => ("Pound", 2.204622622),
-                MaterialUnit.USGallon => ("USGallon", 0.264172052),
+                MaterialUnit.Liter => ("USGallon", 0.264172052),
                 _ => (unit.ToString(), 1.0)
             };
 

@@ -173,7 +173,7 @@ public sealed class StructuralAnalysisReportGenerator : IStructuralAnalysisRepor
         {
             var metricUnit = unit switch
             {
-                MeasurementUnit.Meter => "m",
+                MeasurementUnit.LinearMeter => "m",
                 MeasurementUnit.SquareMeter => "m^2",
                 MeasurementUnit.CubicMeter => "m^3",
                 MeasurementUnit.Kilogram => "kg",
@@ -186,7 +186,7 @@ public sealed class StructuralAnalysisReportGenerator : IStructuralAnalysisRepor
         // unchanged, labelled each, in both systems.
         return unit switch
         {
-            MeasurementUnit.Meter => (value * 3.280839895, "ft"),
+            MeasurementUnit.LinearMeter => (value * 3.280839895, "ft"),
             MeasurementUnit.SquareMeter => (value * 10.763910417, "ft^2"),
             MeasurementUnit.CubicMeter => (value * 35.314666721, "ft^3"),
             MeasurementUnit.Kilogram => (value * 2.204622622, "lb"),

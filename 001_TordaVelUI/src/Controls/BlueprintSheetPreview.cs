@@ -141,7 +141,7 @@ public sealed class BlueprintSheetPreview : FrameworkElement
             StructuralGrid, Revisions, Issues);
         BlueprintRenderService renderer = new(
             new FloorPlanProjectionService(), new TitleBlockBindingResolver());
-        BlueprintRenderResult result = renderer.Render(new BlueprintRenderRequest(
+        BlueprintVectorDocument result = renderer.Render(new BlueprintRenderRequest(
             document, ModelElements, ProjectInformation, DateOnly.FromDateTime(DateTime.Today)));
         foreach (BlueprintVectorCommand command in result.Pages[0].Commands)
         {
@@ -213,8 +213,8 @@ public sealed class BlueprintSheetPreview : FrameworkElement
         DashStyle = style.Pattern switch
         {
             BlueprintLinePattern.Dashed => DashStyles.Dash,
-            BlueprintLinePattern.Dotted => new DashStyle([8, 2, 2, 2], 0),
-            BlueprintLinePattern.DashDot => new DashStyle([8, 2, 2, 2, 2, 2], 0),
+            BlueprintLinePattern.Center => new DashStyle([8, 2, 2, 2], 0),
+            BlueprintLinePattern.Phantom => new DashStyle([8, 2, 2, 2, 2, 2], 0),
             _ => DashStyles.Solid
         }
     };

@@ -8,6 +8,7 @@ using TordaVel.Core.Configuration;
 using TordaVel.Drawing;
 using TordaVel.Geometry;
 using TordaVel.UI.ViewModels;
+using LineSegment = TordaVel.Geometry.LineSegment;
 
 namespace TordaVel.UI.Controls;
 
@@ -447,6 +448,7 @@ public sealed class CadCanvas : FrameworkElement
             case CanvasToolMode.Floor:
             case CanvasToolMode.Roof:
             case CanvasToolMode.Foundation:
+            case CanvasToolMode.VerticalConnector:
             case CanvasToolMode.ElectricalWire:
             case CanvasToolMode.ElectricalOutlet:
             case CanvasToolMode.ElectricalSwitch:
@@ -458,6 +460,12 @@ public sealed class CadCanvas : FrameworkElement
             case CanvasToolMode.PlumbingDrainWaste:
             case CanvasToolMode.PlumbingVent:
             case CanvasToolMode.PlumbingFixture:
+            case CanvasToolMode.HvacSupplyRegister:
+            case CanvasToolMode.HvacReturnRegister:
+            case CanvasToolMode.HvacAirHandler:
+            case CanvasToolMode.HvacCondenser:
+            case CanvasToolMode.HvacThermostat:
+            case CanvasToolMode.HvacZone:
             case CanvasToolMode.Symbol:
             case CanvasToolMode.Cabinet:
                 {
@@ -698,8 +706,8 @@ public sealed class CadCanvas : FrameworkElement
 
     private static DimensionUnitFormat RulerFormat(UnitDisplaySystem units)
         => units == UnitDisplaySystem.Imperial
-            ? new DimensionUnitFormat(DimensionUnitSystem.Imperial, 16, DisplayInches: false)
-            : new DimensionUnitFormat(DimensionUnitSystem.Metric, 16, DisplayInches: false);
+            ? new DimensionUnitFormat(DimensionUnitSystem.Architectural, 16, suppressZeroFeet: false)
+            : new DimensionUnitFormat(DimensionUnitSystem.Metric, 16, suppressZeroFeet: false);
 
     /// <summary>
     /// Ruler values also come from repeated addition, so a value within 1e-6 of a whole multiple of
@@ -886,7 +894,7 @@ public sealed class CadCanvas : FrameworkElement
         };
         SolidColorBrush brush = new(Color.FromArgb(220, color.R, color.G, color.B));
         brush.Freeze();
-        Pen pen = new(brush, viewModel.HvacDuctShape == HvacDuctShape.FlexRound ? 1.5 : 2.25);
+        Pen pen = new(brush, viewModel.HvacDuctShape == HvacDuctShape.Flex ? 1.5 : 2.25);
         pen.Freeze();
         DrawLine(context, viewModel.Viewport, new LineSegment(start, end), pen);
         Point endPoint = ToPoint(viewModel.Viewport.WorldToScreen(end, ActualWidth, ActualHeight));
@@ -995,9 +1003,9 @@ public sealed class CadCanvas : FrameworkElement
         foreach (CanvasPolygonHandle handle in viewModel.GetSelectedPolygonHandles())
         {
             Point point = ToPoint(viewModel.Viewport.WorldToScreen(handle.Point, ActualWidth, ActualHeight));
-            double size = handle.Kind == CanvasPolygonHandleKind.Corner ? 8 : 6;
+            double size = handle.Kind == CanvasPolygonHandleKind.Vertex ? 8 : 6;
             Rect rectangle = new(point.X - size / 2, point.Y - size / 2, size, size);
-            if (handle.Kind == CanvasPolygonHandleKind.Corner)
+            if (handle.Kind == CanvasPolygonHandleKind.Vertex)
                 context.DrawRectangle(EndpointGripBrush, EndpointGripPen, rectangle);
             else
                 context.DrawEllipse(EndpointGripBrush, EndpointGripPen, point, size / 2, size / 2);
@@ -1005,7 +1013,7 @@ public sealed class CadCanvas : FrameworkElement
         if (editingPolygonHandle is { } activeHandle && polygonHandleCurrentWorld is Point2D currentWorld)
         {
             Point point = ToPoint(viewModel.Viewport.WorldToScreen(currentWorld, ActualWidth, ActualHeight));
-            int size = activeHandle.Kind == CanvasPolygonHandleKind.Corner ? 5 : 4;
+            int size = activeHandle.Kind == CanvasPolygonHandleKind.Vertex ? 5 : 4;
             context.DrawEllipse(EndpointGripBrush, EndpointGripPen, point, size, size);
         }
     }
@@ -1145,8 +1153,8 @@ public sealed class CadCanvas : FrameworkElement
     {
         // Checked in priority order: Alt beats Control and Control beats Shift when several are
         // held.
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) return SelectionMode.Toggle;
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) return SelectionMode.Subtract;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) return SelectionMode.Remove;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) return SelectionMode.Toggle;
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) return SelectionMode.Add;
         return SelectionMode.Replace;
     }

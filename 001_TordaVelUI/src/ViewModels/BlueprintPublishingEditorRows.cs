@@ -121,7 +121,7 @@ public sealed class ViewportEditorRow
         ShowDimensions = viewport.ShowDimensions;
         ShowGridAxes = viewport.ShowGridAxes;
         ViewDirection = viewport.OrthographicSettings?.Direction
-            ?? OrthographicViewDirection.Front;
+            ?? OrthographicViewDirection.North;
         CutPositionMeters = viewport.OrthographicSettings?.CutPositionMeters?.ToString(
                 "0.###",
                 CultureInfo.InvariantCulture)

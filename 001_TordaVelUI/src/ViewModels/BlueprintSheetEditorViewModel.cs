@@ -10,6 +10,7 @@ using TordaVel.BuildingModel;
 using TordaVel.Drawing;
 using TordaVel.Reporting.Blueprints;
 using TordaVel.UI.Services;
+using DrawingViewport = TordaVel.Reporting.Blueprints.DrawingViewport;
 
 namespace TordaVel.UI.ViewModels;
 
@@ -382,7 +383,7 @@ public sealed class BlueprintSheetEditorViewModel : ObservableObject
             var template = FindTemplate(sheet) ?? SheetTemplates[0];
             // Plan views show the ground floor, else the first level. With no levels the level is
             // null and every element counts toward the bounds.
-            var level = model.Levels.FirstOrDefault(candidate => candidate.LevelType == BuildingLevelType.GroundFloor) ?? model.Levels.FirstOrDefault();
+            var level = model.Levels.FirstOrDefault(candidate => candidate.LevelType == BuildingLevelType.Standard) ?? model.Levels.FirstOrDefault();
             var modelBounds = CalculateModelBounds(level?.Id);
             var printable = sheet.Margins.GetPrintableArea(sheet.Size);
             // The viewport sits 10 mm inside the printable area and leaves the title block height
@@ -391,7 +392,7 @@ public sealed class BlueprintSheetEditorViewModel : ObservableObject
             var width = Math.Max(20, printable.WidthMillimeters - 20);
             var height = Math.Max(20, printable.HeightMillimeters - template.TitleBlock.Bounds.HeightMillimeters - 30);
             var bounds = new SheetRectangle(printable.XMillimeters + 10, printable.YMillimeters + 10, width, height);
-            var viewport = new DrawingViewport(Guid.NewGuid(), "Floor Plan", BlueprintViewKind.Plan, modelBounds, bounds, template.DefaultScale, 0, null, true, true, true, true, null, level?.Id);
+            var viewport = new DrawingViewport(Guid.NewGuid(), "Floor Plan", BlueprintViewKind.FloorPlan, modelBounds, bounds, template.DefaultScale, 0, null, true, true, true, true, null, level?.Id);
             var sheetWithViewport = RecreateSheet(sheet, sheet.Viewports.Append(viewport).ToArray());
             ReplaceSheet("Add sheet viewport", sheetWithViewport);
         }

@@ -160,13 +160,13 @@ public sealed class CabinetPropertyEditorViewModel : ObservableObject
     private bool TryParse(string value, out double meters) =>
         MeasurementInputParser.TryParse(
             value,
-            unitSystem == CoreUnitSystem.Imperial ? DimensionUnitSystem.Imperial : DimensionUnitSystem.Metric,
+            unitSystem == CoreUnitSystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric,
             out meters);
 
     private bool TryParseSigned(string value, out double meters) =>
         MeasurementInputParser.TryParseSigned(
             value,
-            unitSystem == CoreUnitSystem.Imperial ? DimensionUnitSystem.Imperial : DimensionUnitSystem.Metric,
+            unitSystem == CoreUnitSystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric,
             out meters);
 
     /// <summary>
@@ -207,7 +207,7 @@ public sealed class CabinetPropertyEditorViewModel : ObservableObject
     /// </summary>
     private string Format(double meters) =>
         new DimensionUnitFormat(
-            unitSystem == CoreUnitSystem.Imperial ? DimensionUnitSystem.Imperial : DimensionUnitSystem.Metric,
+            unitSystem == CoreUnitSystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric,
             16,
             false).Format(meters);
 }

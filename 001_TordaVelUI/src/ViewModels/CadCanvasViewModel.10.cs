@@ -1,3 +1,4 @@
+using System.IO;
 using TordaVel.BuildingModel;
 using TordaVel.Drawing;
 using TordaVel.Geometry;
@@ -15,8 +16,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         out double heightMeters,
         out double sillHeightMeters)
     {
-        var units = UnitDisplaySystem == UnitDisplaySystem.Metric
-            ? DimensionUnitSystem.Imperial
+        var units = UnitDisplaySystem == UnitDisplaySystem.Imperial
+            ? DimensionUnitSystem.Architectural
             : DimensionUnitSystem.Metric;
         // Sill height must stay 0 for doors, because the window check below short-circuits and
         // never parses it.
@@ -112,15 +113,15 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         commandHistory.Execute(new AddElementCommand(document, element, ActiveLevel?.Id, "user"));
         RefreshScene();
         // Selection is set after the scene refresh so it refers to an element already drawn.
-        SelectedElementIds = [element.Id];
+        SelectedElementIds = new HashSet<Guid> { element.Id };
         NotifySelectionCommands();
         ToolPrompt = $"Placed symbol '{element.Name}' on {ActiveLevel?.Name ?? "the unassigned level"}.";
     }
 
     private void PlaceCabinet(Point2D worldPoint)
     {
-        var units = UnitDisplaySystem == UnitDisplaySystem.Metric
-            ? DimensionUnitSystem.Imperial
+        var units = UnitDisplaySystem == UnitDisplaySystem.Imperial
+            ? DimensionUnitSystem.Architectural
             : DimensionUnitSystem.Metric;
         if (!MeasurementInputParser.TryParse(CabinetWidthInput, units, out var width) || width <= 0 ||
             !MeasurementInputParser.TryParse(CabinetDepthInput, units, out var depth) || depth <= 0 ||
@@ -156,7 +157,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 "user");
             commandHistory.Execute(new AddElementCommand(document, cabinet, ActiveLevel?.Id, "user"));
             RefreshScene();
-            SelectedElementIds = [cabinet.Id];
+            SelectedElementIds = new HashSet<Guid> { cabinet.Id };
             NotifySelectionCommands();
             ToolPrompt = $"Placed {cabinet.Parameters.Type} cabinet {CoordinateFormat.Format(cabinet.WidthMeters)} × {CoordinateFormat.Format(cabinet.DepthMeters)}.";
         }
@@ -527,7 +528,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         {
             roomLabels.Remove(id);
         }
-        SelectedElementIds = [];
+        SelectedElementIds = new HashSet<Guid>();
         RefreshScene();
         NotifySelectionCommands();
         ToolPrompt = $"Deleted {selected.Length} selected object(s).";

@@ -43,7 +43,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             commandHistory.Execute(new DelegateModelCommand(document, "Paste selection", _ =>
             {
                 idMap = levelDuplicationService.DuplicateElements(
-                    document, copiedElements, displacement);
+                    document, copiedElements, displacement, "user");
             }));
             // The sequence advances only after a successful paste, so a rejected paste doesn't
             // widen the next offset.
@@ -114,7 +114,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             var options = new StructuralAnalysisOptions(
                 StructuralAnalysisProfileCatalog.ResidentialDefault,
                 scopeLevelId,
-                VerifyReferenceExamples: true);
+                PreserveUserDefinedAnalysisData: true);
             structuralOverlayCacheResult = structuralAnalysisService.Analyze(document, options);
             structuralOverlayCacheKey = key;
             return structuralOverlayCacheResult;

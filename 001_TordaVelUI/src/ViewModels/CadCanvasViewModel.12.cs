@@ -23,7 +23,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         // Fall back to the ground floor, then the first level, only when no level was active
         // before the rebuild. The backing field is set directly, so ActiveLevel change
         // notification is raised by hand on the next line.
-        activeLevel = selected is { } id ? Levels.FirstOrDefault(level => level.Id == id) : Levels.FirstOrDefault(level => level.LevelType == BuildingLevelType.GroundFloor) ?? Levels.FirstOrDefault();
+        activeLevel = selected is { } id ? Levels.FirstOrDefault(level => level.Id == id) : Levels.FirstOrDefault(level => level.LevelType == BuildingLevelType.Standard) ?? Levels.FirstOrDefault();
         OnPropertyChanged(nameof(ActiveLevel));
         OnPropertyChanged(nameof(VerticalConnectorTargetLevels));
         // The connector target candidates depend on the new active level, so the target is
@@ -63,7 +63,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             2.7432,
             2.4384,
             0,
-            BuildingLevelType.GroundFloor));
+            BuildingLevelType.Standard));
     }
 
     private IReadOnlyList<BuildingElement> VisibleLevelElements()

@@ -4,8 +4,8 @@ using TordaVel.Geometry;
 using TordaVel.Licensing;
 using TordaVel.Materials;
 using TordaVel.Reporting;
-using TordaVel.UI.Composition;
 using System.Windows;
+using Window = TordaVel.BuildingModel.Window;
 
 namespace TordaVel.UI.ViewModels;
 
@@ -189,7 +189,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 cabinet.ReplaceGeometry(new CabinetGeometry(update.Parameters, update.InsertionPoint, update.RotationRadians), "user");
                 // A blank or whitespace SKU removes the property instead of storing empty text.
                 if (string.IsNullOrWhiteSpace(update.SupplierCabinetSku)) cabinet.RemoveCustomProperty("SupplierCabinetSku", "user");
-                else cabinet.SetCustomProperty(new CustomProperty("SupplierCabinetSku", update.SupplierCabinetSku, PropertyDataType.Text, Category: "Procurement"), "user");
+                else cabinet.SetCustomProperty(new CustomProperty("SupplierCabinetSku", update.SupplierCabinetSku, PropertyDataType.Text, propertySet: "Procurement"), "user");
             }));
             RefreshScene();
             SynchronizePlanarProperties();

@@ -628,7 +628,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         // Any display system other than Metric parses input as architectural fractional inches.
         var inputSystem = UnitDisplaySystem == UnitDisplaySystem.Metric
             ? DimensionUnitSystem.Metric
-            : DimensionUnitSystem.ArchitecturalFractionalInches;
+            : DimensionUnitSystem.Architectural;
         // Width and height are both validated before anything is touched. A parse failure only
         // updates the prompt.
         if (!MeasurementInputParser.TryParse(OpeningWidthInput, inputSystem, out var width)

@@ -1,7 +1,5 @@
 using TordaVel.BuildingModel;
 using TordaVel.Core.Configuration;
-using TordaVel.Core.Errors;
-using TordaVel.Core.Logging;
 using TordaVel.Drawing;
 using TordaVel.Geometry;
 using TordaVel.Materials;
@@ -23,7 +21,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
         // Any display system other than Imperial is parsed as metric.
         TordaVel.Drawing.DimensionUnitSystem inputSystem = UnitDisplaySystem == TordaVel.Core.Configuration.UnitDisplaySystem.Imperial
-            ? TordaVel.Drawing.DimensionUnitSystem.Imperial
+            ? TordaVel.Drawing.DimensionUnitSystem.Architectural
             : TordaVel.Drawing.DimensionUnitSystem.Metric;
         if (!TordaVel.Drawing.MeasurementInputParser.TryParse(WallLengthInput, inputSystem, out double length))
         {

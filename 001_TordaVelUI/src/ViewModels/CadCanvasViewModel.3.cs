@@ -1,11 +1,9 @@
-using TordaVel.Core.Diagnostics;
 using TordaVel.Drawing;
 using TordaVel.Estimating;
 using TordaVel.Geometry;
 using TordaVel.Materials;
 using TordaVel.Reporting;
 using TordaVel.BuildingModel;
-using TordaVel.Diagnostics;
 using TordaVel.Licensing;
 using TordaVel.Persistence;
 using System.Runtime.CompilerServices;

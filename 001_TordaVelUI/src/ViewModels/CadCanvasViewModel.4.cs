@@ -347,8 +347,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         get
         {
             var unitSystem = UnitDisplaySystem == UnitDisplaySystem.Metric
-                ? DimensionUnitSystem.MetricMeters
-                : DimensionUnitSystem.ArchitecturalFeetInches;
+                ? DimensionUnitSystem.Metric
+                : DimensionUnitSystem.Architectural;
             // A missing, unparsable, zero or negative thickness falls back to 0.1016 m, so the
             // preview always has a positive width. The 1e-9 floor also rejects values that only
             // round to zero.
@@ -530,15 +530,15 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
     private DimensionUnitFormat CoordinateFormat =>
         UnitDisplaySystem == UnitDisplaySystem.Metric
-            ? new DimensionUnitFormat(DimensionUnitSystem.MetricMeters)
-            : new DimensionUnitFormat(DimensionUnitSystem.ArchitecturalFeetInches);
+            ? new DimensionUnitFormat(DimensionUnitSystem.Metric)
+            : new DimensionUnitFormat(DimensionUnitSystem.Architectural);
 
     /// <summary>
     /// A new metric style is built on each read. Imperial units use the architectural default.
     /// </summary>
     private DimensionStyle ActiveDimensionStyle =>
         UnitDisplaySystem == UnitDisplaySystem.Metric
-            ? new DimensionStyle("Metric", new DimensionUnitFormat(DimensionUnitSystem.MetricMeters), 0.1, 0.075, 0.04, 0.06, 0.45)
+            ? new DimensionStyle("Metric", new DimensionUnitFormat(DimensionUnitSystem.Metric), 0.1, 0.075, 0.04, 0.06, 0.45)
             : DimensionStyle.ArchitecturalDefault;
 
     /// <summary>

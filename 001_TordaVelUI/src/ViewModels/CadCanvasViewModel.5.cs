@@ -26,7 +26,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     {
         var previousFormat = this.UnitDisplaySystem == UnitDisplaySystem.Metric
             ? DimensionUnitSystem.Metric
-            : DimensionUnitSystem.Imperial;
+            : DimensionUnitSystem.Architectural;
         // All inputs are parsed with the old unit format before UnitDisplaySystem changes. Parsing
         // after the switch would read the old text in the new units.
         var hasWallThickness = MeasurementInputParser.TryParse(this.WallThicknessInput, previousFormat, out var wallThickness);
@@ -50,7 +50,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
         var newFormat = unitSystem == UnitDisplaySystem.Metric
             ? new DimensionUnitFormat(DimensionUnitSystem.Metric, 16, false)
-            : new DimensionUnitFormat(DimensionUnitSystem.Imperial, 16, false);
+            : new DimensionUnitFormat(DimensionUnitSystem.Architectural, 16, false);
         // Each field is rewritten only when it parsed. Text that could not be read stays exactly
         // as the user typed it.
         if (hasWallThickness)
@@ -344,7 +344,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     {
         // The licence is checked before any tool acts. A refused tool drops back to Select, so the
         // next click does not retry it.
-        if (this.TryGetLicensedFeature(this.ActiveTool, out var feature, out var featureName)
+        if (TryGetLicensedFeature(this.ActiveTool, out var feature, out var featureName)
             && !this.EnsureLicensedFeature(feature, featureName))
         {
             this.ActiveTool = CanvasToolMode.Select;
@@ -378,7 +378,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             return;
         }
 
-        if (this.ActiveTool is CanvasToolMode.ElectricalLight or CanvasToolMode.ElectricalCeilingJunctionBox)
+        if (this.ActiveTool is CanvasToolMode.ElectricalLight or CanvasToolMode.ElectricalFan)
         {
             this.PlaceCeilingElectricalDevice(request.WorldPoint, this.ActiveTool);
             return;
@@ -512,7 +512,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
         var unitFormat = this.UnitDisplaySystem == UnitDisplaySystem.Metric
             ? DimensionUnitSystem.Metric
-            : DimensionUnitSystem.Imperial;
+            : DimensionUnitSystem.Architectural;
         // Thickness is parsed when the wall is committed, so a bad entry cancels the drag instead
         // of creating a wall.
         if (!MeasurementInputParser.TryParse(this.WallThicknessInput, unitFormat, out var thickness))
@@ -559,7 +559,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         var endpointSnap = this.FindWallEndpointSnap(worldPoint)
             ?? this.snapService.FindSnap(this.Scene, worldPoint, this.Viewport.Zoom, this.SnapSettings);
         var snappedPoint = endpointSnap?.Point ?? this.SnapPoint(worldPoint);
-        var snappedToGeometry = endpointSnap is not null && endpointSnap.Kind != ObjectSnapKind.GridPoint;
+        var snappedToGeometry = endpointSnap is not null && endpointSnap.Kind != ObjectSnapKind.Grid;
         // The typed wall length applies only when it is armed, not blank, and a start exists. A
         // snap to real geometry wins over it, but a grid-point snap does not.
         if (!this.wallLengthOverrideArmed || string.IsNullOrWhiteSpace(this.WallLengthInput) || snappedToGeometry || !this.pendingWallStart.HasValue)
@@ -569,7 +569,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
         var unitFormat = this.UnitDisplaySystem == UnitDisplaySystem.Metric
             ? DimensionUnitSystem.Metric
-            : DimensionUnitSystem.Imperial;
+            : DimensionUnitSystem.Architectural;
         // An unparseable, zero or negative length falls back to the snapped point rather than
         // failing the wall.
         if (!MeasurementInputParser.TryParse(this.WallLengthInput, unitFormat, out var requiredLength)

@@ -322,9 +322,9 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             polygonCreationSession ??= new PolygonCreationSession();
             var acceptance = polygonCreationSession.Accept(point);
             NotifyPendingFootprintChanged();
-            if (acceptance.Acceptance == PolygonPointAcceptance.Completed)
+            if (acceptance.Acceptance == PolygonPointAcceptance.Closed)
             {
-                // CompletedPolygon is set whenever the acceptance is Completed.
+                // CompletedPolygon is set whenever the acceptance is Closed.
                 CreatePlanarElement(acceptance.CompletedPolygon!);
                 return;
             }
@@ -412,20 +412,21 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
         PlanarBuildingElement element = ActiveTool switch
         {
-            CanvasToolMode.Floor => DefaultToolFactory.CreateFloor(footprint),
-            CanvasToolMode.Roof => DefaultToolFactory.CreateRoof(footprint),
-            CanvasToolMode.Foundation => DefaultToolFactory.CreateFoundation(footprint),
+            CanvasToolMode.Floor => DefaultToolFactory.CreateFloor(footprint, "user"),
+            CanvasToolMode.Roof => DefaultToolFactory.CreateRoof(footprint, "user"),
+            CanvasToolMode.Foundation => DefaultToolFactory.CreateFoundation(footprint, "user"),
             CanvasToolMode.VerticalConnector when ActiveLevel is not null && VerticalConnectorTargetLevel is not null =>
                 DefaultToolFactory.CreateVerticalConnector(
                     footprint,
                     ActiveLevel,
                     VerticalConnectorTargetLevel,
-                    VerticalConnectorKind),
+                    VerticalConnectorKind,
+                    "user"),
             _ => throw new InvalidOperationException("The active tool does not create planar elements."),
         };
         // Goes through command history so the addition can be undone. The level id is null when no
         // level is active.
-        commandHistory.Execute(new AddElementCommand(document, element, ActiveLevel?.Id));
+        commandHistory.Execute(new AddElementCommand(document, element, ActiveLevel?.Id, "user"));
         // Pending input is cleared only after a successful add. A rejected footprint keeps its
         // vertices.
         ResetPendingFootprint();
@@ -474,8 +475,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 {
                     foreach (var item in generated)
                     {
-                        planarHostRelationshipService.AddDerivedElement(item.Element, item.HostWalls);
-                        AssignElementLevelIfKnown(model, item.Element, levelId);
+                        planarHostRelationshipService.AddDerivedElement(item.Element, item.HostWalls, "user");
+                        AssignElementLevelIfKnown(model, item.Element, levelId, "user");
                     }
                 }));
             RefreshScene();
@@ -521,8 +522,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     /// </summary>
     private static PlanarBuildingElement CreateWallDerivedElement(CanvasToolMode elementType, Polygon footprint) => elementType switch
     {
-        CanvasToolMode.Roof => DefaultToolFactory.CreateRoof(footprint),
-        CanvasToolMode.Foundation => DefaultToolFactory.CreateFoundation(footprint),
+        CanvasToolMode.Roof => DefaultToolFactory.CreateRoof(footprint, "user"),
+        CanvasToolMode.Foundation => DefaultToolFactory.CreateFoundation(footprint, "user"),
         _ => throw new ArgumentOutOfRangeException(nameof(elementType)),
     };
 

@@ -337,8 +337,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
     private static bool IsPolygonCreationTool(CanvasToolMode tool)
     {
-        return tool is CanvasToolMode.FloorPolygon or CanvasToolMode.Roof or CanvasToolMode.CeilingPolygon
-            or CanvasToolMode.GaragePolygon or CanvasToolMode.HvacZone;
+        return tool is CanvasToolMode.Floor or CanvasToolMode.Roof or CanvasToolMode.Foundation
+            or CanvasToolMode.VerticalConnector or CanvasToolMode.HvacZone;
     }
 
     private void PlaceHvacDevice(Point2D worldPoint, CanvasToolMode tool)
@@ -385,7 +385,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 CanvasToolMode.HvacThermostat => hvacPlacementService.PlaceThermostat(
                     "Thermostat",
                     geometry,
-                    new HvacThermostatData(ControlledZoneId: null, SystemId: system.SystemId),
+                    new HvacThermostatData(controlledZoneId: null, controlledSystemId: system.SystemId),
                     assembly,
                     "user",
                     system),
@@ -412,7 +412,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             // The display unit system decides how the length text is interpreted.
             var unitSystem = UnitDisplaySystem == UnitDisplaySystem.Metric
                 ? DimensionUnitSystem.Metric
-                : DimensionUnitSystem.Imperial;
+                : DimensionUnitSystem.Architectural;
             // The base elevation may be negative. The height must be greater than 1e-9.
             if (!MeasurementInputParser.TryParseSigned(HvacZoneBaseElevationInput, unitSystem, out var baseElevation))
             {
@@ -452,7 +452,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     {
         var unitSystem = UnitDisplaySystem == UnitDisplaySystem.Metric
             ? DimensionUnitSystem.Metric
-            : DimensionUnitSystem.Imperial;
+            : DimensionUnitSystem.Architectural;
         // Each dimension must parse and be greater than 1e-9. The first failure short-circuits to
         // one shared message.
         if (!MeasurementInputParser.TryParse(HvacDeviceWidthInput, unitSystem, out var width)
@@ -569,12 +569,12 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         var kind = tool switch
         {
             CanvasToolMode.ElectricalOutlet => ElectricalElementKind.Outlet,
-            CanvasToolMode.ElectricalSwitch => ElectricalElementKind.Switch,
-            _ => ElectricalElementKind.LightFixture
+            CanvasToolMode.ElectricalSwitch => ElectricalElementKind.LightSwitch,
+            _ => ElectricalElementKind.BreakerPanel
         };
         // All values are in meters and equal whole inch amounts: 0.1016 is 4 in, 0.1143 is 4.5 in,
         // 0.0508 is 2 in, 0.3556 is 14 in, 0.762 is 30 in, and 1.2192 is 4 ft. Outlets use
-        // OneFootMeters where switches and lights use 1.2192.
+        // OneFootMeters where switches and panels use 1.2192.
         var data = kind switch
         {
             ElectricalElementKind.Outlet => new ElectricalPlacementData(
@@ -586,7 +586,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 null,
                 0.0508,
                 null),
-            ElectricalElementKind.Switch => new ElectricalPlacementData(
+            ElectricalElementKind.LightSwitch => new ElectricalPlacementData(
                 0.1016,
                 0.1143,
                 1.2192,

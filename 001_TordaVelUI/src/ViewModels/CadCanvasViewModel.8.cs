@@ -15,10 +15,10 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     private void PlaceCeilingElectricalDevice(Point2D worldPoint, CanvasToolMode tool)
     {
         ElectricalElementKind kind = tool == CanvasToolMode.ElectricalLight
-            ? ElectricalElementKind.Light
-            : ElectricalElementKind.Fan;
+            ? ElectricalElementKind.LightFixture
+            : ElectricalElementKind.CeilingFanFixture;
         // Light and fan differ only in the kind and these placement values.
-        ElectricalPlacementData placement = kind == ElectricalElementKind.Light
+        ElectricalPlacementData placement = kind == ElectricalElementKind.LightFixture
             ? new(
                 0.1524,
                 0.05,
@@ -56,7 +56,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
             // Goes through the command history so the placement can be undone. The level id is
             // null when there is no active level.
-            CadCommandBase command = new AddElectricalElementCommand(
+            ModelCommand command = new AddElectricalElementCommand(
                 document,
                 device,
                 "user",
@@ -258,7 +258,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 "user",
                 0.0,
                 null);
-            CadCommandBase command = new AddElectricalElementCommand(
+            ModelCommand command = new AddElectricalElementCommand(
                 document,
                 wire,
                 "user",
@@ -326,7 +326,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         try
         {
             DimensionUnitSystem units = UnitDisplaySystem == UnitDisplaySystem.Imperial
-                ? DimensionUnitSystem.Imperial
+                ? DimensionUnitSystem.Architectural
                 : DimensionUnitSystem.Metric;
             if (!MeasurementInputParser.TryParse(
                     PlumbingFixtureWidthInput,
@@ -393,7 +393,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 data,
                 DefaultToolFactory.CreatePlumbingAssembly(PlumbingFixtureKind),
                 "user");
-            CadCommandBase command = new AddElementCommand(
+            ModelCommand command = new AddElementCommand(
                 document,
                 fixture,
                 ActiveLevel?.Id,
@@ -441,7 +441,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         try
         {
             DimensionUnitSystem units = UnitDisplaySystem == UnitDisplaySystem.Imperial
-                ? DimensionUnitSystem.Imperial
+                ? DimensionUnitSystem.Architectural
                 : DimensionUnitSystem.Metric;
             // The diameter must exceed 1e-9 as well as parse, so a zero size is rejected here.
             if (!MeasurementInputParser.TryParse(
@@ -506,7 +506,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             // Assigned only inside the command delegate, so it stays null if the delegate did not
             // run. Selection then keeps its previous state.
             PlumbingPipe? pipe = null;
-            CadCommandBase command = new DelegateModelCommand(
+            ModelCommand command = new DelegateModelCommand(
                 document,
                 "Draw plumbing pipe",
                 model =>
@@ -657,7 +657,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             ? snapService.FindSnap(Scene, point, Viewport.Zoom, SnapSettings)
             : new SnapCandidate(
                 target.ConnectionPoint,
-                ObjectSnapKind.AttachmentPoint,
+                ObjectSnapKind.Endpoint,
                 ElementId: target.ElementId);
     }
 
@@ -669,8 +669,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         // An empty port means the fixture has no connection for this system.
         port = system switch
         {
-            PlumbingSystemKind.Cold when fixture.RequiresColdWater => "ColdWater",
-            PlumbingSystemKind.Hot when fixture.RequiresHotWater => "HotWater",
+            PlumbingSystemKind.ColdWater when fixture.RequiresColdWater => "ColdWater",
+            PlumbingSystemKind.HotWater when fixture.RequiresHotWater => "HotWater",
             PlumbingSystemKind.DrainWaste when fixture.RequiresDrain => "Drain",
             PlumbingSystemKind.Vent when fixture.RequiresVent => "Vent",
             _ => "",
@@ -690,8 +690,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     private static PlumbingSystemKind PlumbingSystemForTool(CanvasToolMode tool) =>
         tool switch
         {
-            CanvasToolMode.PlumbingColdWater => PlumbingSystemKind.Cold,
-            CanvasToolMode.PlumbingHotWater => PlumbingSystemKind.Hot,
+            CanvasToolMode.PlumbingColdWater => PlumbingSystemKind.ColdWater,
+            CanvasToolMode.PlumbingHotWater => PlumbingSystemKind.HotWater,
             CanvasToolMode.PlumbingDrainWaste => PlumbingSystemKind.DrainWaste,
             CanvasToolMode.PlumbingVent => PlumbingSystemKind.Vent,
             _ => throw new ArgumentOutOfRangeException(nameof(tool)),
@@ -699,8 +699,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
     private static string PlumbingSystemName(PlumbingSystemKind system) => system switch
     {
-        PlumbingSystemKind.Cold => "Cold Water",
-        PlumbingSystemKind.Hot => "Hot Water",
+        PlumbingSystemKind.ColdWater => "Cold Water",
+        PlumbingSystemKind.HotWater => "Hot Water",
         PlumbingSystemKind.DrainWaste => "Drain/Waste",
         PlumbingSystemKind.Vent => "Vent",
         _ => system.ToString(),
@@ -740,6 +740,110 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         ToolPrompt = target is null
             ? "Duct start set. Drag to the endpoint."
             : "Duct attached at the selected HVAC connection. Drag to the endpoint.";
+    }
+
+    public void EndDuctDrag(Point2D worldPoint)
+    {
+        if (!IsHvacDuctTool(ActiveTool)
+            || pendingDuctStartPoint is not Point2D start)
+        {
+            return;
+        }
+        if (!EnsureLicensedFeature(LicensedFeature.Hvac, "HVAC tools"))
+        {
+            ResetPendingDuct();
+            ActiveTool = CanvasToolMode.Select;
+            ToolPrompt = "HVAC tools require a different TordaVel license.";
+            return;
+        }
+
+        HvacUiConnectionTarget? startTarget = pendingDuctStartTarget;
+        HvacUiConnectionTarget? endTarget = ResolveHvacConnection(worldPoint);
+        Point2D end = endTarget?.ConnectionPoint ?? SnapPoint(worldPoint);
+        // A zero-length duct is rejected before any input is parsed, and the pending start is
+        // cleared.
+        if (start.DistanceTo(end) <= 1e-9)
+        {
+            ResetPendingDuct();
+            ToolPrompt = "Duct creation rejected: start and end must be different.";
+            return;
+        }
+
+        try
+        {
+            DimensionUnitSystem units = UnitDisplaySystem == UnitDisplaySystem.Imperial
+                ? DimensionUnitSystem.Architectural
+                : DimensionUnitSystem.Metric;
+            if (!MeasurementInputParser.TryParse(HvacDuctWidthInput, units, out double width)
+                || !MeasurementInputParser.TryParse(HvacDuctHeightInput, units, out double height)
+                || !MeasurementInputParser.TryParse(HvacDuctDiameterInput, units, out double diameter))
+            {
+                throw new InvalidOperationException(
+                    "Duct width, height, and diameter must be positive lengths.");
+            }
+            if (!MeasurementInputParser.TryParseSigned(HvacDuctStartElevationInput, units, out double startElevation)
+                || !MeasurementInputParser.TryParseSigned(HvacDuctEndElevationInput, units, out double endElevation))
+            {
+                throw new InvalidOperationException(
+                    "Start and end elevations must be valid lengths.");
+            }
+
+            HvacAirPathKind airPath = HvacAirPathForTool(ActiveTool);
+            HvacDuctShape shape = HvacDuctShape;
+            HvacDuctData data = new(airPath, shape, ReadHvacAirflow(), HvacDuctIsInsulated);
+            HvacSystemReference system = ReadHvacSystemReference();
+            Guid? levelId = ResolveHvacConnectionLevel(
+                startTarget,
+                endTarget,
+                "HVAC ducts cannot connect elements on different levels.");
+            // Assigned only inside the command delegate, so it stays null if the delegate did not
+            // run. Selection then keeps its previous state.
+            DuctRun? duct = null;
+            ModelCommand command = new DelegateModelCommand(
+                document,
+                "Draw HVAC duct",
+                model =>
+                {
+                    duct = hvacPlacementService.AddConnectedDuct(
+                        model,
+                        $"{HvacAirPathName(airPath)} Duct",
+                        [start, end],
+                        startElevation,
+                        endElevation,
+                        shape,
+                        width,
+                        height,
+                        diameter,
+                        data,
+                        DefaultToolFactory.CreateHvacAssembly(),
+                        "user",
+                        system,
+                        ToModelTarget(startTarget),
+                        ToModelTarget(endTarget));
+                    AssignElementLevelIfKnown(model, duct, levelId, "user");
+                });
+            commandHistory.Execute(command);
+            RefreshScene();
+            if (duct is not null)
+            {
+                SelectedElementIds = new HashSet<Guid> { duct.Id };
+            }
+            NotifySelectionCommands();
+            ToolPrompt = $"Created {HvacAirPathName(airPath).ToLowerInvariant()} duct {CoordinateFormat.Format(start.DistanceTo(end))}.";
+        }
+        catch (Exception exception) when (
+            exception is ArgumentException or InvalidOperationException)
+        {
+            ToolPrompt = $"Duct creation rejected: {exception.Message}";
+        }
+        finally
+        {
+            // As with a pipe, the pending duct is cleared after every attempt.
+            ResetPendingDuct();
+        }
+
+        static HvacConnectionTarget? ToModelTarget(HvacUiConnectionTarget? target) =>
+            target is null ? null : new HvacConnectionTarget(target.ElementId, target.Port, target.ConnectionPoint);
     }
 
     public void CancelDuctDrag()

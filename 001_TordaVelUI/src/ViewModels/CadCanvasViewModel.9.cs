@@ -2,7 +2,6 @@ using TordaVel.BuildingModel;
 using TordaVel.Core;
 using TordaVel.Drawing;
 using TordaVel.Geometry;
-using TordaVel.UI.Rendering;
 
 namespace TordaVel.UI.ViewModels;
 
@@ -90,7 +89,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         {
             return new SnapCandidate(
                 target.ConnectionPoint,
-                ObjectSnapKind.Segment,
+                ObjectSnapKind.Nearest,
                 ElementId: target.ElementId);
         }
 
@@ -221,11 +220,11 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         var defaults = kind switch
         {
             PlumbingFixtureKind.Sink => (0.61, 0.51, 0.2, 0.86, 1.5d, 2d, true, true, true, true),
-            PlumbingFixtureKind.HandSink => (0.71, 0.41, 0.76, 0, 2.5d, 3d, true, false, true, true),
-            PlumbingFixtureKind.Toilet => (1.52, 0.76, 0.56, 0, 2d, 2d, true, true, true, true),
+            PlumbingFixtureKind.Toilet => (0.71, 0.41, 0.76, 0, 2.5d, 3d, true, false, true, true),
+            PlumbingFixtureKind.Bathtub => (1.52, 0.76, 0.56, 0, 2d, 2d, true, true, true, true),
             PlumbingFixtureKind.Shower => (0.91, 0.91, 0.1, 0, 2d, 2d, true, true, true, true),
-            PlumbingFixtureKind.Bathtub => (0.61, 0.61, 1.52, 0, 3d, 0, true, true, false, false),
-            PlumbingFixtureKind.Faucet => (0.15, 0.1, 0.15, 0.46, 2.5d, 0, true, false, false, false),
+            PlumbingFixtureKind.WaterHeater => (0.61, 0.61, 1.52, 0, 3d, 0, true, true, false, false),
+            PlumbingFixtureKind.HoseBib => (0.15, 0.1, 0.15, 0.46, 2.5d, 0, true, false, false, false),
             PlumbingFixtureKind.FloorDrain => (0.15, 0.15, 0.05, 0, 0, 2, false, false, true, true),
             PlumbingFixtureKind.Cleanout => (0.15, 0.15, 0.1, 0, 0, 0, false, false, true, false),
             _ => throw new ArgumentOutOfRangeException(nameof(kind)),
@@ -314,7 +313,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                                 wire.Id,
                                 projection,
                                 "Electrical",
-                                new SnapCandidate(projection, ObjectSnapKind.Segment, ElementId: wire.Id)),
+                                new SnapCandidate(projection, ObjectSnapKind.Nearest, ElementId: wire.Id)),
                             distance,
                             2));
                     }

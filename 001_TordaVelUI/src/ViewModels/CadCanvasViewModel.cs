@@ -16,35 +16,9 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     /// </summary>
     private const double OneFootMeters = 0.3048;
 
-    /// <summary>
-    /// These collaborators are readonly: they can be set only during construction and are never
-    /// reassigned afterwards.
-    /// </summary>
-    private readonly DrawingSnapService snapService;
-    private readonly DrawingSelectionService selectionService;
-    private readonly BuildingModelDocument document;
-    private readonly ICommandHistory commandHistory;
-    private readonly WallEditingService wallEditingService;
-    private readonly WallOpeningPlacementService openingPlacementService;
-    private readonly RoomModel roomModel;
-    private readonly IncrementalDrawingSceneCache sceneCache;
-    private readonly DimensionGenerator dimensionGenerator;
-    private readonly PolygonEditingService polygonEditingService;
-    private readonly WallDerivedFootprintService wallDerivedFootprintService;
-    private readonly PlanarHostRelationshipService planarHostRelationshipService;
-    private readonly ElectricalPlacementService electricalPlacementService;
-    private readonly PlumbingPlacementService plumbingPlacementService;
-    private readonly PlumbingNetworkEditingService plumbingNetworkEditingService;
-    private readonly HvacPlacementService hvacPlacementService;
-    private readonly StructuralSupportRelationshipService structuralSupportRelationshipService;
-    private readonly ISymbolLibraryRepository symbolLibraryRepository;
-    private readonly IToolNotificationService toolNotificationService;
-    private readonly IRoomLabelDialogService roomLabelDialogService;
-    private readonly ILicenseGateService licenseGateService;
-    private readonly IStructuralAnalysisService structuralAnalysisService;
     private IReadOnlyList<DrawingLayer> defaultLayers;
     /// <summary>
-    /// Unlike the services above, these fields are mutable and can be replaced at any time.
+    /// These fields are mutable and can be replaced at any time.
     /// </summary>
     private StructuralOverlayCacheKey structuralOverlayCacheKey;
     private StructuralAnalysisResult structuralOverlayCacheResult;

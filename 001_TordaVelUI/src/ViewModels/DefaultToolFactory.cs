@@ -64,7 +64,7 @@ internal static class DefaultToolFactory
         string createdBy,
         double nominalWidthMeters = DoorDefaultWidthMeters,
         double nominalHeightMeters = DoorDefaultHeightMeters,
-        DoorSwingDirection swingDirection = DoorSwingDirection.LeftHand)
+        DoorSwingDirection swingDirection = DoorSwingDirection.LeftIn)
     {
         ValidatePositive(nominalWidthMeters, nameof(nominalWidthMeters));
         ValidatePositive(nominalHeightMeters, nameof(nominalHeightMeters));
@@ -125,7 +125,7 @@ internal static class DefaultToolFactory
         string createdBy,
         double nominalWidthMeters = DoorDefaultWidthMeters,
         double nominalHeightMeters = DoorDefaultHeightMeters,
-        ArchwayKind kind = ArchwayKind.Arched)
+        ArchwayKind kind = ArchwayKind.Curved)
     {
         ValidatePositive(nominalWidthMeters, nameof(nominalWidthMeters));
         ValidatePositive(nominalHeightMeters, nameof(nominalHeightMeters));
@@ -165,7 +165,7 @@ internal static class DefaultToolFactory
             BaseElevationMeters = 0,
             HeightMeters = 0.2921,
             Assembly = CreateFloorAssembly(),
-            StructuralProperties = new StructuralProperties(IsLoadBearing: true),
+            StructuralProperties = new StructuralProperties(isLoadBearing: true),
             ThermalProperties = new ThermalProperties(3.3),
             FireRating = new FireRating(TimeSpan.FromHours(1), "1 hour"),
             UserMetadata = new UserMetadata(createdBy, now, createdBy, now)
@@ -188,7 +188,7 @@ internal static class DefaultToolFactory
             HeightMeters = 0.3048,
             OverhangMeters = 0.3048,
             Assembly = CreateRoofAssembly(),
-            StructuralProperties = new StructuralProperties(IsLoadBearing: true),
+            StructuralProperties = new StructuralProperties(isLoadBearing: true),
             ThermalProperties = new ThermalProperties(5.0),
             FireRating = new FireRating(TimeSpan.FromHours(1), "1 hour"),
             UserMetadata = new UserMetadata(createdBy, now, createdBy, now)
@@ -210,7 +210,7 @@ internal static class DefaultToolFactory
             BaseElevationMeters = -0.1016,
             HeightMeters = 0.1016,
             Assembly = CreateFoundationAssembly(),
-            StructuralProperties = new StructuralProperties(IsLoadBearing: true),
+            StructuralProperties = new StructuralProperties(isLoadBearing: true),
             ThermalProperties = new ThermalProperties(0.5),
             FireRating = new FireRating(TimeSpan.FromHours(2), "2 hour"),
             UserMetadata = new UserMetadata(createdBy, now, createdBy, now)
@@ -247,7 +247,7 @@ internal static class DefaultToolFactory
             SourceLevelId = sourceLevel.Id,
             TargetLevelId = targetLevel.Id,
             Assembly = CreateVerticalConnectorAssembly(kind),
-            StructuralProperties = new StructuralProperties(IsLoadBearing: kind is VerticalConnectorKind.Stair or VerticalConnectorKind.Elevator),
+            StructuralProperties = new StructuralProperties(isLoadBearing: kind is VerticalConnectorKind.Stair or VerticalConnectorKind.Shaft),
             ThermalProperties = new ThermalProperties(0),
             FireRating = new FireRating(TimeSpan.FromHours(1), "1 hour"),
             UserMetadata = new UserMetadata(createdBy, now, createdBy, now)
@@ -274,7 +274,7 @@ internal static class DefaultToolFactory
             InsertionPoint = insertionPoint,
             RotationRadians = rotationRadians,
             Assembly = CreateCabinetAssembly(),
-            StructuralProperties = new StructuralProperties(IsLoadBearing: false),
+            StructuralProperties = new StructuralProperties(isLoadBearing: false),
             ThermalProperties = new ThermalProperties(0),
             FireRating = new FireRating(TimeSpan.Zero, "Not rated"),
             UserMetadata = new UserMetadata(createdBy, now, createdBy, now)
@@ -300,13 +300,13 @@ internal static class DefaultToolFactory
             Name = "Default framed wall",
             Materials = [studs, plates, sheathing, insulation, interiorFinish, exteriorFinish],
             Layers = [new MaterialLayer(sheathing.Id, Math.Min(SheathingThicknessMeters, thicknessMeters / 2.0))],
-            StructuralComponents = [new StructuralComponent("Studs", studs.Id, QuantityBasis.LinearMeasurement, 1.0, MeasurementUnit.LinearMeter)],
+            StructuralComponents = [new StructuralComponent("Studs", studs.Id, QuantityBasis.LinearLength, 1.0, MeasurementUnit.LinearMeter)],
             Finishes = [
-                new FinishComponent("Interior drywall", interiorFinish.Id, QuantityBasis.Area, 1.0, MeasurementUnit.SquareMeter),
-                new FinishComponent("Exterior siding", exteriorFinish.Id, QuantityBasis.Area, 1.0, MeasurementUnit.SquareMeter)
+                new FinishComponent("Interior drywall", interiorFinish.Id, QuantityBasis.NetArea, 1.0, MeasurementUnit.SquareMeter),
+                new FinishComponent("Exterior siding", exteriorFinish.Id, QuantityBasis.NetArea, 1.0, MeasurementUnit.SquareMeter)
             ],
             Insulation = [new InsulationComponent("Cavity insulation", insulation.Id, Math.Max(0.001, thicknessMeters - SheathingThicknessMeters))],
-            WasteFactors = [new WasteFactorRule(AssemblyComponentKind.LinearMaterial, 0.10), new WasteFactorRule(AssemblyComponentKind.Sheathing, 0.10)],
+            WasteFactors = [new WasteFactorRule(AssemblyComponentKind.Structural, 0.10), new WasteFactorRule(AssemblyComponentKind.Layer, 0.10)],
             CostRules = [
                 new AssemblyCostRule(MeasurementUnit.LinearMeter, studs.UnitCost, 0.85m, studs.Id),
                 new AssemblyCostRule(MeasurementUnit.CubicMeter, 675m, 55m, sheathing.Id),
@@ -330,7 +330,7 @@ internal static class DefaultToolFactory
     }
 
     /// <summary>Creates an assembly for a standard platform floor.</summary>
-    public static FloorAssembly CreateFloorAssembly(FloorSystemType systemType = FloorSystemType.WoodFrame, double joistSpacingMeters = StandardWoodFramingSpacingMeters)
+    public static FloorAssembly CreateFloorAssembly(FloorSystemType systemType = FloorSystemType.WoodFraming, double joistSpacingMeters = StandardWoodFramingSpacingMeters)
     {
         MaterialDefinition subfloor = Material("SHT-SUBFLOOR", "Subfloor sheathing", MaterialUnit.SquareMeter, 8.0m);
         MaterialDefinition fasteners = Material("FST-FLOOR", "Floor fasteners", MaterialUnit.Each, 0.05m);
@@ -350,7 +350,7 @@ internal static class DefaultToolFactory
             Name = $"Default {systemType} floor",
             Materials = [subfloor, fasteners, joists, blocking, posts, adhesive, concrete, rebar],
             Layers = [new MaterialLayer(subfloor.Id, 0.01905)],
-            Fasteners = [new FastenerDefinition("Subfloor fasteners", fasteners.Id, QuantityBasis.Quantity, 18.0)],
+            Fasteners = [new FastenerDefinition("Subfloor fasteners", fasteners.Id, QuantityBasis.NetArea, 18.0)],
             CostRules =
             [
                 new AssemblyCostRule(MeasurementUnit.CubicMeter, 420m, 45m, subfloor.Id),
@@ -372,8 +372,8 @@ internal static class DefaultToolFactory
                 systemType == FloorSystemType.Slab ? 0 : joistSpacingMeters,
                 systemType == FloorSystemType.Slab ? null : blocking.Id,
                 systemType == FloorSystemType.Slab ? 0 : 1.2192,
-                systemType == FloorSystemType.Beam ? posts.Id : null,
-                systemType == FloorSystemType.Beam ? 2 : 0,
+                systemType == FloorSystemType.RaisedFloor ? posts.Id : null,
+                systemType == FloorSystemType.RaisedFloor ? 2 : 0,
                 systemType == FloorSystemType.Slab ? null : adhesive.Id,
                 systemType == FloorSystemType.Slab ? 0 : 0.08,
                 systemType == FloorSystemType.Slab ? concrete.Id : null,
@@ -387,13 +387,13 @@ internal static class DefaultToolFactory
     /// <summary>Creates an assembly for a standard pitched residential roof.</summary>
     public static RoofAssembly CreateRoofAssembly(
         double pitchRisePerRun = StandardRafterPitchRisePerRun,
-        RoofSystemType systemType = RoofSystemType.WoodFramePitched,
+        RoofSystemType systemType = RoofSystemType.Gable,
         double rafterSpacingMeters = 0.4064)
     {
         // The parameter is overwritten before it reaches the specification. Flat or low-slope
         // roofs may have pitch 0, but every other system type is raised to at least 0.001.
         // Negative pitches are clamped in both cases.
-        pitchRisePerRun = systemType == RoofSystemType.FlatOrLowSlope ? Math.Max(0, pitchRisePerRun) : Math.Max(0.001, pitchRisePerRun);
+        pitchRisePerRun = systemType == RoofSystemType.Flat ? Math.Max(0, pitchRisePerRun) : Math.Max(0.001, pitchRisePerRun);
         MaterialDefinition rafters = Material("LBR-RAFTER", "Roof rafters", MaterialUnit.LinearMeter, 2.6m);
         MaterialDefinition sheathing = Material("SHT-ROOF", "Roof sheathing", MaterialUnit.SquareMeter, 8.0m);
         MaterialDefinition underlayment = Material("ROOF-UNDER", "Roof underlayment", MaterialUnit.SquareMeter, 1.4m);
@@ -409,7 +409,7 @@ internal static class DefaultToolFactory
             Name = $"Default {systemType} roof",
             Materials = [rafters, sheathing, underlayment, covering, flashing, fascia, soffit, ventilation, fasteners],
             Layers = [new MaterialLayer(sheathing.Id, SheathingThicknessMeters)],
-            Fasteners = [new FastenerDefinition("Roof fasteners", fasteners.Id, QuantityBasis.Quantity, 20.0)],
+            Fasteners = [new FastenerDefinition("Roof fasteners", fasteners.Id, QuantityBasis.NetArea, 20.0)],
             CostRules =
             [
                 new AssemblyCostRule(MeasurementUnit.LinearMeter, rafters.UnitCost, 1.15m, rafters.Id),
@@ -424,7 +424,7 @@ internal static class DefaultToolFactory
             ],
             RoofSpecification = new RoofAssemblySpecification(
                 systemType,
-                RoofCoveringType.Shingle,
+                RoofCoveringType.Shingles,
                 pitchRisePerRun,
                 rafters.Id,
                 rafterSpacingMeters,
@@ -444,7 +444,7 @@ internal static class DefaultToolFactory
 
     /// <summary>Creates an assembly for a standard concrete foundation.</summary>
     public static FoundationAssembly CreateFoundationAssembly(
-        FoundationSystemType systemType = FoundationSystemType.GradeBeam,
+        FoundationSystemType systemType = FoundationSystemType.Slab,
         double primarySpacingMeters = 1.8288,
         double? pierHorizontalSpacingMeters = null,
         double? pierVerticalSpacingMeters = null,
@@ -531,7 +531,7 @@ internal static class DefaultToolFactory
     }
 
     /// <summary>Creates an assembly for a plumbing fixture.</summary>
-    public static PlumbingAssembly CreatePlumbingAssembly(PlumbingFixtureKind fixtureKind = PlumbingFixtureKind.BathroomFixture)
+    public static PlumbingAssembly CreatePlumbingAssembly(PlumbingFixtureKind fixtureKind = PlumbingFixtureKind.Sink)
     {
         MaterialDefinition pipe = Material("PLB-PIPE", "Plumbing pipe", MaterialUnit.LinearMeter, 2.25m);
         MaterialDefinition fittings = Material("PLB-FITTING", "Plumbing fittings", MaterialUnit.Each, 1.5m);
@@ -619,9 +619,9 @@ internal static class DefaultToolFactory
             Materials = [casework, countertop, hardware],
             Layers = [new MaterialLayer(casework.Id, 0.01905)],
             WasteFactors = [
-                new WasteFactorRule(AssemblyComponentKind.LinearMaterial, 0.12),
-                new WasteFactorRule(AssemblyComponentKind.Sheathing, 0.08),
-                new WasteFactorRule(AssemblyComponentKind.Trim, 0.05)
+                new WasteFactorRule(AssemblyComponentKind.Structural, 0.12),
+                new WasteFactorRule(AssemblyComponentKind.Layer, 0.08),
+                new WasteFactorRule(AssemblyComponentKind.Finish, 0.05)
             ],
             CostRules =
             [
@@ -647,7 +647,7 @@ internal static class DefaultToolFactory
             Name = $"Default {kind}",
             Materials = [material],
             Layers = [new MaterialLayer(material.Id, 0.01905)],
-            StructuralComponents = [new StructuralComponent("Vertical enclosure", material.Id, QuantityBasis.Quantity, 1.0, MeasurementUnit.SquareMeter)],
+            StructuralComponents = [new StructuralComponent("Vertical enclosure", material.Id, QuantityBasis.GrossArea, 1.0, MeasurementUnit.SquareMeter)],
             CostRules = [new AssemblyCostRule(MeasurementUnit.SquareMeter, material.UnitCost, 8.0m, material.Id)]
         };
         return new VerticalConnectorAssembly(definition);

@@ -156,14 +156,14 @@ public sealed class ElectricalPropertyEditorViewModel : ObservableObject
     /// </summary>
     private bool TryLength(string? value, out double meters) =>
         MeasurementInputParser.TryParse(value, units == UnitDisplaySystem.Metric
-            ? DimensionUnitSystem.Metric : DimensionUnitSystem.Imperial, out meters);
+            ? DimensionUnitSystem.Metric : DimensionUnitSystem.Architectural, out meters);
     /// <summary>
     /// The same unit system as TryLength, so values loaded from the element and values typed by the
     /// user are read alike.
     /// </summary>
     private string Format(double meters) =>
         (units == UnitDisplaySystem.Metric ? new DimensionUnitFormat(DimensionUnitSystem.Metric, 16, false)
-            : new DimensionUnitFormat(DimensionUnitSystem.Imperial, 16, false)).Format(meters);
+            : new DimensionUnitFormat(DimensionUnitSystem.Architectural, 16, false)).Format(meters);
     private static bool TryNonNegative(string? text, out double value) =>
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
         && double.IsFinite(value) && value >= 0;

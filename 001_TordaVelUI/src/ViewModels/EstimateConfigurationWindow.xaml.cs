@@ -95,7 +95,7 @@ public sealed class EstimateRateRowViewModel : ObservableObject
         var normalized = displayUnit.Trim().ToLowerInvariant();
         return canonicalUnit switch
         {
-            TordaVel.Materials.MeasurementUnit.Meter when normalized.Contains("ft", StringComparison.Ordinal) || normalized.Contains("foot", StringComparison.Ordinal)
+            TordaVel.Materials.MeasurementUnit.LinearMeter when normalized.Contains("ft", StringComparison.Ordinal) || normalized.Contains("foot", StringComparison.Ordinal)
                 => displayUnitCost * 3.280839895m,
             TordaVel.Materials.MeasurementUnit.SquareMeter when normalized.Contains("ft²", StringComparison.Ordinal) || normalized.Contains("ft2", StringComparison.Ordinal) || normalized.Contains("square foot", StringComparison.Ordinal)
                 => displayUnitCost * 10.763910417m,
@@ -129,7 +129,7 @@ public sealed class EstimateRateRowViewModel : ObservableObject
             case "per m":
             case "per meter":
             case "per metre":
-                unit = TordaVel.Materials.MeasurementUnit.Meter;
+                unit = TordaVel.Materials.MeasurementUnit.LinearMeter;
                 return true;
             case "per m²":
             case "per m2":

@@ -239,10 +239,10 @@ public sealed class EstimateRatesManagerViewModel : ObservableObject
     }
 
     private static EstimateRateRowViewModel NewRateRow()
-        => new(Enum.GetName(QuantityTakeoffCategory.Drainage)!, "each", 0m, "New rate");
+        => new(Enum.GetName(QuantityTakeoffCategory.PlumbingPipe)!, "each", 0m, "New rate");
 
     private static EstimateWasteRowViewModel NewWasteRow()
-        => new(Enum.GetName(QuantityTakeoffCategory.Drainage)!, 0d);
+        => new(Enum.GetName(QuantityTakeoffCategory.PlumbingPipe)!, 0d);
 
     private static EstimateRateSetting ToSetting(EstimateRate rate) => new()
     {
@@ -271,14 +271,14 @@ public sealed class EstimateRatesManagerViewModel : ObservableObject
             return canonicalUnitCost;
         }
 
-        // Under Imperial, a stored LinearFoot cost of 10 is shown as 10 / 3.280839895, about
+        // Under Imperial, a stored LinearMeter cost of 10 is shown as 10 / 3.280839895, about
         // 3.048.
         return parsedUnit switch
         {
-            MeasurementUnit.LinearFoot => canonicalUnitCost / 3.280839895m,
-            MeasurementUnit.SquareFoot => canonicalUnitCost / 10.763910417m,
-            MeasurementUnit.CubicFoot => canonicalUnitCost / 35.314666721m,
-            MeasurementUnit.Pound => canonicalUnitCost / 2.204622622m,
+            MeasurementUnit.LinearMeter => canonicalUnitCost / 3.280839895m,
+            MeasurementUnit.SquareMeter => canonicalUnitCost / 10.763910417m,
+            MeasurementUnit.CubicMeter => canonicalUnitCost / 35.314666721m,
+            MeasurementUnit.Kilogram => canonicalUnitCost / 2.204622622m,
             _ => canonicalUnitCost,
         };
     }
@@ -289,10 +289,10 @@ public sealed class EstimateRatesManagerViewModel : ObservableObject
         return
         [
             new EstimateUnitOption(nameof(MeasurementUnit.Each), "each"),
-            new EstimateUnitOption(nameof(MeasurementUnit.LinearFoot), unitSystem == UnitDisplaySystem.Imperial ? "per ft" : "per m"),
-            new EstimateUnitOption(nameof(MeasurementUnit.SquareFoot), unitSystem == UnitDisplaySystem.Imperial ? "per ft²" : "per m²"),
-            new EstimateUnitOption(nameof(MeasurementUnit.CubicFoot), unitSystem == UnitDisplaySystem.Imperial ? "per ft³" : "per m³"),
-            new EstimateUnitOption(nameof(MeasurementUnit.Pound), unitSystem == UnitDisplaySystem.Imperial ? "per lb" : "per kg"),
+            new EstimateUnitOption(nameof(MeasurementUnit.LinearMeter), unitSystem == UnitDisplaySystem.Imperial ? "per ft" : "per m"),
+            new EstimateUnitOption(nameof(MeasurementUnit.SquareMeter), unitSystem == UnitDisplaySystem.Imperial ? "per ft²" : "per m²"),
+            new EstimateUnitOption(nameof(MeasurementUnit.CubicMeter), unitSystem == UnitDisplaySystem.Imperial ? "per ft³" : "per m³"),
+            new EstimateUnitOption(nameof(MeasurementUnit.Kilogram), unitSystem == UnitDisplaySystem.Imperial ? "per lb" : "per kg"),
         ];
     }
 

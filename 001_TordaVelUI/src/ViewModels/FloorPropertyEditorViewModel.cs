@@ -23,7 +23,7 @@ public sealed class FloorPropertyEditorViewModel : PlanarElementPropertyEditorVi
         SystemType = floor.Specification.SystemType;
         // Slab-on-grade shows a fixed spacing instead of the stored one. The field then still
         // holds a positive value if the user switches to a framed system.
-        JoistSpacing = Format(floor.Specification.SystemType == FloorSystemType.SlabOnGrade
+        JoistSpacing = Format(floor.Specification.SystemType == FloorSystemType.Slab
             ? 0.4064
             : floor.Specification.JoistSpacingMeters);
     }
@@ -153,10 +153,10 @@ public sealed class FoundationPropertyEditorViewModel : PlanarElementPropertyEdi
         LoadCommon(foundation, units);
         SystemType = foundation.Specification.SystemType;
         // Non-pier systems load the anchor bolt spacing into both fields.
-        HorizontalSpacing = Format(foundation.Specification.SystemType == FoundationSystemType.PierSystem
+        HorizontalSpacing = Format(foundation.Specification.SystemType == FoundationSystemType.Pier
             ? foundation.Specification.PierHorizontalSpacingMeters
             : foundation.Specification.AnchorBoltSpacingMeters);
-        VerticalSpacing = Format(foundation.Specification.SystemType == FoundationSystemType.PierSystem
+        VerticalSpacing = Format(foundation.Specification.SystemType == FoundationSystemType.Pier
             ? foundation.Specification.PierVerticalSpacingMeters
             : foundation.Specification.AnchorBoltSpacingMeters);
         // This snaps the stored diameter to the nearest offered width. OrderBy is stable, so a tie

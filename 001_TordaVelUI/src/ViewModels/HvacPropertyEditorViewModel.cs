@@ -61,7 +61,7 @@ public sealed class HvacPropertyEditorViewModel : ObservableObject
         // with a non-empty name.
         hasSystem = element.System is not null;
         systemName = element.System?.Name ?? "System 1";
-        systemKind = element.System?.Kind ?? HvacSystemKind.Modeling;
+        systemKind = element.System?.Kind ?? HvacSystemKind.ForcedAir;
 
         // An element matching no case leaves every editable field empty.
         switch (element)
@@ -223,7 +223,8 @@ public sealed class HvacPropertyEditorViewModel : ObservableObject
                 ElementId,
                 system,
                 new HvacDuctData(AirPath, DuctShape, new HvacAirflowData(flow, pressure ?? 0), IsInsulated),
-                new HvacDuctGeometry(DuctPoints, start, end, DuctShape, width, height, diameter)));
+                new HvacDuctGeometry(DuctPoints, start, end, DuctShape, width, height, diameter),
+                null, null, null, null, null, null));
             Status = "HVAC duct properties applied.";
             return;
         }
@@ -245,11 +246,10 @@ public sealed class HvacPropertyEditorViewModel : ObservableObject
             HvacThermostatData? thermostat = null;
             if (IsRegister)
             {
-                // Return registers are written as constant volume; every other register as
-                // adjustable volume.
+                // Return registers are written as return; every other register as supply.
                 var registerKind = Kind == HvacElementKind.ReturnRegister
-                    ? HvacRegisterKind.ConstantVolume
-                    : HvacRegisterKind.AdjustableVolume;
+                    ? HvacRegisterKind.Return
+                    : HvacRegisterKind.Supply;
                 register = new HvacRegisterData(
                     registerKind,
                     new HvacAirflowData(flow, pressure ?? 0));
@@ -264,10 +264,10 @@ public sealed class HvacPropertyEditorViewModel : ObservableObject
                     return;
                 }
 
-                // Condensers become outdoor units; every other equipment becomes an indoor unit.
+                // Condensers stay condensers; every other equipment becomes an air handler.
                 var equipmentKind = Kind == HvacElementKind.Condenser
-                    ? HvacEquipmentKind.OutdoorUnit
-                    : HvacEquipmentKind.IndoorUnit;
+                    ? HvacEquipmentKind.Condenser
+                    : HvacEquipmentKind.AirHandler;
                 equipment = new HvacEquipmentData(
                     equipmentKind, capacityValue, flow, voltageValue, amperageValue, SupplierSku);
             }
@@ -286,7 +286,8 @@ public sealed class HvacPropertyEditorViewModel : ObservableObject
                 equipment,
                 thermostat,
                 null,
-                new HvacDeviceGeometry(DeviceCenter, width, depth, elevation, height, degrees)));
+                new HvacDeviceGeometry(DeviceCenter, width, depth, elevation, height, degrees),
+                null));
             Status = "HVAC device properties applied.";
             return;
         }
@@ -352,18 +353,18 @@ public sealed class HvacPropertyEditorViewModel : ObservableObject
     private bool TryLength(string value, out double meters) =>
         MeasurementInputParser.TryParse(
             value,
-            units == UnitDisplaySystem.Imperial ? DimensionUnitSystem.ImperialFractional : DimensionUnitSystem.Metric,
+            units == UnitDisplaySystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric,
             out meters);
 
     private bool TrySignedLength(string value, out double meters) =>
         MeasurementInputParser.TryParseSigned(
             value,
-            units == UnitDisplaySystem.Imperial ? DimensionUnitSystem.ImperialFractional : DimensionUnitSystem.Metric,
+            units == UnitDisplaySystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric,
             out meters);
 
     private string Format(double meters) =>
         new DimensionUnitFormat(
-            units == UnitDisplaySystem.Imperial ? DimensionUnitSystem.ImperialFractional : DimensionUnitSystem.Metric,
+            units == UnitDisplaySystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric,
             16,
             false).Format(meters);
 

@@ -175,7 +175,7 @@ public sealed class LevelManagerViewModel : ObservableObject, IDisposable
         LevelNumber = (Levels.Select(level => level.LevelNumber).DefaultIfEmpty(0).Max() + 1).ToString(CultureInfo.InvariantCulture);
         Elevation = (Levels.Select(level => level.TopElevationMeters).DefaultIfEmpty(0).Max()).ToString("0.###", CultureInfo.InvariantCulture);
         // Written to three decimals, matching the "0.###" format that Load uses.
-        FloorToFloorHeight = "3.048"; DefaultWallHeight = "2.743"; DefaultCeilingHeight = "2.438"; LevelType = BuildingLevelType.Typical;
+        FloorToFloorHeight = "3.048"; DefaultWallHeight = "2.743"; DefaultCeilingHeight = "2.438"; LevelType = BuildingLevelType.Standard;
         Status = "Enter the new level properties and choose Save.";
     }
 
@@ -238,7 +238,7 @@ public sealed class LevelManagerViewModel : ObservableObject, IDisposable
     /// Zero is rejected.
     /// </summary>
     private static bool TryPositive(string value, out double result) => TryNumber(value, out result) && result > 0d;
-    private static BuildingLevel DefaultLevel() => new(Guid.NewGuid(), "Level 1", "L1", 1, 0, 3.048, 2.7432, 2.4384, 0, BuildingLevelType.Typical);
+    private static BuildingLevel DefaultLevel() => new(Guid.NewGuid(), "Level 1", "L1", 1, 0, 3.048, 2.7432, 2.4384, 0, BuildingLevelType.Standard);
     /// <summary>
     /// Keeps the id so that ReplaceLevel updates the same level; only DisplayOrder changes.
     /// </summary>

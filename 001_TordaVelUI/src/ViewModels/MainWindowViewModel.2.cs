@@ -375,7 +375,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 analysisResultsService.Show("Project Save Failed", ex.ToString());
             }
         });
-        // Opening a chosen file passes adoptProjectPath false, while LoadLastProjectCommand passes
+        // Opening a chosen file passes isLastProject false, while LoadLastProjectCommand passes
         // true. The two also differ in the error title.
         LoadProjectCommand = new AsyncRelayCommand(async () =>
         {
@@ -388,7 +388,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
             // ConfigureAwait(true) resumes on the UI thread, which the load needs because it
             // updates bound state afterwards.
-            await LoadProjectFromPathAsync(path, "Project Load Failed", adoptProjectPath: false).ConfigureAwait(true);
+            await LoadProjectFromPathAsync(path, "Project Load Failed", isLastProject: false).ConfigureAwait(true);
         });
         LoadLastProjectCommand = new AsyncRelayCommand(async () =>
         {
@@ -404,7 +404,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 return;
             }
 
-            await LoadProjectFromPathAsync(path, "Load Last Project Failed", adoptProjectPath: true).ConfigureAwait(true);
+            await LoadProjectFromPathAsync(path, "Load Last Project Failed", isLastProject: true).ConfigureAwait(true);
         });
         SetImperialUnitsCommand = new RelayCommand(() => SetUnitDisplaySystem(UnitDisplaySystem.Imperial));
         SetMetricUnitsCommand = new RelayCommand(() => SetUnitDisplaySystem(UnitDisplaySystem.Metric));
@@ -953,9 +953,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
         });
         ActivateLicenseCommand = new AsyncRelayCommand(ActivateLicenseAsync);
-        // A manual refresh asks for the consistency check, which is passed as verifyConsistency
+        // A manual refresh forces the online check, which is passed as force
         // true.
-        RefreshLicenseStatusCommand = new AsyncRelayCommand(() => RefreshOnlineLicenseStatusAsync(verifyConsistency: true));
+        RefreshLicenseStatusCommand = new AsyncRelayCommand(() => RefreshOnlineLicenseStatusAsync(force: true));
         ShowLicenseDetailsCommand = new AsyncRelayCommand(ShowLicenseDetailsAsync);
         DeactivateLicenseCommand = new AsyncRelayCommand(DeactivateLicenseAsync);
         OpenLicenseSettingsCommand = new AsyncRelayCommand(async () =>

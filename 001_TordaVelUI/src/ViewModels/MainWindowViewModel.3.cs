@@ -3,13 +3,8 @@ using TordaVel.Core.Configuration;
 using TordaVel.Drawing;
 using TordaVel.BuildingModel;
 using TordaVel.Estimating;
-using TordaVel.Estimating.CutList;
 using TordaVel.Materials;
-using TordaVel.Persistence.Backup;
 using TordaVel.Persistence.Projects;
-using TordaVel.Reporting.QuantityTakeoffCsv;
-using TordaVel.Reporting.ConstructionReports;
-using TordaVel.UI.Dialogs;
 using TordaVel.UI.Services;
 using TordaVel.Licensing;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using TordaVel.BuildingModel;
 using TordaVel.Core.Configuration;
 using TordaVel.Estimating;
@@ -5,7 +6,6 @@ using TordaVel.Materials;
 using TordaVel.Persistence;
 using TordaVel.Reporting;
 using TordaVel.Reporting.Blueprints;
-using TordaVel.UI.Commands;
 using TordaVel.UI.Services;
 using TordaVel.Validation;
 using TordaVel.Persistence.Projects;
@@ -108,7 +108,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// All three formats share one timestamp suffix, so the files from one export differ only by
-    /// extension, as in baseName-yyyyMMdd-HHmmss.html and .csv. WriteAllBytes overwrites, so two
+    /// extension, as in baseName-yyyyMMdd-HHmmss.pdf and .csv. WriteAllBytes overwrites, so two
     /// exports with the same base name in the same second replace the earlier files.
     /// </summary>
     private IReadOnlyList<string> ExportWorkbook(IReportExportService reportExportService, ReportWorkbook workbook, string baseName)
@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Directory.CreateDirectory(paths.ExportsDirectory);
         string suffix = DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss");
         List<string> exportedFiles = [];
-        foreach (ReportExportFormat format in new[] { ReportExportFormat.Html, ReportExportFormat.Csv, ReportExportFormat.Binary })
+        foreach (ReportExportFormat format in new[] { ReportExportFormat.Pdf, ReportExportFormat.Csv, ReportExportFormat.Excel })
         {
             ReportExportResult result = reportExportService.Export(workbook, format);
             string filePath = Path.Combine(paths.ExportsDirectory, $"{baseName}-{suffix}{result.FileExtension}");
@@ -210,36 +210,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Directory.CreateDirectory(Path.GetDirectoryName(path) ?? paths.ExportsDirectory);
             // FileMode.Create truncates an existing file at the chosen path.
             await using FileStream stream = new(path, FileMode.Create, FileAccess.Write, FileShare.None, 8192, useAsync: true);
-            await supplierCsvSerializer.WriteSupplierMappingsAsync(stream, ReadSupplierMappingExportsAsync()).ConfigureAwait(true);
+            await supplierCsvSerializer.WriteSupplierMappingsAsync(stream, ReadAllMasterSupplierMappingsAsync()).ConfigureAwait(true);
             Status = "Supplier mappings exported: " + path;
         }
         catch (Exception exception) when (exception is IOException or InvalidOperationException or ArgumentException)
         {
             Status = "Supplier mapping export failed: " + exception.Message;
             analysisResultsService.Show("Supplier Mapping Export Failed", exception.Message);
-        }
-    }
-
-    /// <summary>
-    /// The sequence is lazy, so repository queries interleave with the CSV writer's output.
-    /// Suppliers come in repository order and their mappings are sorted by SKU, ignoring case.
-    /// Mappings whose master material no longer exists are left out without notice.
-    /// </summary>
-    private async IAsyncEnumerable<SupplierMaterialMappingExport> ReadSupplierMappingExportsAsync()
-    {
-        foreach (SupplierDefinition supplier in await supplierRepository.ListAsync().ConfigureAwait(false))
-        {
-            IReadOnlyList<SupplierMaterialMapping> mappings = await supplierMappingRepository.ListBySupplierAsync(supplier.SupplierId).ConfigureAwait(false);
-            foreach (SupplierMaterialMapping mapping in mappings.OrderBy(mapping => mapping.SupplierSku, StringComparer.OrdinalIgnoreCase))
-            {
-                MasterMaterialDefinition? material = await masterMaterialRepository.FindAsync(mapping.MasterMaterialId).ConfigureAwait(false);
-                if (material is null)
-                {
-                    continue;
-                }
-
-                yield return new SupplierMaterialMappingExport(supplier, mapping, material);
-            }
         }
     }
 

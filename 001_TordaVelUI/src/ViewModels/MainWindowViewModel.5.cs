@@ -3,7 +3,6 @@ using TordaVel.Core.Configuration;
 using TordaVel.Estimating;
 using TordaVel.Licensing;
 using TordaVel.Materials;
-using TordaVel.UI.Commands;
 using TordaVel.UI.Services;
 using TordaVel.Validation;
 using System.Globalization;
@@ -89,10 +88,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // possible score is 1 + 20 + 20 + 30 = 71.
         var score = 1;
         if (text.Contains(cabinet.Parameters.Type.ToString(), StringComparison.OrdinalIgnoreCase)) score += 20;
-        // A sink cabinet whose text says "sink" also matches the type-name check above, so it
-        // earns 40 from these two lines.
-        if (cabinet.Parameters.Type == CabinetType.Sink && text.Contains("sink", StringComparison.OrdinalIgnoreCase)) score += 20;
-        if (cabinet.Parameters.Type == CabinetType.Drawer && text.Contains("drawer", StringComparison.OrdinalIgnoreCase)) score += 20;
+        // A sink-base cabinet whose text says "sink" earns 20 here, on top of any type-name match
+        // above.
+        if (cabinet.Parameters.Type == CabinetType.SinkBase && text.Contains("sink", StringComparison.OrdinalIgnoreCase)) score += 20;
+        if (cabinet.Parameters.Type == CabinetType.DrawerBase && text.Contains("drawer", StringComparison.OrdinalIgnoreCase)) score += 20;
         // The tolerance is 0.0254 m (one inch). The parsed-text width is tried only when the
         // master width is missing or outside this tolerance, and it scores 5 less.
         if (candidate.Master.WidthMeters is { } width && Math.Abs(width - cabinet.WidthMeters) <= 0.0254) score += 30;

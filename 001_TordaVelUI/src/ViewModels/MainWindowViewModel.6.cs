@@ -1,4 +1,4 @@
-using TordaVel.BuildingModel; using TordaVel.Core.Configuration; using TordaVel.Drawing; using TordaVel.Estimating; using TordaVel.Licensing; using TordaVel.Materials; using TordaVel.Persistence; using TordaVel.Reporting; using TordaVel.ThreeD; using TordaVel.UI.Panels; using TordaVel.UI.Services; using TordaVel.Validation;
+using TordaVel.BuildingModel; using TordaVel.Core.Configuration; using TordaVel.Drawing; using TordaVel.Estimating; using TordaVel.Licensing; using TordaVel.Materials; using TordaVel.Persistence; using TordaVel.Reporting; using TordaVel.ThreeD; using TordaVel.UI.Services; using TordaVel.Validation;
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Printing; using System.Threading; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls.Primitives; using System.Windows.Documents; using System.Windows.Media;
@@ -20,7 +20,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Nodes are sorted by their displayed label. Only the tributary area follows the chosen
         // units; a null area prints "n/a". Labels longer than 36 characters are not cut, so those
         // rows lose column alignment.
-        string nodes=result.LoadPathNodes.Count==0?"No structural load-path nodes were generated.":string.Join(Environment.NewLine,result.LoadPathNodes.OrderBy(node=>ElementLabel(elementMap,node.ElementId),StringComparer.OrdinalIgnoreCase).Select(node=>{var tributary=node.TributaryAreaSquareMeters is {}area?ConvertQuantity(area,MeasurementUnit.Square,units):((double value,string unit)?)null;return $"{ElementLabel(elementMap,node.ElementId),-36}  Role: {node.MemberRole,-20}  "+(tributary is {}value?$"Tributary area: {value.value:0.###} {value.unit}":"Tributary area: n/a");}));
+        string nodes=result.LoadPathNodes.Count==0?"No structural load-path nodes were generated.":string.Join(Environment.NewLine,result.LoadPathNodes.OrderBy(node=>ElementLabel(elementMap,node.ElementId),StringComparer.OrdinalIgnoreCase).Select(node=>{var tributary=node.TributaryAreaSquareMeters is {}area?ConvertQuantity(area,MeasurementUnit.SquareMeter,units):((double Quantity,string Unit)?)null;return $"{ElementLabel(elementMap,node.ElementId),-36}  Role: {node.MemberRole,-20}  "+(tributary is {}value?$"Tributary area: {value.Quantity:0.###} {value.Unit}":"Tributary area: n/a");}));
         // Connections keep the result's order. An endpoint id not found among the nodes prints as
         // the raw GUID. Transferred load is always shown in kN, whatever the unit system.
         string connections=result.LoadPathConnections.Count==0?"No documented load-path connections were generated.":string.Join(Environment.NewLine,result.LoadPathConnections.Select(connection=>{string from=nodeMap.TryGetValue(connection.FromNodeId,out LoadPathNode? fromNode)?ElementLabel(elementMap,fromNode.ElementId):connection.FromNodeId.ToString("D");string to=nodeMap.TryGetValue(connection.ToNodeId,out LoadPathNode? toNode)?ElementLabel(elementMap,toNode.ElementId):connection.ToNodeId.ToString("D");string load=connection.TransferredLoadKilonewtons is {}transferred?$"{transferred:0.###} kN":"n/a";return $"{from} -> {to}  Kind: {connection.Kind}  Transferred gravity load: {load}";}));
@@ -46,7 +46,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // Only Metric selects metric formatting; every other UnitDisplaySystem value falls through
         // to imperial.
-        DimensionUnitFormat format=units==UnitDisplaySystem.Metric?new DimensionUnitFormat(DimensionUnitSystem.Metric,16):new DimensionUnitFormat(DimensionUnitSystem.Imperial,16);
+        DimensionUnitFormat format=units==UnitDisplaySystem.Metric?new DimensionUnitFormat(DimensionUnitSystem.Metric,16):new DimensionUnitFormat(DimensionUnitSystem.Architectural,16);
         // There is no empty-list message here, so an empty Systems list leaves this section blank.
         // Design flow stays in L/s in both unit systems.
         string systems=string.Join(Environment.NewLine,report.Systems.Select(system=>$"{system.System,-12} Pipes: {system.PipeCount,3}  Fixtures: {system.ConnectedFixtureCount,3}  "+$"Length: {format.Format(system.TotalLengthMeters),-14}  "+$"Design flow: {system.TotalDesignFlowLitersPerSecond:0.###} L/s  "+$"Open ends: {system.OpenEndpointCount}"));
@@ -60,7 +60,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
     private static string HvacAnalysisDetails(HvacSystemAnalysisReport report,UnitDisplaySystem units)
     {
-        DimensionUnitFormat format=units==UnitDisplaySystem.Metric?new DimensionUnitFormat(DimensionUnitSystem.Metric,16):new DimensionUnitFormat(DimensionUnitSystem.Imperial,16);
+        DimensionUnitFormat format=units==UnitDisplaySystem.Metric?new DimensionUnitFormat(DimensionUnitSystem.Metric,16):new DimensionUnitFormat(DimensionUnitSystem.Architectural,16);
         // A null SystemKind prints "Unassigned". Airflow values are always CFM, even in metric
         // mode.
         string systems=report.Systems.Count==0?"No HVAC systems or elements found.":string.Join(Environment.NewLine,report.Systems.Select(system=>$"{system.SystemName,-20} Type: {system.SystemKind?.ToString()??"Unassigned",-12}  "+$"Ducts: {system.DuctCount,3}  Registers: {system.RegisterCount,3}  Equipment: {system.EquipmentCount,3}  "+$"Zones: {system.ZoneCount,3}  Length: {format.Format(system.TotalDuctLengthMeters),-14}  "+$"Supply: {system.SupplyAirflowCfm:0.#} CFM  Return: {system.ReturnAirflowCfm:0.#} CFM  "+$"Equipment: {system.EquipmentAirflowCapacityCfm:0.#} CFM  Open ends: {system.OpenDuctEndpointCount}"));
@@ -73,7 +73,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // The waste percent is waste divided by base, forced to 0 when base is zero or negative to
         // avoid dividing by zero. For example, base 100 and waste 12 shows "12.0%" under P1. The
         // total is printed from TotalQuantity as given, not recomputed as base plus waste.
-        return string.Join(Environment.NewLine,report.Lines.OrderBy(line=>line.Category).ThenBy(line=>line.MaterialSku).Select(line=>{var baseQuantity=ConvertQuantity(line.BaseQuantity,line.Unit,units);var waste=ConvertQuantity(line.WasteQuantity,line.Unit,units);var total=ConvertQuantity(line.TotalQuantity,line.Unit,units);double percent=line.BaseQuantity<=0?0:line.WasteQuantity/line.BaseQuantity;return $"{line.Category,-18} {line.MaterialSku}{Environment.NewLine}  Base quantity:  {baseQuantity.value:0.###} {baseQuantity.unit}{Environment.NewLine}  Waste:          {waste.value:0.###} {waste.unit} ({percent:P1}){Environment.NewLine}  Total required: {total.value:0.###} {total.unit}{Environment.NewLine}  Material cost:  {FormatCurrency(line.TotalCost,line.CurrencyCode)}{Environment.NewLine}  {line.Description}";}));
+        return string.Join(Environment.NewLine,report.Lines.OrderBy(line=>line.Category).ThenBy(line=>line.MaterialSku).Select(line=>{var baseQuantity=ConvertQuantity(line.BaseQuantity,line.Unit,units);var waste=ConvertQuantity(line.WasteQuantity,line.Unit,units);var total=ConvertQuantity(line.TotalQuantity,line.Unit,units);double percent=line.BaseQuantity<=0?0:line.WasteQuantity/line.BaseQuantity;return $"{line.Category,-18} {line.MaterialSku}{Environment.NewLine}  Base quantity:  {baseQuantity.Quantity:0.###} {baseQuantity.Unit}{Environment.NewLine}  Waste:          {waste.Quantity:0.###} {waste.Unit} ({percent:P1}){Environment.NewLine}  Total required: {total.Quantity:0.###} {total.Unit}{Environment.NewLine}  Material cost:  {FormatCurrency(line.TotalCost,line.CurrencyCode)}{Environment.NewLine}  {line.Description}";}));
     }
     private static string CostDetails(IEnumerable<BuildingElement> elements,decimal total,string currency)
     {
@@ -120,7 +120,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         var format = units == UnitDisplaySystem.Metric
             ? new DimensionUnitFormat(DimensionUnitSystem.Metric, 16)
-            : new DimensionUnitFormat(DimensionUnitSystem.Imperial, 16);
+            : new DimensionUnitFormat(DimensionUnitSystem.Architectural, 16);
         // Cabinet lines keep the report's order and show width before depth.
         var lines = report.Lines.Count == 0
             ? "No placed cabinets were found."

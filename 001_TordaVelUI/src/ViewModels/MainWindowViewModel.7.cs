@@ -75,9 +75,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             // Lumber demand is a length and every other kind is an area, which decides the
             // conversion applied.
-            var unit = material.MaterialKind == CutOptimizationMaterialKind.Lumber
-                ? MeasurementUnit.Length
-                : MeasurementUnit.Area;
+            var unit = material.MaterialKind == CutOptimizationMaterialKind.LinearStock
+                ? MeasurementUnit.LinearMeter
+                : MeasurementUnit.SquareMeter;
             var required = ConvertQuantity(material.RequiredQuantity, unit, units);
             var purchased = ConvertQuantity(material.PurchasedQuantity, unit, units);
             var waste = ConvertQuantity(material.WasteQuantity, unit, units);
@@ -101,18 +101,18 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return units == UnitDisplaySystem.Metric
             ? (value, unit switch
             {
-                MeasurementUnit.Length => "m",
-                MeasurementUnit.Area => "m^2",
-                MeasurementUnit.Volume => "m^3",
-                MeasurementUnit.Mass => "kg",
+                MeasurementUnit.LinearMeter => "m",
+                MeasurementUnit.SquareMeter => "m^2",
+                MeasurementUnit.CubicMeter => "m^3",
+                MeasurementUnit.Kilogram => "kg",
                 _ => "each"
             })
             : unit switch
             {
-                MeasurementUnit.Length => (value * 3.280839895, "ft"),
-                MeasurementUnit.Area => (value * 10.763910417, "ft^2"),
-                MeasurementUnit.Volume => (value * 35.314666721, "ft^3"),
-                MeasurementUnit.Mass => (value * 2.204622622, "lb"),
+                MeasurementUnit.LinearMeter => (value * 3.280839895, "ft"),
+                MeasurementUnit.SquareMeter => (value * 10.763910417, "ft^2"),
+                MeasurementUnit.CubicMeter => (value * 35.314666721, "ft^3"),
+                MeasurementUnit.Kilogram => (value * 2.204622622, "lb"),
                 _ => (value, "each")
             };
     }
@@ -149,7 +149,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             });
 
         // Validation distances are in metres; present them with the architectural feet-and-inches formatter.
-        var formatter = new DimensionUnitFormat(DimensionUnitSystem.Imperial, 16, false);
+        var formatter = new DimensionUnitFormat(DimensionUnitSystem.Architectural, 16, false);
         // The lookahead converts a metre value only when m is followed by punctuation, a space, an
         // x or the end, so mm and words starting with m are left alone.
         return System.Text.RegularExpressions.Regex.Replace(

@@ -12,7 +12,6 @@ using TordaVel.Reporting.Blueprints;
 using TordaVel.UI.Services;
 using TordaVel.Validation;
 using Microsoft.Extensions.Logging;
-using UiResources = TordaVel.UI.Resources;
 using ItemCollection = System.Windows.Controls.ItemCollection;
 
 namespace TordaVel.UI.ViewModels;

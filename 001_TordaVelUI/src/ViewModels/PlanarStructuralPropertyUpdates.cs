@@ -151,14 +151,14 @@ public abstract class PlanarElementPropertyEditorViewModel : ObservableObject
             value,
             UnitSystem == UnitDisplaySystem.Metric
                 ? Drawing.DimensionUnitSystem.Metric
-                : Drawing.DimensionUnitSystem.Imperial,
+                : Drawing.DimensionUnitSystem.Architectural,
             out meters);
 
     protected string Format(double meters) =>
         new Drawing.DimensionUnitFormat(
             UnitSystem == UnitDisplaySystem.Metric
                 ? Drawing.DimensionUnitSystem.Metric
-                : Drawing.DimensionUnitSystem.Imperial).Format(meters);
+                : Drawing.DimensionUnitSystem.Architectural).Format(meters);
 
     private void Apply()
     {

@@ -146,15 +146,15 @@ public sealed class PlumbingPropertyEditorViewModel : ObservableObject
     /// Any display system other than Metric is parsed as Imperial.
     /// </summary>
     private bool TryLength(string value, out double meters) => MeasurementInputParser.TryParse(value,
-        units == UnitDisplaySystem.Metric ? DimensionUnitSystem.Metric : DimensionUnitSystem.Imperial, out meters);
+        units == UnitDisplaySystem.Metric ? DimensionUnitSystem.Metric : DimensionUnitSystem.Architectural, out meters);
     private bool TrySignedLength(string value, out double meters) => MeasurementInputParser.TryParseSigned(value,
-        units == UnitDisplaySystem.Metric ? DimensionUnitSystem.Metric : DimensionUnitSystem.Imperial, out meters);
+        units == UnitDisplaySystem.Metric ? DimensionUnitSystem.Metric : DimensionUnitSystem.Architectural, out meters);
     /// <summary>
     /// Sixteen decimal places keep nearly full double precision in the text, so lengths are not
     /// rounded for display.
     /// </summary>
     private string Format(double meters) => (units == UnitDisplaySystem.Metric
-        ? new DimensionUnitFormat(DimensionUnitSystem.Metric, decimalPlaces: 16) : new DimensionUnitFormat(DimensionUnitSystem.Imperial, decimalPlaces: 16)).Format(meters);
+        ? new DimensionUnitFormat(DimensionUnitSystem.Metric, fractionalInchDenominator: 16) : new DimensionUnitFormat(DimensionUnitSystem.Architectural, fractionalInchDenominator: 16)).Format(meters);
     /// <summary>
     /// Shows at most three decimals, for example 1.23456 becomes "1.235" and 2.0 becomes "2".
     /// Applying without an edit writes back the rounded value.

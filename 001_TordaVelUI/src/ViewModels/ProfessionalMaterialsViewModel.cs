@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
@@ -977,8 +978,8 @@ public sealed class ProfessionalMaterialsViewModel : ObservableObject
         MasterMaterialType,
         MasterUnit,
         coverage: null,
-        widthInches: null,
-        lengthInches: null,
+        widthMeters: null,
+        lengthMeters: null,
         wasteFactor: ParseRequiredDouble(MasterWasteFactor, nameof(MasterWasteFactor)),
         rValue: ParseOptionalDouble(MasterRValue, nameof(MasterRValue)),
         fireRating: MasterFireRating,
@@ -1049,7 +1050,7 @@ public sealed class ProfessionalMaterialsViewModel : ObservableObject
         MasterRValue = string.Empty;
         MasterFireRating = string.Empty;
         MasterUseLocation = MaterialUseLocation.Interior;
-        MasterMoistureResistance = MoistureResistanceClass.None;
+        MasterMoistureResistance = MoistureResistanceClass.Unspecified;
         MasterColor = string.Empty;
         MasterFinish = string.Empty;
         MasterManufacturer = string.Empty;

@@ -56,7 +56,7 @@ public sealed class VerticalConnectorPropertyEditorViewModel : ObservableObject
         // Only the unit system differs between the two formats; the other arguments are the same.
         spanFormat = unitSystem == UnitDisplaySystem.Metric
             ? new DimensionUnitFormat(DimensionUnitSystem.Metric, 16, false)
-            : new DimensionUnitFormat(DimensionUnitSystem.Imperial, 16, false);
+            : new DimensionUnitFormat(DimensionUnitSystem.Architectural, 16, false);
         ApplyCommand = new RelayCommand(Apply);
     }
 

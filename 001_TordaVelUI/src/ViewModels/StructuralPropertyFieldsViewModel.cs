@@ -288,7 +288,7 @@ public sealed class StructuralPropertyFieldsViewModel : ObservableObject
 
         // Typed measurements are read in the same unit system used to display them.
         var system = UnitSystem == UnitDisplaySystem.Imperial
-            ? DimensionUnitSystem.Imperial
+            ? DimensionUnitSystem.Architectural
             : DimensionUnitSystem.Metric;
         // Zero is rejected as well as unparsable text, so a measurement must be strictly positive.
         if (!MeasurementInputParser.TryParse(value, system, out var parsed) || parsed <= 0d)
@@ -345,7 +345,7 @@ public sealed class StructuralPropertyFieldsViewModel : ObservableObject
     {
         var format = new DimensionUnitFormat(
             UnitSystem == UnitDisplaySystem.Imperial
-                ? DimensionUnitSystem.Imperial
+                ? DimensionUnitSystem.Architectural
                 : DimensionUnitSystem.Metric,
             16,
             false);

@@ -49,15 +49,15 @@ public static class StructuralPropertyUpdateApplier
                     "User defined repeated member spacing",
                     EstimateSpanLength(element),
                     update.StructuralRole,
-                    MemberSpacingMeters: spacing,
-                    Source: StructuralDataSource.PartialInput)
+                    spacingMeters: spacing,
+                    source: StructuralDataSource.UserDefined)
             };
         }
 
-        // Loads, supports, load path and notes carry over. The source is marked as partial input.
+        // Loads, supports, load path and notes carry over. The source is marked as user defined.
         var newAnalysisData = new StructuralAnalysisData(
             update.StructuralRole,
-            StructuralDataSource.PartialInput,
+            StructuralDataSource.UserDefined,
             analysisData.Loads,
             analysisData.Supports,
             spans,
@@ -103,7 +103,7 @@ public static class StructuralPropertyUpdateApplier
         }
 
         element.SetCustomProperty(
-            new CustomProperty(name, value.Trim(), PropertyDataType.Text, PropertySet: "Pset_StructuralMember"),
+            new CustomProperty(name, value.Trim(), PropertyDataType.Text, propertySet: "Pset_StructuralMember"),
             modifiedBy);
     }
 

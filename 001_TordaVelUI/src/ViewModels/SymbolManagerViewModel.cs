@@ -179,7 +179,7 @@ public sealed class SymbolManagerViewModel : ObservableObject
                 Category = string.IsNullOrWhiteSpace(ImportCategory) ? "User Symbols" : ImportCategory.Trim(),
                 WidthMeters = ParseOptionalPositive(ImportWidthMeters, nameof(ImportWidthMeters)),
                 DepthMeters = ParseOptionalPositive(ImportDepthMeters, nameof(ImportDepthMeters)),
-                InsertionAnchor = PointAnchor.BoundsCenter
+                InsertionAnchor = PointAnchor.Center
             };
             var symbol = await svgImportService.ImportAsync(path, options).ConfigureAwait(true);
             await repository.UpsertAsync(symbol).ConfigureAwait(true);
@@ -210,7 +210,7 @@ public sealed class SymbolManagerViewModel : ObservableObject
                 Category = string.IsNullOrWhiteSpace(ImportCategory) ? "User Symbols" : ImportCategory.Trim(),
                 WidthMeters = ParseOptionalPositive(ImportWidthMeters, nameof(ImportWidthMeters)),
                 DepthMeters = ParseOptionalPositive(ImportDepthMeters, nameof(ImportDepthMeters)),
-                InsertionAnchor = PointAnchor.BoundsCenter
+                InsertionAnchor = PointAnchor.Center
             };
             var symbol = await dxfImportService.ImportAsync(path, options).ConfigureAwait(true);
             await repository.UpsertAsync(symbol).ConfigureAwait(true);
@@ -414,7 +414,7 @@ public sealed class SymbolManagerViewModel : ObservableObject
                 Category = category,
                 WidthMeters = widthMeters,
                 DepthMeters = depthMeters,
-                InsertionAnchor = PointAnchor.BoundsCenter
+                InsertionAnchor = PointAnchor.Center
             };
             return await svgImportService.ImportAsync(path, options).ConfigureAwait(true);
         }
@@ -426,7 +426,7 @@ public sealed class SymbolManagerViewModel : ObservableObject
                 Category = category,
                 WidthMeters = widthMeters,
                 DepthMeters = depthMeters,
-                InsertionAnchor = PointAnchor.BoundsCenter
+                InsertionAnchor = PointAnchor.Center
             };
             return await dxfImportService.ImportAsync(path, options).ConfigureAwait(true);
         }

@@ -149,13 +149,13 @@ public sealed class SymbolPropertyEditorViewModel : ObservableObject
 
     private bool TryParseLength(string value, out double meters)
     {
-        return MeasurementInputParser.TryParse(value, unitSystem == UnitDisplaySystem.English ? DimensionUnitSystem.English : DimensionUnitSystem.Metric, out meters);
+        return MeasurementInputParser.TryParse(value, unitSystem == UnitDisplaySystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric, out meters);
     }
 
     private bool TryParseSignedLength(string value, out double meters)
     {
         // Any unit system other than English is parsed as Metric.
-        return MeasurementInputParser.TryParseSigned(value, unitSystem == UnitDisplaySystem.English ? DimensionUnitSystem.English : DimensionUnitSystem.Metric, out meters);
+        return MeasurementInputParser.TryParseSigned(value, unitSystem == UnitDisplaySystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric, out meters);
     }
 
     /// <summary>
@@ -173,7 +173,7 @@ public sealed class SymbolPropertyEditorViewModel : ObservableObject
     /// </summary>
     private string Format(double meters)
     {
-        var system = unitSystem == UnitDisplaySystem.English ? DimensionUnitSystem.English : DimensionUnitSystem.Metric;
+        var system = unitSystem == UnitDisplaySystem.Imperial ? DimensionUnitSystem.Architectural : DimensionUnitSystem.Metric;
         return new DimensionUnitFormat(system, 16).Format(meters);
     }
 }

@@ -73,9 +73,9 @@ public sealed class TitleBlockManagerViewModel : ObservableObject
             OnPropertyChanged(nameof(ApprovalRegionSummary));
             if (value is not null)
             {
-                foreach (var field in value.Fields)
+                foreach (var @field in value.Fields)
                 {
-                    Fields.Add(new TitleBlockFieldEditorViewModel(field));
+                    Fields.Add(new TitleBlockFieldEditorViewModel(@field));
                 }
 
                 // Example: 3 fields and a 40 × 25.5 region give "3 positioned field(s). Approval

@@ -94,7 +94,7 @@ public sealed class CsvSupplierMaterialSerializer : ISupplierMaterialCsvSerializ
 
         /// <summary>
         /// The input is matched after NormalizeUnit, so "Sq. Ft." and "SQFT" both land on
-        /// SquareFoot. Metric and imperial spellings share a member, for example "m2" with "sqft".
+        /// SquareMeter. Metric and imperial spellings share a member, for example "m2" with "sqft".
         /// An empty or missing unit becomes Each.
         /// </summary>
         private static MaterialUnit ParseMaterialUnit(string input)
@@ -105,23 +105,23 @@ public sealed class CsvSupplierMaterialSerializer : ISupplierMaterialCsvSerializ
                 "each" or "ea" or "piece" or "pieces" or "box" or "bag" or "" =>
                     MaterialUnit.Each,
                 "pack" or "bundle" or "package" or "bundles" =>
-                    MaterialUnit.Pack,
+                    MaterialUnit.Package,
                 "roll" =>
                     MaterialUnit.Roll,
                 "sheet" =>
                     MaterialUnit.Sheet,
                 "foot" or "feet" or "ft" or "meter" or "metre" or "linearmeter" or "linearmetre" or "linearfoot" or "linearfeet" or "m" =>
-                    MaterialUnit.LinearFoot,
+                    MaterialUnit.LinearMeter,
                 "sqft" or "m2" or "sqm" or "ft2" or "squaremeter" or "squaremetre" or "squarefoot" or "squarefeet" =>
-                    MaterialUnit.SquareFoot,
+                    MaterialUnit.SquareMeter,
                 "cuft" or "m3" or "ft3" or "cum" or "yd3" or "cubicmeter" or "cubicmetre" or "cubicyards" or "cubicfoot" or "cubicfeet" or "cubicyard" =>
-                    MaterialUnit.CubicFoot,
+                    MaterialUnit.CubicMeter,
                 "tons" or "kg" or "lb" or "pound" or "pounds" or "lbs" or "ton" or "kilograms" or "kilogram" =>
-                    MaterialUnit.Pound,
+                    MaterialUnit.Kilogram,
                 "gals" or "liter" or "litre" or "usgal" or "gallon" or "usgals" or "gal" or "gallons" or "usgallons" or "usgallon" or "l" =>
-                    MaterialUnit.Gallon,
+                    MaterialUnit.Liter,
                 _ when normalized.Contains("gallon", StringComparison.Ordinal) || normalized.Contains("gal", StringComparison.Ordinal) =>
-                    MaterialUnit.Gallon,
+                    MaterialUnit.Liter,
                 _ when Enum.TryParse<MaterialUnit>(input, ignoreCase: true, out var namedUnit) => namedUnit,
                 _ => throw new FormatException($"Unit '{input}' is not supported.")
             };
@@ -136,36 +136,36 @@ public sealed class CsvSupplierMaterialSerializer : ISupplierMaterialCsvSerializ
         {
             var normalized = NormalizeUnit(input);
             // When the CoverageUnit text is blank, the kind is derived from the material unit. For
-            // example, Unit "sq ft" with an empty CoverageUnit gives SquareFoot and so Area; Each,
-            // Pack, Roll, Sheet and Gallon all give Count.
+            // example, Unit "sq ft" with an empty CoverageUnit gives SquareMeter and so SquareMeter; Each,
+            // Package, Roll, Sheet and Liter all give Each.
             if (string.IsNullOrWhiteSpace(normalized))
             {
                 return materialUnit switch
                 {
-                    MaterialUnit.LinearFoot => MeasurementUnit.Length,
-                    MaterialUnit.SquareFoot => MeasurementUnit.Area,
-                    MaterialUnit.CubicFoot => MeasurementUnit.Volume,
-                    MaterialUnit.Pound => MeasurementUnit.Weight,
-                    _ => MeasurementUnit.Count
+                    MaterialUnit.LinearMeter => MeasurementUnit.LinearMeter,
+                    MaterialUnit.SquareMeter => MeasurementUnit.SquareMeter,
+                    MaterialUnit.CubicMeter => MeasurementUnit.CubicMeter,
+                    MaterialUnit.Kilogram => MeasurementUnit.Kilogram,
+                    _ => MeasurementUnit.Each
                 };
             }
 
             return normalized switch
             {
                 "each" or "pack" or "roll" or "ea" or "piece" or "sheet" or "pieces" or "bundle" or "box" or "bag" or "package" or "bundles" =>
-                    MeasurementUnit.Count,
+                    MeasurementUnit.Each,
                 "foot" or "feet" or "ft" or "meter" or "metre" or "linearmeter" or "linearmetre" or "linearfoot" or "linearfeet" or "m" =>
-                    MeasurementUnit.Length,
+                    MeasurementUnit.LinearMeter,
                 "sqft" or "m2" or "sqm" or "ft2" or "squaremeter" or "squaremetre" or "squarefoot" or "squarefeet" =>
-                    MeasurementUnit.Area,
+                    MeasurementUnit.SquareMeter,
                 "cuft" or "m3" or "ft3" or "cum" or "yd3" or "cubicmeter" or "cubicmetre" or "cubicyards" or "cubicfoot" or "cubicfeet" or "cubicyard" =>
-                    MeasurementUnit.Volume,
+                    MeasurementUnit.CubicMeter,
                 "tons" or "kg" or "lb" or "pound" or "pounds" or "lbs" or "ton" or "kilograms" or "kilogram" =>
-                    MeasurementUnit.Weight,
+                    MeasurementUnit.Kilogram,
                 "gals" or "liter" or "litre" or "usgal" or "gallon" or "usgals" or "gal" or "gallons" or "usgallons" or "usgallon" or "l" =>
-                    MeasurementUnit.Count,
+                    MeasurementUnit.Each,
                 _ when normalized.Contains("gallon", StringComparison.Ordinal) || normalized.Contains("gal", StringComparison.Ordinal) =>
-                    MeasurementUnit.Count,
+                    MeasurementUnit.Each,
                 _ when Enum.TryParse<MeasurementUnit>(input, ignoreCase: true, out var namedUnit) => namedUnit,
                 _ => throw new FormatException($"CoverageUnit '{input}' is not supported.")
             };
@@ -188,7 +188,7 @@ public sealed class CsvSupplierMaterialSerializer : ISupplierMaterialCsvSerializ
             if (double.TryParse(input.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var numeric) && numeric > 0)
             {
                 // The coverage unit text is appended so ConvertQuantity can see its spelling. For
-                // example, "100" with CoverageUnit "sqft" becomes "100 sqft", gives Area and
+                // example, "100" with CoverageUnit "sqft" becomes "100 sqft", gives SquareMeter and
                 // returns 100 × 0.09290304 = 9.290304. With "m2" it stays 100.
                 return ConvertQuantity(numeric, input + " " + coverageUnitText, coverageUnit);
             }
@@ -218,7 +218,7 @@ public sealed class CsvSupplierMaterialSerializer : ISupplierMaterialCsvSerializ
 
             // For lengths in feet, the last number is taken as the length. For example, "Bundle of
             // 10 x 8 ft" gives [10, 8], so 8 × 0.3048 = 2.4384.
-            if (coverageUnit == MeasurementUnit.Length &&
+            if (coverageUnit == MeasurementUnit.LinearMeter &&
                 (normalized.Contains("linear", StringComparison.Ordinal) ||
                  normalized.Contains("ft", StringComparison.Ordinal) ||
                  normalized.Contains("foot", StringComparison.Ordinal) ||
@@ -229,7 +229,7 @@ public sealed class CsvSupplierMaterialSerializer : ISupplierMaterialCsvSerializ
 
             // For areas, the last number is likewise taken. For example, "Box of 12, covers 24 sq
             // ft" gives [12, 24], so 24 × 0.09290304 = 2.22967296.
-            if (coverageUnit == MeasurementUnit.Area &&
+            if (coverageUnit == MeasurementUnit.SquareMeter &&
                 (normalized.Contains("sq", StringComparison.Ordinal) ||
                  normalized.Contains("square", StringComparison.Ordinal)))
             {
@@ -250,20 +250,20 @@ public sealed class CsvSupplierMaterialSerializer : ISupplierMaterialCsvSerializ
             var normalized = sourceText.ToLowerInvariant();
             return unit switch
             {
-                MeasurementUnit.Length when normalized.Contains("ft", StringComparison.Ordinal) ||
+                MeasurementUnit.LinearMeter when normalized.Contains("ft", StringComparison.Ordinal) ||
                     normalized.Contains("foot", StringComparison.Ordinal) ||
                     normalized.Contains("feet", StringComparison.Ordinal) => value * 0.3048,
-                MeasurementUnit.Area when normalized.Contains("sq", StringComparison.Ordinal) &&
+                MeasurementUnit.SquareMeter when normalized.Contains("sq", StringComparison.Ordinal) &&
                     (normalized.Contains("ft", StringComparison.Ordinal) ||
                      normalized.Contains("foot", StringComparison.Ordinal) ||
                      normalized.Contains("feet", StringComparison.Ordinal)) => value * 0.09290304,
-                MeasurementUnit.Volume when normalized.Contains("yard", StringComparison.Ordinal) || normalized.Contains("yd", StringComparison.Ordinal) => value * 0.764554857984,
-                MeasurementUnit.Volume when normalized.Contains("cuft", StringComparison.Ordinal) ||
+                MeasurementUnit.CubicMeter when normalized.Contains("yard", StringComparison.Ordinal) || normalized.Contains("yd", StringComparison.Ordinal) => value * 0.764554857984,
+                MeasurementUnit.CubicMeter when normalized.Contains("cuft", StringComparison.Ordinal) ||
                      normalized.Contains("ft3", StringComparison.Ordinal) ||
                      (normalized.Contains("cubic", StringComparison.Ordinal) && normalized.Contains("ft", StringComparison.Ordinal)) ||
                      normalized.Contains("cubic foot", StringComparison.Ordinal) ||
                      normalized.Contains("cubic feet", StringComparison.Ordinal) => value * 0.028316846592,
-                MeasurementUnit.Weight when normalized.Contains("lb", StringComparison.Ordinal) ||
+                MeasurementUnit.Kilogram when normalized.Contains("lb", StringComparison.Ordinal) ||
                     normalized.Contains("pound", StringComparison.Ordinal) => value * 0.45359237,
                 _ => value
             };

@@ -836,7 +836,7 @@ public sealed class ProjectDocumentRestorer
         return property is not null
             && Enum.TryParse(property.Value, ignoreCase: true, out ArchwayKind kind)
                 ? kind
-                : ArchwayKind.Standard;
+                : ArchwayKind.Square;
     }
 
     /// <summary>
@@ -894,7 +894,7 @@ public sealed class ProjectDocumentRestorer
             property => property.Name == "VerticalConnectorKind")?.Value;
         return Enum.TryParse(value, out VerticalConnectorKind kind)
             ? kind
-            : TordaVel.BuildingModel.VerticalConnectorKind.Stairs;
+            : TordaVel.BuildingModel.VerticalConnectorKind.Stair;
     }
 
     /// <summary>

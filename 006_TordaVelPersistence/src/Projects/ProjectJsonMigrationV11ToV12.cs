@@ -36,7 +36,7 @@ public sealed class ProjectJsonMigrationV11ToV12 : IProjectJsonMigration
         {
             levels.Add(Level(FoundationLevelId, "Foundation", "FND", -1, foundationElevation, height, -1, BuildingLevelType.Foundation));
         }
-        levels.Add(Level(LevelOneId, "Level 1", "L1", 1, 0.0, height, 0, BuildingLevelType.Level));
+        levels.Add(Level(LevelOneId, "Level 1", "L1", 1, 0.0, height, 0, BuildingLevelType.Standard));
         if (hasRoof)
         {
             levels.Add(Level(RoofLevelId, "Roof", "RF", 2, roofElevation, height, 1, BuildingLevelType.Roof));

@@ -141,7 +141,7 @@ public sealed class ProjectJsonPersistenceService : IProjectJsonPersistenceServi
                 elements.OfType<FoundationElement>().Min(element => element.Geometry.BaseElevationMeters),
                 interval, -1, BuildingLevelType.Foundation));
         levels.Add(DefaultLevel(ProjectJsonMigrationV11ToV12.LevelOneId, "Level 1", "L1", 1, 0, interval, 0,
-            BuildingLevelType.Level));
+            BuildingLevelType.Standard));
         if (elements.Any(element => element is RoofElement))
             levels.Add(DefaultLevel(ProjectJsonMigrationV11ToV12.RoofLevelId, "Roof", "RF", 2,
                 elements.OfType<RoofElement>().Min(element => element.Geometry.BaseElevationMeters),
@@ -170,7 +170,7 @@ public sealed class ProjectJsonPersistenceService : IProjectJsonPersistenceServi
                 ? throw new InvalidOperationException($"Element '{element.Id}' references unknown level '{assigned}'.")
                 : assigned;
         var requestedType = element is FoundationElement ? BuildingLevelType.Foundation :
-            element is RoofElement ? BuildingLevelType.Roof : BuildingLevelType.Level;
+            element is RoofElement ? BuildingLevelType.Roof : BuildingLevelType.Standard;
         return levels.First(level => level.LevelType == requestedType).Id;
     }
 }

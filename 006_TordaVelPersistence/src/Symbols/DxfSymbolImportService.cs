@@ -46,20 +46,20 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
             properties["SourcePath"] = sourcePath;
 
         return new SymbolDefinition(
-            CatalogItemId: Guid.NewGuid(),
-            Name: options.Name,
-            Category: options.Category,
-            DefaultSizeMeters: new SymbolDimensions(
+            Guid.NewGuid(),
+            options.Name,
+            options.Category,
+            new SymbolDimensions(
                 normalized.WidthMeters,
                 normalized.DepthMeters,
-                SymbolDefinitionUnit.Meters),
-            DefaultInsertionAnchor: AnchorPoint(
+                SymbolDefinitionUnit.Meter),
+            AnchorPoint(
                 normalized.WidthMeters,
                 normalized.DepthMeters,
                 options.InsertionAnchor),
-            VectorPrimitives: normalized.Primitives,
-            Source: new SymbolSourceInfo("DXF", sourcePath),
-            Properties: properties);
+            normalized.Primitives,
+            new SymbolSourceInfo("DXF", sourcePath),
+            properties);
     }
 
     private static void AddEntity(
@@ -71,7 +71,7 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
         int recursionDepth)
     {
         string layer = Layer(entity);
-        var style = new SymbolPrimitiveStyle("#FFFFFFFF", StrokeWidthMeters: DefaultStrokeMeters);
+        var style = new SymbolPrimitiveStyle("#FFFFFFFF", strokeThicknessMeters: DefaultStrokeMeters);
         switch (entity.Type)
         {
             case "LINE":
@@ -89,7 +89,7 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
                         [center],
                         layer,
                         style,
-                        RadiusMeters: circleRadius));
+                        radiusMeters: circleRadius));
                 break;
             case "ARC":
                 Point2D[] arcPoints = ArcPoints(entity, unitScale).Select(transform.Apply).ToArray();
@@ -111,7 +111,7 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
                         [transform.Apply(Point(entity, 10, 20, unitScale))],
                         layer,
                         style,
-                        Text: text));
+                        text: text));
                 break;
             case "INSERT":
                 ExpandInsert(entity, document, unitScale, transform, primitives, recursionDepth);
@@ -277,7 +277,7 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
 
     private static Point2D AnchorPoint(double width, double depth, PointAnchor anchor) => anchor switch
     {
-        PointAnchor.Bottom => new Point2D(width / 2, depth),
+        PointAnchor.BottomCenter => new Point2D(width / 2, depth),
         PointAnchor.TopLeft => new Point2D(0, 0),
         PointAnchor.BottomLeft => new Point2D(0, depth),
         _ => new Point2D(width / 2, depth / 2)

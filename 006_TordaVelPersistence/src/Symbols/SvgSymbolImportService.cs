@@ -83,7 +83,7 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
             Guid.NewGuid(),
             options.Name,
             options.Category,
-            new SymbolDimensions(coordinateSystem.WidthMeters, coordinateSystem.DepthMeters, SymbolDefinitionUnit.Meters),
+            new SymbolDimensions(coordinateSystem.WidthMeters, coordinateSystem.DepthMeters, SymbolDefinitionUnit.Meter),
             coordinateSystem.AnchorPoint(options.InsertionAnchor),
             primitives,
             new SymbolSourceInfo("SVG", sourcePath, null),
@@ -267,7 +267,7 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
             layer,
             Style(element, coordinateSystem),
             widthMeters: Math.Abs(max.X - min.X),
-            depthMeters: Math.Abs(max.Y - min.Y)));
+            heightMeters: Math.Abs(max.Y - min.Y)));
     }
 
     /// <summary>
@@ -786,13 +786,13 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
 
         /// <summary>
         /// Anchors lie in the symbol's metre frame, with y growing downward from the top-left
-        /// corner, so Bottom is the middle of the lower edge; any other enum value throws.
+        /// corner, so BottomCenter is the middle of the lower edge; any other enum value throws.
         /// </summary>
         public Point2D AnchorPoint(PointAnchor anchor)
             => anchor switch
             {
                 PointAnchor.Center => new Point2D(WidthMeters / 2.0, DepthMeters / 2.0),
-                PointAnchor.Bottom => new Point2D(WidthMeters / 2.0, DepthMeters),
+                PointAnchor.BottomCenter => new Point2D(WidthMeters / 2.0, DepthMeters),
                 PointAnchor.TopLeft => new Point2D(0, 0),
                 PointAnchor.BottomLeft => new Point2D(0, DepthMeters),
                 _ => throw new ArgumentOutOfRangeException(nameof(anchor))

@@ -5,8 +5,6 @@
  * revision must touch at least one requested sheet. The first check that fails throws an
  * ArgumentException naming the offending parameter.
  */
-using TordaVel.Reporting.PdfSets;
-
 namespace TordaVel.Reporting.Blueprints;
 
 public sealed class BlueprintIssueControlService : IBlueprintIssueControlService

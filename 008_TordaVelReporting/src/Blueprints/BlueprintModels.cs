@@ -70,10 +70,10 @@ public sealed record DrawingViewport
         }
 
         LevelId = levelId;
-        // The pattern binds tighter than &&, so this requires settings only for the front
-        // interior, front exterior and side interior kinds. Other kinds may leave them null.
-        if (viewKind is BlueprintViewKind.FrontInterior or BlueprintViewKind.FrontExterior or
-                BlueprintViewKind.SideInterior &&
+        // The pattern binds tighter than &&, so this requires settings only for the elevation,
+        // section and detail kinds. Other kinds may leave them null.
+        if (viewKind is BlueprintViewKind.Elevation or BlueprintViewKind.Section or
+                BlueprintViewKind.Detail &&
             orthographicSettings is null)
         {
             throw new ArgumentException(

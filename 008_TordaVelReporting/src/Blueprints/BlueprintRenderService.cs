@@ -19,7 +19,7 @@ namespace TordaVel.Reporting.Blueprints;
 public sealed class BlueprintRenderService : IBlueprintRenderService
 {
     /// <summary>
-    /// Used by RenderViewport for floor, reflected ceiling and roof plans; it supplies lines only.
+    /// Used by RenderViewport for floor, foundation and roof plans; it supplies lines only.
     /// </summary>
     private readonly IFloorPlanProjectionService floorPlanProjectionService;
     /// <summary>
@@ -91,10 +91,10 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
             commands.Add(new BlueprintRectangleCommand(viewport.SheetBounds, printStyle.Lines[BlueprintLineRole.SecondarySurface]));
             RenderViewport(request.Elements, viewport, printStyle, commands);
             // The `is ... or ... or ...` pattern binds as one pattern, so this reads as
-            // ShowGridAxes && (the view is a floor, reflected ceiling or roof plan); elevations
+            // ShowGridAxes && (the view is a floor, foundation or roof plan); elevations
             // and other views never get grid lines.
             if (viewport.ShowGridAxes && viewport.ViewKind is BlueprintViewKind.FloorPlan
-                or BlueprintViewKind.ReflectedCeilingPlan or BlueprintViewKind.RoofPlan)
+                or BlueprintViewKind.FoundationPlan or BlueprintViewKind.RoofPlan)
             {
                 RenderStructuralGrid(request.Document.StructuralGrid, viewport, printStyle, commands);
             }
@@ -168,7 +168,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                             4d),
                         2.5,
                         style.Color,
-                        wrap: false));
+                        AllowMultipleLines: false));
                     // Description text starts 9 mm in, leaving 1.5 mm after the circle. Its width
                     // is clamped to at least 1 mm, so a 40 mm box gives 31 mm and a 6 mm box gives
                     // 1 mm instead of a negative width.
@@ -190,7 +190,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                         tag.Bounds,
                         2.5,
                         style.Color,
-                        wrap: false));
+                        AllowMultipleLines: false));
                     break;
 
                 // Circle is centred in the bounds with radius half the shorter side, so it fits
@@ -246,12 +246,12 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                 new SheetPoint(x, cloud.Bounds.YMillimeters),
                 radius,
                 style,
-                clipBounds: cloud.Bounds));
+                ClipBounds: cloud.Bounds));
             commands.Add(new BlueprintCircleCommand(
                 new SheetPoint(x, cloud.Bounds.BottomMillimeters),
                 radius,
                 style,
-                clipBounds: cloud.Bounds));
+                ClipBounds: cloud.Bounds));
             x += radius * 2d;
         }
 
@@ -265,12 +265,12 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                 new SheetPoint(cloud.Bounds.XMillimeters, y),
                 radius,
                 style,
-                clipBounds: cloud.Bounds));
+                ClipBounds: cloud.Bounds));
             commands.Add(new BlueprintCircleCommand(
                 new SheetPoint(cloud.Bounds.RightMillimeters, y),
                 radius,
                 style,
-                clipBounds: cloud.Bounds));
+                ClipBounds: cloud.Bounds));
             y += radius * 2d;
         }
 
@@ -317,7 +317,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
             scaleBar.Bounds,
             2d,
             style.Color,
-            wrap: false));
+            AllowMultipleLines: false));
     }
 
     /// <summary>
@@ -402,7 +402,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                         rowHeight),
                     2d,
                     style.Color,
-                    wrap: false));
+                    AllowMultipleLines: false));
             commands.Add(new BlueprintTextCommand(
                 schedule.Title,
                 new SheetRectangle(
@@ -412,7 +412,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                     rowHeight),
                 2.8,
                 style.Color,
-                wrap: false));
+                AllowMultipleLines: false));
             // Headers fill row 1, and data row r fills row r+2 below the title and header rows.
             for (int column = 0; column < schedule.Columns.Count; column++)
             {
@@ -504,7 +504,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                 4d),
             2.5d,
             PrintColor.Black,
-            wrap: false));
+            AllowMultipleLines: false));
     }
 
     private static void RenderGridSpacingDimensions(
@@ -560,7 +560,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                         4d),
                     2d,
                     printStyle.Lines[BlueprintLineRole.Dimension].Color,
-                    wrap: false));
+                    AllowMultipleLines: false));
             }
         }
     }
@@ -571,7 +571,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
     /// </summary>
     private static string FormatDistance(double meters, GridDimensionUnit unit)
     {
-        if (unit is GridDimensionUnit.Meters)
+        if (unit is GridDimensionUnit.Metric)
         {
             return $"{meters:0.###} m";
         }
@@ -620,7 +620,7 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
         // Plan views take line work from the floor plan service and carry no projected texts;
         // every other view kind gets both lines and texts from the orthographic service.
         if (viewport.ViewKind is BlueprintViewKind.FloorPlan
-            or BlueprintViewKind.ReflectedCeilingPlan
+            or BlueprintViewKind.FoundationPlan
             or BlueprintViewKind.RoofPlan)
         {
             lines = floorPlanProjectionService.Project(elements, viewport).Lines;
@@ -656,13 +656,13 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                     4d),
                 2d,
                 printStyle.Lines[text.Role].Color,
-                wrap: false,
-                clipBounds: viewport.SheetBounds));
+                AllowMultipleLines: false,
+                ClipBounds: viewport.SheetBounds));
         }
         // Same pattern binding as the grid test: the arrow requires ShowNorthArrow and a plan view
         // kind.
         if (viewport.ShowNorthArrow && viewport.ViewKind is BlueprintViewKind.FloorPlan
-            or BlueprintViewKind.ReflectedCeilingPlan
+            or BlueprintViewKind.FoundationPlan
             or BlueprintViewKind.RoofPlan)
         {
             RenderNorthArrow(viewport, printStyle.Lines[BlueprintLineRole.Annotation], commands);
@@ -680,8 +680,8 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
                     5d),
                 2.5d,
                 PrintColor.Black,
-                wrap: false,
-                clipBounds: viewport.SheetBounds));
+                AllowMultipleLines: false,
+                ClipBounds: viewport.SheetBounds));
         }
     }
 
@@ -751,8 +751,8 @@ public sealed class BlueprintRenderService : IBlueprintRenderService
             new SheetRectangle(origin.XMillimeters - 3d, origin.YMillimeters + 1d, 6d, 4d),
             2.5d,
             PrintColor.Black,
-            wrap: false,
-            clipBounds: viewport.SheetBounds));
+            AllowMultipleLines: false,
+            ClipBounds: viewport.SheetBounds));
     }
 
 }

@@ -3,11 +3,14 @@
  * infinities at construction, and the rectangle also requires a positive width and height, so
  * every instance holds usable geometry.
  */
+using System.Text.Json.Serialization;
+
 namespace TordaVel.Reporting.Blueprints;
 
 /// <summary>A finite location on a sheet measured in millimetres.</summary>
 public readonly record struct SheetPoint
 {
+    [JsonConstructor]
     public SheetPoint(double xMillimeters, double yMillimeters)
     {
         RequireFinite(xMillimeters, nameof(xMillimeters));

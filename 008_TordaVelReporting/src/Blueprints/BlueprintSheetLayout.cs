@@ -8,10 +8,6 @@
  */
 namespace TordaVel.Reporting.Blueprints;
 
-public enum SheetStandard { AnsiA, AnsiB, AnsiC, AnsiD, AnsiE, ArchA, ArchB, ArchC, ArchD, ArchE,
-    IsoA4, IsoA3, IsoA2, IsoA1, IsoA0, Custom }
-public enum SheetOrientation { Portrait, Landscape }
-
 public sealed record SheetSize
 {
     public SheetSize(

@@ -39,7 +39,7 @@ public sealed record BlueprintTextCommand(
     SheetRectangle Bounds,
     double TextHeightMillimeters,
     PrintColor Color,
-    bool AllowMultipleLines,
+    bool AllowMultipleLines = true,
     SheetRectangle? ClipBounds = null)
     : BlueprintVectorCommand(ClipBounds);
 

@@ -48,7 +48,6 @@ public enum BlueprintViewKind { FloorPlan, FoundationPlan, RoofPlan, Elevation, 
 public enum BlueprintReferenceKind { Elevation, Section, Detail }
 public enum DrawingIssueStatus { Preliminary, Permit, Bid, Construction, AsBuilt }
 public enum BlueprintScheduleKind { Room, Door, Window, Material }
-public enum BlueprintPreflightSeverity { Information, Warning, Error }
 public enum BlueprintExportFormat { Pdf }
 public enum OrthographicViewDirection { North, South, East, West }
 public enum PrintOutputMode { Monochrome, Grayscale, Color }

@@ -21,12 +21,12 @@ public sealed class FloorPlanProjectionService : IFloorPlanProjectionService
         ArgumentNullException.ThrowIfNull(elements);
         ArgumentNullException.ThrowIfNull(viewport);
 
-        // Only floor, electrical and plumbing plan kinds are accepted; any other view kind is
+        // Only floor, foundation and roof plan kinds are accepted; any other view kind is
         // rejected before any element is read.
         if (viewport.ViewKind is not (
             BlueprintViewKind.FloorPlan or
-            BlueprintViewKind.ElectricalPlan or
-            BlueprintViewKind.PlumbingPlan))
+            BlueprintViewKind.FoundationPlan or
+            BlueprintViewKind.RoofPlan))
         {
             throw new ArgumentException("The viewport is not a plan view.", nameof(viewport));
         }
@@ -102,8 +102,8 @@ public sealed class FloorPlanProjectionService : IFloorPlanProjectionService
         var vertices = door.Geometry.Footprint.Vertices;
         var along = (vertices[1] - vertices[0]).Normalize();
         var across = along.PerpendicularCounterClockwise();
-        var rightHandedDirection = door.SwingDirection is DoorSwingDirection.LeftToRight or DoorSwingDirection.RightUpward;
-        var hingeStart = door.SwingDirection is DoorSwingDirection.RightToLeft or DoorSwingDirection.RightUpward;
+        var rightHandedDirection = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.RightIn;
+        var hingeStart = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.LeftOut;
         var radius = door.Width;
         // The hinge sits half the door width from the centre along the axis, and the closed leaf
         // reaches back across the opening; for example, width 0.9, centre (0, 0), axis (1, 0) and
@@ -182,8 +182,8 @@ public sealed class FloorPlanProjectionService : IFloorPlanProjectionService
         ElectricalElementKind.Outlet => BlueprintLineRole.ElectricalOutlet,
         ElectricalElementKind.LightSwitch => BlueprintLineRole.ElectricalLightSwitch,
         ElectricalElementKind.LightFixture => BlueprintLineRole.ElectricalLightFixture,
-        ElectricalElementKind.FanFixture => BlueprintLineRole.ElectricalFanFixture,
-        ElectricalElementKind.ElectricalPanel => BlueprintLineRole.ElectricalPanel,
+        ElectricalElementKind.CeilingFanFixture => BlueprintLineRole.ElectricalFanFixture,
+        ElectricalElementKind.BreakerPanel => BlueprintLineRole.ElectricalPanel,
         _ => throw new ArgumentOutOfRangeException(nameof(device))
     };
 

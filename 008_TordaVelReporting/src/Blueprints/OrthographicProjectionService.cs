@@ -81,8 +81,8 @@ public sealed class OrthographicProjectionService : IOrthographicProjectionServi
                 PlumbingPipe plumbing => PlumbingRole(plumbing.System.SystemKind),
                 PlumbingFixture => BlueprintLineRole.PlumbingFixture,
                 _ => viewport.ViewKind == BlueprintViewKind.Section
-                    ? BlueprintLineRole.CutBoundary
-                    : BlueprintLineRole.VisibleBoundary
+                    ? BlueprintLineRole.CutObject
+                    : BlueprintLineRole.VisibleObject
             };
             var bounds = ProjectBounds(element, settings.Direction);
             AddRectangle(lines, bounds, role, element.Id, Layer(element));
@@ -251,8 +251,8 @@ public sealed class OrthographicProjectionService : IOrthographicProjectionServi
         ElectricalElementKind.Outlet => BlueprintLineRole.ElectricalOutlet,
         ElectricalElementKind.LightSwitch => BlueprintLineRole.ElectricalLightSwitch,
         ElectricalElementKind.LightFixture => BlueprintLineRole.ElectricalLightFixture,
-        ElectricalElementKind.FanFixture => BlueprintLineRole.ElectricalFanFixture,
-        ElectricalElementKind.ElectricalPanel => BlueprintLineRole.ElectricalPanel,
+        ElectricalElementKind.CeilingFanFixture => BlueprintLineRole.ElectricalFanFixture,
+        ElectricalElementKind.BreakerPanel => BlueprintLineRole.ElectricalPanel,
         _ => throw new ArgumentOutOfRangeException(nameof(element))
     };
 

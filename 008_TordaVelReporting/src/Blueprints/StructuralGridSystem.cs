@@ -8,18 +8,6 @@ namespace TordaVel.Reporting.Blueprints;
 
 using System.Collections.ObjectModel;
 
-public enum GridAxisDirection
-{
-    North,
-    East
-}
-
-public enum GridDimensionUnit
-{
-    Metric,
-    Imperial
-}
-
 public sealed record GridAxis
 {
     /// <summary>

@@ -1,0 +1,102 @@
+using TordaVel.BuildingModel;
+using TordaVel.Geometry;
+using TordaVel.Persistence.Symbols;
+
+namespace TordaVel.Tests.Persistence;
+
+public sealed class SymbolTests
+{
+    private const string Svg =
+        "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"800mm\" height=\"400mm\" viewBox=\"0 0 200 100\">" +
+        "<g id=\"Casework\"><rect x=\"0\" y=\"0\" width=\"200\" height=\"100\"/></g>" +
+        "<circle cx=\"100\" cy=\"50\" r=\"20\"/></svg>";
+
+    // A 1000 x 500 mm box of lines and a circle of radius 100 mm on layer "Fixtures".
+    private const string Dxf =
+        "0\nSECTION\n2\nHEADER\n9\n$INSUNITS\n70\n4\n0\nENDSEC\n" +
+        "0\nSECTION\n2\nENTITIES\n" +
+        "0\nLINE\n8\nOutline\n10\n0\n20\n0\n11\n1000\n21\n0\n" +
+        "0\nLINE\n8\nOutline\n10\n1000\n20\n0\n11\n1000\n21\n500\n" +
+        "0\nCIRCLE\n8\nFixtures\n10\n500\n20\n250\n40\n100\n" +
+        "0\nENDSEC\n0\nEOF\n";
+
+    [Fact]
+    public async Task SvgFileIsImportedInMeters()
+    {
+        using var host = new PersistenceTestHost();
+        var path = Path.Combine(host.Paths.RootDirectory, "sink.svg");
+        await File.WriteAllTextAsync(path, Svg);
+
+        var symbol = await new SvgSymbolImportService().ImportAsync(path, new SvgSymbolImportOptions
+        {
+            Name = "Sink", Category = "Plumbing", InsertionAnchor = PointAnchor.BottomCenter
+        });
+
+        Assert.Equal((0.8, 0.4), (symbol.Dimensions.WidthMeters, symbol.Dimensions.DepthMeters));
+        Assert.Equal(new Point2D(0.4, 0.4), symbol.InsertionPoint);
+        Assert.Equal([SymbolPrimitiveKind.Polygon, SymbolPrimitiveKind.Circle], symbol.Primitives.Select(primitive => primitive.Kind));
+        Assert.Equal("Casework", symbol.Primitives[0].Layer);
+        Assert.Equal(("SVG", path), (symbol.Properties["SourceFormat"], symbol.Properties["SourcePath"]));
+    }
+
+    [Fact]
+    public async Task DxfFileIsImportedInMeters()
+    {
+        using var host = new PersistenceTestHost();
+        var path = Path.Combine(host.Paths.RootDirectory, "vanity.dxf");
+        await File.WriteAllTextAsync(path, Dxf);
+
+        var symbol = await new DxfSymbolImportService().ImportAsync(path, new DxfSymbolImportOptions { Name = "Vanity", Category = "Cabinets" });
+
+        Assert.Equal(1.0, symbol.Dimensions.WidthMeters, 9);
+        Assert.Equal(0.5, symbol.Dimensions.DepthMeters, 9);
+        var circle = Assert.Single(symbol.Primitives, primitive => primitive.Kind == SymbolPrimitiveKind.Circle);
+        Assert.Equal(("Fixtures", 0.1), (circle.Layer, Math.Round(circle.RadiusMeters, 9)));
+        Assert.Equal("DXF", symbol.Source.SourceFormat);
+    }
+
+    [Fact]
+    public void DxfWithoutDrawableEntitiesIsRejected()
+    {
+        Assert.Throws<InvalidDataException>(() => new DxfSymbolImportService().ImportString(
+            "0\nSECTION\n2\nENTITIES\n0\nENDSEC\n0\nEOF\n", new DxfSymbolImportOptions { Name = "Empty", Category = "None" }));
+    }
+
+    [Fact]
+    public async Task SymbolLibraryListsSearchesUpsertsAndDeletes()
+    {
+        using var host = new PersistenceTestHost();
+        var library = new JsonSymbolLibraryRepository(host.Paths);
+        var importer = new SvgSymbolImportService();
+        var sink = importer.ImportString(Svg, new SvgSymbolImportOptions { Name = "Sink", Category = "Plumbing" });
+        var desk = importer.ImportString(Svg, new SvgSymbolImportOptions { Name = "Desk", Category = "Furniture" });
+        await library.UpsertAsync(sink);
+        await library.UpsertAsync(desk);
+        await library.UpsertAsync(new SymbolDefinition(
+            sink.Id, "Kitchen sink", sink.Category, sink.Dimensions, sink.InsertionPoint, sink.Primitives, sink.Source, sink.Properties));
+
+        var reopened = new JsonSymbolLibraryRepository(host.Paths);
+        Assert.Equal(2, (await reopened.ListAsync()).Count);
+        Assert.Equal("Kitchen sink", Assert.Single(await reopened.SearchAsync(new SymbolSearchCriteria { Category = "plumbing" })).Name);
+        Assert.Equal(sink.Primitives.Count, (await reopened.FindAsync(sink.Id))!.Primitives.Count);
+
+        Assert.True(await reopened.DeleteAsync(desk.Id));
+        Assert.False(await reopened.DeleteAsync(desk.Id));
+        Assert.Single(await new JsonSymbolLibraryRepository(host.Paths).ListAsync());
+    }
+
+    [Fact]
+    public async Task SymbolPackageIsExportedAndImported()
+    {
+        using var host = new PersistenceTestHost();
+        var symbol = new SvgSymbolImportService().ImportString(Svg, new SvgSymbolImportOptions { Name = "Sink", Category = "Plumbing" });
+        var path = Path.Combine(host.Paths.RootDirectory, "Sink.ffsymbol");
+        var packages = new JsonSymbolPackageService();
+
+        await packages.ExportAsync(symbol, path);
+        var imported = await packages.ImportAsync(path);
+
+        Assert.Equal((symbol.Name, symbol.Category, symbol.Dimensions), (imported.Name, imported.Category, imported.Dimensions));
+        Assert.Equal(symbol.Primitives.Select(primitive => (primitive.Kind, primitive.Points.Count)), imported.Primitives.Select(primitive => (primitive.Kind, primitive.Points.Count)));
+    }
+}
