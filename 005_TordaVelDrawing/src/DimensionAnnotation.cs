@@ -33,14 +33,14 @@ public sealed record DimensionAnnotation
 
         // Points closer than the linear tolerance would give a zero-length measurement with no
         // usable direction, so they are refused.
-        if (start.DistanceTo(end) <= GeometryTolerances.DefaultLinearMeters)
+        if (start.DistanceTo(end) <= GeometryTolerance.DefaultLinearMeters)
         {
             throw new ArgumentException("Dimension start and end points must be distinct.");
         }
 
         // The direction must be longer than the tolerance before it is normalized. Only its
         // direction is kept, and the distance comes from OffsetDistanceMeters.
-        if (offsetDirection.Length <= GeometryTolerances.DefaultLinearMeters)
+        if (offsetDirection.Length <= GeometryTolerance.DefaultLinearMeters)
         {
             throw new ArgumentException(
                 "Dimension offset direction must be non-zero.",

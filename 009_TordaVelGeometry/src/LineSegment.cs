@@ -25,14 +25,14 @@ public sealed record LineSegment(Point2D Start, Point2D End)
 
     public double DistanceTo(Point2D point) => Project(point).DistanceTo(point);
 
-    public bool Contains(Point2D point, double tolerance = GeometryTolerances.DefaultLinearMeters) =>
+    public bool Contains(Point2D point, double tolerance = GeometryTolerance.DefaultLinearMeters) =>
         DistanceTo(point) <= tolerance;
 
     /// <summary>
     /// Point for a single shared point, Overlap for a shared stretch of collinear segments,
     /// Collinear for collinear segments with a gap between them, None otherwise.
     /// </summary>
-    public SegmentIntersection Intersect(LineSegment other, double tolerance = GeometryTolerances.DefaultLinearMeters)
+    public SegmentIntersection Intersect(LineSegment other, double tolerance = GeometryTolerance.DefaultLinearMeters)
     {
         Vector2D r = Direction;
         Vector2D s = other.Direction;

@@ -16,7 +16,7 @@ public sealed class Polygon : IEquatable<Polygon>
     {
         ArgumentNullException.ThrowIfNull(vertices);
         var points = vertices.ToList();
-        if (points.Count > 1 && points[0].DistanceTo(points[^1]) <= GeometryTolerances.DefaultLinearMeters)
+        if (points.Count > 1 && points[0].DistanceTo(points[^1]) <= GeometryTolerance.DefaultLinearMeters)
         {
             points.RemoveAt(points.Count - 1);
         }
@@ -32,7 +32,7 @@ public sealed class Polygon : IEquatable<Polygon>
         }
 
         this.vertices = points.ToArray();
-        if (Math.Abs(SignedArea) <= GeometryTolerances.DefaultLinearMeters * GeometryTolerances.DefaultLinearMeters)
+        if (Math.Abs(SignedArea) <= GeometryTolerance.DefaultLinearMeters * GeometryTolerance.DefaultLinearMeters)
         {
             throw new ArgumentException("A polygon must enclose an area.", nameof(vertices));
         }
@@ -71,7 +71,7 @@ public sealed class Polygon : IEquatable<Polygon>
     public BoundingBox BoundingBox => BoundingBox.FromPoints(vertices);
 
     /// <summary>True inside the ring or within the tolerance of its boundary.</summary>
-    public bool Contains(Point2D point, double tolerance = GeometryTolerances.DefaultLinearMeters)
+    public bool Contains(Point2D point, double tolerance = GeometryTolerance.DefaultLinearMeters)
     {
         if (Edges.Any(edge => edge.Contains(point, tolerance)))
         {
@@ -152,7 +152,7 @@ public sealed class Polygon : IEquatable<Polygon>
         {
             var points = path.Select(point => new Point2D(point.x, point.y)).ToArray();
             // Slivers that round away to nothing are not contours.
-            if (points.Length >= 3 && Math.Abs(Clipper.Area(path)) > GeometryTolerances.DefaultLinearMeters * GeometryTolerances.DefaultLinearMeters)
+            if (points.Length >= 3 && Math.Abs(Clipper.Area(path)) > GeometryTolerance.DefaultLinearMeters * GeometryTolerance.DefaultLinearMeters)
             {
                 contours.Add(new Polygon(points));
             }

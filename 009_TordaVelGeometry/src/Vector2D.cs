@@ -15,7 +15,7 @@ public readonly record struct Vector2D(double X, double Y)
     public Vector2D Normalize()
     {
         double length = Length;
-        return length <= GeometryTolerances.DefaultLinearMeters ? default : this / length;
+        return length <= GeometryTolerance.DefaultLinearMeters ? default : this / length;
     }
 
     public Vector2D PerpendicularCounterClockwise() => new(-Y, X);
