@@ -27,6 +27,24 @@ public class BlueprintSheetTests
     }
 
     [Fact]
+    public async Task Saved_title_blocks_and_print_styles_replace_those_of_the_templates_using_them()
+    {
+        var repository = new InMemoryBlueprintTemplateRepository();
+        var template = (await repository.GetSheetTemplatesAsync())[0];
+        var titleBlock = new TitleBlockDefinition(template.TitleBlock.Id, "Firm title block", template.TitleBlock.Bounds, template.TitleBlock.ApprovalStampRegion, template.TitleBlock.FieldBindings, template.TitleBlock.Fields);
+        var printStyle = new PrintStyle(template.PrintStyle.Id, "Firm style", template.PrintStyle.Lines, template.PrintStyle.OutputMode);
+
+        await repository.SaveTitleBlockAsync(titleBlock);
+        await repository.SavePrintStyleAsync(printStyle);
+
+        var saved = Assert.Single(await repository.GetSheetTemplatesAsync(), candidate => candidate.Id == template.Id);
+        Assert.Equal("Firm title block", saved.TitleBlock.Name);
+        Assert.Equal("Firm style", saved.PrintStyle.Name);
+        Assert.Contains(await repository.GetTitleBlocksAsync(), block => block.Name == "Firm title block");
+        Assert.Contains(await repository.GetPrintStylesAsync(), style => style.Name == "Firm style");
+    }
+
+    [Fact]
     public void Plan_viewport_of_a_small_model_renders_walls_as_cut_lines_and_binds_the_title_block()
     {
         var walls = ReportingModel.CreateRoomDocument().Elements;
