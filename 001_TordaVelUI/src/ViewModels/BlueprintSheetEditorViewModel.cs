@@ -856,7 +856,8 @@ public sealed class BlueprintSheetEditorViewModel : ObservableObject
     private void NotifyCommandStates()
     {
         foreach (var command in new ICommand[] { DuplicateSheetCommand, DeleteSheetCommand, MoveSheetUpCommand, MoveSheetDownCommand,
-            ApplySheetCommand, AddRevisionCommand, AddViewportCommand, AddElevationViewportCommand, AddSectionViewportCommand, AddDetailViewportCommand, ExportPdfCommand, PrintCommand, RunPreflightCommand }.OfType<RelayCommand>())
+            ApplySheetCommand, AddRevisionCommand, AddViewportCommand, AddElevationViewportCommand, AddSectionViewportCommand, AddDetailViewportCommand, ExportPdfCommand, PrintCommand, RunPreflightCommand,
+            AddAnnotationCommand, AddScheduleCommand, AddProjectRevisionCommand, CreateDrawingIssueCommand }.OfType<RelayCommand>())
             command.NotifyCanExecuteChanged();
     }
 

@@ -236,6 +236,15 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                         case CabinetElement cabinetElement:
                             cabinetElement.Move(displacement, "user");
                             break;
+                        case DuctRun ductRun:
+                            ductRun.Move(displacement, "user");
+                            break;
+                        case HvacDevice hvacDevice:
+                            hvacDevice.Move(displacement, "user");
+                            break;
+                        case HvacZone hvacZone:
+                            hvacZone.Move(displacement, "user");
+                            break;
                     }
                 }
                 // Runs after every element has moved, so dependents are rebuilt from final wall

@@ -499,6 +499,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(UnitsToolbarGlyph));
         OnPropertyChanged(nameof(UnitsToolbarToolTip));
         OnPropertyChanged(nameof(SelectedAutosaveIntervalMinutes));
+        AutosaveIntervalChanged?.Invoke(this, currentSettings.AutoSaveInterval);
         Status = $"{settings.Theme} theme · {settings.UnitDisplaySystem} units · Ready";
     }
 
