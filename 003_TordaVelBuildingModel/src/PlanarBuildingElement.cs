@@ -7,7 +7,6 @@
  * subclass adjust the geometry for it, and recomputes cost from the new pair. Subclasses supply
  * the assembly check and the cost formula, and may tighten the geometry rules.
  */
-using TordaVel.Core;
 using TordaVel.Geometry;
 using TordaVel.Materials;
 

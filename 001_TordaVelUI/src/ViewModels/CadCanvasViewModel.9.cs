@@ -1,5 +1,4 @@
 using TordaVel.BuildingModel;
-using TordaVel.Core;
 using TordaVel.Drawing;
 using TordaVel.Geometry;
 
