@@ -248,11 +248,16 @@ public partial class App : Application
         // constructor-injected service.
         services.AddSingleton<ILicenseClaimStore>(provider =>
             new JsonLicenseClaimStore(provider.GetRequiredService<ApplicationPaths>().LicenseClaimPath));
-        services.AddSingleton<ILicenseService, LocalLicenseService>();
+        // The stored claim is checked against the claim secrets the activation client accepts.
+        services.AddSingleton<ILicenseService>(provider => new LocalLicenseService(
+            provider.GetRequiredService<ILicenseClaimStore>(),
+            provider.GetRequiredService<IDeviceFingerprintProvider>(),
+            provider.GetRequiredService<ConfiguredLicenseActivationClient>().LoadAcceptedClaimSecretsAsync));
         services.AddSingleton<ILicenseFeatureAuthorizer, LocalLicenseFeatureAuthorizer>();
         // One HttpClient instance is shared for the app's lifetime.
         services.AddSingleton<HttpClient>();
-        services.AddSingleton<ILicenseActivationClient, ConfiguredLicenseActivationClient>();
+        services.AddSingleton<ConfiguredLicenseActivationClient>();
+        services.AddSingleton<ILicenseActivationClient>(provider => provider.GetRequiredService<ConfiguredLicenseActivationClient>());
         services.AddSingleton<ILicenseRefreshService, LicenseRefreshService>();
         services.AddSingleton<ILicenseGateService, LicenseGateService>();
         services.AddLogging(builder =>

@@ -7,7 +7,7 @@ public interface ILicenseService
 
 /// <summary>
 /// Evaluates the stored claim on this device. No claim: Trial, usable, basic drawing tools only.
-/// A claim counts only while it is bound to this device's fingerprint, not expired and within its
+/// A claim counts only while its signature verifies with one of the accepted claim secrets, it is bound to this device's fingerprint, not expired and within its
 /// offline grace; once its online validation is older than <see cref="OnlineValidationInterval"/>
 /// it runs on offline grace. A clock set before the claim's last validation invalidates it.
 /// </summary>
@@ -22,11 +22,16 @@ public sealed class LocalLicenseService : ILicenseService
 
     private readonly ILicenseClaimStore claimStore;
     private readonly IDeviceFingerprintProvider fingerprintProvider;
+    private readonly Func<CancellationToken, Task<IReadOnlyList<string>>> acceptedClaimSecrets;
 
-    public LocalLicenseService(ILicenseClaimStore claimStore, IDeviceFingerprintProvider fingerprintProvider)
+    public LocalLicenseService(
+        ILicenseClaimStore claimStore,
+        IDeviceFingerprintProvider fingerprintProvider,
+        Func<CancellationToken, Task<IReadOnlyList<string>>> acceptedClaimSecrets)
     {
         this.claimStore = claimStore ?? throw new ArgumentNullException(nameof(claimStore));
         this.fingerprintProvider = fingerprintProvider ?? throw new ArgumentNullException(nameof(fingerprintProvider));
+        this.acceptedClaimSecrets = acceptedClaimSecrets ?? throw new ArgumentNullException(nameof(acceptedClaimSecrets));
     }
 
     public async Task<LicenseEvaluation> GetCurrentLicenseAsync(CancellationToken cancellationToken = default)
@@ -39,6 +44,11 @@ public sealed class LocalLicenseService : ILicenseService
                 true,
                 "TordaVel is running in trial mode. Basic drawing tools are available; activate a license for full access.",
                 LicenseEntitlement.Trial);
+        }
+
+        if (!LicenseClaimSignature.IsValid(claim, await acceptedClaimSecrets(cancellationToken).ConfigureAwait(false)))
+        {
+            return Refused(LicenseStatusCode.Invalid, "The installed license is not signed by the licensing service.");
         }
 
         if (!string.Equals(claim.DeviceFingerprintHash, fingerprintProvider.GetFingerprint().Hash, StringComparison.OrdinalIgnoreCase))

@@ -47,6 +47,11 @@ public sealed class ConfiguredLicenseActivationClient : ILicenseActivationClient
         return new HttpLicenseActivationClient(httpClient, vendorUri, version, claimSecrets);
     }
     /// <summary>
+    /// The claim secrets that the saved setting accepts; stored claims are checked against them too.
+    /// </summary>
+    public async Task<IReadOnlyList<string>> LoadAcceptedClaimSecretsAsync(CancellationToken cancellationToken = default) =>
+        AcceptedClaimSecrets((await settingsStore.LoadAsync(cancellationToken).ConfigureAwait(false)).LicensingClaimSecret);
+    /// <summary>
     /// A blank setting accepts the built-in secrets. A setting equal to either built-in secret
     /// accepts both, so claims signed with either still validate. Any other value is the only
     /// secret accepted.

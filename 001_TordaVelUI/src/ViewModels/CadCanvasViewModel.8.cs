@@ -79,7 +79,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         }
         // The licence is checked again when the drag completes. If it is lost mid-drag, that path
         // clears the pending route before switching to Select.
-        if (!EnsureLicensedFeature(LicensedFeature.Electrical, "Electrical tools"))
+        if (!EnsureLicensedFeature(LicensedFeature.ElectricalDesign, "Electrical tools"))
         {
             ActiveTool = CanvasToolMode.Select;
             ToolPrompt = "Electrical tools require a different TordaVel license.";
@@ -158,7 +158,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
     public void CompleteWireDrag(Point2D worldPoint)
     {
-        if (!EnsureLicensedFeature(LicensedFeature.Electrical, "Electrical tools"))
+        if (!EnsureLicensedFeature(LicensedFeature.ElectricalDesign, "Electrical tools"))
         {
             ResetPendingWire();
             ActiveTool = CanvasToolMode.Select;
@@ -302,7 +302,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         {
             return;
         }
-        if (!EnsureLicensedFeature(LicensedFeature.Plumbing, "Plumbing tools"))
+        if (!EnsureLicensedFeature(LicensedFeature.PlumbingDesign, "Plumbing tools"))
         {
             ActiveTool = CanvasToolMode.Select;
             ToolPrompt = "Plumbing tools require a different TordaVel license.";
@@ -419,7 +419,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         {
             return;
         }
-        if (!EnsureLicensedFeature(LicensedFeature.Plumbing, "Plumbing tools"))
+        if (!EnsureLicensedFeature(LicensedFeature.PlumbingDesign, "Plumbing tools"))
         {
             ResetPendingPipe();
             ActiveTool = CanvasToolMode.Select;
@@ -725,7 +725,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         {
             return;
         }
-        if (!EnsureLicensedFeature(LicensedFeature.Hvac, "HVAC tools"))
+        if (!EnsureLicensedFeature(LicensedFeature.HvacDesign, "HVAC tools"))
         {
             ActiveTool = CanvasToolMode.Select;
             ToolPrompt = "HVAC tools require a different TordaVel license.";
@@ -749,7 +749,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         {
             return;
         }
-        if (!EnsureLicensedFeature(LicensedFeature.Hvac, "HVAC tools"))
+        if (!EnsureLicensedFeature(LicensedFeature.HvacDesign, "HVAC tools"))
         {
             ResetPendingDuct();
             ActiveTool = CanvasToolMode.Select;

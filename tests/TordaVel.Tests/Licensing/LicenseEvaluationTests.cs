@@ -14,7 +14,11 @@ public sealed class LicenseEvaluationTests
             await store.SaveAsync(claim);
         }
 
-        return await new LocalLicenseService(store, new DefaultDeviceFingerprintProvider()).GetCurrentLicenseAsync();
+        return await new LocalLicenseService(
+                store,
+                new DefaultDeviceFingerprintProvider(),
+                _ => Task.FromResult<IReadOnlyList<string>>([LicenseTestClaims.TestSecret]))
+            .GetCurrentLicenseAsync();
     }
 
     [Fact]
@@ -37,6 +41,23 @@ public sealed class LicenseEvaluationTests
         Assert.Equal(LicenseStatusCode.Activated, evaluation.Status);
         Assert.True(authorizer.IsAuthorized(evaluation, LicensedFeature.Estimating));
         Assert.False(authorizer.IsAuthorized(evaluation, LicensedFeature.ThreeDView));
+    }
+
+    [Fact]
+    public async Task Unsigned_and_tampered_claims_are_refused()
+    {
+        var signed = LicenseTestClaims.Signed();
+        var unsigned = signed with { Signature = string.Empty };
+        var tampered = signed with { Features = Enum.GetValues<LicensedFeature>() };
+
+        foreach (var claim in new[] { unsigned, tampered })
+        {
+            var evaluation = await EvaluateAsync(claim);
+
+            Assert.Equal(LicenseStatusCode.Invalid, evaluation.Status);
+            Assert.False(authorizer.IsAuthorized(evaluation, LicensedFeature.Wall));
+            Assert.False(authorizer.IsAuthorized(evaluation, LicensedFeature.ThreeDView));
+        }
     }
 
     [Fact]
