@@ -1,5 +1,6 @@
 /*
- * Builds one box mesh per included element from its 3D bounds. Floors, roofs, foundations and
+ * Builds one mesh per included element: its plan footprint extruded between the bottom and top of
+ * its 3D bounds, or the box of its bounds when its geometry has no footprint. Floors, roofs, foundations and
  * electrical and plumbing devices carry absolute elevations; walls, openings and cabinets run from
  * zero, so their level's elevation lifts them into place.
  */
@@ -46,11 +47,85 @@ public sealed class DefaultThreeDSceneBuilder : IThreeDSceneBuilder
             double elevation = levelRelative && element.LevelId is { } elementLevel
                 ? elevations.GetValueOrDefault(elementLevel)
                 : 0d;
-            meshes.Add(new RenderMesh(element.Id, Box(element.Geometry.Bounds, elevation), BoxTriangles, color));
+            var bounds = element.Geometry.Bounds;
+            Polygon? footprint = element.Geometry switch
+            {
+                WallGeometry geometry => geometry.Footprint,
+                WallOpeningGeometry geometry => geometry.Footprint,
+                PlanarElementGeometry geometry => geometry.Footprint,
+                ElectricalDeviceGeometry geometry => geometry.Footprint,
+                PlumbingFixtureGeometry geometry => geometry.Footprint,
+                CabinetGeometry geometry => geometry.Footprint,
+                _ => null,
+            };
+            meshes.Add(footprint is null
+                ? new RenderMesh(element.Id, Box(bounds, elevation), BoxTriangles, color)
+                : Extrude(element.Id, footprint, bounds.Minimum.Z + elevation, bounds.Maximum.Z + elevation, color));
         }
 
         return new RenderScene(meshes);
     }
+
+    /// <summary>
+    /// Bottom and top faces are the footprint triangulated; each edge gets its own side quad, so
+    /// faces do not share positions.
+    /// </summary>
+    private static RenderMesh Extrude(Guid id, Polygon footprint, double bottom, double top, RenderColor color)
+    {
+        var ring = footprint.IsCounterClockwise ? footprint.Vertices : footprint.Vertices.Reverse().ToArray();
+        int count = ring.Count;
+        var positions = ring.Select(point => new Point3D(point.X, point.Y, bottom))
+            .Concat(ring.Select(point => new Point3D(point.X, point.Y, top)))
+            .ToList();
+        var triangles = new List<int>();
+        var faces = Triangulate(ring);
+        for (int i = 0; i < faces.Count; i += 3)
+        {
+            triangles.AddRange([faces[i], faces[i + 2], faces[i + 1]]);
+            triangles.AddRange([count + faces[i], count + faces[i + 1], count + faces[i + 2]]);
+        }
+
+        for (int i = 0; i < count; i++)
+        {
+            Point2D start = ring[i], end = ring[(i + 1) % count];
+            int first = positions.Count;
+            positions.AddRange([new(start.X, start.Y, bottom), new(end.X, end.Y, bottom), new(end.X, end.Y, top), new(start.X, start.Y, top)]);
+            triangles.AddRange([first, first + 1, first + 2, first, first + 2, first + 3]);
+        }
+
+        return new RenderMesh(id, positions, triangles, color);
+    }
+
+    /// <summary>
+    /// Ear clipping over a counter-clockwise ring: each pass cuts off the first convex corner whose
+    /// triangle holds no other corner, so a non-convex footprint such as an L keeps its shape.
+    /// </summary>
+    private static List<int> Triangulate(IReadOnlyList<Point2D> ring)
+    {
+        var triangles = new List<int>();
+        var remaining = Enumerable.Range(0, ring.Count).ToList();
+        while (remaining.Count >= 3)
+        {
+            int count = remaining.Count;
+            int[] Corner(int i) => [remaining[(i + count - 1) % count], remaining[i], remaining[(i + 1) % count]];
+            bool IsEar(int i)
+            {
+                int[] corner = Corner(i);
+                Point2D a = ring[corner[0]], b = ring[corner[1]], c = ring[corner[2]];
+                return Cross(a, b, c) > 0 && remaining.All(k => corner.Contains(k)
+                    || Cross(a, b, ring[k]) < 0 || Cross(b, c, ring[k]) < 0 || Cross(c, a, ring[k]) < 0);
+            }
+
+            // A ring left with no ear (collinear corners) is closed with the first corner.
+            int ear = Enumerable.Range(0, count).FirstOrDefault(IsEar, 0);
+            triangles.AddRange(Corner(ear));
+            remaining.RemoveAt(ear);
+        }
+
+        return triangles;
+    }
+
+    private static double Cross(Point2D a, Point2D b, Point2D c) => (b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X);
 
     private static Point3D[] Box(Bounds3D bounds, double elevation)
     {

@@ -98,6 +98,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         => levelViewProjectionService.Create(document, ActiveLevel?.Id, ShowActiveLevelOnly, ShowLevelAboveUnderlay, ShowLevelBelowUnderlay);
 
     private Guid? LevelForHostedElement(BuildingElement host) => host.LevelId ?? ActiveLevel?.Id;
+    private double LevelElevation(Guid? levelId) => levelId is { } id ? document.GetLevel(id).ElevationMeters : 0;
     private Guid? ResolveConnectionLevel(BuildingElement first, BuildingElement second, string mixedLevelMessage)
     {
         var firstLevel = first.LevelId;

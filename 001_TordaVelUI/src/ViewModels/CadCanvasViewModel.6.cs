@@ -412,9 +412,9 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
         PlanarBuildingElement element = ActiveTool switch
         {
-            CanvasToolMode.Floor => DefaultToolFactory.CreateFloor(footprint, "user"),
-            CanvasToolMode.Roof => DefaultToolFactory.CreateRoof(footprint, "user"),
-            CanvasToolMode.Foundation => DefaultToolFactory.CreateFoundation(footprint, "user"),
+            CanvasToolMode.Floor => DefaultToolFactory.CreateFloor(footprint, "user", ActiveLevel?.ElevationMeters ?? 0),
+            CanvasToolMode.Roof => DefaultToolFactory.CreateRoof(footprint, "user", ActiveLevel?.ElevationMeters ?? 0),
+            CanvasToolMode.Foundation => DefaultToolFactory.CreateFoundation(footprint, "user", ActiveLevel?.ElevationMeters ?? 0),
             CanvasToolMode.VerticalConnector when ActiveLevel is not null && VerticalConnectorTargetLevel is not null =>
                 DefaultToolFactory.CreateVerticalConnector(
                     footprint,
@@ -464,7 +464,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 "Wall-derived elements must be generated from walls on one level.");
             // Selected walls produce one exterior footprint. Automatic wall sets may split into
             // several enclosed regions.
-            var generated = CreateWallDerivedElements(elementType, candidateWalls, !useSelectedWalls);
+            var generated = CreateWallDerivedElements(elementType, candidateWalls, !useSelectedWalls, LevelElevation(levelId));
 
             // All generated regions are registered in a single command, so they form one history
             // entry.
@@ -496,7 +496,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     private (PlanarBuildingElement Element, Wall[] HostWalls)[] CreateWallDerivedElements(
         CanvasToolMode elementType,
         Wall[] walls,
-        bool splitDisconnectedRegions)
+        bool splitDisconnectedRegions,
+        double levelElevationMeters)
     {
         IReadOnlyList<Polygon> footprints = splitDisconnectedRegions
             ? wallDerivedFootprintService.CreateEnclosedFootprints(walls)
@@ -512,7 +513,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             // Hosts are the walls touching this footprint. If none touch, every candidate wall is
             // used, so the host list is never empty.
             var hostWalls = walls.Where(wall => WallTouchesFootprint(wall, footprint)).ToArray();
-            return (CreateWallDerivedElement(elementType, footprint), hostWalls.Length == 0 ? walls : hostWalls);
+            return (CreateWallDerivedElement(elementType, footprint, levelElevationMeters), hostWalls.Length == 0 ? walls : hostWalls);
         }).ToArray();
     }
 
@@ -520,10 +521,10 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     /// Only roofs and foundations can be derived from walls. Any other tool throws, and
     /// CreateDerivedFromWalls reports that as a rejection.
     /// </summary>
-    private static PlanarBuildingElement CreateWallDerivedElement(CanvasToolMode elementType, Polygon footprint) => elementType switch
+    private static PlanarBuildingElement CreateWallDerivedElement(CanvasToolMode elementType, Polygon footprint, double levelElevationMeters) => elementType switch
     {
-        CanvasToolMode.Roof => DefaultToolFactory.CreateRoof(footprint, "user"),
-        CanvasToolMode.Foundation => DefaultToolFactory.CreateFoundation(footprint, "user"),
+        CanvasToolMode.Roof => DefaultToolFactory.CreateRoof(footprint, "user", levelElevationMeters),
+        CanvasToolMode.Foundation => DefaultToolFactory.CreateFoundation(footprint, "user", levelElevationMeters),
         _ => throw new ArgumentOutOfRangeException(nameof(elementType)),
     };
 

@@ -43,7 +43,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                         .Where(wall => wall is not null)
                         .Cast<Wall>()
                         .ToArray();
-                    return (DefaultToolFactory.CreateFloor(footprint, "user"), supportingWalls.Length == 0 ? activeWalls : supportingWalls);
+                    return (DefaultToolFactory.CreateFloor(footprint, "user", LevelElevation(levelId)), supportingWalls.Length == 0 ? activeWalls : supportingWalls);
                 })
                 .ToArray();
             // The deletes and adds run as one history entry, so a single undo brings back the old

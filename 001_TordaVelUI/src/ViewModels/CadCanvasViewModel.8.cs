@@ -344,7 +344,8 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 throw new InvalidOperationException(
                     "Fixture width, depth, and height must be positive lengths.");
             }
-            // The base elevation uses the signed parser, while the sizes use TryParse.
+            // The base elevation uses the signed parser, while the sizes use TryParse. It is typed
+            // above the active level and stored absolute.
             if (!MeasurementInputParser.TryParseSigned(
                     PlumbingFixtureBaseElevationInput,
                     units,
@@ -387,7 +388,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                     position,
                     width,
                     depth,
-                    baseElevation,
+                    baseElevation + (ActiveLevel?.ElevationMeters ?? 0),
                     height,
                     rotation),
                 data,

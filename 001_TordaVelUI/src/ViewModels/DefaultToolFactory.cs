@@ -152,8 +152,11 @@ internal static class DefaultToolFactory
         };
     }
 
-    /// <summary>Creates a floor slab with an assigned floor assembly.</summary>
-    public static FloorElement CreateFloor(Polygon footprint, string createdBy)
+    /// <summary>
+    /// Creates a floor slab with an assigned floor assembly. Floors, roofs and foundations carry
+    /// absolute elevations, so the level's elevation is added to their defaults.
+    /// </summary>
+    public static FloorElement CreateFloor(Polygon footprint, string createdBy, double levelElevationMeters = 0)
     {
         ArgumentNullException.ThrowIfNull(footprint);
         DateTimeOffset now = DateTimeOffset.UtcNow;
@@ -162,7 +165,7 @@ internal static class DefaultToolFactory
             Id = Guid.NewGuid(),
             Name = "Floor",
             Footprint = footprint,
-            BaseElevationMeters = 0,
+            BaseElevationMeters = levelElevationMeters,
             HeightMeters = 0.2921,
             Assembly = CreateFloorAssembly(),
             StructuralProperties = new StructuralProperties(isLoadBearing: true),
@@ -173,18 +176,18 @@ internal static class DefaultToolFactory
     }
 
     /// <summary>Creates a roof with an assigned roof assembly.</summary>
-    public static RoofElement CreateRoof(Polygon footprint, string createdBy)
+    public static RoofElement CreateRoof(Polygon footprint, string createdBy, double levelElevationMeters = 0)
     {
         ArgumentNullException.ThrowIfNull(footprint);
         DateTimeOffset now = DateTimeOffset.UtcNow;
-        // The base elevation 2.7432 is a literal equal to the default wall height plus 0.3048.
-        // Changing DefaultWallHeightMeters does not move it.
+        // The base elevation 2.7432 above the level is a literal equal to the default wall height
+        // plus 0.3048. Changing DefaultWallHeightMeters does not move it.
         return RoofElement.Create(new RoofElementDefinition
         {
             Id = Guid.NewGuid(),
             Name = "Roof",
             Footprint = footprint,
-            BaseElevationMeters = 2.7432,
+            BaseElevationMeters = levelElevationMeters + 2.7432,
             HeightMeters = 0.3048,
             OverhangMeters = 0.3048,
             Assembly = CreateRoofAssembly(),
@@ -196,18 +199,18 @@ internal static class DefaultToolFactory
     }
 
     /// <summary>Creates a foundation with an assigned foundation assembly.</summary>
-    public static FoundationElement CreateFoundation(Polygon footprint, string createdBy)
+    public static FoundationElement CreateFoundation(Polygon footprint, string createdBy, double levelElevationMeters = 0)
     {
         ArgumentNullException.ThrowIfNull(footprint);
         DateTimeOffset now = DateTimeOffset.UtcNow;
-        // The base at -0.1016 with height 0.1016 puts the top of the foundation at 0, the base
-        // elevation CreateFloor uses.
+        // The base at -0.1016 below the level with height 0.1016 puts the top of the foundation at
+        // the level's elevation, the base elevation CreateFloor uses.
         return FoundationElement.Create(new FoundationElementDefinition
         {
             Id = Guid.NewGuid(),
             Name = "Foundation",
             Footprint = footprint,
-            BaseElevationMeters = -0.1016,
+            BaseElevationMeters = levelElevationMeters - 0.1016,
             HeightMeters = 0.1016,
             Assembly = CreateFoundationAssembly(),
             StructuralProperties = new StructuralProperties(isLoadBearing: true),

@@ -1,5 +1,7 @@
 using TordaVel.BuildingModel;
+using TordaVel.Geometry;
 using TordaVel.Tests.Drawing;
+using TordaVel.Tests.Estimating;
 using TordaVel.ThreeD;
 
 namespace TordaVel.Tests.ThreeD;
@@ -25,22 +27,42 @@ public sealed class ThreeDSceneBuilderTests
 
     private static RenderMesh Mesh(RenderScene scene, Guid elementId) => Assert.Single(scene.Meshes, mesh => mesh.ElementId == elementId);
 
+    /// <summary>The plan area under the mesh's upward-facing triangles.</summary>
+    private static double PlanArea(RenderMesh mesh) => Enumerable.Range(0, mesh.TriangleCount).Sum(triangle =>
+    {
+        Point3D a = mesh.Positions[mesh.TriangleIndices[3 * triangle]];
+        Point3D b = mesh.Positions[mesh.TriangleIndices[3 * triangle + 1]];
+        Point3D c = mesh.Positions[mesh.TriangleIndices[3 * triangle + 2]];
+        return Math.Max(0, ((b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X)) / 2);
+    });
+
     [Fact]
-    public void Each_included_element_gets_a_closed_box_at_its_level_elevation()
+    public void Each_included_element_is_its_footprint_extruded_at_its_level_elevation()
     {
         var (document, groundWalls, upperWalls, floor) = Model();
+        FloorElement lShaped = DrawingTestModel.Floor(
+            new Polygon([new(0, 0), new(6, 0), new(6, 2), new(2, 2), new(2, 6), new(0, 6)]), baseElevationMeters: 3);
+        Wall diagonal = TestModel.CreateWall(new Point2D(0, 0), new Point2D(4, 4));
+        document.Add(lShaped);
+        document.AssignElementToLevel(lShaped.Id, Upper, "test");
+        document.Add(diagonal);
+        document.AssignElementToLevel(diagonal.Id, Ground, "test");
 
         RenderScene scene = new DefaultThreeDSceneBuilder().Build(document, new ThreeDSceneBuildOptions());
 
-        Assert.False(scene.IsEmpty);
-        Assert.Equal(9, scene.Meshes.Count);
+        Assert.Equal(11, scene.Meshes.Count);
         RenderMesh upperWall = Mesh(scene, upperWalls[0].Id);
-        Assert.Equal(12, upperWall.TriangleCount);
         Assert.Equal(3, upperWall.Positions.Min(point => point.Z), 9);
         Assert.Equal(3 + upperWalls[0].Height, upperWall.Positions.Max(point => point.Z), 9);
         Assert.Equal(0, Mesh(scene, groundWalls[0].Id).Positions.Min(point => point.Z), 9);
         // Floors carry their own elevation.
         Assert.Equal(-0.3, Mesh(scene, floor.Id).Positions.Min(point => point.Z), 9);
+        RenderMesh lShapedMesh = Mesh(scene, lShaped.Id);
+        Assert.Equal(20, PlanArea(lShapedMesh), 6);
+        Assert.Equal(3, lShapedMesh.Positions.Min(point => point.Z), 9);
+        RenderMesh diagonalMesh = Mesh(scene, diagonal.Id);
+        Assert.Equal(diagonal.Geometry.Footprint.Area, PlanArea(diagonalMesh), 6);
+        Assert.All(diagonalMesh.Positions, point => Assert.True(diagonal.Geometry.Footprint.Contains(new Point2D(point.X, point.Y))));
     }
 
     [Fact]

@@ -49,8 +49,9 @@ public static class ThreeDCameraController
         ThreeDCameraPreset.Isometric => state with { YawDegrees = 45d, PitchDegrees = 35.264d },
         ThreeDCameraPreset.Front => state with { YawDegrees = 0d, PitchDegrees = 0d },
         ThreeDCameraPreset.Back => state with { YawDegrees = 180d, PitchDegrees = 0d },
-        ThreeDCameraPreset.Left => state with { YawDegrees = 90d, PitchDegrees = 0d },
-        ThreeDCameraPreset.Right => state with { YawDegrees = -90d, PitchDegrees = 0d },
+        // Left looks along +X from the -X side, Right along -X from the +X side.
+        ThreeDCameraPreset.Left => state with { YawDegrees = -90d, PitchDegrees = 0d },
+        ThreeDCameraPreset.Right => state with { YawDegrees = 90d, PitchDegrees = 0d },
         ThreeDCameraPreset.Top => state with { PitchDegrees = MaximumPitchDegrees },
         _ => state,
     };
