@@ -450,9 +450,10 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
         takeoff.Lines.FirstOrDefault(line => string.Equals(line.MaterialSku, sku, StringComparison.OrdinalIgnoreCase))?.UnitCost;
 
     /// <summary>
-    /// A total of zero or less gives 0% instead of dividing by zero.
+    /// The share of the total as a fraction (0.05 is 5%), as the report and the results window read
+    /// it. A total of zero or less gives 0 instead of dividing by zero.
     /// </summary>
-    private static double Percentage(double value, double total) => total <= 1e-9 ? 0 : value / total * 100;
+    private static double Percentage(double value, double total) => total <= 1e-9 ? 0 : value / total;
 
     /// <summary>
     /// Tracks one stock board. The kerf is added before every cut except the first, so kerf appears

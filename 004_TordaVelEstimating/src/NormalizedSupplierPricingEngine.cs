@@ -3,8 +3,8 @@
  * each line again in takeoff order. A scenario override keeps the fallback's priced line. Without
  * one, the cheapest unit-compatible supplier mapping for the line's master material wins.
  * Otherwise the line's fallback result is reused, priced or unpriced. Fallback results are matched
- * back to takeoff lines by a text signature. Repository calls are asynchronous, but this engine
- * blocks on them once per line.
+ * back to takeoff lines by a text signature, in takeoff order. Repository calls are asynchronous,
+ * but this engine blocks on them once per line.
  */
 using TordaVel.Materials;
 
@@ -40,14 +40,14 @@ public sealed class NormalizedSupplierPricingEngine : IPricingEngine
             return fallbackResult;
         }
 
-        // When several lines share a signature, only the first fallback line is kept, and every
-        // takeoff line with that signature reuses it.
+        // Several lines may share a signature; each takeoff line takes the next fallback line of
+        // its signature, so it keeps its own quantity.
         var pricedLinesBySignature = fallbackResult.Lines
             .GroupBy(LineSignature)
-            .ToDictionary(group => group.Key, group => group.First());
+            .ToDictionary(group => group.Key, group => new Queue<EstimateLine>(group));
         var unpricedLinesBySignature = fallbackResult.UnpricedLines
             .GroupBy(LineSignature)
-            .ToDictionary(group => group.Key, group => group.First());
+            .ToDictionary(group => group.Key, group => new Queue<QuantityTakeoffLine>(group));
 
         var pricedLines = new List<EstimateLine>();
         var unpricedLines = new List<QuantityTakeoffLine>();
@@ -55,14 +55,16 @@ public sealed class NormalizedSupplierPricingEngine : IPricingEngine
         foreach (var line in takeoff.Lines)
         {
             var signature = LineSignature(line);
+            var fallbackPricedLine = NextLine(pricedLinesBySignature, signature);
+            var fallbackUnpricedLine = NextLine(unpricedLinesBySignature, signature);
 
             // Preserve an explicit scenario override when it exists (this remains the highest precedence UnitCost source).
             var scenarioOverride = scenario.ResolveMaterialOverride(line.MaterialId, line.MaterialSku, line.Unit);
             // The fallback checks overrides first and prices every line that has one, so this
             // lookup finds the override-priced line.
-            if (scenarioOverride.HasValue && pricedLinesBySignature.TryGetValue(signature, out var overridePricedLine))
+            if (scenarioOverride.HasValue && fallbackPricedLine is not null)
             {
-                pricedLines.Add(overridePricedLine);
+                pricedLines.Add(fallbackPricedLine);
                 continue;
             }
 
@@ -74,13 +76,13 @@ public sealed class NormalizedSupplierPricingEngine : IPricingEngine
                 continue;
             }
 
-            if (pricedLinesBySignature.TryGetValue(signature, out var fallbackPricedLine))
+            if (fallbackPricedLine is not null)
             {
                 pricedLines.Add(fallbackPricedLine);
                 continue;
             }
 
-            if (unpricedLinesBySignature.TryGetValue(signature, out var fallbackUnpricedLine))
+            if (fallbackUnpricedLine is not null)
             {
                 unpricedLines.Add(fallbackUnpricedLine);
                 continue;
@@ -93,6 +95,10 @@ public sealed class NormalizedSupplierPricingEngine : IPricingEngine
 
         return new PricingResult(pricedLines, unpricedLines);
     }
+
+    private static T? NextLine<T>(Dictionary<string, Queue<T>> linesBySignature, string signature)
+        where T : class =>
+        linesBySignature.TryGetValue(signature, out var lines) && lines.TryDequeue(out var next) ? next : null;
 
     private SupplierUnitPrice? ResolveSupplierPrice(QuantityTakeoffLine line, Guid? supplierId)
     {

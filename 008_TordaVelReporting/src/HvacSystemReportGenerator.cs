@@ -299,7 +299,7 @@ public sealed class HvacSystemReportGenerator : IHvacSystemReportGenerator
                             : null;
                         // An unresolved target is shown by its Guid in the default hyphenated
                         // form. Missing port names print as empty strings.
-                        return ReportRow.FromValues(element.Name, connection.LocalPort ?? string.Empty, target?.Name ?? connection.TargetElementId.ToString(), connection.RemotePort ?? string.Empty, connection.Kind);
+                        return ReportRow.FromValues(element.Name, connection.LocalPort ?? string.Empty, target?.Name ?? connection.TargetElementId.ToString(), connection.RemotePort ?? string.Empty, connection.Kind.Code);
                     }))
                 .ToArray());
     }

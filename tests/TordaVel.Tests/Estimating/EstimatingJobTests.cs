@@ -92,6 +92,27 @@ public sealed class EstimatingJobTests
     }
 
     [Fact]
+    public void SupplierPricingKeepsEachTakeoffLinesOwnQuantity()
+    {
+        // Each wall has its own assembly, so the takeoff keeps a plates line per wall, and the
+        // catalog resolver gives both lines the same catalog material.
+        Wall[] walls = [TestModel.CreateWall(new Point2D(0, 0), new Point2D(6, 0)), TestModel.CreateWall(new Point2D(6, 0), new Point2D(6, 4))];
+        var catalog = walls[0].Materials;
+        var pricing = new NormalizedSupplierPricingEngine(new FakeMasterMaterials(Guid.NewGuid()), new FakeMappings([]));
+
+        var takeoff = new QuantityTakeoffService().Generate(walls);
+        var report = new EstimateService(new QuantityTakeoffService(), new ExistingCatalogMaterialResolver(), pricing, new EstimateReportEngine())
+            .Generate(new EstimateRequest(walls, [], catalog, new PricingScenario("No supplier", "USD")));
+
+        var takeoffPlates = takeoff.Lines.Where(line => line.Category == QuantityTakeoffCategory.Plates).ToArray();
+        Assert.Equal(2, takeoffPlates.Length);
+        Assert.Equal(
+            takeoffPlates.Sum(line => line.BaseQuantity + line.WasteQuantity),
+            report.Lines.Where(line => line.Category == QuantityTakeoffCategory.Plates).Sum(line => line.Quantity),
+            9);
+    }
+
+    [Fact]
     public void LevelCostBreakdownSplitsCostsByElementLevel()
     {
         var document = new BuildingModelDocument();

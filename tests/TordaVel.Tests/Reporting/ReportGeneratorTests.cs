@@ -51,6 +51,10 @@ public class ReportGeneratorTests
             new HvacDuctData(HvacAirPathKind.Supply, HvacDuctShape.Round, new HvacAirflowData(1000)), assembly, "test", system);
         var @return = placement.CreateDuct("Return", [new Point2D(0, 1), new Point2D(5, 1)], 2.4, 2.4, HvacDuctShape.Round, 0.25, 0.25, 0.25,
             new HvacDuctData(HvacAirPathKind.Return, HvacDuctShape.Round, new HvacAirflowData(600)), assembly, "test", system);
+        var document = new BuildingModelDocument();
+        document.Add(supply);
+        document.Add(@return);
+        document.Connect(supply.Id, "End", @return.Id, "End", ConnectionKind.HvacConnected, "test");
 
         var workbook = new HvacSystemReportGenerator().Generate(
             new HvacSystemReportRequest([supply, @return], [], ReportUnitSystem.Imperial));
@@ -63,6 +67,7 @@ public class ReportGeneratorTests
         Assert.Equal(1000d, summary.Cells[4].Value);
         Assert.Equal(600d, summary.Cells[5].Value);
         Assert.Equal(2, workbook.Tables[1].Rows.Count);
+        Assert.Equal("HvacConnected", Assert.Single(Assert.Single(workbook.Tables, table => table.Name == "HVAC Connectivity").Rows).Cells[4].Text);
         Assert.All(filtered.Tables, table => Assert.Empty(table.Rows));
     }
 
@@ -71,17 +76,19 @@ public class ReportGeneratorTests
     {
         var document = ReportingModel.CreateRoomDocument();
         var takeoff = new QuantityTakeoffService().Generate(document.Elements);
+        var profile = new CutOptimizationProfile([new StockLengthOption(2.4)], [SheetStockOption.FourByEightFeet()], KerfMeters: 0);
         var optimization = new CutListOptimizationEngine().Optimize(new CutListOptimizationRequest(
-            takeoff, CutOptimizationProfile.ResidentialDefault, [new LinearCutDemand("STUD", "Studs", 2.4, 3)], []));
+            takeoff, profile, [new LinearCutDemand("STUD", "Studs", 1.2, 2), new LinearCutDemand("STUD", "Studs", 2.2, 1)], []));
 
         var workbook = new CutListReportGenerator().Generate(optimization);
 
         Assert.Equal(["Cut List Summary", "Linear Cut Plan", "Sheet Cut Plan"], workbook.Tables.Select(table => table.Name));
         var summary = workbook.Tables[0].Rows;
         Assert.Equal(optimization.Materials.Count + 1, summary.Count);
-        Assert.Contains(summary, row => row.Cells[0].Text == "STUD");
+        // Two 2.4 m boards hold 1.2 + 1.2 and 2.2: the 0.2 m offcut is waste, 4.17 % of 4.8 m.
+        Assert.Equal(0.2 / 4.8 * 100, (double)Assert.Single(summary, row => row.Cells[0].Text == "STUD").Cells[6].Value!, 6);
         Assert.Equal("Total", summary[^1].Cells[0].Text);
         Assert.Equal(optimization.TotalSavings, summary[^1].Cells[9].Value);
-        Assert.Contains(workbook.Tables[1].Rows, row => row.Cells[0].Text == "STUD" && row.Cells[3].Text.Contains("2.4"));
+        Assert.Contains(workbook.Tables[1].Rows, row => row.Cells[0].Text == "STUD" && row.Cells[3].Text == "1.2 + 1.2");
     }
 }
