@@ -271,9 +271,10 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             ToolPrompt = "Rotation rejected: rotation amount must be greater than zero.";
             return;
         }
-        // Clockwise keeps the entered sign. For example, 45 clockwise gives +45°, which is about
-        // 0.7854 rad, and 45 counterclockwise gives -0.7854 rad.
-        var signedDegrees = clockwise ? rotationAmount : -rotationAmount;
+        // World Y points up, so a positive angle turns counterclockwise on screen: clockwise
+        // negates the entered amount. For example, 45 clockwise gives -45°, which is about
+        // -0.7854 rad, and 45 counterclockwise gives +0.7854 rad.
+        var signedDegrees = clockwise ? -rotationAmount : rotationAmount;
         var radians = signedDegrees * Math.PI / 180.0;
         var id = SelectedElementIds.Single();
         var element = document.Get(id);

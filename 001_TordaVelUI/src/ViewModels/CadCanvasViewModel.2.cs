@@ -312,10 +312,10 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         CopySelectionCommand = new RelayCommand(CopySelection, () => SelectedElementIds.Count > 0);
         PasteSelectionCommand = new RelayCommand(PasteSelection, () => copiedElements.Length > 0);
         RefreshSymbolsCommand = new AsyncRelayCommand(async () => await RefreshSymbolsAsync());
-        // This command always rotates by 90 degrees and does not read
-        // selectedRotationAmountDegrees. RotateSelectedLeft and RotateSelectedRight go through
-        // RotateSelectedSymbolOrCabinet instead and also accept a single selected cabinet.
-        RotateSelectedSymbolClockwiseCommand = new RelayCommand(() => TransformSelectedSymbol(90, false, false, false), HasSingleSelectedSymbol);
+        // This command always rotates by 90 degrees clockwise (-90, as world Y points up) and does
+        // not read selectedRotationAmountDegrees. RotateSelectedLeft and RotateSelectedRight go
+        // through RotateSelectedSymbolOrCabinet instead and also accept a single selected cabinet.
+        RotateSelectedSymbolClockwiseCommand = new RelayCommand(() => TransformSelectedSymbol(-90, false, false, false), HasSingleSelectedSymbol);
         RotateSelectedLeftCommand = new RelayCommand(() => RotateSelectedSymbolOrCabinet(false), HasSingleSelectedSymbolOrCabinet);
         RotateSelectedRightCommand = new RelayCommand(() => RotateSelectedSymbolOrCabinet(true), HasSingleSelectedSymbolOrCabinet);
         FlipSelectedSymbolHorizontalCommand = new RelayCommand(() => TransformSelectedSymbol(0, true, false, false), HasSingleSelectedSymbol);

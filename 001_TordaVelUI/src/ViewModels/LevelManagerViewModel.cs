@@ -136,9 +136,11 @@ public sealed class LevelManagerViewModel : ObservableObject, IDisposable
         var ids = Elements.Where(element => element.IsSelected).Select(element => element.ElementId).ToArray();
         if (ReassignmentLevel is null) { Status = "Select a destination level."; return; }
         if (ids.Length == 0) { Status = "Select at least one element."; return; }
-        history.Execute(new AssignElementsToLevelCommand(document, ids, ReassignmentLevel.Id, "Level Manager"));
+        // The name is read first: the refresh resets the destination selection.
+        var destination = ReassignmentLevel;
+        history.Execute(new AssignElementsToLevelCommand(document, ids, destination.Id, "Level Manager"));
         Refresh(SelectedLevel?.Id);
-        Status = $"{ids.Length} element(s) moved to '{ReassignmentLevel.Name}'.";
+        Status = $"{ids.Length} element(s) moved to '{destination.Name}'.";
     }
 
     private void Move(int direction)

@@ -131,7 +131,7 @@ public abstract class PlanarElementPropertyEditorViewModel : ObservableObject
 
         // Height must be strictly positive, while elevation may be zero or negative. Because of
         // the short-circuit, the height is not parsed when the elevation fails to parse.
-        if (!TryParse(BaseElevation, out elevationMeters) ||
+        if (!TryParseSigned(BaseElevation, out elevationMeters) ||
             !TryParse(Height, out heightMeters) ||
             heightMeters <= 0)
         {
@@ -148,6 +148,15 @@ public abstract class PlanarElementPropertyEditorViewModel : ObservableObject
     /// </summary>
     protected bool TryParse(string value, out double meters) =>
         Drawing.MeasurementInputParser.TryParse(
+            value,
+            UnitSystem == UnitDisplaySystem.Metric
+                ? Drawing.DimensionUnitSystem.Metric
+                : Drawing.DimensionUnitSystem.Architectural,
+            out meters);
+
+    /// <summary>Like TryParse, but zero and negative lengths are accepted.</summary>
+    protected bool TryParseSigned(string value, out double meters) =>
+        Drawing.MeasurementInputParser.TryParseSigned(
             value,
             UnitSystem == UnitDisplaySystem.Metric
                 ? Drawing.DimensionUnitSystem.Metric
