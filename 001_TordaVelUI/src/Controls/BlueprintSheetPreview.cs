@@ -132,13 +132,27 @@ public sealed class BlueprintSheetPreview : FrameworkElement
             return;
         }
 
-        // A style set on the control takes precedence over the template's own style.
-        PrintStyle style = PrintStyle ?? template.PrintStyle;
+        // A style set on the control takes precedence over the template's own style. The one shown
+        // is handed on under the sheet's print-style id, so the sheet references it.
+        PrintStyle shown = PrintStyle ?? template.PrintStyle;
+        PrintStyle style = new(sheet.PrintStyleId, shown.Name, shown.Lines, shown.OutputMode);
+        // As in the PDF export, only the revisions and issues that name this sheet are kept, and
+        // their sheet lists are cut down to it.
+        BlueprintRevision[] revisions = (Revisions ?? [])
+            .Where(revision => revision.AffectedSheetIds.Contains(sheet.Id))
+            .Select(revision => new BlueprintRevision(revision.Id, revision.Designation, revision.Date, revision.Description,
+                revision.Author, revision.IssuedBy, revision.Status, [sheet.Id], revision.RevisionCloudAnnotationIds))
+            .ToArray();
+        BlueprintDrawingIssue[] issues = (Issues ?? [])
+            .Where(issue => issue.SheetIds.Contains(sheet.Id))
+            .Select(issue => new BlueprintDrawingIssue(issue.Id, issue.Name, issue.IssueDate, issue.Status, issue.IssuedBy, [sheet.Id],
+                issue.RevisionIds.Where(revisionId => revisions.Any(revision => revision.Id == revisionId)).ToArray(), issue.ReferenceNumber))
+            .ToArray();
         // A throwaway document with a fresh id is built on every render and holds only this one
         // sheet. That is why only Pages[0] is drawn.
         BlueprintDocument document = new(
             Guid.NewGuid(), "Preview", [sheet], [template.TitleBlock], [style],
-            StructuralGrid, Revisions, Issues);
+            StructuralGrid, revisions, issues);
         BlueprintRenderService renderer = new(
             new FloorPlanProjectionService(), new TitleBlockBindingResolver());
         BlueprintVectorDocument result = renderer.Render(new BlueprintRenderRequest(

@@ -196,8 +196,8 @@ internal sealed class BlueprintVectorPaginator : DocumentPaginator
         DashStyle = style.Pattern switch
         {
             BlueprintLinePattern.Dashed => DashStyles.Dash,
-            BlueprintLinePattern.Phantom => new DashStyle(new[] { 8.0, 2.0, 2.0, 2.0 }, 0),
-            BlueprintLinePattern.Center => new DashStyle(new[] { 8.0, 2.0, 2.0, 2.0, 2.0, 2.0 }, 0),
+            BlueprintLinePattern.Center => new DashStyle(new[] { 8.0, 2.0, 2.0, 2.0 }, 0),
+            BlueprintLinePattern.Phantom => new DashStyle(new[] { 8.0, 2.0, 2.0, 2.0, 2.0, 2.0 }, 0),
             _ => DashStyles.Solid
         }
     };
