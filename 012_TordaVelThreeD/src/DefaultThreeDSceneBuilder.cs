@@ -1,8 +1,9 @@
 /*
  * Builds one mesh per included element: its plan footprint extruded between the bottom and top of
- * its 3D bounds, or the box of its bounds when its geometry has no footprint. Floors, roofs, foundations and
- * electrical and plumbing devices carry absolute elevations; walls, openings and cabinets run from
- * zero, so their level's elevation lifts them into place.
+ * its 3D bounds, or the box of its bounds when its geometry has no footprint. Floors, roofs,
+ * foundations and plumbing fixtures carry absolute elevations; walls, openings and cabinets run
+ * from zero, so their level's elevation lifts them into place. Electrical devices stand at their
+ * placement's mounting height above their level, the height every device rule keeps.
  */
 using TordaVel.BuildingModel;
 using TordaVel.Geometry;
@@ -38,7 +39,7 @@ public sealed class DefaultThreeDSceneBuilder : IThreeDSceneBuilder
                 FloorElement => (options.IncludeFloors, false, new RenderColor(118, 145, 105)),
                 RoofElement => (options.IncludeRoofs, false, new RenderColor(165, 105, 95)),
                 FoundationElement => (options.IncludeFoundations, false, new RenderColor(125, 112, 98)),
-                ElectricalDevice => (options.IncludeElectrical, false, new RenderColor(45, 125, 225)),
+                ElectricalDevice => (options.IncludeElectrical, true, new RenderColor(45, 125, 225)),
                 PlumbingFixture => (options.IncludePlumbing, false, new RenderColor(80, 195, 205)),
                 CabinetElement => (options.IncludeCabinets, true, new RenderColor(214, 164, 98)),
                 _ => (false, false, default(RenderColor)),
@@ -48,6 +49,9 @@ public sealed class DefaultThreeDSceneBuilder : IThreeDSceneBuilder
                 ? elevations.GetValueOrDefault(elementLevel)
                 : 0d;
             var bounds = element.Geometry.Bounds;
+            (double bottom, double top) = element is ElectricalDevice device
+                ? (elevation + device.Placement.MountingHeightMeters, elevation + device.Placement.MountingHeightMeters + device.Placement.HeightMeters)
+                : (bounds.Minimum.Z + elevation, bounds.Maximum.Z + elevation);
             Polygon? footprint = element.Geometry switch
             {
                 WallGeometry geometry => geometry.Footprint,
@@ -60,7 +64,7 @@ public sealed class DefaultThreeDSceneBuilder : IThreeDSceneBuilder
             };
             meshes.Add(footprint is null
                 ? new RenderMesh(element.Id, Box(bounds, elevation), BoxTriangles, color)
-                : Extrude(element.Id, footprint, bounds.Minimum.Z + elevation, bounds.Maximum.Z + elevation, color));
+                : Extrude(element.Id, footprint, bottom, top, color));
         }
 
         return new RenderScene(meshes);

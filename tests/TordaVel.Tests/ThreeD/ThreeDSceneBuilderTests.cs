@@ -47,10 +47,13 @@ public sealed class ThreeDSceneBuilderTests
         document.AssignElementToLevel(lShaped.Id, Upper, "test");
         document.Add(diagonal);
         document.AssignElementToLevel(diagonal.Id, Ground, "test");
+        ElectricalDevice light = DrawingTestModel.CeilingLight(new Point2D(3, 2));
+        document.Add(light);
+        document.AssignElementToLevel(light.Id, Upper, "test");
 
         RenderScene scene = new DefaultThreeDSceneBuilder().Build(document, new ThreeDSceneBuildOptions());
 
-        Assert.Equal(11, scene.Meshes.Count);
+        Assert.Equal(12, scene.Meshes.Count);
         RenderMesh upperWall = Mesh(scene, upperWalls[0].Id);
         Assert.Equal(3, upperWall.Positions.Min(point => point.Z), 9);
         Assert.Equal(3 + upperWalls[0].Height, upperWall.Positions.Max(point => point.Z), 9);
@@ -60,6 +63,8 @@ public sealed class ThreeDSceneBuilderTests
         RenderMesh lShapedMesh = Mesh(scene, lShaped.Id);
         Assert.Equal(20, PlanArea(lShapedMesh), 6);
         Assert.Equal(3, lShapedMesh.Positions.Min(point => point.Z), 9);
+        // Electrical devices stand at their mounting height above their level.
+        Assert.Equal(3 + 2.4, Mesh(scene, light.Id).Positions.Min(point => point.Z), 9);
         RenderMesh diagonalMesh = Mesh(scene, diagonal.Id);
         Assert.Equal(diagonal.Geometry.Footprint.Area, PlanArea(diagonalMesh), 6);
         Assert.All(diagonalMesh.Positions, point => Assert.True(diagonal.Geometry.Footprint.Contains(new Point2D(point.X, point.Y))));
