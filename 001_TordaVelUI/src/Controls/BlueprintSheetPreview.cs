@@ -133,9 +133,13 @@ public sealed class BlueprintSheetPreview : FrameworkElement
         }
 
         // A style set on the control takes precedence over the template's own style. The one shown
-        // is handed on under the sheet's print-style id, so the sheet references it.
+        // is handed on under the sheet's print-style id, and the template's title block under the
+        // sheet's title-block id, so the sheet references both.
         PrintStyle shown = PrintStyle ?? template.PrintStyle;
         PrintStyle style = new(sheet.PrintStyleId, shown.Name, shown.Lines, shown.OutputMode);
+        TitleBlockDefinition block = template.TitleBlock;
+        TitleBlockDefinition titleBlock = new(sheet.TitleBlockId, block.Name, block.Bounds, block.ApprovalStampRegion,
+            block.FieldBindings, block.Fields);
         // As in the PDF export, only the revisions and issues that name this sheet are kept, and
         // their sheet lists are cut down to it.
         BlueprintRevision[] revisions = (Revisions ?? [])
@@ -151,7 +155,7 @@ public sealed class BlueprintSheetPreview : FrameworkElement
         // A throwaway document with a fresh id is built on every render and holds only this one
         // sheet. That is why only Pages[0] is drawn.
         BlueprintDocument document = new(
-            Guid.NewGuid(), "Preview", [sheet], [template.TitleBlock], [style],
+            Guid.NewGuid(), "Preview", [sheet], [titleBlock], [style],
             StructuralGrid, revisions, issues);
         BlueprintRenderService renderer = new(
             new FloorPlanProjectionService(), new TitleBlockBindingResolver());
