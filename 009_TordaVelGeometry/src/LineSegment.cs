@@ -30,7 +30,7 @@ public sealed record LineSegment(Point2D Start, Point2D End)
 
     /// <summary>
     /// Point for a single shared point, Overlap for a shared stretch of collinear segments,
-    /// Collinear for collinear segments with a gap between them, None otherwise.
+    /// None otherwise, collinear segments with a gap between them included.
     /// </summary>
     public SegmentIntersection Intersect(LineSegment other, double tolerance = GeometryTolerance.DefaultLinearMeters)
     {
@@ -67,7 +67,7 @@ public sealed record LineSegment(Point2D Start, Point2D End)
 
             return sharedLength >= -tolerance
                 ? SegmentIntersection.AtPoint(Start + (r * Math.Clamp((from + to) / 2, 0, 1)))
-                : new SegmentIntersection(SegmentIntersectionKind.Collinear, null, null);
+                : SegmentIntersection.None;
         }
 
         double t = startOffset.Cross(s) / denominator;

@@ -26,7 +26,7 @@ public class LineSegmentTests
         Assert.Equal(SegmentIntersectionKind.Overlap, overlap.Kind);
         Assert.Equal(new LineSegment(new Point2D(2, 0), new Point2D(4, 0)), overlap.Overlap);
         Assert.Equal(SegmentIntersectionKind.Point, touch.Kind);
-        Assert.Equal(SegmentIntersectionKind.Collinear, apart.Kind);
+        Assert.Equal(SegmentIntersectionKind.None, apart.Kind);
     }
 
     [Fact]
