@@ -546,6 +546,7 @@ public sealed class CadCanvas : FrameworkElement
         selectionCurrent = null;
         isLeftButtonPan = false;
         isWallDrag = false;
+        isWireDrag = false;
         isPipeDrag = false;
         isDuctDrag = false;
         stretchingEndpoint = null;
