@@ -23,10 +23,10 @@ public sealed class ErrorReportService : IErrorReportService
         ArgumentNullException.ThrowIfNull(exception);
 
         Directory.CreateDirectory(paths.ErrorReportsDirectory);
-        // The millisecond timestamp uses the invariant culture so names sort by time. Two reports
-        // in the same millisecond share a path, and WriteAllText overwrites the earlier one.
+        // The millisecond timestamp uses the invariant culture so names sort by time. A unique
+        // suffix keeps two reports written in the same millisecond on separate paths.
         var timestamp = DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
-        var reportPath = Path.Combine(paths.ErrorReportsDirectory, $"TordaVel-error-{timestamp}.txt");
+        var reportPath = Path.Combine(paths.ErrorReportsDirectory, $"TordaVel-error-{timestamp}-{Guid.NewGuid():N}.txt");
         File.WriteAllText(reportPath, BuildReport(source, exception), Encoding.UTF8);
         return reportPath;
     }
