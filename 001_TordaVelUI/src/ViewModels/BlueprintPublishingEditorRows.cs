@@ -243,7 +243,7 @@ public sealed class ViewportEditorRow
             showDimensions,
             showGridAxes,
             settings,
-            Level?.Id);
+            Level?.Id ?? (Levels.Any(candidate => candidate.Id == Source.LevelId) ? null : Source.LevelId));
     }
 
     private static double Parse(string text, string name)
