@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using TordaVel.BuildingModel;
 using TordaVel.Drawing;
 using TordaVel.Geometry;
@@ -198,17 +199,17 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         _ => parentVisible
     };
 
-    private void SetPlumbingLayerVisibility(ref bool field, bool value, string layerName, string displayName)
+    private void SetPlumbingLayerVisibility(ref bool field, bool value, string layerName, string displayName, [CallerMemberName] string? propertyName = null)
     {
         // SetProperty returns false when the value is unchanged, so no refresh or prompt happens.
-        if (!SetProperty(ref field, value)) return;
+        if (!SetProperty(ref field, value, propertyName)) return;
         SetLayerVisibility(value, layerName);
         ToolPrompt = value ? displayName + " shown." : displayName + " hidden.";
     }
 
-    private void SetHvacLayerVisibility(ref bool field, bool value, string layerName, string displayName)
+    private void SetHvacLayerVisibility(ref bool field, bool value, string layerName, string displayName, [CallerMemberName] string? propertyName = null)
     {
-        if (!SetProperty(ref field, value)) return;
+        if (!SetProperty(ref field, value, propertyName)) return;
         SetLayerVisibility(value, layerName);
         ToolPrompt = value ? displayName + " shown." : displayName + " hidden.";
     }
