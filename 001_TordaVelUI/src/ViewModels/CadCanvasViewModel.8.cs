@@ -38,14 +38,15 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 OneFootMeters,
                 null);
 
-        // Uses the unsnapped pointer, although the device goes at the snapped point. When rooms
+        // Uses the snapped point, where the device goes. When rooms
         // overlap, the first containing room wins. Outside all rooms the result is null.
+        Point2D position = SnapPoint(worldPoint);
         Room? room = ActiveLevelRooms().FirstOrDefault(
-            candidate => candidate.Geometry.Footprint.Contains(worldPoint, 1e-9));
+            candidate => candidate.Geometry.Footprint.Contains(position, 1e-9));
         try
         {
             ElectricalDevice device = electricalPlacementService.PlaceCeilingFixture(
-                SnapPoint(worldPoint),
+                position,
                 kind,
                 DefaultToolFactory.CreateElectricalAssembly(kind),
                 DefaultCircuit(),
