@@ -303,8 +303,8 @@ public sealed class EstimateRatesManagerViewModel : ObservableObject
     private static bool TryParsePercent(string? input, out decimal rate)
     {
         rate = 0m;
-        if (!decimal.TryParse(input?.Trim().TrimEnd('%'), NumberStyles.Number, CultureInfo.CurrentCulture, out var percent)
-            && !decimal.TryParse(input?.Trim().TrimEnd('%'), NumberStyles.Number, CultureInfo.InvariantCulture, out percent))
+        if (!decimal.TryParse(input?.Trim().TrimEnd('%'), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var percent)
+            && !decimal.TryParse(input?.Trim().TrimEnd('%'), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out percent))
         {
             return false;
         }

@@ -181,7 +181,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Tries the current culture first, then the invariant culture, after trimming spaces and
         // one trailing '%'. Null or blank input fails both parses and returns false. For example,
         // "7.5%" gives 0.075.
-        if (!decimal.TryParse(input?.Trim().TrimEnd('%'), NumberStyles.Number, CultureInfo.CurrentCulture, out var percent) && !decimal.TryParse(input?.Trim().TrimEnd('%'), NumberStyles.Number, CultureInfo.InvariantCulture, out percent)) return false;
+        if (!decimal.TryParse(input?.Trim().TrimEnd('%'), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var percent) && !decimal.TryParse(input?.Trim().TrimEnd('%'), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out percent)) return false;
         // The upper bound is exclusive, so "100" is rejected while "99.9" gives 0.999.
         if (percent < decimal.Zero || percent >= 100) return false;
         rate = percent / 100m;
