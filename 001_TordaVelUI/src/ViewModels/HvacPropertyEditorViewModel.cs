@@ -159,9 +159,10 @@ public sealed class HvacPropertyEditorViewModel : ObservableObject
 
     private void Apply()
     {
-        // Airflow is checked before any branch because ducts, registers and equipment all store
-        // it.
-        if (!TryNonNegative(Airflow, out var flow))
+        // Airflow is checked before any branch, but only for ducts, registers and equipment,
+        // which store it.
+        var flow = 0d;
+        if ((IsDuct || IsRegister || IsEquipment) && !TryNonNegative(Airflow, out flow))
         {
             Status = "Airflow must be a non-negative number.";
             return;
