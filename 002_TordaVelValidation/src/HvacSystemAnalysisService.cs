@@ -72,12 +72,13 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
         // matches the number of HVAC-DUCT-END-OPEN issues for the group.
         var openEndpoints = ducts.Sum(duct => Enum.GetValues<HvacDuctEndpoint>()
             .Count(endpoint => !IsEndpointConnected(document, duct, endpoint)));
-        // Supply airflow adds the supply ducts and the supply registers together. For example, a
-        // 400 CFM supply duct feeding two 200 CFM registers totals 800 CFM.
-        var supply = ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Supply).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute)
-            + elements.OfType<SupplyRegister>().Sum(register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute);
-        var @return = ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Return).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute)
-            + elements.OfType<ReturnRegister>().Sum(register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute);
+        // Supply airflow takes the larger of the supply duct total and the supply register total,
+        // so the same air is not counted twice. For example, a 400 CFM supply duct feeding two
+        // 200 CFM registers totals 400 CFM.
+        var supply = Math.Max(ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Supply).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
+            elements.OfType<SupplyRegister>().Sum(register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute));
+        var @return = Math.Max(ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Return).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
+            elements.OfType<ReturnRegister>().Sum(register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute));
         // Exhaust and outside air are totalled for the summary only; they take no part in the
         // balance or coverage checks.
         var exhaust = ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Exhaust).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute);
@@ -217,8 +218,9 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
             {
                 // The issue is raised only from the duct with the lower Guid. A pair linked in
                 // both directions is reported once, against the lower id. A link recorded only on
-                // the higher-id duct gives no issue.
-                if (source.Id.CompareTo(targetDuct.Id) < 0)
+                // the higher-id duct is reported against that duct.
+                if (source.Id.CompareTo(targetDuct.Id) < 0
+                    || !targetDuct.ConnectedElements.Any(back => back.Kind == ConnectionKind.HvacConnected && back.TargetElementId == source.Id))
                 {
                     issues.Add(new ValidationIssue(
                         "HVAC-AIRPATH-MISMATCH",
