@@ -67,7 +67,7 @@ public static class BreakerPanelConnectionLayout
         var occupiedWidth = Math.Max(
             geometry.WidthMeters * 0.72,
             1e-9 * slotsPerSide * 2);
-        var start = -occupiedWidth / 2;
+        var start = slotsPerSide == 1 ? 0 : -occupiedWidth / 2;
         // Example spacing is 0.72 / 2 = 0.36, so the offsets are -0.36, 0 and 0.36. A single slot
         // per side uses a spacing of zero so that nothing is divided by zero.
         var spacing = slotsPerSide == 1 ? 0 : occupiedWidth / (slotsPerSide - 1);
