@@ -71,6 +71,9 @@ public sealed class BuildingModelDocument
         if (unexpectedSnapshot != Guid.Empty)
             throw new ArgumentException($"Snapshot contains state for unknown element '{unexpectedSnapshot}'.", nameof(snapshot));
 
+        // Each element takes its level id from its state entry, so the level references are
+        // checked here, against the restored level set, before anything is changed.
+        ValidateElementLevelReferences(snapshot.ElementSnapshots.Values, restoredLevels);
         using (BeginUpdate())
         {
             levels.Clear();
@@ -100,8 +103,6 @@ public sealed class BuildingModelDocument
             // than delivered.
             foreach (var element in snapshot.Elements)
                 element.RestoreSnapshot(snapshot.ElementSnapshots[element.Id]);
-            // Runs after levels are replaced, so level ids are checked against the restored set.
-            ValidateElementLevelReferences(snapshot.Elements);
             // Overwrites any Modified change queued above, so the outermost scope ends with a
             // single Restored notification.
             pendingChange = new BuildingModelChangedEventArgs(Guid.Empty, BuildingModelChangeKind.Restored);
@@ -301,9 +302,10 @@ public sealed class BuildingModelDocument
         }
     }
 
-    private void ValidateElementLevelReferences(IEnumerable<BuildingElement> source)
+    private static void ValidateElementLevelReferences(IEnumerable<BuildingElementSnapshot> source, IEnumerable<BuildingLevel> restoredLevels)
     {
-        var element = source.FirstOrDefault(candidate => candidate.LevelId is { } levelId && !levels.ContainsKey(levelId));
+        var levelIds = restoredLevels.Select(level => level.Id).ToHashSet();
+        var element = source.FirstOrDefault(candidate => candidate.LevelId is { } levelId && !levelIds.Contains(levelId));
         if (element is not null)
             throw new ArgumentException($"Element '{element.Id}' references an unknown level '{element.LevelId}'.", nameof(source));
     }
