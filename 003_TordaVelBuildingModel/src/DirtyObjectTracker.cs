@@ -2,7 +2,7 @@
  * Records which elements changed since the last clean point, with each element's plan bounds
  * before and after the change. The constructor snapshots every element's bounds and subscribes to
  * the document's Changed event, so each later event updates one entry keyed by element id. A
- * Restored event instead rebuilds the whole set, flagging vanished ids as deleted and every
+ * Restored event instead updates the whole set, flagging vanished ids as deleted and every
  * present element as modified. Callers read DirtyElements or DirtyBounds, then call MarkClean,
  * which empties the set and re-snapshots bounds.
  */
@@ -62,7 +62,9 @@ public sealed class DirtyObjectTracker
         }
 
         // previousBounds stays null for an id never recorded, such as a newly added element.
-        knownBounds.TryGetValue(change.ElementId, out var previousBounds);
+        var previousBounds = dirty.TryGetValue(change.ElementId, out var earlier)
+            ? earlier.PreviousBounds
+            : knownBounds.GetValueOrDefault(change.ElementId);
         var currentBounds = document.Contains(change.ElementId)
             ? ElementBounds.PlanBounds(document.Get(change.ElementId))
             : null;
@@ -75,30 +77,36 @@ public sealed class DirtyObjectTracker
             knownBounds[change.ElementId] = currentBounds;
         }
 
-        // A later event for the same id replaces this entry, so its previous bounds are those
-        // after the prior event, not those at the last MarkClean.
+        // A later event for the same id replaces this entry but keeps its previous bounds, so they
+        // are those at the last MarkClean.
         dirty[change.ElementId] = new DirtyElement(change.ElementId, change.Kind, previousBounds, currentBounds);
     }
 
     private void MarkAllDirty()
     {
-        dirty.Clear();
         var currentIds = document.Elements.Select(element => element.Id).ToHashSet();
         // Ids known before the restore but absent now become Deleted entries carrying only their
         // old bounds.
         foreach (var removed in knownBounds.Where(pair => !currentIds.Contains(pair.Key)).ToArray())
         {
-            dirty[removed.Key] = new DirtyElement(removed.Key, BuildingModelChangeKind.Deleted, removed.Value, null);
+            var removedPrevious = dirty.TryGetValue(removed.Key, out var earlierRemoved)
+                ? earlierRemoved.PreviousBounds
+                : removed.Value;
+            dirty[removed.Key] = new DirtyElement(removed.Key, BuildingModelChangeKind.Deleted, removedPrevious, null);
         }
 
+        var priorBounds = new Dictionary<Guid, BoundingBox>(knownBounds);
         knownBounds.Clear();
         foreach (var element in document.Elements)
         {
             var bounds = ElementBounds.PlanBounds(element);
             knownBounds[element.Id] = bounds;
-            // Present elements get no previous bounds, so DirtyBounds covers only their current
-            // positions.
-            dirty[element.Id] = new DirtyElement(element.Id, BuildingModelChangeKind.Modified, null, bounds);
+            // Present elements keep their bounds from the last MarkClean as previous bounds, so
+            // DirtyBounds covers both their old and current positions.
+            var previous = dirty.TryGetValue(element.Id, out var earlier)
+                ? earlier.PreviousBounds
+                : priorBounds.GetValueOrDefault(element.Id);
+            dirty[element.Id] = new DirtyElement(element.Id, BuildingModelChangeKind.Modified, previous, bounds);
         }
     }
 }
