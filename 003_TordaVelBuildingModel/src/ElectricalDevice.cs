@@ -74,9 +74,18 @@ public abstract class ElectricalDevice : ElectricalElement, IWallConnectionDepen
     /// </summary>
     public void Move(Vector2D displacement, string modifiedBy)
     {
-        // The placement is passed through unchanged, so a stored host distance is not updated by a
-        // plain move.
-        ReplaceDeviceGeometry(Geometry.Translate(displacement), Placement, modifiedBy);
+        // The stored host distance is cleared, so the next wall update measures from the moved
+        // center.
+        var placement = new ElectricalPlacementData(
+            Placement.WidthMeters,
+            Placement.HeightMeters,
+            Placement.MountingHeightMeters,
+            Placement.RotationDegrees,
+            Placement.HostWallId,
+            Placement.RoomId,
+            Placement.DepthMeters,
+            null);
+        ReplaceDeviceGeometry(Geometry.Translate(displacement), placement, modifiedBy);
     }
 
     /// <summary>
@@ -164,14 +173,15 @@ public abstract class ElectricalDevice : ElectricalElement, IWallConnectionDepen
         // Gives the wall's angle in degrees; a direction of (0, 1) gives 90, and (-1, 0) gives
         // 180.
         var rotation = Math.Atan2(direction.Y, direction.X) * 180 / Math.PI;
-        // Width, height, depth and mounting height are kept. RoomId is not passed, so it becomes
-        // null. The clamped distance is stored, so later wall moves start from it.
+        // Width, height, depth, mounting height and RoomId are kept. The clamped distance is
+        // stored, so later wall moves start from it.
         var placement = new ElectricalPlacementData(
             Placement.WidthMeters,
             Placement.HeightMeters,
             Placement.MountingHeightMeters,
             rotation,
             hostWallId: sourceWall.Id,
+            roomId: Placement.RoomId,
             depthMeters: Placement.DepthMeters,
             distanceFromHostStartMeters: distance);
         var geometry = new ElectricalDeviceGeometry(
