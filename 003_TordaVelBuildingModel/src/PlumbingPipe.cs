@@ -124,17 +124,24 @@ public sealed class PlumbingPipe : PlumbingElement
     /// <summary>Restores pipe-specific system data for a compatible existing pipe.</summary>
     protected override void RestoreAdditionalSnapshotState(BuildingElementSnapshot snapshot)
     {
-        // A pipe snapshot must carry system data and no fixture data; the restored system is then
-        // rechecked against the pipe's Geometry at that point, so a mismatched pair throws rather
-        // than being kept.
+        // ValidateSnapshot has already checked the state, so the system is present here.
+        System = snapshot.PlumbingState!.System!;
+    }
+
+    protected override void ValidateSnapshot(BuildingElementSnapshot snapshot)
+    {
+        base.ValidateSnapshot(snapshot);
+        // A pipe snapshot must carry system data and no fixture data, and the system is checked
+        // against the snapshot's own route before anything is assigned, so a mismatched pair
+        // throws and leaves the pipe untouched.
         var state = snapshot.PlumbingState ?? throw new ArgumentException("Plumbing snapshots require plumbing state.", nameof(snapshot));
-        System = state.System ?? throw new ArgumentException("Pipe snapshots require system data.", nameof(snapshot));
+        var system = state.System ?? throw new ArgumentException("Pipe snapshots require system data.", nameof(snapshot));
         if (state.Fixture is not null)
         {
             throw new ArgumentException("Pipe snapshots cannot contain fixture data.", nameof(snapshot));
         }
 
-        ValidateSystemGeometry(System, Geometry);
+        ValidateSystemGeometry(system, (PlumbingPipeGeometry)snapshot.Geometry);
     }
 
     private static void ValidateSystemGeometry(PlumbingSystemData system, PlumbingPipeGeometry geometry)
