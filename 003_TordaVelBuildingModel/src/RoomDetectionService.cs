@@ -338,6 +338,12 @@ public sealed class RoomDetectionService
         // detection order, greedily by the largest overlap area.
         var unmatched = previous.ToList();
         var result = new List<Room>(detected.Count);
+        // Numbers of previous rooms that overlap a detected face are kept from new rooms; those of
+        // rooms that vanished are free again.
+        var usedNumbers = new HashSet<string>(
+            previous.Where(room => detected.Any(candidate => room.Geometry.Footprint.Intersection(candidate.Geometry.Footprint).Area > 1e-9))
+                .Select(room => room.Number),
+            StringComparer.OrdinalIgnoreCase);
         for (var index = 0; index < detected.Count; index++)
         {
             var candidate = detected[index];
@@ -366,8 +372,15 @@ public sealed class RoomDetectionService
             }
             else
             {
-                // A new room is numbered by its position among detected faces, one-based.
-                var number = (index + 1).ToString(CultureInfo.InvariantCulture);
+                // A new room is numbered by its position among detected faces, one-based, or by
+                // the next higher number when that one is already taken.
+                var next = index + 1;
+                var number = next.ToString(CultureInfo.InvariantCulture);
+                while (!usedNumbers.Add(number))
+                {
+                    next++;
+                    number = next.ToString(CultureInfo.InvariantCulture);
+                }
                 result.Add(new(
                     Guid.NewGuid(),
                     "Room " + number,
