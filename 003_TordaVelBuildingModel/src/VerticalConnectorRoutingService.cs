@@ -20,12 +20,12 @@ public sealed class VerticalConnectorRoutingService
         // Resolved before the loop, so a riser of any other kind throws before any element is
         // touched.
         var connectionKind = RequiredConnectionKind(connector);
+        // Validation runs for every element before the loop, so an incompatible element throws
+        // before any element in the array has been connected.
+        foreach (var element in elements) ValidateCompatibleElement(connector, element);
         var attached = 0;
         foreach (var element in elements)
         {
-            // Validation runs per element inside the loop, so an incompatible element throws after
-            // earlier elements in the array have already been connected.
-            ValidateCompatibleElement(connector, element);
             // An element already connected to this riser is skipped and not counted, so repeating
             // Attach adds nothing.
             if (element.ConnectedElements.Any(connection => connection.TargetElementId == connector.Id)) continue;
