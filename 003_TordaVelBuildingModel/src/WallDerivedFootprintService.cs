@@ -273,17 +273,11 @@ public sealed class WallDerivedFootprintService
         if (regions.Count == 0) throw new InvalidOperationException("The selected walls do not enclose a footprint.");
         // A single region is returned as detected, without any union.
         if (regions.Count == 1) return regions[0];
-        Polygon combined = regions[0];
-        for (var index = 1; index < regions.Count; index++)
-        {
-            // Clockwise contours (holes) are ignored. Because regions are added largest first,
-            // each region must touch the union of the larger regions already combined, or this
-            // throws.
-            var union = combined.Union(regions[index]).Contours.Where(contour => contour.IsCounterClockwise).ToArray();
-            if (union.Length != 1) throw new InvalidOperationException("The selected walls contain disconnected enclosed regions; create separate elements.");
-            combined = union[0];
-        }
-        return combined;
+        // Clockwise contours (holes) are ignored. All regions are merged greedily, and the walls
+        // must yield exactly one connected contour, or this throws.
+        var combined = MergeContours(regions);
+        if (combined.Count != 1) throw new InvalidOperationException("The selected walls contain disconnected enclosed regions; create separate elements.");
+        return combined[0];
     }
 
     /// <summary>
