@@ -34,7 +34,7 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
         ValidateCuts(request.SheetCuts ?? []);
 
         var linearCuts = ExpandLinearCuts(request, profile);
-        var sheetCuts = ExpandSheetCuts(request);
+        var sheetCuts = ExpandSheetCuts(request, profile);
 
         // Grouping on the tuple gives separate reports to demands that share a SKU but differ in
         // MaterialId or description, yet both still look up their unit cost by SKU alone.
@@ -170,10 +170,10 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
     }
 
     /// <summary>
-    /// Unlike the linear path, this ignores the profile; derived sheet cuts are sized from
-    /// ResidentialDefault's first sheet stock.
+    /// Derived sheet cuts are sized from the profile's smallest sheet stock, so every derived cut
+    /// fits some sheet.
     /// </summary>
-    private static IReadOnlyList<SheetCutDemand> ExpandSheetCuts(CutListOptimizationRequest request)
+    private static IReadOnlyList<SheetCutDemand> ExpandSheetCuts(CutListOptimizationRequest request, CutOptimizationProfile profile)
     {
         if (request.SheetCuts is { Count: > 0 })
         {
@@ -182,7 +182,7 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
 
         return request.QuantityTakeoff.Lines
             .Where(IsSheetOptimizable)
-            .SelectMany(CreateAggregateSheetCuts)
+            .SelectMany(line => CreateAggregateSheetCuts(line, profile.SheetStocks[0]))
             .ToArray();
     }
 
@@ -248,14 +248,13 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
     /// 2.4 m sheet (2.88 m²) and 7 m²: two full sheets cover 5.76 m². The remaining 1.24 m² becomes
     /// one cut 1.2 m wide and about 1.033 m long.
     /// </summary>
-    private static IEnumerable<SheetCutDemand> CreateAggregateSheetCuts(QuantityTakeoffLine line)
+    private static IEnumerable<SheetCutDemand> CreateAggregateSheetCuts(QuantityTakeoffLine line, SheetStockOption sheet)
     {
         if (line.BaseQuantity <= 0)
         {
             yield break;
         }
 
-        var sheet = CutOptimizationProfile.ResidentialDefault.SheetStocks[0];
         var fullSheets = (int)Math.Floor(line.BaseQuantity / sheet.Area);
         for (var index = 0; index < fullSheets; index++)
         {
