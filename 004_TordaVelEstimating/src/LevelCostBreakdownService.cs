@@ -44,7 +44,8 @@ public sealed class LevelCostBreakdownService
 
         var allocations = takeoff.Lines
             .SelectMany(line => AllocateQuantity(line, elementLevel, levelById))
-            .OrderBy(static allocation => allocation.LevelNumber)
+            .OrderBy(allocation => allocation.LevelId is not { } id || !levelById.ContainsKey(id))
+            .ThenBy(static allocation => allocation.LevelNumber)
             .ThenBy(static allocation => allocation.Category)
             .ThenBy(static allocation => allocation.MaterialSku, StringComparer.OrdinalIgnoreCase)
             .ToArray();
@@ -97,7 +98,8 @@ public sealed class LevelCostBreakdownService
                             + estimate.ProjectTotal.Profit)
                             * markupFraction)));
         })
-        .OrderBy(static total => total.LevelNumber)
+        .OrderBy(total => total.LevelId is not { } id || !levelById.ContainsKey(id))
+        .ThenBy(static total => total.LevelNumber)
         .ThenBy(static total => total.LevelName, StringComparer.OrdinalIgnoreCase)
         .ToArray();
 
@@ -180,7 +182,7 @@ public sealed class LevelCostBreakdownService
     }
 
     /// <summary>
-    /// A null or unknown level id is reported as Unassigned with int.MinValue, so it sorts ahead of
+    /// A null or unknown level id is reported as Unassigned with number 0, and it sorts after
     /// every real level.
     /// </summary>
     private static (string Name, int Number) Describe(
@@ -188,5 +190,5 @@ public sealed class LevelCostBreakdownService
         IReadOnlyDictionary<Guid, BuildingLevel> levelById)
         => levelId is { } id && levelById.TryGetValue(id, out var level)
             ? (level.Name, level.LevelNumber)
-            : ("Unassigned", int.MinValue);
+            : ("Unassigned", 0);
 }
