@@ -122,17 +122,28 @@ public sealed record QuantityTakeoffReport
         this.CreatedAt = CreatedAt;
         this.CurrencyCode = CurrencyCode;
         this.Sections = Sections;
-        // Lines is built once here, in section order.
-        Lines = Sections.SelectMany(static section => section.Lines).ToArray();
     }
+
+    private readonly IReadOnlyCollection<QuantityTakeoffSection> sections = null!;
+
+    private readonly IReadOnlyCollection<QuantityTakeoffLine> lines = null!;
 
     public DateTimeOffset CreatedAt { get; init; }
 
     public string CurrencyCode { get; init; }
 
-    public IReadOnlyCollection<QuantityTakeoffSection> Sections { get; init; }
+    public IReadOnlyCollection<QuantityTakeoffSection> Sections
+    {
+        get => sections;
+        init
+        {
+            sections = value;
+            // Lines is built once whenever Sections is set, in section order.
+            lines = value.SelectMany(static section => section.Lines).ToArray();
+        }
+    }
 
-    public IReadOnlyCollection<QuantityTakeoffLine> Lines { get; }
+    public IReadOnlyCollection<QuantityTakeoffLine> Lines => lines;
 
     public decimal? TotalCost =>
         Lines.Any(static line => line.TotalCost is null)
