@@ -92,11 +92,11 @@ public sealed class HvacDrawingProvider {
     // four known kinds throws from CreateDuct.
     return element switch {
       DuctRun duct => CreateDuct(duct, layerId, resolved),
-      SupplyRegister register => CreateRegister(register, layerId, resolved.SupplyRegisterColor),
-      ReturnRegister register => CreateRegister(register, layerId, resolved.ReturnRegisterColor),
-      AirHandler equipment => CreateEquipment(equipment, layerId, resolved.EquipmentColor),
-      Condenser equipment => CreateEquipment(equipment, layerId, resolved.EquipmentColor),
-      Thermostat thermostat => CreateThermostat(thermostat, layerId, resolved.ThermostatColor),
+      SupplyRegister register => CreateRegister(register, layerId, resolved.SupplyRegisterColor, resolved.DeviceStrokeWidth),
+      ReturnRegister register => CreateRegister(register, layerId, resolved.ReturnRegisterColor, resolved.DeviceStrokeWidth),
+      AirHandler equipment => CreateEquipment(equipment, layerId, resolved.EquipmentColor, resolved.DeviceStrokeWidth),
+      Condenser equipment => CreateEquipment(equipment, layerId, resolved.EquipmentColor, resolved.DeviceStrokeWidth),
+      Thermostat thermostat => CreateThermostat(thermostat, layerId, resolved.ThermostatColor, resolved.DeviceStrokeWidth),
       HvacZone zone => CreateZone(zone, layerId, resolved.ZoneColor),
       _ => Array.Empty<DrawingPrimitive>()
     };
@@ -143,10 +143,10 @@ public sealed class HvacDrawingProvider {
     return result;
   }
 
-  private static IReadOnlyList<DrawingPrimitive> CreateRegister(HvacDevice register, Guid layerId, DrawingColor color) {
+  private static IReadOnlyList<DrawingPrimitive> CreateRegister(HvacDevice register, Guid layerId, DrawingColor color, double stroke) {
     var primitives = new List<DrawingPrimitive> {
       new PolygonDrawingPrimitive(Guid.NewGuid(), register.Id, layerId, register.Geometry.Footprint, false, color,
-        HvacDrawingStyle.Default.DeviceStrokeWidth)
+        stroke)
     };
     // The two calls add a horizontal and a vertical line through the centre, forming a cross
     // inside the outline.
@@ -155,21 +155,21 @@ public sealed class HvacDrawingProvider {
     return primitives;
   }
 
-  private static IReadOnlyList<DrawingPrimitive> CreateEquipment(HvacDevice equipment, Guid layerId, DrawingColor color) {
+  private static IReadOnlyList<DrawingPrimitive> CreateEquipment(HvacDevice equipment, Guid layerId, DrawingColor color, double stroke) {
     var primitives = new List<DrawingPrimitive> {
       new PolygonDrawingPrimitive(Guid.NewGuid(), equipment.Id, layerId, equipment.Geometry.Footprint, true, color,
-        HvacDrawingStyle.Default.DeviceStrokeWidth)
+        stroke)
     };
     AddCenterBlade(primitives, equipment, layerId, new DrawingColor(70, 75, 85, 255), true);
     AddCenterBlade(primitives, equipment, layerId, new DrawingColor(70, 75, 85, 255), false);
     return primitives;
   }
 
-  private static IReadOnlyList<DrawingPrimitive> CreateThermostat(Thermostat thermostat, Guid layerId, DrawingColor color) {
+  private static IReadOnlyList<DrawingPrimitive> CreateThermostat(Thermostat thermostat, Guid layerId, DrawingColor color, double stroke) {
     // The radius follows the smaller footprint side: width 0.12 and depth 0.08 give 0.04.
     var radius = Math.Min(thermostat.Geometry.WidthMeters, thermostat.Geometry.DepthMeters) / 2.0;
     return [new CircleDrawingPrimitive(Guid.NewGuid(), thermostat.Id, layerId, new Circle(thermostat.Geometry.Center, radius), true, color,
-      HvacDrawingStyle.Default.DeviceStrokeWidth)];
+      stroke)];
   }
 
   private static IReadOnlyList<DrawingPrimitive> CreateZone(HvacZone zone, Guid layerId, DrawingColor color) =>
