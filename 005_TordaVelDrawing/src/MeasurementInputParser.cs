@@ -91,7 +91,7 @@ public static partial class MeasurementInputParser
             trimmed = trimmed[1..].TrimStart();
         }
 
-        // Unit marks and hyphens are stripped so that inputs like "0 mm" or "0'-0\"" reduce to a
+        // Unit marks, hyphens and spaces are stripped so that inputs like "0 mm" or "0'-0\"" reduce to a
         // bare zero. TryParse would reject these as not positive, so here they succeed with meters
         // left at 0.
         var nonSignZero = trimmed.Replace("mm", string.Empty, StringComparison.OrdinalIgnoreCase)
@@ -100,8 +100,10 @@ public static partial class MeasurementInputParser
             .Replace("\"", string.Empty, StringComparison.Ordinal)
             .Replace("'", string.Empty, StringComparison.Ordinal)
             .Replace("-", string.Empty, StringComparison.Ordinal)
+            .Replace(" ", string.Empty, StringComparison.Ordinal)
             .Trim();
-        if (double.TryParse(nonSignZero, NumberStyles.Float, CultureInfo.InvariantCulture, out var zeroCandidate) && zeroCandidate == 0)
+        if ((double.TryParse(nonSignZero, NumberStyles.Float, CultureInfo.CurrentCulture, out var zeroCandidate) && zeroCandidate == 0)
+            || (double.TryParse(nonSignZero, NumberStyles.Float, CultureInfo.InvariantCulture, out zeroCandidate) && zeroCandidate == 0))
         {
             return true;
         }
