@@ -73,6 +73,12 @@ public sealed class PlanarFramingOverlayDrawingProvider
         var end = longAxisX ? bounds.Maximum.X : bounds.Maximum.Y;
         var ridgeCenter = bounds.Center;
         var rafters = new List<LineDrawingPrimitive>();
+        // A zero or negative spacing would keep the station loop below from advancing, so no
+        // lines are produced.
+        if (!double.IsFinite(roof.Specification.RafterSpacingMeters) || roof.Specification.RafterSpacingMeters <= 1e-9)
+        {
+            return rafters;
+        }
 
         // The small tolerance lets a station that lands on the far edge after repeated addition
         // still be drawn.
