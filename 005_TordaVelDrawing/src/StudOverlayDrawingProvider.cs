@@ -82,7 +82,7 @@ public sealed class StudOverlayDrawingProvider
             // 0.4 the stations 1.6, 2.0 and 2.4 are removed, and with studWidth 0.04 jamb studs go
             // at 1.53 and 2.47, just outside each edge. Clamping keeps a jamb inside the wall when
             // an opening reaches an end.
-            stations.RemoveWhere(station => station > minimum && station < maximum);
+            stations.RemoveWhere(station => station > minimum - (studWidth / 2) && station < maximum + (studWidth / 2));
             stations.Add(Math.Clamp(minimum - (studWidth / 2), studWidth / 2, wall.Length - (studWidth / 2)));
             stations.Add(Math.Clamp(maximum + (studWidth / 2), studWidth / 2, wall.Length - (studWidth / 2)));
         }
@@ -162,11 +162,13 @@ public sealed class StudOverlayDrawingProvider
         foreach (var end in new[] { WallEnd.Start, WallEnd.End })
         {
             var endpoint = WallPorts.Point(wall, end);
-            // Unlike ApplyCornerFraming, this takes the first matching wall in context order
-            // without sorting by Id.
-            var connected = wallContext.FirstOrDefault(candidate => IsPerpendicular(wall, candidate) &&
+            // Like ApplyCornerFraming, this takes the matching wall with the lowest Id, so the
+            // choice does not depend on context order.
+            var connected = wallContext.Where(candidate => IsPerpendicular(wall, candidate) &&
                 (endpoint.DistanceTo(candidate.Geometry.CenterLine.Start) <= 1e-09 ||
-                endpoint.DistanceTo(candidate.Geometry.CenterLine.End) <= 1e-09));
+                endpoint.DistanceTo(candidate.Geometry.CenterLine.End) <= 1e-09))
+                .OrderBy(candidate => candidate.Id)
+                .FirstOrDefault();
             if (connected is null)
             { continue; }
 
