@@ -267,16 +267,17 @@ public sealed partial class SymbolDrawingProvider
     {
         // Points come back in symbol space and are transformed only after parsing, so relative
         // commands accumulate before any scaling.
-        var points = ParseMoveLinePath(primitive.PathData).Select(point => Transform(symbol, point)).ToArray();
+        var subpathStarts = new List<int>();
+        var points = ParseMoveLinePath(primitive.PathData, subpathStarts).Select(point => Transform(symbol, point)).ToArray();
         if (points.Length < 2)
         { return []; }
 
         var result = new List<DrawingPrimitive>();
-        // Same splitting as CreatePolyline; a Z in the data has already appended the first point
-        // again, closing the outline.
+        // Same splitting as CreatePolyline; a Z in the data has already appended the subpath's first
+        // point again, closing the outline, and no segment joins one subpath to the next.
         for (var index = 0; index + 1 < points.Length; index++)
         {
-            if (points[index].DistanceTo(points[index + 1]) <= 1e-09)
+            if (subpathStarts.Contains(index + 1) || points[index].DistanceTo(points[index + 1]) <= 1e-09)
             { continue; }
             result.Add(new LineDrawingPrimitive(
                 Guid.NewGuid(),
@@ -331,7 +332,7 @@ public sealed partial class SymbolDrawingProvider
         return scaled.Rotate(placement.RotationRadians) + (placement.InsertionPoint - default(Point2D));
     }
 
-    private static IReadOnlyList<Point2D> ParseMoveLinePath(string pathData)
+    private static IReadOnlyList<Point2D> ParseMoveLinePath(string pathData, List<int> subpathStarts)
     {
         if (string.IsNullOrWhiteSpace(pathData))
         { return []; }
@@ -351,10 +352,9 @@ public sealed partial class SymbolDrawingProvider
             if (char.IsLetter(tokens[index][0]))
             {
                 command = tokens[index++];
-                // Z appends the first point collected overall, not the start of the current
-                // subpath.
+                // Z appends the start of the current subpath.
                 if (command.Equals("Z", StringComparison.OrdinalIgnoreCase) && points.Count > 0)
-                { points.Add(points[0]); }
+                { points.Add(points[subpathStarts.Count > 0 ? subpathStarts[^1] : 0]); }
                 continue;
             }
             // Numbers that follow Z, or come before any command, are skipped one at a time.
@@ -379,7 +379,7 @@ public sealed partial class SymbolDrawingProvider
             // As in SVG, further pairs after a move are read as lines, keeping the move's relative
             // or absolute mode.
             if (command.Equals("M", StringComparison.OrdinalIgnoreCase))
-            { command = command == "m" ? "l" : "L"; }
+            { subpathStarts.Add(points.Count - 1); command = command == "m" ? "l" : "L"; }
         }
 
         return points;
