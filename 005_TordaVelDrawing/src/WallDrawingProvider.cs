@@ -60,7 +60,7 @@ public sealed class WallDrawingProvider
         foreach ((double start, double end) in intervals)
         {
             AddRun(cursor, start);
-            cursor = end;
+            cursor = Math.Max(cursor, end);
         }
 
         AddRun(cursor, wall.Length + endpointExtensions.End);
