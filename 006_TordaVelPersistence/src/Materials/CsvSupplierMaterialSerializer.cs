@@ -73,7 +73,7 @@ public sealed class CsvSupplierMaterialSerializer : ISupplierMaterialCsvSerializ
         {
             var materialUnit = ParseMaterialUnit(Unit);
             var coverageUnit = ParseMeasurementUnit(CoverageUnit, materialUnit);
-            var coverageQuantity = ParsePackageQuantity(PackageQuantity, CoverageUnit, coverageUnit);
+            var coverageQuantity = ParsePackageQuantity(PackageQuantity, string.IsNullOrWhiteSpace(CoverageUnit) ? Unit : CoverageUnit, coverageUnit);
 
             return new MaterialDefinition(
                 Guid.NewGuid(),
