@@ -33,6 +33,7 @@ public sealed class SqliteMaterialAssemblyRepository : IMaterialAssemblyReposito
         ArgumentNullException.ThrowIfNull(assembly);
         ArgumentNullException.ThrowIfNull(components);
         await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         // Matches an existing row by id or by name, so saving under an existing name updates that
         // row; if one row has the id and another has the name, SingleOrDefaultAsync throws.
         var existing = await context.MaterialAssemblies.SingleOrDefaultAsync(
@@ -42,13 +43,15 @@ public sealed class SqliteMaterialAssemblyRepository : IMaterialAssemblyReposito
         // SaveChangesAsync.
         if (existing is null) context.MaterialAssemblies.Add(ToRecord(assembly));
         else Apply(existing, assembly);
+        var storedAssemblyId = existing?.AssemblyId ?? assembly.AssemblyId;
         // ExecuteDeleteAsync runs against the database at once, before SaveChangesAsync, removing
-        // every component stored under the incoming assembly id; an empty components list
+        // every component stored under the stored assembly id; an empty components list
         // therefore leaves the assembly with none.
-        await context.MaterialAssemblyComponents.Where(component => component.AssemblyId == assembly.AssemblyId)
+        await context.MaterialAssemblyComponents.Where(component => component.AssemblyId == storedAssemblyId)
             .ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
-        context.MaterialAssemblyComponents.AddRange(components.Select(ToRecord));
+        context.MaterialAssemblyComponents.AddRange(components.Select(component => ToRecord(component, storedAssemblyId)));
         await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<IReadOnlyList<MaterialAssemblyDefinition>> SearchAsync(
@@ -63,7 +66,7 @@ public sealed class SqliteMaterialAssemblyRepository : IMaterialAssemblyReposito
             // character passed below: the query " 50% " becomes %50\%% and matches any name,
             // category or description containing 50%.
             var pattern =
-                "%" + query.Trim().Replace("%", "\\%", StringComparison.Ordinal).Replace("_", "\\_", StringComparison.Ordinal) + "%";
+                "%" + query.Trim().Replace("\\", "\\\\", StringComparison.Ordinal).Replace("%", "\\%", StringComparison.Ordinal).Replace("_", "\\_", StringComparison.Ordinal) + "%";
             items = items.Where(assembly =>
                 EF.Functions.Like(assembly.AssemblyName, pattern, "\\") ||
                 EF.Functions.Like(assembly.Category, pattern, "\\") ||
@@ -113,9 +116,9 @@ public sealed class SqliteMaterialAssemblyRepository : IMaterialAssemblyReposito
         record.Description = assembly.Description;
     }
 
-    private static MaterialAssemblyComponentRecord ToRecord(MaterialAssemblyComponent component) => new()
+    private static MaterialAssemblyComponentRecord ToRecord(MaterialAssemblyComponent component, Guid assemblyId) => new()
     {
-        AssemblyId = component.AssemblyId,
+        AssemblyId = assemblyId,
         MasterMaterialId = component.MasterMaterialId,
         QuantityFormula = component.QuantityFormula,
         WasteFactor = component.WasteFactor
