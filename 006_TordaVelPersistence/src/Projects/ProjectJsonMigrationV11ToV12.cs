@@ -45,9 +45,9 @@ public sealed class ProjectJsonMigrationV11ToV12 : IProjectJsonMigration
         foreach (JsonObject element in elements.OfType<JsonObject>())
         {
             string? type = element["elementType"]?.GetValue<string>();
-            // This switch matches exact casing, so any other spelling, a missing type, walls and
+            // This switch ignores casing, as the level checks above do, so a missing type, walls and
             // everything else land on Level 1.
-            element["levelId"] = type switch { "Foundation" => FoundationLevelId, "Roof" => RoofLevelId, _ => LevelOneId };
+            element["levelId"] = type?.ToUpperInvariant() switch { "FOUNDATION" => FoundationLevelId, "ROOF" => RoofLevelId, _ => LevelOneId };
         }
         document["schemaVersion"] = ToVersion;
         return document;
