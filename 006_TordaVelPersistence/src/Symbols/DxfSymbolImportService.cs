@@ -135,7 +135,7 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
         List<Point2D> points = Enumerable.Range(0, count)
             .Select(index => transform.Apply(new Point2D(xs[index], ys[index])))
             .ToList();
-        bool closed = (int)Math.Round(Double(entity, 70)) % 2 == 1;
+        bool closed = (int)Math.Round(OptionalDouble(entity, 70) ?? 0) % 2 == 1;
         primitives.Add(new SymbolVectorPrimitive(
             closed ? SymbolPrimitiveKind.Polygon : SymbolPrimitiveKind.Polyline,
             points,
@@ -156,7 +156,7 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
             .ToArray();
         if (points.Length < 2)
             return;
-        bool closed = (int)Math.Round(Double(entity, 70)) % 2 == 1;
+        bool closed = (int)Math.Round(OptionalDouble(entity, 70) ?? 0) % 2 == 1;
         primitives.Add(new SymbolVectorPrimitive(
             closed ? SymbolPrimitiveKind.Polygon : SymbolPrimitiveKind.Polyline,
             points,
@@ -181,9 +181,12 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
         double scaleX = OptionalDouble(entity, 41) ?? 1;
         double scaleY = OptionalDouble(entity, 42) ?? scaleX;
         double rotation = (OptionalDouble(entity, 50) ?? 0) * Math.PI / 180;
+        Point2D baseOffset = new Point2D(
+            block.BasePoint.X * unitScale * scaleX,
+            block.BasePoint.Y * unitScale * scaleY).Rotate(rotation);
         DxfTransform insertTransform = transform.Combine(new DxfTransform(
-            translation.X - (block.BasePoint.X * unitScale * scaleX),
-            translation.Y - (block.BasePoint.Y * unitScale * scaleY),
+            translation.X - baseOffset.X,
+            translation.Y - baseOffset.Y,
             scaleX,
             scaleY,
             rotation));
