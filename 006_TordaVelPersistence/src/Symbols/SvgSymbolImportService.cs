@@ -110,6 +110,8 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
 
         foreach (var child in element.Elements())
         {
+            // A leaf shape's own transform applies before the container's.
+            var shapeTransform = transform.Combine(SvgTransform.Parse(Attribute(child, "transform")));
             switch (child.Name.LocalName)
             {
                 case "g":
@@ -117,28 +119,28 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
                     ReadElement(child, coordinateSystem, transform, layer!, primitives);
                     break;
                 case "line":
-                    AddLine(child, coordinateSystem, transform, layer, primitives);
+                    AddLine(child, coordinateSystem, shapeTransform, layer, primitives);
                     break;
                 case "rect":
-                    AddRect(child, coordinateSystem, transform, layer, primitives);
+                    AddRect(child, coordinateSystem, shapeTransform, layer, primitives);
                     break;
                 case "circle":
-                    AddCircle(child, coordinateSystem, transform, layer, primitives);
+                    AddCircle(child, coordinateSystem, shapeTransform, layer, primitives);
                     break;
                 case "ellipse":
-                    AddEllipse(child, coordinateSystem, transform, layer, primitives);
+                    AddEllipse(child, coordinateSystem, shapeTransform, layer, primitives);
                     break;
                 case "polyline":
-                    AddPointList(child, SymbolPrimitiveKind.Polyline, coordinateSystem, transform, layer, primitives);
+                    AddPointList(child, SymbolPrimitiveKind.Polyline, coordinateSystem, shapeTransform, layer, primitives);
                     break;
                 case "polygon":
-                    AddPointList(child, SymbolPrimitiveKind.Polygon, coordinateSystem, transform, layer, primitives);
+                    AddPointList(child, SymbolPrimitiveKind.Polygon, coordinateSystem, shapeTransform, layer, primitives);
                     break;
                 case "path":
-                    AddPath(child, coordinateSystem, transform, layer, primitives);
+                    AddPath(child, coordinateSystem, shapeTransform, layer, primitives);
                     break;
                 case "text":
-                    AddText(child, coordinateSystem, transform, layer, primitives);
+                    AddText(child, coordinateSystem, shapeTransform, layer, primitives);
                     break;
             }
         }
@@ -314,7 +316,8 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
             return;
         }
 
-        var points = ParsePathPoints(data)
+        var moves = new List<int>();
+        var points = ParsePathPoints(data, moves)
             .Select(point => coordinateSystem.ToMeters(transform.Apply(point)))
             .ToArray();
         if (points.Length < 2)
@@ -327,7 +330,7 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
             Array.Empty<Point2D>(),
             layer,
             Style(element, coordinateSystem),
-            pathData: FormatPathData(points)));
+            pathData: FormatPathData(points, moves)));
     }
 
     /// <summary>
@@ -496,7 +499,7 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
     /// example, "M 0 0 h 10 v 5 z" yields (0,0), (10,0), (10,5) and, for the closing z, (0,0)
     /// again.
     /// </summary>
-    private static IReadOnlyList<SvgPoint> ParsePathPoints(string input)
+    private static IReadOnlyList<SvgPoint> ParsePathPoints(string input, ICollection<int> moves)
     {
         var tokens = PathTokenPattern().Matches(input).Select(match => match.Value).ToArray();
         var points = new List<SvgPoint>();
@@ -538,6 +541,7 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
                     if (index + 1 >= tokens.Length) return points;
                     current = NextPoint(tokens, ref index, current, command == "m");
                     pathStart = current;
+                    moves.Add(points.Count);
                     points.Add(current);
                     // After a move, further coordinate pairs are implicit line-tos that keep the
                     // move's relative or absolute sense.
@@ -560,6 +564,24 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
                 case "V":
                 case "v":
                     current = new SvgPoint(current.X, command == "v" ? current.Y + double.Parse(tokens[index++], Invariant) : double.Parse(tokens[index++], Invariant));
+                    points.Add(current);
+                    break;
+                case "C":
+                case "c":
+                case "S":
+                case "s":
+                case "Q":
+                case "q":
+                case "T":
+                case "t":
+                case "A":
+                case "a":
+                    // Curves and arcs become a straight segment to their end point; the control
+                    // points, radii and flags before it are read and discarded.
+                    var skip = char.ToUpperInvariant(command[0]) switch { 'C' => 4, 'S' or 'Q' => 2, 'T' => 0, _ => 5 };
+                    if (index + skip + 1 >= tokens.Length) return points;
+                    index += skip;
+                    current = NextPoint(tokens, ref index, current, char.IsLower(command[0]));
                     points.Add(current);
                     break;
                 // Only Z and z reach this branch, since no other letter is matched as a token, so
@@ -585,17 +607,17 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
     }
 
     /// <summary>
-    /// Writes the flattened points back out as one absolute move followed by line-tos; the caller
-    /// only gets here with at least two points, so points[0] exists.
+    /// Writes the flattened points back out as absolute moves, one at each subpath's start, and
+    /// line-tos; the caller only gets here with at least two points, so points[0] exists.
     /// </summary>
-    private static string FormatPathData(IReadOnlyList<Point2D> points)
+    private static string FormatPathData(IReadOnlyList<Point2D> points, ICollection<int> moves)
     {
         var tokens = new List<string> { "M", Format(points[0].X), Format(points[0].Y) };
-        foreach (var point in points.Skip(1))
+        for (var index = 1; index < points.Count; index++)
         {
-            tokens.Add("L");
-            tokens.Add(Format(point.X));
-            tokens.Add(Format(point.Y));
+            tokens.Add(moves.Contains(index) ? "M" : "L");
+            tokens.Add(Format(points[index].X));
+            tokens.Add(Format(points[index].Y));
         }
 
         return string.Join(' ', tokens);
@@ -901,6 +923,9 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
                     "translate" => new SvgTransform(1, 0, 0, 1, args.ElementAtOrDefault(0), args.ElementAtOrDefault(1)),
                     "scale" => new SvgTransform(args.ElementAtOrDefault(0), 0, 0, args.Length > 1 ? args[1] : args.ElementAtOrDefault(0), 0, 0),
                     "matrix" when args.Length == 6 => new SvgTransform(args[0], args[1], args[2], args[3], args[4], args[5]),
+                    "rotate" => Rotation(args.ElementAtOrDefault(0) * Math.PI / 180.0, args.ElementAtOrDefault(1), args.ElementAtOrDefault(2)),
+                    "skewx" => new SvgTransform(1, 0, Math.Tan(args.ElementAtOrDefault(0) * Math.PI / 180.0), 1, 0, 0),
+                    "skewy" => new SvgTransform(1, Math.Tan(args.ElementAtOrDefault(0) * Math.PI / 180.0), 0, 1, 0, 0),
                     _ => Identity
                 };
                 result = result.Combine(next);
@@ -925,6 +950,13 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
             => new(
                 A * point.X + C * point.Y + E,
                 B * point.X + D * point.Y + F);
+
+        private static SvgTransform Rotation(double radians, double cx, double cy)
+        {
+            var cos = Math.Cos(radians);
+            var sin = Math.Sin(radians);
+            return new SvgTransform(cos, sin, -sin, cos, cx - cos * cx + sin * cy, cy - sin * cx - cos * cy);
+        }
     }
 
     /// <summary>
@@ -942,15 +974,15 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
     private static partial Regex NumberPattern();
 
     /// <summary>
-    /// Matches either one of the M, L, H, V or Z command letters in either case, or a number; all
-    /// other characters between matches are ignored.
+    /// Matches either one of the M, L, H, V, Z, C, S, Q, T or A command letters in either case, or a
+    /// number; all other characters between matches are ignored.
     /// </summary>
-    [GeneratedRegex(@"[MmLlHhVvZz]|[-+]?(?:\d+(?:\.\d*)?|\.\d+)(?:[eE][-+]?\d+)?")]
+    [GeneratedRegex(@"[MmLlHhVvZzCcSsQqTtAa]|[-+]?(?:\d+(?:\.\d*)?|\.\d+)(?:[eE][-+]?\d+)?")]
     private static partial Regex PathTokenPattern();
 
     /// <summary>
     /// Case-insensitive; the arguments are everything up to the first closing parenthesis.
     /// </summary>
-    [GeneratedRegex(@"(?<name>matrix|translate|scale)\s*\((?<args>[^)]*)\)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?<name>matrix|translate|scale|rotate|skewX|skewY)\s*\((?<args>[^)]*)\)", RegexOptions.IgnoreCase)]
     private static partial Regex TransformPattern();
 }
