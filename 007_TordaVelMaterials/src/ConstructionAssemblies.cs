@@ -252,6 +252,8 @@ public sealed class FloorAssembly : ConstructionAssembly
         double lengthMeters,
         double widthMeters)
     {
+        ValidatePositive(lengthMeters, nameof(lengthMeters));
+        ValidatePositive(widthMeters, nameof(widthMeters));
         // A rectangle becomes a planar measurement whose area is length times width and whose
         // perimeter is 2(length + width); e.g. 4 m by 3 m gives 12 m² and 14 m. The rectangular
         // flag selects row-counted joists below.
