@@ -51,7 +51,7 @@ public sealed class ConstructionAssemblyMasterMaterialAdapter : IConstructionAss
         }
 
         // A material used in several places yields one component: its formulas are wrapped in
-        // parentheses, repeats are dropped ignoring case, and the rest are summed. For example, a
+        // parentheses and all of them are summed, repeats included. For example, a
         // layer at 0.0125 and insulation at 0.1 give "(netArea * 0.0125) + (netArea * 0.1)". The
         // largest waste factor wins, so 0.05 and 0.1 give 0.1. Sorting by id makes the output
         // order independent of input order.
@@ -60,7 +60,7 @@ public sealed class ConstructionAssemblyMasterMaterialAdapter : IConstructionAss
             .Select(group => new MaterialAssemblyComponent(
                 assemblyId,
                 group.Key,
-                string.Join(" + ", group.Select(static part => "(" + part.QuantityFormula + ")").Distinct(StringComparer.OrdinalIgnoreCase)),
+                string.Join(" + ", group.Select(static part => "(" + part.QuantityFormula + ")")),
                 group.Max(static part => part.WasteFactor)))
             .OrderBy(static component => component.MasterMaterialId)
             .ToArray();
