@@ -280,8 +280,9 @@ public sealed class HvacSystemReportGenerator : IHvacSystemReportGenerator
         // an Id.
         Dictionary<Guid, HvacElement> elementMap = elements.ToDictionary(static element => element.Id);
         // A link is kept only when the holder's Id, written as 32 hex digits without hyphens,
-        // sorts ordinally before the target's. A link stored on both ends therefore prints once. A
-        // link stored only on the higher-sorting end is not listed.
+        // sorts ordinally before the target's, or when the target is outside the filtered set or
+        // holds no HvacConnected link back. A link stored on both ends therefore prints once, and
+        // a link stored only on the higher-sorting end is still listed under its holder.
         return new ReportTable(
             "HVAC Connectivity",
             ["Element", "Port", "Connected Element", "Connected Port", "Kind"],
@@ -289,7 +290,9 @@ public sealed class HvacSystemReportGenerator : IHvacSystemReportGenerator
                 .OrderBy(static element => element.Name, StringComparer.OrdinalIgnoreCase)
                 .SelectMany(element => element.ConnectedElements
                     .Where(static connection => connection.Kind == ConnectionKind.HvacConnected)
-                    .Where(connection => string.CompareOrdinal(element.Id.ToString("N"), connection.TargetElementId.ToString("N")) < 0)
+                    .Where(connection => string.CompareOrdinal(element.Id.ToString("N"), connection.TargetElementId.ToString("N")) < 0
+                        || !elementMap.TryGetValue(connection.TargetElementId, out HvacElement? other)
+                        || !other.ConnectedElements.Any(back => back.Kind == ConnectionKind.HvacConnected && back.TargetElementId == element.Id))
                     .Select(connection =>
                     {
                         // The target may be outside the filtered set, for example on another level
