@@ -103,4 +103,32 @@ public sealed class FootprintJobTests
         Assert.Equal(PolygonPointAcceptance.Closed, closed.Acceptance);
         Assert.Equal(3, closed.CompletedPolygon.Area, 9);
     }
+
+    [Fact]
+    public void ANewRoomDoesNotTakeTheNumberOfAKeptRoom()
+    {
+        var detector = new RoomDetectionService();
+        var walls = Room(new BuildingModelDocument());
+        var previous = detector.Detect(walls).Rooms;
+        Point2D[] corners = [new(-10, 0), new(-4, 0), new(-4, 4), new(-10, 4)];
+        var added = corners.Select((corner, index) => Wall(corner, corners[(index + 1) % corners.Length]));
+
+        var rooms = detector.Detect([.. added, .. walls], previous).Rooms;
+
+        Assert.Equal(["1", "2"], rooms.Select(room => room.Number));
+        Assert.Same(previous[0], rooms[0]);
+    }
+
+    [Fact]
+    public void AnExteriorFootprintJoinsRoomsLinkedOnlyThroughASmallerRoom()
+    {
+        Point2D[] corners = [new(0, 0), new(10, 0), new(10, 4), new(0, 4)];
+        var walls = corners.Select((corner, index) => Wall(corner, corners[(index + 1) % corners.Length]))
+            .Append(Wall(new Point2D(6, 0), new Point2D(6, 4)))
+            .Append(Wall(new Point2D(7, 0), new Point2D(7, 4)))
+            .ToArray();
+        var footprints = new WallDerivedFootprintService(new RoomDetectionService());
+
+        Assert.Equal(40, footprints.CreateExteriorFootprint(walls).Area, 6);
+    }
 }

@@ -1,5 +1,6 @@
 using TordaVel.BuildingModel;
 using static TordaVel.Tests.BuildingModel.ModelFixture;
+using TordaVel.Geometry;
 
 namespace TordaVel.Tests.BuildingModel;
 
@@ -75,5 +76,27 @@ public sealed class LevelJobTests
 
         Assert.Equal(["Ground", "Level 2"], document.Levels.Select(level => level.Name));
         Assert.Equal(2.5, document.GetLevel(ground.Id).TopElevationMeters, 9);
+    }
+
+    [Fact]
+    public void ARestoreRejectedForAnUnknownLevelLeavesTheDocumentAndItsListenersUntouched()
+    {
+        var document = new BuildingModelDocument();
+        var ground = Level("Level 1", 1, 0);
+        document.AddLevel(ground);
+        var walls = Room(document, ground.Id);
+        var stray = Wall(new Point2D(0, 10), new Point2D(4, 10));
+        var snapshot = new BuildingModelDocumentSnapshot(
+            [stray],
+            new Dictionary<Guid, BuildingElementSnapshot> { [stray.Id] = stray.CreateSnapshot() with { LevelId = Guid.NewGuid() } },
+            [Level("Level 2", 2, 3)]);
+        var changes = 0;
+        document.Changed += (_, _) => changes++;
+
+        Assert.Throws<ArgumentException>(() => document.RestoreSnapshot(snapshot));
+
+        Assert.Equal([ground.Id], document.Levels.Select(level => level.Id));
+        Assert.Equal(walls.Select(wall => wall.Id).Order(), document.Elements.Select(element => element.Id).Order());
+        Assert.Equal(0, changes);
     }
 }

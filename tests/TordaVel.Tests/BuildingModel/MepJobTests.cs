@@ -141,4 +141,19 @@ public sealed class MepJobTests
         Assert.Equal(1, routing.Detach(document, riser.Id, [sink.Id, outlet.Id], User));
         Assert.Empty(riser.ConnectedElements);
     }
+
+    [Fact]
+    public void ADeviceMovedAlongItsWallStaysThereWhenTheWallMoves()
+    {
+        var document = new BuildingModelDocument();
+        var wall = Wall(new Point2D(0, 0), new Point2D(4, 0));
+        document.Add(wall);
+        var outlet = new ElectricalPlacementService().PlaceOnWall(wall, ElectricalElementKind.Outlet, 1.0, ElectricalAssembly(), Circuit, new ElectricalPlacementData(0.1, 0.1, 0.3), User);
+        new CommandHistory().Execute(new AddElectricalElementCommand(document, outlet, User));
+
+        outlet.Move(new Vector2D(1, 0), User);
+        new WallEditingService(document).Move(wall.Id, new Vector2D(0, 1), User);
+
+        Assert.Equal(new Point2D(2, 1), outlet.Geometry.Center);
+    }
 }

@@ -169,14 +169,21 @@ internal static class DrawingTestModel
     }, new HvacDuctData(HvacAirPathKind.FreshAir, HvacDuctShape.Flex, new HvacAirflowData(100)));
 
     /// <summary>A one-line symbol from (0,0) to (1,0), placed with the given placement.</summary>
-    public static SymbolElement LineSymbol(SymbolPlacement placement)
+    public static SymbolElement LineSymbol(SymbolPlacement placement) =>
+        Symbol(placement, new SymbolVectorPrimitive(SymbolPrimitiveKind.Line, [new Point2D(0, 0), new Point2D(1, 0)]));
+
+    /// <summary>A symbol holding one path primitive, placed at the origin unscaled.</summary>
+    public static SymbolElement PathSymbol(string pathData) =>
+        Symbol(new SymbolPlacement(new Point2D(0, 0), 0, 1, 1, false, false), new SymbolVectorPrimitive(SymbolPrimitiveKind.Path, [], pathData: pathData));
+
+    private static SymbolElement Symbol(SymbolPlacement placement, SymbolVectorPrimitive primitive)
     {
         var m = TestModel.Material("SYMBOL", MaterialUnit.Each, 0m);
         return SymbolElement.Create(new SymbolElementDefinition
         {
             Id = Guid.NewGuid(), Name = "Symbol", Placement = placement, UserMetadata = Metadata(),
-            SymbolDefinition = new SymbolDefinition(Guid.NewGuid(), "Line", "Test", new SymbolDimensions(1, 1, SymbolDefinitionUnit.Meter),
-                new Point2D(0, 0), [new SymbolVectorPrimitive(SymbolPrimitiveKind.Line, [new Point2D(0, 0), new Point2D(1, 0)])],
+            SymbolDefinition = new SymbolDefinition(Guid.NewGuid(), "Symbol", "Test", new SymbolDimensions(1, 1, SymbolDefinitionUnit.Meter),
+                new Point2D(0, 0), [primitive],
                 new SymbolSourceInfo("SVG"), new Dictionary<string, string>()),
             Assembly = new ImportedSymbolAssembly(Assembly(ConstructionAssemblyType.ImportedSymbol, m))
         });

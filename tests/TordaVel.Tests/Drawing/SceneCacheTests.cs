@@ -139,4 +139,38 @@ public sealed class SceneCacheTests
         Assert.Throws<InvalidOperationException>(() => new IncrementalDrawingSceneCache().Rebuild(
             document.Elements, DrawingTestModel.Layers.Where(layer => layer.Name != "Walls").ToArray()));
     }
+
+    [Fact]
+    public void Dirty_changes_still_drop_a_deleted_element_after_a_level_is_added()
+    {
+        var document = new BuildingModelDocument();
+        Wall[] walls = DrawingTestModel.AddRoom(document);
+        Door door = DrawingTestModel.AddDoor(document, walls[0], 2);
+        var cache = new IncrementalDrawingSceneCache();
+        cache.Rebuild(document.Elements, DrawingTestModel.Layers);
+        var tracker = new DirtyObjectTracker(document);
+        BoundingBox before = ElementBounds.PlanBounds(walls[2]);
+
+        document.Delete(door.Id, "test");
+        walls[2].Move(new Vector2D(0, 1), "test");
+        walls[2].Move(new Vector2D(0, 1), "test");
+        document.AddLevel(new BuildingLevel(Guid.NewGuid(), "Level 2", "L2", 2, 3, 3, 2.7, 2.4, 1, BuildingLevelType.Standard));
+        DrawingScene scene = cache.ApplyDirtyChanges(document, tracker.DirtyElements);
+
+        Assert.Empty(Of(scene, door.Id));
+        Assert.Contains(before, tracker.DirtyBounds);
+    }
+
+    [Fact]
+    public void A_path_with_two_closed_subpaths_draws_two_separate_outlines()
+    {
+        SymbolElement symbol = DrawingTestModel.PathSymbol("M 0 0 L 1 0 L 1 1 Z M 3 0 L 4 0 L 4 1 Z");
+
+        var lines = new SymbolDrawingProvider().Create(symbol, DrawingTestModel.Layer("Symbols")).Cast<LineDrawingPrimitive>().ToArray();
+
+        // Three sides per triangle; the second one closes back to (3,0), and nothing joins the two.
+        Assert.Equal(6, lines.Length);
+        Assert.Contains(lines, line => line.Segment.Start == new Point2D(4, 1) && line.Segment.End == new Point2D(3, 0));
+        Assert.DoesNotContain(lines, line => line.Segment.Start.X < 2 != line.Segment.End.X < 2);
+    }
 }

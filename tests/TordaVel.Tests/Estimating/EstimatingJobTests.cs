@@ -244,4 +244,21 @@ public sealed class EstimatingJobTests
 
         public Task UpsertAsync(SupplierMaterialMapping mapping, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
+
+    [Fact]
+    public void CutListOptimizationSizesDerivedSheetCutsFromTheProfileSheet()
+    {
+        var takeoff = new QuantityTakeoffReport(DateTimeOffset.UtcNow, "USD",
+        [
+            new QuantityTakeoffSection(QuantityTakeoffCategory.Drywall,
+            [
+                new QuantityTakeoffLine(QuantityTakeoffCategory.Drywall, null, "GWB", "Drywall", MeasurementUnit.SquareMeter, 7, 0, "USD", null, [])
+            ])
+        ]);
+        var profile = new CutOptimizationProfile([new StockLengthOption(2.4)], [new SheetStockOption(0.6, 1.2)]);
+
+        var report = new CutListOptimizationEngine().Optimize(new CutListOptimizationRequest(takeoff, profile));
+
+        Assert.Equal(10, Assert.Single(report.Materials).Sheets.Count);
+    }
 }

@@ -78,4 +78,19 @@ public class ConstructionAssemblyTemplateTests
         Assert.Equal(0.1, boardComponent.WasteFactor);
         Assert.Equal("(grossArea * 12)", Assert.Single(conversion.Components, component => component.MasterMaterialId == screws.Id).QuantityFormula);
     }
+
+    [Fact]
+    public void Master_material_conversion_keeps_a_repeated_layer_of_one_material()
+    {
+        MaterialDefinition board = Material("BOARD", MaterialUnit.SquareMeter);
+        ConstructionAssemblyDefinition definition = Ceiling("Double board") with
+        {
+            Materials = [board],
+            Layers = [new MaterialLayer(board.Id, 0.0125), new MaterialLayer(board.Id, 0.0125)]
+        };
+
+        MaterialAssemblyConversion conversion = new ConstructionAssemblyMasterMaterialAdapter().Convert(Guid.NewGuid(), definition);
+
+        Assert.Equal("(netArea * 0.0125) + (netArea * 0.0125)", Assert.Single(conversion.Components).QuantityFormula);
+    }
 }

@@ -106,4 +106,20 @@ public sealed class MaterialCatalogRepositoryTests
         Assert.Equal(("length * 1.2", 0.1), (component.QuantityFormula, component.WasteFactor));
         Assert.Equal("Wall", (await assemblies.FindAsync(wall.AssemblyId))!.Category);
     }
+
+    [Fact]
+    public async Task AssemblySavedUnderAnExistingNameKeepsItsRowAndReplacesItsComponents()
+    {
+        using var host = await PersistenceTestHost.InitializedAsync();
+        var assemblies = host.Get<IMaterialAssemblyRepository>();
+        var wall = new MaterialAssemblyDefinition(Guid.NewGuid(), "Exterior wall 2x6", "Wall", "Studs and sheathing");
+        var studs = Guid.NewGuid();
+        await assemblies.UpsertAsync(wall, [new(wall.AssemblyId, studs, "length * 1.1"), new(wall.AssemblyId, Guid.NewGuid(), "netArea * 1")]);
+
+        var sameName = new MaterialAssemblyDefinition(Guid.NewGuid(), "Exterior wall 2x6", "Wall", "Studs only");
+        await assemblies.UpsertAsync(sameName, [new(sameName.AssemblyId, studs, "length * 1.2")]);
+
+        Assert.Equal("length * 1.2", Assert.Single(await assemblies.ListComponentsAsync(wall.AssemblyId)).QuantityFormula);
+        Assert.Empty(await assemblies.ListComponentsAsync(sameName.AssemblyId));
+    }
 }

@@ -34,6 +34,7 @@ public sealed class SupplierCsvTests
     [InlineData("Bundle", "ft", "Bundle of 10 x 8 ft", MaterialUnit.Package, 8 * 0.3048)]
     [InlineData("lbs", "lb", "50", MaterialUnit.Kilogram, 50 * 0.45359237)]
     [InlineData("yd3", "cubic yards", "2", MaterialUnit.CubicMeter, 2 * 0.764554857984)]
+    [InlineData("sq ft", "", "100", MaterialUnit.SquareMeter, 100 * 0.09290304)]
     public async Task SupplierProductUnitsAndQuantitiesAreConvertedToMetric(
         string unit, string coverageUnit, string packageQuantity, MaterialUnit expectedUnit, double expectedQuantity)
     {

@@ -99,4 +99,37 @@ public sealed class SymbolTests
         Assert.Equal((symbol.Name, symbol.Category, symbol.Dimensions), (imported.Name, imported.Category, imported.Dimensions));
         Assert.Equal(symbol.Primitives.Select(primitive => (primitive.Kind, primitive.Points.Count)), imported.Primitives.Select(primitive => (primitive.Kind, primitive.Points.Count)));
     }
+
+    [Fact]
+    public void DxfRotatedInsertTurnsBlockAboutItsBasePointAndOpenPolylineNeedsNoFlag()
+    {
+        // Block "B" (base point 1,0) holds an LWPOLYLINE from (1,0) to (2,0) with no group 70; it is
+        // inserted at the origin turned 90 degrees, next to a line from (0,0) to (1,0).
+        const string dxf =
+            "0\nSECTION\n2\nBLOCKS\n0\nBLOCK\n2\nB\n10\n1\n20\n0\n" +
+            "0\nLWPOLYLINE\n8\nBlock\n90\n2\n10\n1\n20\n0\n10\n2\n20\n0\n0\nENDBLK\n0\nENDSEC\n" +
+            "0\nSECTION\n2\nENTITIES\n0\nLINE\n10\n0\n20\n0\n11\n1\n21\n0\n" +
+            "0\nINSERT\n2\nB\n10\n0\n20\n0\n50\n90\n0\nENDSEC\n0\nEOF\n";
+
+        var symbol = new DxfSymbolImportService().ImportString(dxf, new DxfSymbolImportOptions { Name = "Corner", Category = "Test" });
+
+        Assert.Equal(1.0, symbol.Dimensions.WidthMeters, 9);
+        Assert.Equal(1.0, symbol.Dimensions.DepthMeters, 9);
+        Assert.Equal(SymbolPrimitiveKind.Polyline, Assert.Single(symbol.Primitives, primitive => primitive.Layer == "Block").Kind);
+    }
+
+    [Fact]
+    public void SvgShapeTransformRotateCurvesAndSubpathsAreApplied()
+    {
+        const string svg =
+            "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 100 100\">" +
+            "<g transform=\"translate(10,0)\"><line x1=\"0\" y1=\"0\" x2=\"10\" y2=\"0\" transform=\"rotate(90 5 0)\"/></g>" +
+            "<path d=\"M 0 0 C 1 1 2 2 30 40 Q 5 5 50 60 M 70 0 L 80 0\"/></svg>";
+
+        var symbol = new SvgSymbolImportService().ImportString(svg, new SvgSymbolImportOptions { Name = "Shapes", Category = "Test" });
+
+        var line = Assert.Single(symbol.Primitives, primitive => primitive.Kind == SymbolPrimitiveKind.Line);
+        Assert.Equal([(15d, -5d), (15d, 5d)], line.Points.Select(point => (Math.Round(point.X, 9), Math.Round(point.Y, 9))));
+        Assert.Equal("M 0 0 L 30 40 L 50 60 M 70 0 L 80 0", Assert.Single(symbol.Primitives, primitive => primitive.Kind == SymbolPrimitiveKind.Path).PathData);
+    }
 }

@@ -120,4 +120,42 @@ public sealed class ValidationJobTests
         public IReadOnlyCollection<ValidationIssue> Validate(BuildingValidationContext context) =>
             throw new InvalidOperationException("boom");
     }
+
+    [Fact]
+    public void HvacSupplyAirflowCountsADuctAndTheRegistersItFeedsOnce()
+    {
+        var placement = new HvacPlacementService();
+        var assembly = TestModel.HvacAssembly();
+        var system = new HvacSystemReference(Guid.NewGuid(), "AHU-1", HvacSystemKind.ForcedAir);
+        var supply = placement.CreateDuct("Supply", [new Point2D(0, 0), new Point2D(5, 0)], 2.4, 2.4, HvacDuctShape.Round, 0.2, 0.2, 0.2,
+            new HvacDuctData(HvacAirPathKind.Supply, HvacDuctShape.Round, new HvacAirflowData(400)), assembly, "test", system);
+        var @return = placement.CreateDuct("Return", [new Point2D(0, 1), new Point2D(5, 1)], 2.4, 2.4, HvacDuctShape.Round, 0.25, 0.25, 0.25,
+            new HvacDuctData(HvacAirPathKind.Return, HvacDuctShape.Round, new HvacAirflowData(400)), assembly, "test", system);
+        HvacDevice Register(double x) => placement.PlaceRegister("Register", new HvacDeviceGeometry(new Point2D(x, 0), 0.3, 0.15, 2.4, 0.05),
+            new HvacRegisterData(HvacRegisterKind.Supply, new HvacAirflowData(200)), assembly, "test", system);
+        var handler = placement.PlaceEquipment("AHU", new HvacDeviceGeometry(new Point2D(0, 3), 1, 1, 0, 1.5),
+            new HvacEquipmentData(HvacEquipmentKind.AirHandler, 36000, 400), assembly, "test", system);
+
+        var report = new HvacSystemAnalysisService().Analyze(Document(supply, @return, Register(2), Register(4), handler));
+
+        Assert.Equal(400, Assert.Single(report.Systems).SupplyAirflowCfm, 9);
+        Assert.DoesNotContain(report.Issues, issue => issue.Code is "HVAC-EQUIPMENT-AIRFLOW-COVERAGE" or "HVAC-SUPPLY-RETURN-IMBALANCE");
+    }
+
+    [Fact]
+    public void HvacAirPathMismatchIsReportedForALinkHeldOnlyByTheHigherIdDuct()
+    {
+        var placement = new HvacPlacementService();
+        var assembly = TestModel.HvacAssembly();
+        var supply = placement.CreateDuct("Supply", [new Point2D(0, 0), new Point2D(5, 0)], 2.4, 2.4, HvacDuctShape.Round, 0.2, 0.2, 0.2,
+            new HvacDuctData(HvacAirPathKind.Supply, HvacDuctShape.Round, new HvacAirflowData(400)), assembly, "test");
+        var @return = placement.CreateDuct("Return", [new Point2D(5, 0), new Point2D(5, 3)], 2.4, 2.4, HvacDuctShape.Round, 0.2, 0.2, 0.2,
+            new HvacDuctData(HvacAirPathKind.Return, HvacDuctShape.Round, new HvacAirflowData(400)), assembly, "test");
+        var (lower, higher) = supply.Id.CompareTo(@return.Id) < 0 ? (supply, @return) : (@return, supply);
+        higher.Connect(new ElementConnection(lower.Id, ConnectionKind.HvacConnected, "Start", "End"), "test");
+
+        var report = new HvacSystemAnalysisService().Analyze(Document(supply, @return));
+
+        Assert.Equal(higher.Id, Assert.Single(report.Issues, issue => issue.Code == "HVAC-AIRPATH-MISMATCH").ElementId);
+    }
 }
