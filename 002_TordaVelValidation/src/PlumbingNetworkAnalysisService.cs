@@ -88,7 +88,7 @@ public sealed class PlumbingNetworkAnalysisService : IPlumbingNetworkAnalysisSer
             var systemPipes = pipes.Where(pipe => pipe.System.SystemKind == system).ToArray();
             // A fixture joined to several pipes of the same system counts once. Connection kind is
             // not filtered here, unlike in the hydraulic search.
-            var fixtureIds = systemPipes
+            var connectedFixtureCount = systemPipes
                 .SelectMany(pipe => pipe.ConnectedElements)
                 .Where(connection => document.Contains(connection.TargetElementId) &&
                     document.Get(connection.TargetElementId) is PlumbingFixture)
@@ -98,7 +98,7 @@ public sealed class PlumbingNetworkAnalysisService : IPlumbingNetworkAnalysisSer
             return new PlumbingSystemSummary(
                 system,
                 systemPipes.Length,
-                fixtureIds,
+                connectedFixtureCount,
                 systemPipes.Sum(pipe => pipe.Geometry.LengthMeters),
                 systemPipes.Sum(pipe => pipe.System.DesignFlowLitersPerSecond),
                 systemPipes.Sum(pipe => Enum.GetValues<PlumbingPipeEndpoint>()

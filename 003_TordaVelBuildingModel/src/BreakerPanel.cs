@@ -41,8 +41,7 @@ public sealed class BreakerPanel : ElectricalDevice
 
     internal void RestoreBreakerSlotCount(int? breakerSlotCount)
     {
-        // 12 is the same value as BreakerPanelConnectionLayout.DefaultNodeCount.
-        BreakerSlotCount = ValidateBreakerSlotCount(breakerSlotCount ?? 12);
+        BreakerSlotCount = ValidateBreakerSlotCount(breakerSlotCount ?? BreakerPanelConnectionLayout.DefaultNodeCount);
     }
 
     private static int ValidateBreakerSlotCount(int breakerSlotCount)

@@ -61,8 +61,7 @@ public sealed class ElectricalPlacementService
 
         // The centre lies on the wall's centre line, and the direction is normalised so the
         // distance is counted in metres along that line.
-        var wallDirection = hostWall.Geometry.CenterLine.Direction;
-        var axis = wallDirection.Normalize();
+        var axis = hostWall.Geometry.CenterLine.Direction.Normalize();
         var center = hostWall.Geometry.CenterLine.Start +
             axis * distanceFromWallStartMeters;
         // Atan2 gives the wall's heading in degrees within (-180, 180], so the device's width runs
@@ -122,14 +121,14 @@ public sealed class ElectricalPlacementService
                     "Mount", "Face")
             });
 
-        // A breaker panel is always constructed with 12 as its final argument.
+        // A breaker panel is always constructed with the default slot count as its final argument.
         return kind switch
         {
             ElectricalElementKind.Outlet => new ElectricalOutlet(
                 definition, circuit, placement, color),
             ElectricalElementKind.LightSwitch => new LightSwitch(
                 definition, circuit, placement, color),
-            _ => new BreakerPanel(definition, circuit, placement, color, 12)
+            _ => new BreakerPanel(definition, circuit, placement, color, BreakerPanelConnectionLayout.DefaultNodeCount)
         };
     }
 

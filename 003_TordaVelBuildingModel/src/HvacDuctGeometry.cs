@@ -96,19 +96,19 @@ public sealed class HvacDuctGeometry : IGeometry, IEquatable<HvacDuctGeometry>
         // height is used as the plan margin: width 0.4 and height 0.2 give 0.2. Its vertical
         // margin is half the height, here 0.1. A circular duct of diameter 0.3 gets 0.15 both
         // ways.
-        double radialX = circular ? diameterMeters / 2 : Math.Max(widthMeters, heightMeters) / 2;
-        double radialY = circular ? diameterMeters / 2 : heightMeters / 2;
+        double planMargin = circular ? diameterMeters / 2 : Math.Max(widthMeters, heightMeters) / 2;
+        double verticalMargin = circular ? diameterMeters / 2 : heightMeters / 2;
         // Pads the extreme route points by the plan margin on both X and Y, and pads the lower and
         // higher of the two elevations by the vertical margin.
         Bounds = new Bounds3D(
             new Point3D(
-                this.points.Min(point => point.X) - radialX,
-                this.points.Min(point => point.Y) - radialX,
-                Math.Min(startElevationMeters, endElevationMeters) - radialY),
+                this.points.Min(point => point.X) - planMargin,
+                this.points.Min(point => point.Y) - planMargin,
+                Math.Min(startElevationMeters, endElevationMeters) - verticalMargin),
             new Point3D(
-                this.points.Max(point => point.X) + radialX,
-                this.points.Max(point => point.Y) + radialX,
-                Math.Max(startElevationMeters, endElevationMeters) + radialY));
+                this.points.Max(point => point.X) + planMargin,
+                this.points.Max(point => point.Y) + planMargin,
+                Math.Max(startElevationMeters, endElevationMeters) + verticalMargin));
     }
 
     private readonly Point2D[] points;

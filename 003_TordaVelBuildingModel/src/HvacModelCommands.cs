@@ -92,8 +92,8 @@ public sealed class UpdateHvacRegisterCommand(BuildingModelDocument document, Gu
             case SupplyRegister supply:
                 supply.UpdateRegister(register, modifiedBy);
                 break;
-            case ReturnRegister return_:
-                return_.UpdateRegister(register, modifiedBy);
+            case ReturnRegister returnRegister:
+                returnRegister.UpdateRegister(register, modifiedBy);
                 break;
             default:
                 throw new InvalidOperationException("The selected element is not an HVAC register.");
@@ -110,8 +110,8 @@ public sealed class UpdateHvacEquipmentCommand(BuildingModelDocument document, G
         // is applied to whichever type matches.
         switch (Document.Get(elementId))
         {
-            case AirHandler air_handler:
-                air_handler.UpdateEquipment(equipment, modifiedBy);
+            case AirHandler airHandler:
+                airHandler.UpdateEquipment(equipment, modifiedBy);
                 break;
             case Condenser condenser:
                 condenser.UpdateEquipment(equipment, modifiedBy);

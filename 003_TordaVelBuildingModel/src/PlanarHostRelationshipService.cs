@@ -82,8 +82,7 @@ public sealed class PlanarHostRelationshipService : IDisposable
         var element = document.Get<PlanarBuildingElement>(elementId);
         var walls = ResolveHostWalls(element);
         if (walls.Count == 0) throw new InvalidOperationException("The element is not attached to any host walls.");
-        var footprint = CreateRegeneratedFootprint(element, walls);
-        element.ReplaceFootprint(footprint, modifiedBy);
+        element.ReplaceFootprint(CreateRegeneratedFootprint(element, walls), modifiedBy);
     }
 
     /// <summary>

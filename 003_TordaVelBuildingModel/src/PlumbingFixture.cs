@@ -68,7 +68,7 @@ public sealed class PlumbingFixture : PlumbingElement
     public override void ReplaceGeometry(IGeometry geometry, string modifiedBy)
     {
         // Any other geometry type is refused before anything changes, so no history entry is made.
-        if (geometry is not PlumbingFixtureGeometry fixture)
+        if (geometry is not PlumbingFixtureGeometry fixtureGeometry)
         {
             throw new ArgumentException("Plumbing fixtures require PlumbingFixtureGeometry.", nameof(geometry));
         }
@@ -79,7 +79,7 @@ public sealed class PlumbingFixture : PlumbingElement
         var requirements = CalculateMaterialRequirements();
         var costs = ConstructionAssembly.CalculateCost(requirements);
         UpdateGeometryAndCost(
-            fixture,
+            fixtureGeometry,
             new CostData(costs.MaterialCost, costs.LaborCost, 0m, 0m, costs.CurrencyCode, Cost.CostCode),
             modifiedBy);
     }

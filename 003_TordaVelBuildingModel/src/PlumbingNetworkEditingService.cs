@@ -35,8 +35,7 @@ public sealed class PlumbingNetworkEditingService
         // Translation keeps rotation, size and elevation, and passing the displacement on below
         // shifts every connected end by exactly that vector instead of projecting it.
         var fixture = document.Get<PlumbingFixture>(fixtureId);
-        var translated = fixture.Geometry.Translate(displacement);
-        ReplaceFixtureGeometry(document, fixture, translated, displacement, modifiedBy);
+        ReplaceFixtureGeometry(document, fixture, fixture.Geometry.Translate(displacement), displacement, modifiedBy);
     }
 
     /// <summary>

@@ -99,20 +99,20 @@ public sealed class PlumbingPipe : PlumbingElement
     /// <summary>Routes validate the complete pipe polyline.</summary>
     public override void ReplaceGeometry(IGeometry geometry, string modifiedBy)
     {
-        if (geometry is not PlumbingPipeGeometry pipe)
+        if (geometry is not PlumbingPipeGeometry pipeGeometry)
         {
             throw new ArgumentException("Plumbing pipes require PlumbingPipeGeometry.", nameof(geometry));
         }
 
         // Checked against the current System, so a sloped route is refused for a cold- or
         // hot-water pipe; a caller changing both must use ReplaceSystemAndGeometry.
-        ValidateSystemGeometry(System, pipe);
+        ValidateSystemGeometry(System, pipeGeometry);
         var requirements = ConstructionAssembly.CalculatePlumbingMaterialRequirements(
-            pipe.LengthMeters,
-            FittingCount(pipe),
+            pipeGeometry.LengthMeters,
+            FittingCount(pipeGeometry),
             fixtureCount: 0);
         var costs = ConstructionAssembly.CalculateCost(requirements);
-        UpdateGeometryAndCost(pipe, new CostData(costs.MaterialCost, costs.LaborCost, 0m, 0m, costs.CurrencyCode, Cost.CostCode), modifiedBy);
+        UpdateGeometryAndCost(pipeGeometry, new CostData(costs.MaterialCost, costs.LaborCost, 0m, 0m, costs.CurrencyCode, Cost.CostCode), modifiedBy);
     }
 
     /// <summary>Captures the pipe system data.</summary>

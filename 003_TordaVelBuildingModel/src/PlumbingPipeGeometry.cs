@@ -87,16 +87,16 @@ public sealed class PlumbingPipeGeometry : IGeometry, IEquatable<PlumbingPipeGeo
             : (endElevationMeters - startElevationMeters) / PlanLengthMeters;
         // Half the diameter widens the box on X, Y and elevation alike; with diameter 0.1 the
         // example route spans (-0.05, -0.05, 0.85) to (3.05, 4.05, 1.05).
-        var horizontalMargin = nominalDiameterMeters / 2;
+        var halfDiameter = nominalDiameterMeters / 2;
         Bounds = new Bounds3D(
             new Point3D(
-                this.points.Min(point => point.X) - horizontalMargin,
-                this.points.Min(point => point.Y) - horizontalMargin,
-                Math.Min(startElevationMeters, endElevationMeters) - horizontalMargin),
+                this.points.Min(point => point.X) - halfDiameter,
+                this.points.Min(point => point.Y) - halfDiameter,
+                Math.Min(startElevationMeters, endElevationMeters) - halfDiameter),
             new Point3D(
-                this.points.Max(point => point.X) + horizontalMargin,
-                this.points.Max(point => point.Y) + horizontalMargin,
-                Math.Max(startElevationMeters, endElevationMeters) + horizontalMargin));
+                this.points.Max(point => point.X) + halfDiameter,
+                this.points.Max(point => point.Y) + halfDiameter,
+                Math.Max(startElevationMeters, endElevationMeters) + halfDiameter));
     }
 
     /// <summary>Plan centerline route coordinates in order.</summary>

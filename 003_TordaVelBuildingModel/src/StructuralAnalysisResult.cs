@@ -20,9 +20,9 @@ public sealed record StructuralAnalysisResult
         ArgumentException.ThrowIfNullOrWhiteSpace(profileName);
         ProfileName = profileName.Trim();
         GeneratedAtUtc = generatedAtUtc;
-        Findings = StructuralAnalysisDataCopy(findings, nameof(findings));
-        LoadPathNodes = StructuralAnalysisDataCopy(loadPathNodes, nameof(loadPathNodes));
-        LoadPathConnections = StructuralAnalysisDataCopy(loadPathConnections, nameof(loadPathConnections));
+        Findings = Copy(findings, nameof(findings));
+        LoadPathNodes = Copy(loadPathNodes, nameof(loadPathNodes));
+        LoadPathConnections = Copy(loadPathConnections, nameof(loadPathConnections));
     }
 
     public string ProfileName { get; }
@@ -45,7 +45,7 @@ public sealed record StructuralAnalysisResult
     /// Returns an empty collection for null input and throws, naming the given parameter, if any
     /// entry is null; otherwise it takes an array snapshot.
     /// </summary>
-    private static IReadOnlyCollection<T> StructuralAnalysisDataCopy<T>(IReadOnlyCollection<T>? values, string parameterName)
+    private static IReadOnlyCollection<T> Copy<T>(IReadOnlyCollection<T>? values, string parameterName)
     {
         if (values is null)
         {

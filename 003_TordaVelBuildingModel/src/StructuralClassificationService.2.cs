@@ -67,8 +67,7 @@ public sealed class StructuralClassificationService
                 continue;
             }
 
-            var classification = ClassifyElement(element, elements, options.Profile, findings);
-            results[element.Id] = classification;
+            results[element.Id] = ClassifyElement(element, elements, options.Profile, findings);
         }
 
         return new StructuralClassificationResult(options.Profile, results, findings);

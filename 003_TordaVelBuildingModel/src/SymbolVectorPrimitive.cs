@@ -26,8 +26,8 @@ public sealed record SymbolVectorPrimitive
     {
         // Copying into a new array means later changes to the caller's collection cannot alter
         // Points; a null sequence throws.
-        Point2D[] definition = points?.ToArray() ?? throw new ArgumentNullException(nameof(points));
-        if (definition.Length == 0 && kind != SymbolPrimitiveKind.Path)
+        Point2D[] copiedPoints = points?.ToArray() ?? throw new ArgumentNullException(nameof(points));
+        if (copiedPoints.Length == 0 && kind != SymbolPrimitiveKind.Path)
         {
             throw new ArgumentException("A symbol primitive requires at least one point.", nameof(points));
         }
@@ -37,7 +37,7 @@ public sealed record SymbolVectorPrimitive
         ValidateNonNegative(radiusMeters, nameof(radiusMeters));
         ArgumentException.ThrowIfNullOrWhiteSpace(layer);
         this.Kind = kind;
-        this.Points = Array.AsReadOnly(definition);
+        this.Points = Array.AsReadOnly(copiedPoints);
         this.Layer = layer.Trim();
         // A missing style gets the default stroke color and thickness.
         this.Style = style ?? new SymbolPrimitiveStyle();

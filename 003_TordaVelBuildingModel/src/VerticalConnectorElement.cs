@@ -80,7 +80,7 @@ public sealed class VerticalConnectorElement : PlanarBuildingElement
         var requirements = definition.Assembly.CalculateVerticalConnectorRequirements(
             geometry.AreaSquareMeters,
             geometry.HeightMeters);
-        var cost = ((ConstructionAssembly)definition.Assembly).CalculateCost(requirements);
+        var cost = definition.Assembly.CalculateCost(requirements);
         // The element is filed under the source level. Its cost keeps the assembly's material and
         // labor amounts and currency, sets the other two amounts to zero, and takes the fixed code
         // 14-VERTICAL, which the CalculateCost override carries forward on later updates. Any
@@ -192,7 +192,7 @@ public sealed class VerticalConnectorElement : PlanarBuildingElement
         var requirements = connectorAssembly.CalculateVerticalConnectorRequirements(
             geometry.AreaSquareMeters,
             geometry.HeightMeters);
-        var cost = ((ConstructionAssembly)connectorAssembly).CalculateCost(requirements);
+        var cost = connectorAssembly.CalculateCost(requirements);
         // Keeps the element's current cost code rather than the 14-VERTICAL literal used in
         // Create, so a code set after creation survives a resize.
         return new CostData(cost.MaterialCost, cost.LaborCost, 0m, 0m, cost.CurrencyCode, Cost.CostCode);

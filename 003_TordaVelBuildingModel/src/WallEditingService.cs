@@ -137,9 +137,9 @@ public sealed class WallEditingService
             .Where(id => _document.Contains(id) && _document.Get(id) is ElectricalWire)
             .Distinct()
             .ToArray();
-        foreach (var payloadId in cascadeTargetIds)
+        foreach (var wireId in cascadeTargetIds)
         {
-            _document.Delete(payloadId, modifiedBy);
+            _document.Delete(wireId, modifiedBy);
         }
 
         foreach (var connectedElementId in connectedElementIds)

@@ -47,8 +47,7 @@ public sealed class WallGeometry : IGeometry
 
         // The footprint is the center line offset by half the thickness to each side, so a 0.2 m
         // thick wall gets corners 0.1 m either side of its center line.
-        var normalizedDirection = centerLine.Direction.Normalize();
-        var offset = normalizedDirection
+        var offset = centerLine.Direction.Normalize()
             .PerpendicularCounterClockwise() * (thicknessMeters / 2);
         Footprint = new Polygon(
         [
