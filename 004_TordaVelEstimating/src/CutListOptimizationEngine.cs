@@ -364,9 +364,9 @@ public sealed class CutListOptimizationEngine : ICutListOptimizationEngine
             {
                 // Sheet stock is sorted by area, so this picks the smallest sheet the piece fits,
                 // allowing rotation.
-                var thickness = profile.SheetStocks.FirstOrDefault(option => Fits(option, cut))
+                var sheetStock = profile.SheetStocks.FirstOrDefault(option => Fits(option, cut))
                     ?? throw new InvalidOperationException($"Panel cut {cut.WidthMeters:0.###}m x {cut.LengthMeters:0.###}m exceeds configured sheet stock.");
-                panel = new SheetStockPanelBuilder(thickness.WidthMeters, thickness.LengthMeters);
+                panel = new SheetStockPanelBuilder(sheetStock.WidthMeters, sheetStock.LengthMeters);
                 builders.Add(panel);
             }
 

@@ -12,8 +12,8 @@ public sealed record BuildingLevelViewProjection(
         if (element.LevelId is not null && !VisibleLevelIds.Contains(element.LevelId.Value))
         {
             return element is VerticalConnectorElement connector
-                && ActiveLevelId is { } connectorLevelId
-                && (connector.SourceLevelId == connectorLevelId || connector.TargetLevelId == connectorLevelId);
+                && ActiveLevelId is { } activeLevelId
+                && (connector.SourceLevelId == activeLevelId || connector.TargetLevelId == activeLevelId);
         }
 
         return true;

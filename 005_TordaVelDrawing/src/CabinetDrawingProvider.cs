@@ -50,38 +50,38 @@ public sealed class CabinetDrawingProvider
 
     private static IEnumerable<DrawingPrimitive> CreatePlanViewDetails(CabinetElement cabinet, Guid layerId)
     {
-        var p = cabinet.Parameters;
-        var depth = p.DepthMeters;
-        var width = p.WidthMeters;
-        var overhang = p.CountertopOverhangMeters;
+        var parameters = cabinet.Parameters;
+        var depth = parameters.DepthMeters;
+        var width = parameters.WidthMeters;
+        var overhang = parameters.CountertopOverhangMeters;
         var planBandDepth = Math.Min(depth * 0.28, 0.18);
-        var toeKickDepth = p.ToeKickDepthMeters > 1e-9
-            ? Math.Min(p.ToeKickDepthMeters, depth * 0.35)
+        var toeKickDepth = parameters.ToeKickDepthMeters > 1e-9
+            ? Math.Min(parameters.ToeKickDepthMeters, depth * 0.35)
             : Math.Min(depth * 0.12, 0.075);
 
-        if (overhang > 1e-9 && HasVisibleCountertopOverhang(p.Type))
+        if (overhang > 1e-9 && HasVisibleCountertopOverhang(parameters.Type))
         {
             yield return Polyline(cabinet, layerId, [new Point2D(0, 0), new Point2D(width, 0), new Point2D(width, depth), new Point2D(0, depth), new Point2D(0, 0)], 1);
         }
         yield return Line(cabinet, layerId, new Point2D(0, 0), new Point2D(width, 0), 1.1);
 
-        if (p.DrawerCount > 0)
+        if (parameters.DrawerCount > 0)
         {
-            var drawerZoneDepth = Math.Min(depth * 0.42, Math.Max(planBandDepth, p.DrawerCount * 0.075));
+            var drawerZoneDepth = Math.Min(depth * 0.42, Math.Max(planBandDepth, parameters.DrawerCount * 0.075));
             yield return Line(cabinet, layerId, new Point2D(0, toeKickDepth), new Point2D(width, toeKickDepth), 0.75);
             yield return Line(cabinet, layerId, new Point2D(0, drawerZoneDepth), new Point2D(width, drawerZoneDepth), 0.75);
-            for (var index = 1; index < p.DrawerCount; index++)
+            for (var index = 1; index < parameters.DrawerCount; index++)
             {
-                var y = drawerZoneDepth * index / p.DrawerCount;
+                var y = drawerZoneDepth * index / parameters.DrawerCount;
                 yield return Line(cabinet, layerId, new Point2D(0, y), new Point2D(width, y), 0.75);
             }
         }
 
-        if (p.DoorCount > 1 && p.DrawerCount == 0)
+        if (parameters.DoorCount > 1 && parameters.DrawerCount == 0)
         {
-            for (var index = 1; index < p.DoorCount; index++)
+            for (var index = 1; index < parameters.DoorCount; index++)
             {
-                var x = width * index / p.DoorCount;
+                var x = width * index / parameters.DoorCount;
                 yield return Line(cabinet, layerId, new Point2D(x, 0), new Point2D(x, planBandDepth), 0.75);
             }
         }

@@ -49,7 +49,7 @@ public sealed record DimensionUnitFormat
         string negative = meters < 0 ? "-" : string.Empty;
         // Example at 16: 1 m is 39.37 in, times 16 gives 629.92, which rounds to 630. Then 630 /
         // 192 is 3 feet, and the remaining 54 units are 3 inches and 6/16, printed as 3'-3 3/8".
-        long total = (long)Math.Round(Math.Abs(meters) / 0.0254 * FractionalInchDenominator,
+        long total = (long)Math.Round(Math.Abs(meters) / MeasurementInputParser.MetersPerInch * FractionalInchDenominator,
             MidpointRounding.AwayFromZero);
         long feet = total / (12 * FractionalInchDenominator);
         long remainderUnits = total % (12 * FractionalInchDenominator);

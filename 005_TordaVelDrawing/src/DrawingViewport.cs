@@ -94,9 +94,9 @@ public sealed record DrawingViewport
     {
         // Screen (0, height) is the bottom-left pixel and inverts to the world minimum corner.
         // Screen (width, 0) gives the world maximum corner.
-        var topLeft = ScreenToWorld(new(0, viewportHeight), viewportWidth, viewportHeight);
-        var bottomRight = ScreenToWorld(new(viewportWidth, 0), viewportWidth, viewportHeight);
-        return new(topLeft, bottomRight);
+        var minimum = ScreenToWorld(new(0, viewportHeight), viewportWidth, viewportHeight);
+        var maximum = ScreenToWorld(new(viewportWidth, 0), viewportWidth, viewportHeight);
+        return new(minimum, maximum);
     }
 
     private static void ValidateSize(double width, double height)

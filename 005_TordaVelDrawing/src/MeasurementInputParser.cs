@@ -11,7 +11,7 @@ namespace TordaVel.Drawing;
 
 public static partial class MeasurementInputParser
 {
-    private const double MetersPerInch = 0.0254;
+    internal const double MetersPerInch = 0.0254;
 
     public static bool TryParse(string text, DimensionUnitSystem unitSystem, out double meters)
     {

@@ -428,11 +428,11 @@ public sealed class PlanarFramingOverlayDrawingProvider
         // along the longer one; ties run members along X. A 4 wide by 10 tall box with 0.4 spacing
         // gets horizontal lines at y = 0, 0.4, 0.8 and onward to the top.
         var spanAlongX = bounds.Width <= bounds.Height;
-        var iterateX = spanShortDirection ? spanAlongX : !spanAlongX;
-        var start = iterateX ? bounds.Minimum.Y : bounds.Minimum.X;
-        var end = iterateX ? bounds.Maximum.Y : bounds.Maximum.X;
-        var spanStart = iterateX ? bounds.Minimum.X : bounds.Minimum.Y;
-        var spanEnd = iterateX ? bounds.Maximum.X : bounds.Maximum.Y;
+        var membersAlongX = spanShortDirection ? spanAlongX : !spanAlongX;
+        var start = membersAlongX ? bounds.Minimum.Y : bounds.Minimum.X;
+        var end = membersAlongX ? bounds.Maximum.Y : bounds.Maximum.X;
+        var spanStart = membersAlongX ? bounds.Minimum.X : bounds.Minimum.Y;
+        var spanEnd = membersAlongX ? bounds.Maximum.X : bounds.Maximum.Y;
         // Each candidate line is extended past the box on both sides by more than the box size, so
         // every crossing with the footprint edges lies strictly inside it.
         var overhang = Math.Max(bounds.Width, bounds.Height) + spacing;
@@ -440,7 +440,7 @@ public sealed class PlanarFramingOverlayDrawingProvider
 
         for (var station = start; station <= end + 1e-9; station += spacing)
         {
-            var candidate = iterateX
+            var candidate = membersAlongX
                 ? new LineSegment(new Point2D(spanStart - overhang, station), new Point2D(spanEnd + overhang, station))
                 : new LineSegment(new Point2D(station, spanStart - overhang), new Point2D(station, spanEnd + overhang));
             // A station that only touches the polygon at a single point produces no segment.

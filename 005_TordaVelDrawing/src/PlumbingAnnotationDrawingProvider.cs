@@ -30,8 +30,8 @@ public sealed class PlumbingAnnotationDrawingProvider
         };
         var position = element is PlumbingPipe routedPipe
             ? RouteMidpoint(routedPipe.Geometry)
-            : element is PlumbingFixture fixedElement
-                ? fixedElement.Geometry.Center with { Y = fixedElement.Geometry.Bounds.Maximum.Y + 0.15 }
+            : element is PlumbingFixture plumbingFixture
+                ? plumbingFixture.Geometry.Center with { Y = plumbingFixture.Geometry.Bounds.Maximum.Y + 0.15 }
                 : default;
         return new TextDrawingPrimitive(
             Guid.NewGuid(),
@@ -52,7 +52,7 @@ public sealed class PlumbingAnnotationDrawingProvider
     /// with an inch mark; metric diameters are printed in millimetres with one decimal, so 0.015 m
     /// prints as 15 mm.
     /// </summary>
-    private static string FormatDiameter(double meters, bool imperial) => imperial ? $"{meters / 0.0254:0.###}\"" : $"{meters * 1000:0.#} mm";
+    private static string FormatDiameter(double meters, bool imperial) => imperial ? $"{meters / MeasurementInputParser.MetersPerInch:0.###}\"" : $"{meters * 1000:0.#} mm";
 
     /// <summary>
     /// Unlisted system kinds fall back to the enum name.

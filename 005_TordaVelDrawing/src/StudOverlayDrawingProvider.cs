@@ -25,15 +25,15 @@ public sealed class StudOverlayDrawingProvider
         if (layerId == Guid.Empty)
         { throw new ArgumentException("A layer identifier is required.", nameof(layerId)); }
 
-        var assembly = wall.ConstructionAssembly.Specification;
+        var specification = wall.ConstructionAssembly.Specification;
         var direction = wall.Geometry.CenterLine.Direction.Normalize();
         var normal = direction.PerpendicularCounterClockwise();
-        var studWidth = Math.Min(assembly.StudSize.WidthMeters, wall.Length);
-        var studDepth = Math.Min(assembly.StudSize.DepthMeters, wall.Thickness);
+        var studWidth = Math.Min(specification.StudSize.WidthMeters, wall.Length);
+        var studDepth = Math.Min(specification.StudSize.DepthMeters, wall.Thickness);
         // Walls sharing this wall's Id are dropped, so a wall passed in its own context never
         // counts as connected to itself.
         var contextWalls = (wallContext ?? []).Where(candidate => candidate.Id != wall.Id).ToArray();
-        var stations = CreateStations(wall, assembly.StudSpacingMeters, studWidth, contextWalls);
+        var stations = CreateStations(wall, specification.StudSpacingMeters, studWidth, contextWalls);
         var result = stations.Select(station =>
         {
             var center = wall.Geometry.CenterLine.Start + (direction * station);

@@ -83,13 +83,13 @@ public sealed class WallDrawingProvider
 
         // The wall itself is excluded by id. With a null context or only itself, the outline stays
         // a plain square-ended rectangle.
-        Wall[] simultaneousWalls = wallContext?.Where(candidate => candidate.Id != wall.Id).ToArray() ?? [];
-        if (simultaneousWalls.Length > 0)
+        Wall[] otherWalls = wallContext?.Where(candidate => candidate.Id != wall.Id).ToArray() ?? [];
+        if (otherWalls.Length > 0)
         {
-            (Point2D mitreLeftStart, Point2D mitreRightStart) = MiterEndpoint(wall.Geometry.CenterLine.Start, direction, normal, wall.Thickness / 2d, simultaneousWalls);
+            (Point2D mitreLeftStart, Point2D mitreRightStart) = MiterEndpoint(wall.Geometry.CenterLine.Start, direction, normal, wall.Thickness / 2d, otherWalls);
             leftStart = mitreLeftStart;
             rightStart = mitreRightStart;
-            (Point2D mitreLeftEnd, Point2D mitreRightEnd) = MiterEndpoint(wall.Geometry.CenterLine.End, -direction, normal, wall.Thickness / 2d, simultaneousWalls);
+            (Point2D mitreLeftEnd, Point2D mitreRightEnd) = MiterEndpoint(wall.Geometry.CenterLine.End, -direction, normal, wall.Thickness / 2d, otherWalls);
             leftEnd = mitreLeftEnd;
             rightEnd = mitreRightEnd;
         }

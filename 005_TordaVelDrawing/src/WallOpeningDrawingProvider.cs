@@ -36,11 +36,11 @@ public sealed class WallOpeningDrawingProvider
         Vector2D normal = widthDirection.PerpendicularCounterClockwise();
         // The Left swings hinge at the negative-width jamb, and the In swings open towards the
         // counter-clockwise normal.
-        bool hinge1 = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.LeftOut;
+        bool leftHinged = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.LeftOut;
         bool positive = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.RightIn;
         double width = door.Width;
-        Point2D hinge = opening.Geometry.Center + widthDirection * (hinge1 ? -width / 2d : width / 2d);
-        Vector2D closed = hinge1 ? widthDirection : -widthDirection;
+        Point2D hinge = opening.Geometry.Center + widthDirection * (leftHinged ? -width / 2d : width / 2d);
+        Vector2D closed = leftHinged ? widthDirection : -widthDirection;
         Vector2D open = positive ? normal : -normal;
 
         // Capacity 14 holds the footprint, the leaf and twelve arc segments.

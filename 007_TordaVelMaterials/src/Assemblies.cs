@@ -20,7 +20,7 @@ public sealed class RoofAssembly : ConstructionAssembly
     /// Ridge lengths at or below this value count as zero, so a square hip plan gets no common
     /// rafters even when floating-point subtraction leaves a tiny remainder.
     /// </summary>
-    private const double GeometryToleranceShim = 1e-9;
+    private const double RidgeLengthTolerance = 1e-9;
 
     /// <summary>
     /// Rejects a definition without a roof specification, and rejects a specification that names a
@@ -137,7 +137,6 @@ public sealed class RoofAssembly : ConstructionAssembly
             };
             edgeLinearMeters = eave + rakeOrEdge;
         }
-        var edgeMaterialQuantity = edgeLinearMeters;
 
         // The rafter quantity is never less than a single rafter run, because of the Math.Max. The
         // soffit quantity is the edge band area, or the edge length times the overhang when an
@@ -152,14 +151,14 @@ public sealed class RoofAssembly : ConstructionAssembly
             Requirement(Specification.SheathingMaterialId, MeasurementUnit.SquareMeter, surfaceArea, AssemblyComponentKind.Layer),
             Requirement(Specification.UnderlaymentMaterialId, MeasurementUnit.SquareMeter, surfaceArea, AssemblyComponentKind.Layer),
             Requirement(Specification.PrimaryRoofingMaterialId, MeasurementUnit.SquareMeter, surfaceArea, AssemblyComponentKind.Finish),
-            Requirement(Specification.FlashingMaterialId, MeasurementUnit.LinearMeter, edgeMaterialQuantity, AssemblyComponentKind.Finish),
-            Requirement(Specification.FasciaMaterialId, MeasurementUnit.LinearMeter, edgeMaterialQuantity, AssemblyComponentKind.Finish),
+            Requirement(Specification.FlashingMaterialId, MeasurementUnit.LinearMeter, edgeLinearMeters, AssemblyComponentKind.Finish),
+            Requirement(Specification.FasciaMaterialId, MeasurementUnit.LinearMeter, edgeLinearMeters, AssemblyComponentKind.Finish),
             Requirement(
                 Specification.SoffitMaterialId,
                 MeasurementUnit.SquareMeter,
                 legacyOverhangMeters is null
                     ? measurement.EdgeBandAreaSquareMeters
-                    : edgeMaterialQuantity * legacyOverhangMeters.Value,
+                    : edgeLinearMeters * legacyOverhangMeters.Value,
                 AssemblyComponentKind.Finish),
             Requirement(
                 Specification.VentilationMaterialId,
@@ -262,7 +261,7 @@ public sealed class RoofAssembly : ConstructionAssembly
         // With a ridge of 4 and spacing 0.6, each side gets ceil(6.67) + 1 = 8 common rafters,
         // counted twice for the two long faces. A square plan has no ridge and so no common
         // rafters.
-        var commonLinearMeters = (ridgeLength <= GeometryToleranceShim
+        var commonLinearMeters = (ridgeLength <= RidgeLengthTolerance
                 ? 0
                 : Math.Ceiling(ridgeLength / Specification.RafterSpacingMeters) + 1)
             * commonLength
@@ -303,8 +302,8 @@ public sealed class RoofAssembly : ConstructionAssembly
         // = 12, so the waste is 1.8.
         if (unit == MeasurementUnit.Each)
         {
-            var baseCount = Math.Ceiling(quantity * (1 + wasteFactor));
-            return new MaterialRequirement(materialId, unit, quantity, baseCount - quantity);
+            var purchasedCount = Math.Ceiling(quantity * (1 + wasteFactor));
+            return new MaterialRequirement(materialId, unit, quantity, purchasedCount - quantity);
         }
 
         // Measured units keep fractional waste. For example, 20 m² with a factor of 0.1 gives a
@@ -534,8 +533,8 @@ public sealed class FoundationAssembly : ConstructionAssembly
 
         if (unit == MeasurementUnit.Each)
         {
-            var baseCount = Math.Ceiling(quantity * (1 + wasteFactor));
-            return new MaterialRequirement(materialId, unit, quantity, baseCount - quantity);
+            var purchasedCount = Math.Ceiling(quantity * (1 + wasteFactor));
+            return new MaterialRequirement(materialId, unit, quantity, purchasedCount - quantity);
         }
 
         return new MaterialRequirement(materialId, unit, quantity, quantity * wasteFactor);
@@ -709,8 +708,8 @@ public sealed class CabinetAssembly : ConstructionAssembly
         // give ceil(6.6) = 7, so the waste is 1.
         if (unit == MeasurementUnit.Each)
         {
-            var baseCount = Math.Ceiling(quantity * (1 + wasteFactor));
-            return new MaterialRequirement(materialId, unit, quantity, baseCount - quantity);
+            var purchasedCount = Math.Ceiling(quantity * (1 + wasteFactor));
+            return new MaterialRequirement(materialId, unit, quantity, purchasedCount - quantity);
         }
 
         return new MaterialRequirement(materialId, unit, quantity, quantity * wasteFactor);

@@ -312,27 +312,27 @@ public sealed class FloorAssembly : ConstructionAssembly
             // For a rectangle, joists are counted across the width, one per spacing plus one, and
             // each runs the full length: 4 m by 3 m at 0.4 m gives (ceil(7.5) + 1) × 4 = 36 m.
             // Otherwise the run is area over spacing plus one extra length: 12 / 0.4 + 4 = 34 m.
-            var joistLinearMeterPerSquareMeter = useRectangularLayout
+            var joistLinearMeters = useRectangularLayout
                 ? (Math.Ceiling(measurement.WidthMeters / Specification.JoistSpacingMeters) + 1)
                     * measurement.LengthMeters
                 : (area / Specification.JoistSpacingMeters) + measurement.LengthMeters;
             requirements.Add(Requirement(
                 Specification.JoistMaterialId!.Value,
                 MeasurementUnit.LinearMeter,
-                joistLinearMeterPerSquareMeter,
+                joistLinearMeters,
                 AssemblyComponentKind.Structural));
             // There is one blocking row per full blocking interval along the length, with at least
             // one row, and each row spans area ÷ length. For example, 4 m at 1.2 m spacing gives
             // floor(3.33) = 3 rows of 12 ÷ 4 = 3 m, so 9 m.
-            var blockingRowsPerSquareMeter = Math.Max(
+            var blockingRowCount = Math.Max(
                 1,
                 Math.Floor(measurement.LengthMeters / Specification.BlockingSpacingMeters));
-            var blockingLinearMeterPerSquareMeter =
-                blockingRowsPerSquareMeter * (area / measurement.LengthMeters);
+            var blockingLinearMeters =
+                blockingRowCount * (area / measurement.LengthMeters);
             requirements.Add(Requirement(
                 Specification.BlockingMaterialId!.Value,
                 MeasurementUnit.LinearMeter,
-                blockingLinearMeterPerSquareMeter,
+                blockingLinearMeters,
                 AssemblyComponentKind.Structural));
         }
 

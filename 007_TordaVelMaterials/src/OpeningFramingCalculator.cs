@@ -75,14 +75,14 @@ internal static class OpeningFramingCalculator
 
 		// For example, a rough width of 0.9 at 0.4 spacing gives Ceiling(2.25) - 1 = 2. That count
 		// multiplies the cripple length below.
-		var kingStudsPerSide = Math.Max(
+		var crippleStudCount = Math.Max(
 			0,
 			Math.Ceiling(specification.RoughWidthMeters / hostStudSpacing) - 1);
 		// Max clamps this to zero when the header top overshoots the wall within the tolerance.
-		var jackHeight = Math.Max(0, hostWallHeight - topOfHeader);
+		var crippleLengthAboveHeader = Math.Max(0, hostWallHeight - topOfHeader);
 		// Doors add no cripple length below the opening. For a window with wall 2.4, sill 0.9,
 		// rough height 1.2 and header 0.2, there is 0.1 above plus 0.9 below, times 2 = 2.0.
-		var cripplePerStud = isDoor ? 0 : sillHeight;
+		var crippleLengthBelowSill = isDoor ? 0 : sillHeight;
 		// Door trim skips the bottom edge, while window trim runs the full nominal perimeter.
 		var trimLength = isDoor
 			? 2 * specification.NominalHeightMeters + specification.NominalWidthMeters
@@ -112,7 +112,7 @@ internal static class OpeningFramingCalculator
 			Requirement(
 				assembly,
 				specification.FramingMaterialId,
-				kingStudsPerSide * (jackHeight + cripplePerStud),
+				crippleStudCount * (crippleLengthAboveHeader + crippleLengthBelowSill),
 				AssemblyComponentKind.Structural),
 			Requirement(
 				assembly,
