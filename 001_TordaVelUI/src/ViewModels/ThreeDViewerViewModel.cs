@@ -2,11 +2,8 @@ using TordaVel.BuildingModel;
 using TordaVel.ThreeD;
 using TordaVel.UI.Services.ThreeD;
 using System.Collections.Generic;
-using Media3DRect3D = System.Windows.Media.Media3D.Rect3D;
-using WpfModel3DGroup = System.Windows.Media.Media3D.Model3DGroup;
-using WpfPerspectiveCamera = System.Windows.Media.Media3D.PerspectiveCamera;
-using WpfThreadsDispatcherTimer = System.Windows.Threading.DispatcherTimer;
-using WpfThreadPriority = System.Windows.Threading.DispatcherPriority;
+using System.Windows.Media.Media3D;
+using System.Windows.Threading;
 
 namespace TordaVel.UI.ViewModels;
 
@@ -18,7 +15,7 @@ public sealed class ThreeDViewerViewModel : ObservableObject, IDisposable
     private readonly BuildingModelDocument document;
     private readonly IThreeDSceneBuilder sceneBuilder;
     private readonly IWpfThreeDSceneAdapter sceneAdapter;
-    private readonly WpfThreadsDispatcherTimer liveRefreshTimer;
+    private readonly DispatcherTimer liveRefreshTimer;
 
     public ThreeDViewerViewModel(
         BuildingModelDocument document,
@@ -45,7 +42,7 @@ public sealed class ThreeDViewerViewModel : ObservableObject, IDisposable
         TopViewCommand = new RelayCommand(() => ApplyPreset(ThreeDCameraPreset.Top));
         // Background priority runs the tick after input and rendering work already queued on the
         // dispatcher.
-        liveRefreshTimer = new WpfThreadsDispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
+        liveRefreshTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromMilliseconds(180),
         };
@@ -59,7 +56,7 @@ public sealed class ThreeDViewerViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Gets the WPF scene model.
     /// </summary>
-    public WpfModel3DGroup? SceneModel
+    public Model3DGroup? SceneModel
     {
         get => sceneModel;
         private set => SetProperty(ref sceneModel, value);
@@ -68,7 +65,7 @@ public sealed class ThreeDViewerViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Gets the current WPF camera.
     /// </summary>
-    public WpfPerspectiveCamera Camera
+    public PerspectiveCamera Camera
     {
         get => camera;
         private set => SetProperty(ref camera, value);
@@ -376,7 +373,7 @@ public sealed class ThreeDViewerViewModel : ObservableObject, IDisposable
         Status = "3D camera reset.";
     }
 
-    private void SetCameraFromBounds(Media3DRect3D bounds)
+    private void SetCameraFromBounds(Rect3D bounds)
     {
         cameraState = ThreeDCameraController.Frame(bounds, ViewMode);
         Camera = ThreeDCameraController.ToCamera(cameraState);
@@ -470,16 +467,16 @@ public sealed class ThreeDViewerViewModel : ObservableObject, IDisposable
         return [ThreeDLevelFilterItem.AllLevels, .. levels];
     }
 
-    private WpfModel3DGroup? sceneModel;
+    private Model3DGroup? sceneModel;
     /// <summary>
     /// Both camera fields start framed on empty bounds until the constructor's first Refresh.
     /// </summary>
-    private WpfPerspectiveCamera camera = ThreeDCameraController.ToCamera(ThreeDCameraController.Frame(Media3DRect3D.Empty));
-    private ThreeDCameraState cameraState = ThreeDCameraController.Frame(Media3DRect3D.Empty);
+    private PerspectiveCamera camera = ThreeDCameraController.ToCamera(ThreeDCameraController.Frame(Rect3D.Empty));
+    private ThreeDCameraState cameraState = ThreeDCameraController.Frame(Rect3D.Empty);
     /// <summary>
     /// Empty bounds make the next Refresh frame the camera.
     /// </summary>
-    private Media3DRect3D sceneBounds = Media3DRect3D.Empty;
+    private Rect3D sceneBounds = Rect3D.Empty;
     private string status = "Ready";
     private string refreshDiagnostics = "Not rebuilt";
     private ThreeDViewMode viewMode;
