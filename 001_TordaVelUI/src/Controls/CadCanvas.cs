@@ -431,7 +431,7 @@ public sealed class CadCanvas : FrameworkElement
             }
             return;
         }
-        if (e.ChangedButton != MouseButton.Left || selectionStart is not Point start2 || ViewModel is null)
+        if (e.ChangedButton != MouseButton.Left || selectionStart is not Point selectionStartPoint || ViewModel is null)
         {
             return;
         }
@@ -481,7 +481,7 @@ public sealed class CadCanvas : FrameworkElement
         }
 
         SelectionMode mode = GetSelectionMode();
-        Vector delta = end - start2;
+        Vector delta = end - selectionStartPoint;
         // Movement below the system drag distance counts as a click and becomes a point pick. Its
         // tolerance is the snap pixel tolerance in world units: 6 px at zoom 30 gives 0.2.
         if (Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance
@@ -493,7 +493,7 @@ public sealed class CadCanvas : FrameworkElement
         }
         else
         {
-            Point2D first = ViewModel.Viewport.ScreenToWorld(new Point2D(start2.X, start2.Y), ActualWidth, ActualHeight);
+            Point2D first = ViewModel.Viewport.ScreenToWorld(new Point2D(selectionStartPoint.X, selectionStartPoint.Y), ActualWidth, ActualHeight);
             Point2D second = ViewModel.Viewport.ScreenToWorld(new Point2D(end.X, end.Y), ActualWidth, ActualHeight);
             // A drag can run in any direction, so the corners are sorted into per-axis minimum and
             // maximum before the box is built.
@@ -501,7 +501,7 @@ public sealed class CadCanvas : FrameworkElement
                 new Point2D(Math.Min(first.X, second.X), Math.Min(first.Y, second.Y)),
                 new Point2D(Math.Max(first.X, second.X), Math.Max(first.Y, second.Y)));
             ViewModel.SelectRectangleCommand.Execute(
-                new CanvasRectangleSelectionRequest(bounds, end.X < start2.X, mode));
+                new CanvasRectangleSelectionRequest(bounds, end.X < selectionStartPoint.X, mode));
         }
         selectionStart = null;
         selectionCurrent = null;

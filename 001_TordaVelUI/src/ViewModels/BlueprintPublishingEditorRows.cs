@@ -205,10 +205,6 @@ public sealed class ViewportEditorRow
             ["Plumbing Fixtures"] = ShowPlumbingFixtures,
         };
 
-        var showNorth = ShowNorthArrow;
-        var showTitle = ShowViewportTitle;
-        var showDimensions = ShowDimensions;
-        var showGridAxes = ShowGridAxes;
         OrthographicViewSettings? settings;
         // Settings exist only if the source had them, so direction edits on a viewport without
         // settings are dropped.
@@ -238,10 +234,10 @@ public sealed class ViewportEditorRow
             Scale,
             rotation,
             layers,
-            showNorth,
-            showTitle,
-            showDimensions,
-            showGridAxes,
+            ShowNorthArrow,
+            ShowViewportTitle,
+            ShowDimensions,
+            ShowGridAxes,
             settings,
             Level?.Id ?? (Levels.Any(candidate => candidate.Id == Source.LevelId) ? null : Source.LevelId));
     }

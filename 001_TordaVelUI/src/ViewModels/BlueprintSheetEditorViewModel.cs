@@ -418,7 +418,7 @@ public sealed class BlueprintSheetEditorViewModel : ObservableObject
                 : Array.Empty<Guid>();
             // If the detail element is no longer in the model, source is empty and
             // CalculateOrthographicBounds throws.
-            var source = targets.Length == 0 ? (IReadOnlyCollection<BuildingElement>)model.Elements
+            var source = targets.Length == 0 ? model.Elements
                 : model.Elements.Where(element => targets.Contains(element.Id)).ToArray();
             // The section cut is placed at the mean of the elements' Y midpoints. For example,
             // elements spanning Y 0..10 and 10..20 have midpoints 5 and 15, so the cut is at 10.

@@ -195,7 +195,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                     .ToHashSet();
                 // The update scope closes at the end of the lambda, after the dependents are
                 // regenerated.
-                using var command = document.BeginUpdate();
+                using var updateScope = document.BeginUpdate();
                 foreach (var id in selectedIds)
                 {
                     switch (document.Get(id))

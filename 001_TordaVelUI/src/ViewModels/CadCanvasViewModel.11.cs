@@ -307,7 +307,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 0.75));
 
     private void ZoomCentered(double factor)
-        => Viewport = new DrawingViewport(Viewport.Center, Math.Clamp(Viewport.Zoom * factor, 0.0001, 1e6));
+        => Viewport = new DrawingViewport(Viewport.Center, Math.Clamp(Viewport.Zoom * factor, DrawingViewport.MinimumZoom, DrawingViewport.MaximumZoom));
     private void ResetView() { Viewport = new DrawingViewport(new Point2D(0, 0), 50); ActiveSnap = null; }
 
     private void NavigateLevel(int direction)
@@ -340,7 +340,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         // Fits the extent into 800 by 550 with a 15% margin. For example, 20 wide by 10 tall gives
         // min(40, 55) * 0.85 = 34.
         var zoom = Math.Clamp(Math.Min(800 / width, 550 / height) * 0.85,
-            0.0001, 1e6);
+            DrawingViewport.MinimumZoom, DrawingViewport.MaximumZoom);
         Viewport = new DrawingViewport(combined.Center, zoom);
         ToolPrompt = "Fit " + (ActiveLevel?.Name ?? "visible levels") + " to the canvas.";
     }

@@ -211,11 +211,11 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             .FirstOrDefault();
         if (room is not null) return new RoomLabelTarget(room.Id, room.Name, room.Geometry.Footprint, room, true);
 
-        var lockedFootprint = ActiveRoomLabelFootprints()
+        var wallFootprint = ActiveRoomLabelFootprints()
             .Where(candidate => candidate.Contains(point))
             .OrderBy(candidate => candidate.Area)
             .FirstOrDefault();
-        if (lockedFootprint is not null) return new RoomLabelTarget(StableRegionId(lockedFootprint), "Room", lockedFootprint, null, true);
+        if (wallFootprint is not null) return new RoomLabelTarget(StableRegionId(wallFootprint), "Room", wallFootprint, null, true);
 
         var fallbackFootprint = ActiveRoomLabelFallbackFootprints()
             .Where(candidate => candidate.Contains(point))

@@ -169,7 +169,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
     public IReadOnlyList<ArchwayKind> ArchwayKinds { get; } = Enum.GetValues<ArchwayKind>();
 
     /// <summary>Snap settings reflecting the current Imperial/Metric workspace preference.</summary>
-    public SnapSettings SnapSettings { get; private set; } = new() { GridSpacing = 0.3048 };
+    public SnapSettings SnapSettings { get; private set; } = new() { GridSpacing = OneFootMeters };
 
     /// <summary>
     /// Required services throw ArgumentNullException when null. Of the optional trailing

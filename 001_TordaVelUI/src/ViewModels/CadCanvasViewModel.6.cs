@@ -46,11 +46,11 @@ public sealed partial class CadCanvasViewModel : ObservableObject
         {
             // Cold and hot water get pressure "350" and 3/4" / 19 mm. Drain/waste and vent get "0"
             // and 2" / 50 mm.
-            var capillaryTube = tool is CanvasToolMode.PlumbingColdWater or CanvasToolMode.PlumbingHotWater;
-            PlumbingPressureInput = capillaryTube ? "350" : "0";
+            var isWaterSupplyPipe = tool is CanvasToolMode.PlumbingColdWater or CanvasToolMode.PlumbingHotWater;
+            PlumbingPressureInput = isWaterSupplyPipe ? "350" : "0";
             PlumbingDiameterInput = UnitDisplaySystem == UnitDisplaySystem.Imperial
-                ? capillaryTube ? "3/4\"" : "2\""
-                : capillaryTube ? "19 mm" : "50 mm";
+                ? isWaterSupplyPipe ? "3/4\"" : "2\""
+                : isWaterSupplyPipe ? "19 mm" : "50 mm";
         }
         ((RelayCommand)CompleteFootprintCommand).NotifyCanExecuteChanged();
         // Set last, so footprint prompts reflect the current RectangleFootprintMode and connector

@@ -39,9 +39,6 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                     // generated floor has at least one supporting wall.
                     var supportingWalls = activeWalls
                         .Where(wall => WallTouchesFootprint(wall, footprint))
-                        .DefaultIfEmpty()
-                        .Where(wall => wall is not null)
-                        .Cast<Wall>()
                         .ToArray();
                     return (DefaultToolFactory.CreateFloor(footprint, "user", LevelElevation(levelId)), supportingWalls.Length == 0 ? activeWalls : supportingWalls);
                 })

@@ -57,12 +57,11 @@ public sealed partial class CadCanvasViewModel : ObservableObject
 
             // Goes through the command history so the placement can be undone. The level id is
             // null when there is no active level.
-            ModelCommand command = new AddElectricalElementCommand(
+            commandHistory.Execute(new AddElectricalElementCommand(
                 document,
                 device,
                 "user",
-                ActiveLevel?.Id);
-            commandHistory.Execute(command);
+                ActiveLevel?.Id));
             CompleteElectricalPlacement(device);
         }
         catch (Exception exception) when (
@@ -259,12 +258,11 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 "user",
                 0.0,
                 null);
-            ModelCommand command = new AddElectricalElementCommand(
+            commandHistory.Execute(new AddElectricalElementCommand(
                 document,
                 wire,
                 "user",
-                connectionLevelId);
-            commandHistory.Execute(command);
+                connectionLevelId));
             // Runs only after the command succeeds. On a rejected wire the route is kept so
             // another destination can be tried.
             ResetPendingWire();
@@ -395,12 +393,11 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                 data,
                 DefaultToolFactory.CreatePlumbingAssembly(PlumbingFixtureKind),
                 "user");
-            ModelCommand command = new AddElementCommand(
+            commandHistory.Execute(new AddElementCommand(
                 document,
                 fixture,
                 ActiveLevel?.Id,
-                "user");
-            commandHistory.Execute(command);
+                "user"));
             RefreshScene();
             // Replaces the whole selection with the placed fixture.
             SelectedElementIds = new HashSet<Guid> { fixture.Id };
@@ -508,7 +505,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             // Assigned only inside the command delegate, so it stays null if the delegate did not
             // run. Selection then keeps its previous state.
             PlumbingPipe? pipe = null;
-            ModelCommand command = new DelegateModelCommand(
+            commandHistory.Execute(new DelegateModelCommand(
                 document,
                 "Draw plumbing pipe",
                 model =>
@@ -531,8 +528,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                         pipe,
                         levelId,
                         "user");
-                });
-            commandHistory.Execute(command);
+                }));
             RefreshScene();
             if (pipe is not null)
             {
@@ -801,7 +797,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
             // Assigned only inside the command delegate, so it stays null if the delegate did not
             // run. Selection then keeps its previous state.
             DuctRun? duct = null;
-            ModelCommand command = new DelegateModelCommand(
+            commandHistory.Execute(new DelegateModelCommand(
                 document,
                 "Draw HVAC duct",
                 model =>
@@ -823,8 +819,7 @@ public sealed partial class CadCanvasViewModel : ObservableObject
                         ToModelTarget(startTarget),
                         ToModelTarget(endTarget));
                     AssignElementLevelIfKnown(model, duct, levelId, "user");
-                });
-            commandHistory.Execute(command);
+                }));
             RefreshScene();
             if (duct is not null)
             {

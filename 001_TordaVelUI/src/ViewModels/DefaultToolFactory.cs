@@ -22,10 +22,6 @@ internal static class DefaultToolFactory
     private const double WindowDefaultHeightMeters = 1.2192;
     private const double WindowDefaultSillHeightMeters = 0.9144;
     private const double DefaultOpeningClearanceMeters = 0.1;
-    /// <summary>
-    /// The wall specification's stud spacing and CreateRoofAssembly's default rafter spacing repeat
-    /// this value as literals, so changing the constant does not change them.
-    /// </summary>
     private const double StandardWoodFramingSpacingMeters = 0.4064;
     private const double StandardRafterPitchRisePerRun = 0.5;
 
@@ -319,7 +315,7 @@ internal static class DefaultToolFactory
             ],
             WallSpecification = new WallAssemblySpecification(
                 new StudSize(0.0381, Math.Max(0.0381, thicknessMeters - 0.0127)),
-                0.4064,
+                StandardWoodFramingSpacingMeters,
                 2,
                 1,
                 studs.Id,
@@ -391,7 +387,7 @@ internal static class DefaultToolFactory
     public static RoofAssembly CreateRoofAssembly(
         double pitchRisePerRun = StandardRafterPitchRisePerRun,
         RoofSystemType systemType = RoofSystemType.Gable,
-        double rafterSpacingMeters = 0.4064)
+        double rafterSpacingMeters = StandardWoodFramingSpacingMeters)
     {
         // The parameter is overwritten before it reaches the specification. Flat or low-slope
         // roofs may have pitch 0, but every other system type is raised to at least 0.001.
@@ -657,8 +653,8 @@ internal static class DefaultToolFactory
     }
 
     /// <summary>
-    /// Shared by doors and archways. The opening framing specification is sized 0.9144 x 2.032,
-    /// matching the door default constants; callers resize it afterwards.
+    /// Shared by doors and archways. The opening framing specification is sized by the door default
+    /// constants; callers resize it afterwards.
     /// </summary>
     private static DoorAssembly CreateDoorAssembly()
     {
@@ -682,14 +678,14 @@ internal static class DefaultToolFactory
                 new AssemblyCostRule(MeasurementUnit.LinearMeter, flashing.UnitCost, 0.35m, flashing.Id),
                 new AssemblyCostRule(MeasurementUnit.LinearMeter, sealant.UnitCost, 0.25m, sealant.Id)
             ],
-            DoorSpecification = new DoorAssemblySpecification(new OpeningFramingSpecification(0.9144, 2.032, 0.0127, 0.01905, 0.18415, 2, header.Id, frame.Id, trim.Id, flashing.Id, sealant.Id))
+            DoorSpecification = new DoorAssemblySpecification(new OpeningFramingSpecification(DoorDefaultWidthMeters, DoorDefaultHeightMeters, 0.0127, 0.01905, 0.18415, 2, header.Id, frame.Id, trim.Id, flashing.Id, sealant.Id))
         };
         return new DoorAssembly(definition);
     }
 
     /// <summary>
-    /// The opening framing specification is sized 0.9144 x 1.2192, matching the window default
-    /// constants; CreateWindow resizes it afterwards.
+    /// The opening framing specification is sized by the window default constants; CreateWindow
+    /// resizes it afterwards.
     /// </summary>
     private static WindowAssembly CreateWindowAssembly()
     {
@@ -713,7 +709,7 @@ internal static class DefaultToolFactory
                 new AssemblyCostRule(MeasurementUnit.LinearMeter, flashing.UnitCost, 0.35m, flashing.Id),
                 new AssemblyCostRule(MeasurementUnit.LinearMeter, sealant.UnitCost, 0.25m, sealant.Id)
             ],
-            WindowSpecification = new WindowAssemblySpecification(new OpeningFramingSpecification(0.9144, 1.2192, 0.0127, 0.01905, 0.18415, 2, header.Id, frame.Id, trim.Id, flashing.Id, sealant.Id))
+            WindowSpecification = new WindowAssemblySpecification(new OpeningFramingSpecification(WindowDefaultWidthMeters, WindowDefaultHeightMeters, 0.0127, 0.01905, 0.18415, 2, header.Id, frame.Id, trim.Id, flashing.Id, sealant.Id))
         };
         return new WindowAssembly(definition);
     }

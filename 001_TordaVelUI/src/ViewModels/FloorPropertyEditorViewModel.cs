@@ -34,7 +34,7 @@ public sealed class FloorPropertyEditorViewModel : PlanarElementPropertyEditorVi
 
     protected override PlanarElementPropertyUpdate? CreateUpdate()
     {
-        if (!TryReadCommon(out var name, out var thickness, out var elevation))
+        if (!TryReadCommon(out var name, out var elevationMeters, out var heightMeters))
             return null;
         // A positive spacing is required for every system type, slab-on-grade included.
         if (!TryParse(JoistSpacing, out var spacing) || spacing <= 0)
@@ -46,8 +46,8 @@ public sealed class FloorPropertyEditorViewModel : PlanarElementPropertyEditorVi
         return new FloorPropertyUpdate(
             ElementId,
             name,
-            thickness,
-            elevation,
+            elevationMeters,
+            heightMeters,
             Structural.CreateUpdate(ElementId),
             SystemType,
             spacing);
@@ -101,7 +101,7 @@ public sealed class RoofPropertyEditorViewModel : PlanarElementPropertyEditorVie
 
     protected override PlanarElementPropertyUpdate? CreateUpdate()
     {
-        if (!TryReadCommon(out var name, out var thickness, out var elevation))
+        if (!TryReadCommon(out var name, out var elevationMeters, out var heightMeters))
             return null;
         // Because && binds tighter than ||, a flat roof may have zero rise and every other type
         // needs a positive rise.
@@ -125,8 +125,8 @@ public sealed class RoofPropertyEditorViewModel : PlanarElementPropertyEditorVie
         return new RoofPropertyUpdate(
             ElementId,
             name,
-            thickness,
-            elevation,
+            elevationMeters,
+            heightMeters,
             Structural.CreateUpdate(ElementId),
             SystemType,
             rise / 12.0,
@@ -198,7 +198,7 @@ public sealed class FoundationPropertyEditorViewModel : PlanarElementPropertyEdi
 
     protected override PlanarElementPropertyUpdate? CreateUpdate()
     {
-        if (!TryReadCommon(out var name, out var thickness, out var elevation))
+        if (!TryReadCommon(out var name, out var elevationMeters, out var heightMeters))
             return null;
         if (!TryParse(HorizontalSpacing, out var horizontal)
             || horizontal <= 0
@@ -212,8 +212,8 @@ public sealed class FoundationPropertyEditorViewModel : PlanarElementPropertyEdi
         double? bearingCapacity = null;
         // A blank entry means no capacity and sends null.
         if (!string.IsNullOrWhiteSpace(BearingCapacityKpa)
-            && (!TryParsePositiveNumber(BearingCapacityKpa, out var advertisedCapacity)
-                || advertisedCapacity <= 0))
+            && (!TryParsePositiveNumber(BearingCapacityKpa, out var parsedCapacity)
+                || parsedCapacity <= 0))
         {
             Status = "Soil bearing capacity must be a positive number in kPa.";
             return null;
@@ -246,8 +246,8 @@ public sealed class FoundationPropertyEditorViewModel : PlanarElementPropertyEdi
         return new FoundationPropertyUpdate(
             ElementId,
             name,
-            thickness,
-            elevation,
+            elevationMeters,
+            heightMeters,
             Structural.CreateUpdate(ElementId),
             SystemType,
             Math.Min(horizontal, vertical),

@@ -86,11 +86,11 @@ public sealed class HvacPropertyEditorViewModel : ObservableObject
             case SupplyRegister supply:
                 LoadRegister(supply.Register, supply.Geometry);
                 break;
-            case ReturnRegister exhaust:
-                LoadRegister(exhaust.Register, exhaust.Geometry);
+            case ReturnRegister returnRegister:
+                LoadRegister(returnRegister.Register, returnRegister.Geometry);
                 break;
-            case AirHandler air:
-                LoadEquipment(air.Equipment, air.Geometry);
+            case AirHandler airHandler:
+                LoadEquipment(airHandler.Equipment, airHandler.Geometry);
                 break;
             case Condenser condenser:
                 LoadEquipment(condenser.Equipment, condenser.Geometry);

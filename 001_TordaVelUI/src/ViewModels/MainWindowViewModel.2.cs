@@ -823,16 +823,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         constructionReportGenerator,
                         selection)
                     .ConfigureAwait(true);
-                // Within this lambda, paths is the list of written files. The application
-                // directories are reached through this.paths.
-                IReadOnlyList<string> paths = ExportWorkbook(
+                IReadOnlyList<string> exportedFiles = ExportWorkbook(
                     reportExportService,
                     workbook,
                     "construction-report");
                 reportExportNotificationService.NotifyFilesWritten(
                     "Construction reports generated.",
-                    paths);
-                Status = $"Reports saved to {this.paths.ExportsDirectory}: {string.Join(", ", paths.Select(Path.GetFileName))}.";
+                    exportedFiles);
+                Status = $"Reports saved to {paths.ExportsDirectory}: {string.Join(", ", exportedFiles.Select(Path.GetFileName))}.";
             }
             catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
             {
@@ -869,15 +867,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                             ? ReportUnitSystem.Imperial
                             : ReportUnitSystem.Metric,
                         activeLevel is null ? "Project" : $"{activeLevel.Name} ({activeLevel.Abbreviation})"));
-                // As above, the local paths holds the exported files, not the application paths.
-                IReadOnlyList<string> paths = ExportWorkbook(
+                IReadOnlyList<string> exportedFiles = ExportWorkbook(
                     reportExportService,
                     workbook,
                     "structural-analysis-report");
                 reportExportNotificationService.NotifyFilesWritten(
                     "Structural analysis report generated.",
-                    paths);
-                Status = $"Structural report saved to {this.paths.ExportsDirectory}: {string.Join(", ", paths.Select(Path.GetFileName))}.";
+                    exportedFiles);
+                Status = $"Structural report saved to {paths.ExportsDirectory}: {string.Join(", ", exportedFiles.Select(Path.GetFileName))}.";
             }
             catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
             {
@@ -906,14 +903,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         constructionReportGenerator,
                         selection)
                     .ConfigureAwait(true);
-                IReadOnlyList<string> paths = ExportWorkbook(
+                IReadOnlyList<string> exportedFiles = ExportWorkbook(
                     reportExportService,
                     workbook,
                     "construction-report");
                 reportExportNotificationService.NotifyFilesWritten(
                     "Construction reports exported.",
-                    paths);
-                Status = $"Reports saved to {this.paths.ExportsDirectory}: {string.Join(", ", paths.Select(Path.GetFileName))}.";
+                    exportedFiles);
+                Status = $"Reports saved to {paths.ExportsDirectory}: {string.Join(", ", exportedFiles.Select(Path.GetFileName))}.";
             }
             catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
             {
@@ -936,15 +933,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 CutListOptimizationReport optimization = cutListOptimizationEngine.Optimize(
                     new CutListOptimizationRequest(takeoff, cutOptimizationProfile));
                 ReportWorkbook workbook = cutListReportGenerator.Generate(optimization);
-                // As above, the local paths holds the exported files, not the application paths.
-                IReadOnlyList<string> paths = ExportWorkbook(
+                IReadOnlyList<string> exportedFiles = ExportWorkbook(
                     reportExportService,
                     workbook,
                     "cut-list-report");
                 reportExportNotificationService.NotifyFilesWritten(
                     "Cut list report generated.",
-                    paths);
-                Status = $"Cut list report saved to {this.paths.ExportsDirectory}: {string.Join(", ", paths.Select(Path.GetFileName))}.";
+                    exportedFiles);
+                Status = $"Cut list report saved to {paths.ExportsDirectory}: {string.Join(", ", exportedFiles.Select(Path.GetFileName))}.";
             }
             catch (Exception ex)
             {
