@@ -4,9 +4,6 @@
  * Because positional record properties are init-only, a changed value is made with a `with` copy
  * rather than by editing the shared instance.
  */
-using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
-using System.IO.Compression;
 using TordaVel.BuildingModel;
 using TordaVel.Reporting.Blueprints;
 

@@ -328,7 +328,7 @@ public sealed class ProjectDocumentRestorer
                     state.Circuit,
                     RequirePlacement(state, item.Id),
                     state.DisplayColor,
-                    state.BreakerSlotCount ?? 12),
+                    state.BreakerSlotCount ?? BreakerPanelConnectionLayout.DefaultNodeCount),
                 _ => throw new InvalidDataException($"Unknown electrical type '{item.ElementType}'."),
             };
         }
@@ -821,7 +821,7 @@ public sealed class ProjectDocumentRestorer
     /// <summary>
     /// Takes the first custom property named ArchwayKind, matching the name in any case, and parses
     /// its value ignoring case. A missing property, or a value that names no member, yields
-    /// Standard.
+    /// Square.
     /// </summary>
     private static ArchwayKind ArchwayKindFromProperties(
         IEnumerable<CustomProperty> properties)
@@ -885,7 +885,7 @@ public sealed class ProjectDocumentRestorer
     /// <summary>
     /// Unlike the archway lookup, this matches the property name exactly and parses the value
     /// case-sensitively. A missing property gives a null value, so TryParse fails and the result is
-    /// Stairs. The fallback is fully qualified because inside this class the simple name
+    /// Stair. The fallback is fully qualified because inside this class the simple name
     /// VerticalConnectorKind in an expression refers to this method.
     /// </summary>
     private static VerticalConnectorKind VerticalConnectorKind(PersistedBuildingElement item)

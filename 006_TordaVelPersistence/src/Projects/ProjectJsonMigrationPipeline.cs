@@ -40,7 +40,7 @@ public static class ProjectJsonMigrationPipeline
 
         // A document without schemaVersion is treated as version 1.
         int current = document["schemaVersion"]?.GetValue<int>() ?? 1;
-        while (current < 14)
+        while (current < ProjectPersistenceDocument.CurrentSchemaVersion)
         {
             IProjectJsonMigration? migration = migrations.SingleOrDefault(candidate => candidate.FromVersion == current);
             if (migration is null)
@@ -55,7 +55,7 @@ public static class ProjectJsonMigrationPipeline
             document["schemaVersion"] = current;
         }
 
-        if (current > 14)
+        if (current > ProjectPersistenceDocument.CurrentSchemaVersion)
         {
             throw new InvalidDataException($"Project schema version {current} is newer than this application supports.");
         }

@@ -57,7 +57,7 @@ public sealed class ProjectJsonPersistenceService : IProjectJsonPersistenceServi
         // always now. Optional sections missing from the request become their Empty or Default
         // values.
         return new ProjectPersistenceDocument(
-            14,
+            ProjectPersistenceDocument.CurrentSchemaVersion,
             request.ProjectId, request.Name.Trim(), request.CreatedAt ?? now, now,
             request.Settings, request.Camera, request.UndoHistory, materials, elements,
             request.PublishingInformation ?? ProjectPublishingInformation.Empty,

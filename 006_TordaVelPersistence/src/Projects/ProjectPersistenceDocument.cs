@@ -18,7 +18,7 @@ namespace TordaVel.Persistence.Projects;
 /// </summary>
 public sealed record PersistedLayerVisibility(string Name, bool IsVisible);
 
-/// <summary>Raumnummer-Label. RoomId verweist auf den zugehörigen Raum.</summary>
+/// <summary>Room number label. RoomId refers to the room it belongs to.</summary>
 public sealed record PersistedRoomLabel(Guid Id, Guid RoomId, Geometry.Point2D Anchor, string Text);
 
 /// <summary>
@@ -45,6 +45,6 @@ public sealed record ProjectPersistenceDocument(
     IReadOnlyList<PersistedRoomLabel>? RoomLabels = null,
     IReadOnlyList<PersistedLayerVisibility>? LayerVisibility = null)
 {
-    /// <summary>Aktuelle Projekt-Schemaversion.</summary>
+    /// <summary>Current project schema version.</summary>
     public const int CurrentSchemaVersion = 14;
 }

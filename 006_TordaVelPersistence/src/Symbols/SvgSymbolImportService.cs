@@ -443,8 +443,7 @@ public sealed partial class SvgSymbolImportService : ISvgSymbolImportService
     /// </summary>
     private static double? DoubleValue(XElement element, string attributeName)
     {
-        var length = ParseLength(Attribute(element, attributeName));
-        return length?.Value;
+        return ParseLength(Attribute(element, attributeName))?.Value;
     }
 
     /// <summary>

@@ -1,5 +1,3 @@
-using System.IO.Compression;
-
 namespace TordaVel.Reporting.Blueprints;
 
 /// <summary>Immutable input for composing a blueprint package.</summary>

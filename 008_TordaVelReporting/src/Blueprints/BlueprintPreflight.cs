@@ -62,8 +62,8 @@ public sealed class BlueprintPreflightService : IBlueprintPreflightService
             var block = document.TitleBlocks.Single(candidate => candidate.Id == sheet.TitleBlockId);
             // 76.2 mm is 3 inches, and the 1e-6 tolerance keeps a region stored as 76.19999999
             // from being flagged. A region of 76.1 mm in either dimension is flagged.
-            if (block.ApprovalStampRegion.WidthMillimeters < 76.2d - 1e-6d ||
-                block.ApprovalStampRegion.HeightMillimeters < 76.2d - 1e-6d)
+            if (block.ApprovalStampRegion.WidthMillimeters < StandardBlueprintSheetTemplates.ApprovalRegionSizeMillimeters - 1e-6d ||
+                block.ApprovalStampRegion.HeightMillimeters < StandardBlueprintSheetTemplates.ApprovalRegionSizeMillimeters - 1e-6d)
             {
                 issues.Add(new BlueprintPreflightIssue(
                     "BLUEPRINT-APPROVAL-REGION",

@@ -131,7 +131,7 @@ public sealed class StructuralGridService : IStructuralGridService
         // Adds a closing axis on MaximumY unless a stepped one already lies within 1e-9 of it, a
         // tolerance that absorbs rounding in index * spacing. For bounds spanning 10 with spacing
         // 4, nothing lies at 10, so D is added there. A span of 8 would end on C and add nothing.
-        if (!axes.OfType<GridAxis>().Any(axis =>
+        if (!axes.Any(axis =>
                 axis.Direction == GridAxisDirection.Horizontal &&
                 Math.Abs(axis.PositionMeters - request.Bounds.MaximumY) <= 0.000000001))
         {
@@ -274,7 +274,7 @@ public sealed class TitleBlockBindingResolver : ITitleBlockBindingResolver
     {
         if (context.DocumentRevisions is { Count: > 0 })
         {
-            var revisions = context.DocumentRevisions
+            return context.DocumentRevisions
                 .Where(revision => revision.AffectedSheetIds.Contains(context.Sheet.Id))
                 .OrderBy(revision => revision.Date)
                 .ThenBy(revision => revision.Designation)
@@ -284,7 +284,6 @@ public sealed class TitleBlockBindingResolver : ITitleBlockBindingResolver
                     revision.Description,
                     revision.IssuedBy))
                 .ToArray();
-            return revisions;
         }
 
         return context.Sheet.Revisions;

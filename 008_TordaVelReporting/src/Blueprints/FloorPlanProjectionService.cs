@@ -102,7 +102,7 @@ public sealed class FloorPlanProjectionService : IFloorPlanProjectionService
         var vertices = door.Geometry.Footprint.Vertices;
         var along = (vertices[1] - vertices[0]).Normalize();
         var across = along.PerpendicularCounterClockwise();
-        var rightHandedDirection = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.RightIn;
+        var swingsInward = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.RightIn;
         var hingeStart = door.SwingDirection is DoorSwingDirection.LeftIn or DoorSwingDirection.LeftOut;
         var radius = door.Width;
         // The hinge sits half the door width from the centre along the axis, and the closed leaf
@@ -110,7 +110,7 @@ public sealed class FloorPlanProjectionService : IFloorPlanProjectionService
         // a hinge-start swing put the hinge at (-0.45, 0) and the closed leaf end at (0.45, 0).
         var hinge = door.Geometry.Center + along * (hingeStart ? -radius / 2d : radius / 2d);
         var closedDirection = hingeStart ? along : -along;
-        var swingDirection = rightHandedDirection ? across : -across;
+        var swingDirection = swingsInward ? across : -across;
         lines.Add(new FloorPlanLine(hinge, hinge + swingDirection * radius, BlueprintLineRole.VisibleObject, door.Id, layer));
 
         const int segments = 12;

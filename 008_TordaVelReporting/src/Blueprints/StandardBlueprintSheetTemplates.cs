@@ -137,7 +137,7 @@ public static class StandardPrintStyles
 
 public static class StandardBlueprintSheetTemplates
 {
-    private const double ApprovalRegionSizeMillimeters = 76.2;
+    internal const double ApprovalRegionSizeMillimeters = 76.2;
 
     /// <summary>
     /// Two built-in templates with fixed ids, one per sheet standard, each paired with a default

@@ -126,19 +126,19 @@ public sealed class MepJobTests
         var placement = new PlumbingPlacementService();
         var sink = Sink(placement);
         var strayPipe = placement.CreatePipe("Drain", [new Point2D(0, 0), new Point2D(1, 0)], 6, 6, 0.05, new PlumbingSystemData(PlumbingSystemKind.DrainWaste, 1), PlumbingAssembly(), User);
-        var outlet = new ElectricalPlacementService().PlaceCeilingFixture(new Point2D(1, 1), ElectricalElementKind.LightFixture, ElectricalAssembly(), Circuit, new ElectricalPlacementData(0.3, 0.1, 2.4), User);
+        var lightFixture = new ElectricalPlacementService().PlaceCeilingFixture(new Point2D(1, 1), ElectricalElementKind.LightFixture, ElectricalAssembly(), Circuit, new ElectricalPlacementData(0.3, 0.1, 2.4), User);
         var history = new CommandHistory();
         history.Execute(new AddElementCommand(document, sink, upper.Id, User));
         history.Execute(new AddElementCommand(document, strayPipe, roof.Id, User));
-        history.Execute(new AddElectricalElementCommand(document, outlet, User, ground.Id));
+        history.Execute(new AddElectricalElementCommand(document, lightFixture, User, ground.Id));
         var routing = new VerticalConnectorRoutingService();
 
         Assert.Equal(1, routing.Attach(document, riser.Id, [sink.Id], User));
         Assert.Equal(0, routing.Attach(document, riser.Id, [sink.Id], User));
         Assert.Contains(sink.ConnectedElements, connection => connection.TargetElementId == riser.Id && connection.RemotePort == "Target" && connection.Kind == ConnectionKind.PlumbingConnected);
-        Assert.Throws<InvalidOperationException>(() => routing.Attach(document, riser.Id, [outlet.Id], User));
+        Assert.Throws<InvalidOperationException>(() => routing.Attach(document, riser.Id, [lightFixture.Id], User));
         Assert.Throws<InvalidOperationException>(() => routing.Attach(document, riser.Id, [strayPipe.Id], User));
-        Assert.Equal(1, routing.Detach(document, riser.Id, [sink.Id, outlet.Id], User));
+        Assert.Equal(1, routing.Detach(document, riser.Id, [sink.Id, lightFixture.Id], User));
         Assert.Empty(riser.ConnectedElements);
     }
 
