@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TordaVel.BuildingModel;
+using TordaVel.Validation;
 
 namespace TordaVel.Reporting;
 
@@ -89,8 +90,8 @@ public sealed class HvacSystemReportGenerator : IHvacSystemReportGenerator
                     // count is air handlers plus condensers. Thermostats and zones are counted on
                     // their own.
                     int registers = groupElements.OfType<SupplyRegister>().Count() + groupElements.OfType<ReturnRegister>().Count();
-                    // Supply and return CFM each take the larger of the duct and the register design
-                    // airflow, as the analysis does, so the same air is not counted twice. Exhaust and fresh air come from ducts only. Connected Pairs halves
+                    // Supply and return CFM come from the analysis's DesignAirflow, so the same air is
+                    // not counted twice. Exhaust and fresh air come from ducts only. Connected Pairs halves
                     // the number of HvacConnected links, so two elements that each list the other
                     // give 2 / 2 = 1. A link seen from only one side within the group, such as one
                     // whose other end is in another system or was filtered out, adds 0.5.
@@ -99,10 +100,8 @@ public sealed class HvacSystemReportGenerator : IHvacSystemReportGenerator
                         group.Key.Kind,
                         ducts.Length,
                         Length(ducts.Sum(static duct => duct.Geometry.LengthMeters), unitSystem),
-                        Math.Max(ducts.Where(static duct => duct.Duct.AirPath == HvacAirPathKind.Supply).Sum(static duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
-                            groupElements.OfType<SupplyRegister>().Sum(static register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute)),
-                        Math.Max(ducts.Where(static duct => duct.Duct.AirPath == HvacAirPathKind.Return).Sum(static duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
-                            groupElements.OfType<ReturnRegister>().Sum(static register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute)),
+                        HvacSystemAnalysisService.DesignAirflow(groupElements, HvacAirPathKind.Supply),
+                        HvacSystemAnalysisService.DesignAirflow(groupElements, HvacAirPathKind.Return),
                         ducts.Where(static duct => duct.Duct.AirPath == HvacAirPathKind.Exhaust).Sum(static duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
                         ducts.Where(static duct => duct.Duct.AirPath == HvacAirPathKind.FreshAir).Sum(static duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
                         registers,

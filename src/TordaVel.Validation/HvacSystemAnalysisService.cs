@@ -55,6 +55,20 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
             .ToArray());
     }
 
+    /// <summary>
+    /// The larger of the path's duct total and the total of its registers, so the same air is not
+    /// counted twice. For example, a 400 CFM supply duct feeding two 200 CFM registers totals
+    /// 400 CFM. Exhaust and fresh air have no registers and give their duct total.
+    /// </summary>
+    public static double DesignAirflow(IEnumerable<HvacElement> elements, HvacAirPathKind path) => Math.Max(
+        elements.OfType<DuctRun>().Where(duct => duct.Duct.AirPath == path).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
+        path switch
+        {
+            HvacAirPathKind.Supply => elements.OfType<SupplyRegister>().Sum(register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute),
+            HvacAirPathKind.Return => elements.OfType<ReturnRegister>().Sum(register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute),
+            _ => 0
+        });
+
     private static HvacSystemDiagnosticSummary CreateSummary(
         (Guid? SystemId, string Name, HvacSystemKind? Kind) system,
         IReadOnlyCollection<HvacElement> elements,
@@ -72,13 +86,8 @@ public sealed class HvacSystemAnalysisService : IHvacSystemAnalysisService
         // matches the number of HVAC-DUCT-END-OPEN issues for the group.
         var openEndpoints = ducts.Sum(duct => Enum.GetValues<HvacDuctEndpoint>()
             .Count(endpoint => !IsEndpointConnected(document, duct, endpoint)));
-        // Supply airflow takes the larger of the supply duct total and the supply register total,
-        // so the same air is not counted twice. For example, a 400 CFM supply duct feeding two
-        // 200 CFM registers totals 400 CFM.
-        var supply = Math.Max(ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Supply).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
-            elements.OfType<SupplyRegister>().Sum(register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute));
-        var @return = Math.Max(ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Return).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute),
-            elements.OfType<ReturnRegister>().Sum(register => register.Register.Airflow.DesignAirflowCubicFeetPerMinute));
+        var supply = DesignAirflow(elements, HvacAirPathKind.Supply);
+        var @return = DesignAirflow(elements, HvacAirPathKind.Return);
         // Exhaust and outside air are totalled for the summary only; they take no part in the
         // balance or coverage checks.
         var exhaust = ducts.Where(duct => duct.Duct.AirPath == HvacAirPathKind.Exhaust).Sum(duct => duct.Duct.Airflow.DesignAirflowCubicFeetPerMinute);
