@@ -338,11 +338,15 @@ public sealed class RoomDetectionService
         // detection order, greedily by the largest overlap area.
         var unmatched = previous.ToList();
         var result = new List<Room>(detected.Count);
+        // Each previous room's overlap with each face is computed once; it decides the matches
+        // below and which numbers stay reserved.
+        var overlaps = previous.ToDictionary(
+            room => room,
+            room => detected.Select(candidate => room.Geometry.Footprint.Intersection(candidate.Geometry.Footprint).Area).ToArray());
         // Numbers of previous rooms that overlap a detected face are kept from new rooms; those of
         // rooms that vanished are free again.
         var usedNumbers = new HashSet<string>(
-            previous.Where(room => detected.Any(candidate => room.Geometry.Footprint.Intersection(candidate.Geometry.Footprint).Area > 1e-9))
-                .Select(room => room.Number),
+            previous.Where(room => overlaps[room].Any(area => area > 1e-9)).Select(room => room.Number),
             StringComparer.OrdinalIgnoreCase);
         for (var index = 0; index < detected.Count; index++)
         {
@@ -350,7 +354,7 @@ public sealed class RoomDetectionService
             var overlapping = unmatched
                 .Select(room => (
                     Room: room,
-                    Overlap: room.Geometry.Footprint.Intersection(candidate.Geometry.Footprint).Area))
+                    Overlap: overlaps[room][index]))
                 .Where(item => item.Overlap > 1e-9)
                 .OrderByDescending(item => item.Overlap)
                 .FirstOrDefault();
