@@ -62,9 +62,7 @@ public sealed class DirtyObjectTracker
         }
 
         // previousBounds stays null for an id never recorded, such as a newly added element.
-        var previousBounds = dirty.TryGetValue(change.ElementId, out var earlier)
-            ? earlier.PreviousBounds
-            : knownBounds.GetValueOrDefault(change.ElementId);
+        var previousBounds = PreviousBounds(change.ElementId, knownBounds.GetValueOrDefault(change.ElementId));
         var currentBounds = document.Contains(change.ElementId)
             ? ElementBounds.PlanBounds(document.Get(change.ElementId))
             : null;
@@ -89,24 +87,24 @@ public sealed class DirtyObjectTracker
         // old bounds.
         foreach (var removed in knownBounds.Where(pair => !currentIds.Contains(pair.Key)).ToArray())
         {
-            var removedPrevious = dirty.TryGetValue(removed.Key, out var earlierRemoved)
-                ? earlierRemoved.PreviousBounds
-                : removed.Value;
-            dirty[removed.Key] = new DirtyElement(removed.Key, BuildingModelChangeKind.Deleted, removedPrevious, null);
+            dirty[removed.Key] = new DirtyElement(removed.Key, BuildingModelChangeKind.Deleted, PreviousBounds(removed.Key, removed.Value), null);
+            knownBounds.Remove(removed.Key);
         }
 
-        var priorBounds = new Dictionary<Guid, BoundingBox>(knownBounds);
-        knownBounds.Clear();
         foreach (var element in document.Elements)
         {
             var bounds = ElementBounds.PlanBounds(element);
-            knownBounds[element.Id] = bounds;
             // Present elements keep their bounds from the last MarkClean as previous bounds, so
             // DirtyBounds covers both their old and current positions.
-            var previous = dirty.TryGetValue(element.Id, out var earlier)
-                ? earlier.PreviousBounds
-                : priorBounds.GetValueOrDefault(element.Id);
-            dirty[element.Id] = new DirtyElement(element.Id, BuildingModelChangeKind.Modified, previous, bounds);
+            dirty[element.Id] = new DirtyElement(element.Id, BuildingModelChangeKind.Modified, PreviousBounds(element.Id, knownBounds.GetValueOrDefault(element.Id)), bounds);
+            knownBounds[element.Id] = bounds;
         }
     }
+
+    /// <summary>
+    /// An element already dirty keeps the previous bounds of its first change since the last
+    /// MarkClean; any other element takes the given known bounds.
+    /// </summary>
+    private BoundingBox? PreviousBounds(Guid elementId, BoundingBox? knownPrevious) =>
+        dirty.TryGetValue(elementId, out var earlier) ? earlier.PreviousBounds : knownPrevious;
 }
