@@ -44,7 +44,7 @@ public sealed class LevelCostBreakdownService
 
         var allocations = takeoff.Lines
             .SelectMany(line => AllocateQuantity(line, elementLevel, levelById))
-            .OrderBy(allocation => allocation.LevelId is not { } id || !levelById.ContainsKey(id))
+            .OrderBy(allocation => IsUnassigned(allocation.LevelId, levelById))
             .ThenBy(static allocation => allocation.LevelNumber)
             .ThenBy(static allocation => allocation.Category)
             .ThenBy(static allocation => allocation.MaterialSku, StringComparer.OrdinalIgnoreCase)
@@ -98,7 +98,7 @@ public sealed class LevelCostBreakdownService
                             + estimate.ProjectTotal.Profit)
                             * markupFraction)));
         })
-        .OrderBy(total => total.LevelId is not { } id || !levelById.ContainsKey(id))
+        .OrderBy(total => IsUnassigned(total.LevelId, levelById))
         .ThenBy(static total => total.LevelNumber)
         .ThenBy(static total => total.LevelName, StringComparer.OrdinalIgnoreCase)
         .ToArray();
@@ -191,4 +191,7 @@ public sealed class LevelCostBreakdownService
         => levelId is { } id && levelById.TryGetValue(id, out var level)
             ? (level.Name, level.LevelNumber)
             : ("Unassigned", 0);
+
+    private static bool IsUnassigned(Guid? levelId, IReadOnlyDictionary<Guid, BuildingLevel> levelById)
+        => levelId is not { } id || !levelById.ContainsKey(id);
 }
