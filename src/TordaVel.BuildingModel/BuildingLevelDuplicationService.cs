@@ -447,7 +447,7 @@ public sealed class BuildingLevelDuplicationService
             LightSwitch source => new LightSwitch(definition, circuit, RemapPlacement(source.Placement, idMap), source.DisplayColor),
             LightFixture source => new LightFixture(definition, circuit, RemapPlacement(source.Placement, idMap), source.DisplayColor),
             CeilingFanFixture source => new CeilingFanFixture(definition, circuit, RemapPlacement(source.Placement, idMap), source.DisplayColor),
-            BreakerPanel source => new BreakerPanel(definition, circuit, RemapPlacement(source.Placement, idMap), source.DisplayColor, 12),
+            BreakerPanel source => new BreakerPanel(definition, circuit, RemapPlacement(source.Placement, idMap), source.DisplayColor, source.BreakerSlotCount),
             _ => throw new InvalidOperationException($"Unsupported electrical element '{element.GetType().Name}'.")
         };
     }

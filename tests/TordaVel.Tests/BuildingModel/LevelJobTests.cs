@@ -16,6 +16,9 @@ public sealed class LevelJobTests
         var walls = Room(document, ground.Id);
         new WallOpeningPlacementService(document).AttachDoor(walls[0].Id, OpeningJobTests.Door(2.0), User);
         document.AssignElementToLevel(walls[0].Openings[0].OpeningElementId, ground.Id, User);
+        var panel = (BreakerPanel)new ElectricalPlacementService().PlaceOnWall(walls[1], ElectricalElementKind.BreakerPanel, 1.0, ElectricalAssembly(), new ElectricalCircuitData("C1", 120, 15, 600), new ElectricalPlacementData(0.4, 0.6, 1.2), User);
+        panel.SetBreakerSlotCount(24, User);
+        history.Execute(new AddElementCommand(document, panel, ground.Id, User));
         var upper = Level("Level 2", 2, 3.0, 1);
 
         history.Execute(new DuplicateBuildingLevelCommand(document, new BuildingLevelDuplicationService(), ground.Id, upper, true, User));
@@ -27,10 +30,11 @@ public sealed class LevelJobTests
         Assert.Contains(copiedDoor.HostWallId, copies.Select(copy => copy.Id));
         Assert.All(copies.OfType<Wall>(), wall => Assert.Equal(2, wall.ConnectedElements.Count(connection => connection.Kind == ConnectionKind.Joined)));
         Assert.Equal(upper, document.GetLevelAbove(ground.Id));
+        Assert.Equal(24, Assert.Single(copies.OfType<BreakerPanel>()).BreakerSlotCount);
 
         history.Undo();
         Assert.Single(document.Levels);
-        Assert.Equal(5, document.Elements.Count);
+        Assert.Equal(6, document.Elements.Count);
     }
 
     [Fact]
