@@ -236,8 +236,10 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
             throw new ArgumentException("DepthMeters must be a positive number.");
         double scaleX = width / rawWidth;
         double scaleY = depth / rawDepth;
+        // DXF's Y axis points up while the symbol frame's points down from the top-left corner, so
+        // Y is measured down from the drawing's top edge.
         SymbolVectorPrimitive[] normalized = primitives
-            .Select(primitive => TransformPrimitive(primitive, bounds.Minimum, scaleX, scaleY))
+            .Select(primitive => TransformPrimitive(primitive, new Point2D(bounds.Minimum.X, bounds.Maximum.Y), scaleX, scaleY))
             .ToArray();
         return new NormalizedSymbol(normalized, width, depth);
     }
@@ -249,7 +251,7 @@ public sealed class DxfSymbolImportService : IDxfSymbolImportService
         double scaleY)
     {
         Point2D[] points = primitive.Points
-            .Select(point => new Point2D((point.X - origin.X) * scaleX, (point.Y - origin.Y) * scaleY))
+            .Select(point => new Point2D((point.X - origin.X) * scaleX, (origin.Y - point.Y) * scaleY))
             .ToArray();
         double geometricScale = (Math.Abs(scaleX) + Math.Abs(scaleY)) / 2;
         return new SymbolVectorPrimitive(

@@ -52,6 +52,8 @@ public sealed class SymbolTests
         Assert.Equal(0.5, symbol.Dimensions.DepthMeters, 9);
         var circle = Assert.Single(symbol.Primitives, primitive => primitive.Kind == SymbolPrimitiveKind.Circle);
         Assert.Equal(("Fixtures", 0.1), (circle.Layer, Math.Round(circle.RadiusMeters, 9)));
+        // The DXF's bottom edge (y = 0, Y up) lands on the symbol's bottom edge (y = depth, Y down).
+        Assert.Equal([0.5, 0.5], symbol.Primitives[0].Points.Select(point => Math.Round(point.Y, 9)));
         Assert.Equal("DXF", symbol.Source.SourceFormat);
     }
 
