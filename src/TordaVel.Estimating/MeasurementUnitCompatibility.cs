@@ -22,6 +22,7 @@ public static class MeasurementUnitCompatibility
             MaterialUnit.Each => measurementUnit == MeasurementUnit.Each,
             MaterialUnit.Kilogram => measurementUnit == MeasurementUnit.Kilogram,
             MaterialUnit.CubicMeter => measurementUnit == MeasurementUnit.CubicMeter,
+            MaterialUnit.Package => measurementUnit == MeasurementUnit.Each,
             _ => false,
         };
 }

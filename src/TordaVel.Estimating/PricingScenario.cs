@@ -287,7 +287,7 @@ public sealed record PricingScenario
             new EstimateRate(QuantityTakeoffCategory.Studs, MeasurementUnit.LinearMeter, 1.25m, "Framing labor"),
             new EstimateRate(QuantityTakeoffCategory.Headers, MeasurementUnit.LinearMeter, 1.50m, "Header installation labor"),
             new EstimateRate(QuantityTakeoffCategory.Plates, MeasurementUnit.LinearMeter, 1.10m, "Plate installation labor"),
-            new EstimateRate(QuantityTakeoffCategory.Drywall, MeasurementUnit.CubicMeter, 60.00m, "Drywall installation labor"),
+            new EstimateRate(QuantityTakeoffCategory.Drywall, MeasurementUnit.SquareMeter, 60.00m, "Drywall installation labor"),
             new EstimateRate(QuantityTakeoffCategory.Insulation, MeasurementUnit.CubicMeter, 35.00m, "Insulation installation labor"),
             new EstimateRate(QuantityTakeoffCategory.Siding, MeasurementUnit.SquareMeter, 8.00m, "Siding installation labor"),
             new EstimateRate(QuantityTakeoffCategory.Trim, MeasurementUnit.LinearMeter, 2.00m, "Trim labor"),

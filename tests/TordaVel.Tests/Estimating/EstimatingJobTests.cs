@@ -65,6 +65,23 @@ public sealed class EstimatingJobTests
     }
 
     [Fact]
+    public void DefaultScenarioPricesDrywallLaborByArea()
+    {
+        var drywall = TestModel.Material("GWB", MaterialUnit.SquareMeter, 4.8m, "DRYWALL");
+        var takeoff = new QuantityTakeoffReport(DateTimeOffset.UtcNow, "USD",
+        [
+            new QuantityTakeoffSection(QuantityTakeoffCategory.Drywall,
+            [
+                new QuantityTakeoffLine(QuantityTakeoffCategory.Drywall, drywall.Id, "GWB", "Drywall", MeasurementUnit.SquareMeter, 7, 0, "USD", null, [])
+            ])
+        ]);
+
+        var pricing = new PricingEngine().Price(takeoff, [drywall], PricingScenario.ResidentialDefault);
+
+        Assert.Equal(60.00m, Assert.Single(pricing.Lines).LaborUnitCost);
+    }
+
+    [Fact]
     public void EstimateServiceWithSupplierPricingUsesCheapestCompatibleMapping()
     {
         var walls = TwoWalls();
@@ -89,6 +106,25 @@ public sealed class EstimatingJobTests
         Assert.Equal(1.2m, stud.MaterialUnitCost);
         var plate = Assert.Single(report.Lines, line => line.Category == QuantityTakeoffCategory.Plates);
         Assert.Equal(1.5m, plate.MaterialUnitCost);
+    }
+
+    [Fact]
+    public void SupplierPricingTakesABundleMappingForCountedLines()
+    {
+        var toilet = TordaVel.Tests.Drawing.DrawingTestModel.Toilet(new Point2D(1, 1));
+        var catalog = toilet.Materials;
+        var fixtureId = catalog.Single(material => material.Sku == "FIXTURE").Id;
+        var supplierId = Guid.NewGuid();
+        var mappings = new FakeMappings(
+        [
+            new SupplierMaterialMapping(Guid.NewGuid(), supplierId, fixtureId, "SUP-FIX-2", "Fixture bundle", 2, MaterialUnit.Package, 200m, DateTimeOffset.UtcNow)
+        ]);
+        var pricing = new NormalizedSupplierPricingEngine(new FakeMasterMaterials(fixtureId), mappings);
+
+        var report = new EstimateService(new QuantityTakeoffService(), new ExistingCatalogMaterialResolver(), pricing, new EstimateReportEngine())
+            .Generate(new EstimateRequest([toilet], [], catalog, new PricingScenario("Supplier", "USD", supplierId: supplierId)));
+
+        Assert.Equal(100m, Assert.Single(report.Lines, line => line.MaterialSku == "SUP-FIX-2").MaterialUnitCost);
     }
 
     [Fact]
