@@ -249,7 +249,7 @@ public sealed class BlueprintSheetEditorViewModel : ObservableObject
     /// LoadSelection because it also resets SelectedTemplate, which Apply Sheet depends on.
     /// </summary>
     public BlueprintSheet? SelectedSheet { get => selectedSheet; set { if (!SetProperty(ref selectedSheet, value)) return; LoadSelection(); NotifyCommandStates(); } }
-    public BlueprintSheetTemplate? SelectedTemplate { get => selectedTemplate; set => SetProperty(ref selectedTemplate, value); }
+    public BlueprintSheetTemplate? SelectedTemplate { get => selectedTemplate; set { if (!SetProperty(ref selectedTemplate, value)) return; ((RelayCommand?)ApplySheetCommand)?.NotifyCanExecuteChanged(); } }
     public PrintStyle? SelectedPrintStyle { get => selectedPrintStyle; set => SetProperty(ref selectedPrintStyle, value); }
     public string SheetNumber { get => sheetNumber; set => SetProperty(ref sheetNumber, value); }
     public string DrawingTitle { get => drawingTitle; set => SetProperty(ref drawingTitle, value); }
@@ -359,7 +359,7 @@ public sealed class BlueprintSheetEditorViewModel : ObservableObject
                 template.TitleBlock.Id, (SelectedPrintStyle ?? template.PrintStyle).Id, viewports, revisions, sheet.Annotations, sheet.Schedules);
             ReplaceSheet("Edit blueprint sheet", updated);
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or FormatException)
         {
             Status = "Sheet update rejected: " + ex.Message;
         }
